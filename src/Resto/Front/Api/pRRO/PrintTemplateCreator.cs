@@ -1,0 +1,1444 @@
+using EDS_Handler;
+using pRRO;
+using pRRO.Database.Models;
+using pRRO.GlobalConfig;
+using pRRO.Helpers;
+using Resto.Front.Api.Data.Assortment;
+using Resto.Front.Api.Data.Device.Tasks;
+using Resto.Front.Api.Data.Print;
+using Resto.Front.Api.Exceptions;
+using StringExtensions;
+using StringExtensions.PaymentTransaction;
+using System;
+using System.Collections.Generic;
+using System.Data.Entity.Infrastructure;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Text;
+using System.Xml.Linq;
+using System.Xml.Serialization;
+using DFS;
+using pRRO.UI.Stamps.Wpf;
+using Resto.Front.Api;
+
+
+namespace Resto.Front.Api.pRRO
+{
+    public  class PrintTemplateCreator
+    {
+        private DocumentHandler documentHandler;
+
+        private static string pathToFooter;
+        private static string prroVendor;
+        private static string footerText;
+        private static bool haveFooter;
+        public static string cashPaymentName;
+        public static string nonCashPaymentName;
+        public static string otherPaymentName;
+
+        private static string test_mode;
+
+        private string pnOrId = "ІД";
+
+
+        /// <summary>
+        /// Paths, vendor sign and footer are read once per process when the type is first used.
+        /// Later changes to the config or to footer.txt need a restart.
+        /// </summary>
+        static PrintTemplateCreator()
+        {
+            pathToFooter = Path.Combine(PluginContext.Integration.GetConfigsDirectoryPath(), "footer.txt");
+            prroVendor = ConfigHandler.GetSettings().VendorSign;
+            haveFooter = false;
+            cashPaymentName = "ГОТІВКА";
+            nonCashPaymentName = "БЕЗГОТІВКОВА";
+            otherPaymentName = "ІНШЕ";
+            test_mode = "ТЕСТОВИЙ РЕЖИМ";
+
+            // Without footer.txt, haveFooter stays false and no footer line is printed.
+            if (File.Exists(pathToFooter))
+            {
+                haveFooter = true;
+                footerText = File.ReadAllText(pathToFooter);
+            }
+        }
+
+        public PrintTemplateCreator(DocumentHandler docHandle)
+        {
+            this.documentHandler = docHandle;
+
+            // The label printed before the tax number comes from settings, with "ПН" used when the
+            // setting is missing or empty.
+            this.pnOrId = !string.IsNullOrEmpty(this.documentHandler.fr_settings.PnTypeName?.Value) ? this.documentHandler.fr_settings.PnTypeName.Value : "ПН";
+        }
+
+        /// <summary>
+        /// Builds an X or Z report from the live session tables. Sums there are already in
+        /// hryvnias, unlike the kopeck values of stored reports. fiscal_number is printed only for
+        /// a Z report.
+        /// </summary>
+        public Document GetReportForPrint(ReportType reportType, string fiscal_number)
+        {
+            return (Document)this.documentHandler.db_connection.GetEntityFromDb<XElement>((Func<Database_Context, XElement>)(db_context =>
+            {
+                XElement element1 = new XElement((XName)"center");
+                // Ordering is by the tax id string, so it is lexical: "10" sorts before "2".
+                foreach (Taxes_Circulation taxes_ob in db_context.TaxesCirculation.OrderBy<Taxes_Circulation, string>((Expression<Func<Taxes_Circulation, string>>)(i => i.TaxId)))
+                {
+                    // Each circulation row must have a matching tax in taxes_list, because the
+                    // result is used without a null check.
+                    Taxes_List taxes = this.documentHandler.taxes_list.Find((Predicate<Taxes_List>)(t => t.TaxId.ToString() == taxes_ob.TaxId));
+                    element1.Add((object)new XElement((XName)"left", (object)(taxes.TaxLetter + " - " + taxes.TaxName)), (object)new XElement((XName)"pair", new object[3]
+                    {
+            (object) new XAttribute((XName) "left", (object) "Діє з:"),
+            (object) new XAttribute((XName) "right", (object) (taxes.CreatedDate.ToString() ?? "")),
+            (object) new XElement((XName) "line")
+                    }), (object)new XElement((XName)"pair", new object[3]
+                    {
+            (object) new XAttribute((XName) "left", (object) "Обіг по податку"),
+            (object) new XAttribute((XName) "right", (object) ((taxes_ob.SalesSumForTax - taxes_ob.ReturnsSumForTax).getDecimalWithTwoZero())),
+            (object) new XElement((XName) "line")
+                    }), (object)new XElement((XName)"pair", new object[3]
+                    {
+            (object) new XAttribute((XName) "left", (object) "Сума податку"),
+            (object) new XAttribute((XName) "right", (object) ((taxes_ob.AdditionalFeeSum + taxes_ob.BasicTaxSum - taxes_ob.AdditionalFeeReturnSum - taxes_ob.BasicTaxReturnSum).getDecimalWithTwoZero())),
+            (object) new XElement((XName) "line")
+                    }));
+                    // Algorithm 3 shows only excise. Without an additional fee, VAT is shown,
+                    // preceded by its base when the VAT rate is non-zero. Otherwise VAT and excise
+                    // are both shown.
+                    if (taxes.TaxAlgorithm == 3)
+                        element1.Add((object)new XElement((XName)"pair", new object[3]
+                        {
+              (object) new XAttribute((XName) "left", (object) "Акцизний податок"),
+              (object) new XAttribute((XName) "right", (object) ((taxes_ob.AdditionalFeeSum - taxes_ob.AdditionalFeeReturnSum).getDecimalWithTwoZero())),
+              (object) new XElement((XName) "line")
+                        }));
+                    else if (taxes.AdditionalFeePercent == Decimal.Zero)
+                        element1.Add((object)(taxes.BasicTaxPercent != Decimal.Zero ? new XElement((XName)"pair", new object[3]
+                        {
+                (object) new XAttribute((XName) "left", (object) "База нарахування ПДВ"),
+                (object) new XAttribute((XName) "right", (object) ((taxes_ob.SalesSumForTax - taxes_ob.ReturnsSumForTax - taxes_ob.AdditionalFeeSum + taxes_ob.AdditionalFeeReturnSum).getDecimalWithTwoZero())),
+                (object) new XElement((XName) "line")
+                        }) : (XElement)null), (object)new XElement((XName)"pair", new object[3]
+                        {
+              (object) new XAttribute((XName) "left", (object) "ПДВ"),
+              (object) new XAttribute((XName) "right", (object) ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum).getDecimalWithTwoZero())),
+              (object) new XElement((XName) "line")
+                        }));
+                    else
+                        element1.Add((object)(taxes.BasicTaxPercent != Decimal.Zero ? new XElement((XName)"pair", new object[3]
+                        {
+                (object) new XAttribute((XName) "left", (object) "База нарахування ПДВ"),
+                (object) new XAttribute((XName) "right", (object) ((taxes_ob.SalesSumForTax - taxes_ob.ReturnsSumForTax - taxes_ob.AdditionalFeeSum + taxes_ob.AdditionalFeeReturnSum).getDecimalWithTwoZero())),
+                (object) new XElement((XName) "line")
+                        }) : (XElement)null), (object)new XElement((XName)"pair", new object[3]
+                        {
+              (object) new XAttribute((XName) "left", (object) "ПДВ"),
+              (object) new XAttribute((XName) "right", (object) ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum).getDecimalWithTwoZero())),
+              (object) new XElement((XName) "line")
+                        }), (object)new XElement((XName)"pair", new object[3]
+                        {
+              (object) new XAttribute((XName) "left", (object) "Акцизний податок"),
+              (object) new XAttribute((XName) "right", (object) ((taxes_ob.AdditionalFeeSum - taxes_ob.AdditionalFeeReturnSum).getDecimalWithTwoZero())),
+              (object) new XElement((XName) "line")
+                        }));
+                }
+                XElement element2 = new XElement((XName)"center");
+                XElement element3 = new XElement((XName)"center");
+                // Zero with scale 2 prints as 0.00. The cash and non-cash revenue totals are
+                // printed without formatting, so they rely on this scale.
+                Decimal d1 = new Decimal(0, 0, 0, false, (byte)2);
+                Decimal d2 = new Decimal(0, 0, 0, false, (byte)2);
+                Decimal num1 = new Decimal(0, 0, 0, false, (byte)2);
+                Decimal num2 = new Decimal(0, 0, 0, false, (byte)2);
+                foreach (Payments_Types paymentsType in (IEnumerable<Payments_Types>)db_context.PaymentsTypes)
+                {
+                    Payments_Types pay = paymentsType;
+                    element2.Add((object)new XElement((XName)"pair", new object[2]
+                    {
+            (object) new XAttribute((XName) "left", (object) (pay.Form == 0 ? PrintTemplateCreator.cashPaymentName : pay.Name)),
+            (object) new XAttribute((XName) "right", (object) pay.SumIn.getDecimalWithTwoZero())
+                    }));
+                    // Rounding totals are matched to a payment form by its name.
+                    Rounds db = db_context.Rounds.FirstOrDefault<Rounds>((Expression<Func<Rounds, bool>>)(x => x.PaymentName == pay.Name));
+                    if (pay.SumOut != Decimal.Zero)
+                    {
+                        element3.Add((object)new XElement((XName)"pair", new object[2]
+                        {
+              (object) new XAttribute((XName) "left", (object) (pay.Form == 0 ? PrintTemplateCreator.cashPaymentName : pay.Name)),
+              (object) new XAttribute((XName) "right", (object) pay.SumOut.getDecimalWithTwoZero())
+                        }));
+                        // Refund rounding is printed only for forms that had refunds and a
+                        // non-zero rounding in either direction. The value is up minus down.
+                        if (db != null && (db.RefundRoundingUp != Decimal.Zero || db.RefundRoundingDown != Decimal.Zero))
+                            element3.Add((object)new XElement((XName)"pair", new object[2]
+                            {
+                (object) new XAttribute((XName) "left", (object) "Заокруглення"),
+                (object) new XAttribute((XName) "right", (object) (-db.RefundRoundingDown + db.RefundRoundingUp))
+                            }));
+                    }
+                    d1 += pay.SumIn;
+                    d2 += pay.SumOut;
+                    // Form 0 is cash and every other form is non-cash. Each adds its receipts net
+                    // of refunds, so 500.00 in and 20.00 out adds 480.00.
+                    if (pay.Form == 0)
+                        num1 += pay.SumIn - pay.SumOut;
+                    else
+                        num2 += pay.SumIn - pay.SumOut;
+                    // Sales rounding is printed for every form that has a Rounds row, even when it
+                    // is zero.
+                    if (db != null)
+                        element2.Add((object)new XElement((XName)"pair", new object[2]
+                        {
+              (object) new XAttribute((XName) "left", (object) "Заокруглення"),
+              (object) new XAttribute((XName) "right", (object) (-db.RoundingDown + db.RoundingUp))
+                        }));
+                }
+                element2.Add((object)new XElement((XName)"pair", new object[2]
+                {
+          (object) new XAttribute((XName) "left", (object) "Загальний Обіг"),
+          (object) new XAttribute((XName) "right", (object) d1.getDecimalWithTwoZero())
+                }));
+                element3.Add((object)new XElement((XName)"pair", new object[2]
+                {
+          (object) new XAttribute((XName) "left", (object) "Загальний Обіг"),
+          (object) new XAttribute((XName) "right", (object) d2.getDecimalWithTwoZero())
+                }));
+                return new XElement((XName)"doc", new object[41]
+                {
+          (object) new XElement(this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value)),
+          (object) new XElement((XName)"center", (object) this.documentHandler.fr_settings.Restaurant.Value),
+          (object) new XElement(this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value)),
+          (object) new XElement((XName)"center", (object) (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
+          reportType == ReportType.XReport ? (object) new XElement((XName)"center", (object) "X-звіт") : (object) new XElement((XName)"center", (object) "Z-звіт"),
+          (object) new XElement((XName)"center", (object) string.Format("№ {0} за {1}", (object) db_context.Sessions.FirstOrDefault<Current_session>().Number, (object) DateTime.Now.ToShortDateString())),
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"pair", new object[3]
+          {
+            (object) new XAttribute((XName) "left", (object) "Зміна відкрита"),
+            (object) new XAttribute((XName) "right", (object) (db_context.Sessions.FirstOrDefault<Current_session>().OpenTime == DateTime.MinValue ? "-" : (db_context.Sessions.FirstOrDefault<Current_session>().OpenTime.ToString() ?? ""))),
+            null
+          }),
+          (object) new XElement((XName)"pair", new object[3]
+          {
+            (object) new XAttribute((XName) "left", (object) "Останній фіскальний чек"),
+            (object) new XAttribute((XName) "right", (object) (db_context.PRRO_Info.FirstOrDefault<PrroInfo>().LastChequeDate == DateTime.MinValue ? "-" : (db_context.PRRO_Info.FirstOrDefault<PrroInfo>().LastChequeDate.ToString() ?? ""))),
+            null
+          }),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Номер останнього чеку"),
+            (object) new XAttribute((XName) "right", (object) (db_context.PRRO_Info.FirstOrDefault<PrroInfo>().GeneralChequeNumber == 0 ? "-" : string.Format("{0}", (object) db_context.PRRO_Info.FirstOrDefault<PrroInfo>().GeneralChequeNumber)))
+          }),
+          (object) new XElement((XName)"pair", new object[2]
+            {
+            (object) new XAttribute((XName) "left", (object) "Фіскальний номер чеку"),
+            (object) new XAttribute((XName) "right", (object) (db_context.Sessions.FirstOrDefault<Current_session>().Last_cheque_id ?? ""))
+          }), (object)new XElement((XName)"pair", new object[2]
+        {
+          (object) new XAttribute((XName) "left", (object) "Валюта звіту"),
+          (object) new XAttribute((XName) "right", (object) "Гривня")
+        }),
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"center", (object) "Реалізація"),
+          (object) element1,
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"center", (object) "Одержано за формами оплати"),
+          (object) element2,
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Кількість чеків"),
+            (object) new XAttribute((XName) "right", (object) db_context.Sessions.FirstOrDefault<Current_session>().ChequeCount)
+          }),
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"center", (object) "Повернення"),
+          (object) element3,
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Кількість чеків"),
+            (object) new XAttribute((XName) "right", (object) db_context.Sessions.FirstOrDefault<Current_session>().ReturnedChequeCount)
+          }),
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"center", (object) "Готівкові кошти в касі"),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Початковий залишок"),
+            (object) new XAttribute((XName) "right", (object) db_context.Sessions.FirstOrDefault<Current_session>().StartCashSum.getDecimalWithTwoZero())
+          }),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Службове внесення"),
+            (object) new XAttribute((XName) "right", (object) db_context.Sessions.FirstOrDefault<Current_session>().PayIn.getDecimalWithTwoZero())
+          }),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Службове вилучення"),
+            (object) new XAttribute((XName) "right", (object) db_context.Sessions.FirstOrDefault<Current_session>().PayOut.getDecimalWithTwoZero())
+          }),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Кінцевий залишок"),
+            (object) new XAttribute((XName) "right", (object) db_context.Sessions.FirstOrDefault<Current_session>().CashSum.getDecimalWithTwoZero())
+          }),
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"center", (object) "Виручка"),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Готівкою"),
+            (object) new XAttribute((XName) "right", (object) num1)
+          }),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Безготівкова"),
+            (object) new XAttribute((XName) "right", (object) num2)
+          }),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Всього"),
+            (object) new XAttribute((XName) "right", (object) (num2 + num1))
+          }),
+          (object) new XElement((XName)"line"),
+          reportType == ReportType.XReport ? (object) new XElement((XName)"center", (object) "") : (object) new XElement((XName)"center", (object) fiscal_number),
+          (object) new XElement((XName)"center", (object) ("ФН " + this.documentHandler.fr_settings.FiscalNumber.Value)),
+          reportType == ReportType.XReport ? (object) null : (object) new XElement((XName)"center", (object) "Фіскальний документ"),
+          (object) new XElement((XName)"center", (object) DateTime.Now.ToString()),
+          (object) new XElement((XName)"np"),
+          (object) new XElement((XName)"cut")
+                });
+            }));
+        }
+
+        /// <summary>
+        /// Builds a sale or refund receipt from the cheque task. Sums come from the task in
+        /// hryvnias and are not divided by 100.
+        /// </summary>
+        public Document GetCheckForPrint(in ChequeTask chequeTask, string fiscal_number, bool isOfflineMode, string hashSum)
+        {
+            PluginContext.Log.Info("Prepare cheque template");
+            XElement element1 = new XElement((XName)"center");
+            PluginContext.Operations.TryGetOrderById(((BillTask)chequeTask).OrderId);
+            foreach (Taxes_Circulation taxes_ob in this.documentHandler.TaxTurnOverForCheck(in chequeTask))
+            {
+                Taxes_List taxes = this.documentHandler.taxes_list.Find((Predicate<Taxes_List>)(t => t.TaxId.ToString() == taxes_ob.TaxId));
+                // Algorithm 3 prints only the excise line. A tax without an additional fee prints
+                // only the VAT line, labelled "Без ПДВ" when its rate is zero. Any other tax
+                // prints both lines.
+                if (taxes.TaxAlgorithm == 3)
+                    element1.Add((object)new XElement((XName)"pair", new object[2]
+                    {
+            (object) new XAttribute((XName) "left", (object) string.Format("Акцизний податок {0}  {1}%", (object) taxes.TaxLetter, (object) taxes.AdditionalFeePercent.getDecimalWithTwoZero())),
+            (object) new XAttribute((XName) "right", (object) taxes_ob.AdditionalFeeSum.getDecimalWithTwoZero())
+                    }));
+                else if (taxes.AdditionalFeePercent == Decimal.Zero)
+                    element1.Add((object)new XElement((XName)"pair", new object[2]
+                    {
+            (object) new XAttribute((XName) "left", (object) string.Format("{0} {1}  {2}%", (object) (taxes.BasicTaxPercent == Decimal.Zero ? "Без ПДВ" : "ПДВ"), (object) taxes.TaxLetter, (object) taxes.BasicTaxPercent.getDecimalWithTwoZero())),
+            (object) new XAttribute((XName) "right", (object) taxes_ob.BasicTaxSum.getDecimalWithTwoZero())
+                    }));
+                else
+                {
+                    element1.Add((object)new XElement((XName)"pair", new object[2]
+                    {
+            (object) new XAttribute((XName) "left", (object) string.Format("{0} {1}  {2}%", (object) (taxes.BasicTaxPercent == Decimal.Zero ? "Без ПДВ" : "ПДВ"), (object) taxes.TaxLetter, (object) taxes.BasicTaxPercent.getDecimalWithTwoZero())),
+            (object) new XAttribute((XName) "right", (object) taxes_ob.BasicTaxSum.getDecimalWithTwoZero())
+                    }));
+                    element1.Add((object)new XElement((XName)"pair", new object[2]
+                    {
+            (object) new XAttribute((XName) "left", (object) string.Format("Акцизний податок {0}  {1}%", (object) taxes.TaxLetter, (object) taxes.AdditionalFeePercent.getDecimalWithTwoZero())),
+            (object) new XAttribute((XName) "right", (object) taxes_ob.AdditionalFeeSum.getDecimalWithTwoZero())
+                    }));
+                }
+            }
+
+            XElement element2 = new XElement((XName)"left", new object[1]
+            {
+        (object) new XAttribute((XName) "autowidth", (object) "")
+            });
+            // Sum of all card payments, used below to work out what part of the total was due in
+            // cash.
+            Decimal num1 = new Decimal();
+            foreach (ChequePayment cardPayment in chequeTask.CardPayments)
+            {
+                num1  += cardPayment.Sum;
+                // Card details are taken first from the text added after the cheque. The payment's
+                // own data is used only when that text has no RRN. The lookup repeats for every
+                // card payment.
+                string paytForm = TransactionDataHelper.GetTransactionDataFromAfterChequeText(chequeTask);
+                if (!paytForm.ContainRRN())
+                    paytForm = TransactionDataHelper.GetTransactionDataFromPayment(chequeTask, cardPayment);
+                // Acquirer details are printed only when an RRN is found. Each optional field is
+                // skipped when it is absent, while the operation type line is always printed in
+                // this block.
+                if (paytForm.ContainRRN())
+                {
+                    string RRN = paytForm.GetRRN();
+                    string str1 = paytForm.BankId();
+                    if (str1 != null)
+                        element2.Add((object)new XElement((XName)"f0"), (object)("Еквайер: " + str1));
+                    string str2 = paytForm.PaymentTerminalId();
+                    if (str2 != null)
+                        element2.Add((object)new XElement((XName)"f0"), (object)("Ідентифікатор платіжного пристрою: " + str2));
+                    string str3 = paytForm.Commission();
+                    if (str3 != null)
+                        element2.Add((object)new XElement((XName)"f0"), (object)("Комісія: " + str3 + " грн"));
+                    element2.Add((object)new XElement((XName)"f0"), (object)"Вид операції: Оплата");
+                    string str4 = paytForm.CreditCardNUmber();
+                    if (str4 != null)
+                        element2.Add((object)new XElement((XName)"f0"), (object)("ЕПЗ: " + str4));
+                    string str5 = paytForm.PaymentSystemName();
+                    if (str5 != null)
+                        element2.Add((object)new XElement((XName)"f0"), (object)("ПЛАТІЖНА СИСТЕМА: " + str5));
+                    if (RRN != null)
+                        element2.Add((object)new XElement((XName)"f0"), (object)("КОД ТРАНЗ. " + RRN));
+                    string str6 = paytForm.ConfirmationCode();
+                    if (str6 != null)
+                        element2.Add((object)new XElement((XName)"f0"), (object)("Код авторизації: " + str6));
+                }
+                // The amount row and the payment name are printed for every card payment, with or
+                // without transaction details.
+                element2.Add((object)new XElement((XName)"pair", new object[2]
+                {
+          (object) new XAttribute((XName) "left", (object) PrintTemplateCreator.nonCashPaymentName),
+          (object) new XAttribute((XName) "right", (object) (cardPayment.Sum.getDecimalWithTwoZero().ToString() + " ГРН"))
+                }));
+                element2.Add((object)new XElement((XName)"right", (object)cardPayment.Name));
+            }
+            XElement element3;
+            if (chequeTask.CashPayment != Decimal.Zero)
+            {
+                element2.Add((object)new XElement((XName)"pair", new object[2]
+                {
+          (object) new XAttribute((XName) "left", (object) PrintTemplateCreator.cashPaymentName),
+          (object) new XAttribute((XName) "right", (object) (chequeTask.CashPayment.getDecimalWithTwoZero().ToString() + " ГРН"))
+                }));
+                element2.Add((object)new XElement((XName)"right", (object)"Готівка"));
+                // The change is the cash handed over minus what remained due after card payments.
+                // For example, a total of 250.00 with 100.00 by card and 200.00 in cash gives
+                // 50.00. The result is negative if cash does not cover the remainder.
+                Decimal num2 = (chequeTask.CashPayment - (((BillTask)chequeTask).ResultSum - num1)).getDecimalWithTwoZero();
+                element3 = new XElement((XName)"pair", new object[2]
+                {
+          (object) new XAttribute((XName) "left", (object) "Решта"),
+          (object) new XAttribute((XName) "right", (object) (num2.ToString() + " ГРН"))
+                });
+            }
+            else
+                element3 = (XElement)null;
+            XElement element4 = new XElement((XName)"cells");
+            foreach (ChequeSale sale_line in ((BillTask)chequeTask).Sales)
+            {
+                IProduct product = PluginContext.Operations.TryGetProductById(sale_line.ProductId);
+                string str1 = (string)null;
+                bool flag = false;
+                string str2 = (string)null;
+                // The product code is taken from the first source that has one: the TARIC code,
+                // then the line name, then the product's foreign description. When none has a
+                // code, the plain name is printed and no code row is added.
+                if (!string.IsNullOrWhiteSpace(sale_line.TaricCode) && ((string)sale_line.TaricCode).IsCodeInString())
+                {
+                    flag = true;
+                    str2 = ((string)sale_line.TaricCode).FindCodeInString();
+                }
+                else if (((string)sale_line.Name).IsCodeInName())
+                {
+                    flag = true;
+                    str2 = ((string)sale_line.Name).FindCodeInString();
+                }
+                else if (product != null && ((string)product.DescriptionForeign).IsCodeInString())
+                {
+                    flag = true;
+                    str2 = ((string)product.DescriptionForeign).FindCodeInString();
+                }
+                else
+                    str1 = (string)sale_line.Name;
+                if (flag)
+                    str1 = ((string)sale_line.Name).IsCodeInName() ? ((string)sale_line.Name).DeleteCodeFromName() : (string)sale_line.Name;
+                // Every row of the cells grid has exactly three ct cells. The empty ones keep the
+                // three columns aligned, and a missing cell would shift every later row.
+                element4.Add((object)new XElement((XName)"ct", (object)string.Format("{0} x {1}", (object)sale_line.Amount.Value.getDecimalWithThreeZero(), (object)sale_line.Price.Value.getDecimalWithTwoZero())), (object)new XElement((XName)"ct", (object)""), (object)new XElement((XName)"ct", (object)""));
+                if (flag)
+                    element4.Add((object)new XElement((XName)"ct", (object)("КОД УКТЗЕД: " + str2)), (object)new XElement((XName)"ct", (object)""), (object)new XElement((XName)"ct", (object)""));
+                // Excise marks and barcodes are lists separated by ';'. Blank pieces such as a
+                // trailing ';' are skipped. Barcodes are printed only for lines that also carry
+                // marks.
+                if (!string.IsNullOrEmpty(sale_line.CommodityMark))
+                {
+                    foreach (string str3 in ((string)sale_line.CommodityMark).Split(new char[1] { ';' }))
+                    {
+                        if (!string.IsNullOrWhiteSpace(str3))
+                        {
+                            element4.Add((object)new XElement((XName)"ct", (object)("Акцизна марка: " + str3)), (object)new XElement((XName)"ct", (object)""), (object)new XElement((XName)"ct", (object)""));
+                        }
+                    }
+
+                    if (!string.IsNullOrEmpty(sale_line.CommodityCode))
+                        foreach (string str3 in ((string)sale_line.CommodityCode).Split(new char[1] { ';' }))
+                        {
+                            if (!string.IsNullOrWhiteSpace(str3))
+                            {
+                                element4.Add((object)new XElement((XName)"ct", (object)("Штрихкод: " + str3)), (object)new XElement((XName)"ct", (object)""), (object)new XElement((XName)"ct", (object)""));
+                            }
+                        }
+                }
+                else if (!string.IsNullOrEmpty(sale_line.Comment) && ((string)sale_line.Comment).IsExciseStamp())
+                    element4.Add((object)new XElement((XName)"ct", (object)("Акцизна марка: " + ((string)sale_line.Comment).FindExciseStamp())), (object)new XElement((XName)"ct", (object)""), (object)new XElement((XName)"ct", (object)""));
+                Taxes_List taxes = this.documentHandler.taxes_list.Find((Predicate<Taxes_List>)(t => t.TaxId.ToString() == sale_line.TaxId));
+                // The line total is price times quantity, before any discount or increase. For
+                // example, 2.000 x 35.50 prints 71.00 followed by the tax letter.
+                element4.Add((object)new XElement((XName)"ct", (object)str1), (object)new XElement((XName)"ct", (object)""), (object)new XElement((XName)"ct", (object)string.Format("{0} {1}", (object)(sale_line.Price.Value * sale_line.Amount.Value).getDecimalWithTwoZero(), (object)taxes.TaxLetter)));
+                Decimal? nullable1 = sale_line.DiscountSum;
+                Decimal num2 = new Decimal();
+                // Null and zero discount sums both skip the discount row.
+                if (!(nullable1.GetValueOrDefault() == num2 & nullable1.HasValue))
+                {
+                    nullable1 = sale_line.Discount;
+                    Decimal num3 = new Decimal();
+                    string discountPercent;
+                    // A discount sum without a percentage, where Discount is zero, prints only the
+                    // amount with the middle cell left blank.
+                    if (nullable1.GetValueOrDefault() == num3 & nullable1.HasValue)
+                    {
+                        discountPercent = "";
+                    }
+                    else
+                    {
+                        discountPercent = string.Format("-{0}%", (object)sale_line.Discount.Value.getDecimalWithTwoZero());
+                    }
+                    element4.Add((object)new XElement((XName)"ct", (object)"Знижка"), (object)new XElement((XName)"ct", (object)discountPercent), (object)new XElement((XName)"ct", (object)string.Format("-{0}", (object)sale_line.DiscountSum.Value.getDecimalWithTwoZero())));
+                }
+                nullable1 = sale_line.IncreaseSum;
+                Decimal num4 = new Decimal();
+                if (!(nullable1.GetValueOrDefault() == num4 & nullable1.HasValue))
+                {
+                    element4.Add((object)new XElement((XName)"ct", (object)"Надбавка"), (object)new XElement((XName)"ct", (object)string.Format("+{0}%", (object)sale_line.Increase.Value.getDecimalWithTwoZero())), (object)new XElement((XName)"ct", (object)string.Format("+{0}", (object)sale_line.IncreaseSum.Value.getDecimalWithTwoZero())));
+                }
+            }
+
+            XElement element5 = new XElement((XName)"table", new object[2]
+            {
+        (object) new XElement((XName) "columns", new object[3]
+        {
+          (object) new XElement((XName) "column", new object[2]
+          {
+            (object) new XAttribute((XName) "align", (object) "left"),
+            (object) new XAttribute((XName) "formatter", (object) "split")
+          }),
+          (object) new XElement((XName) "column", new object[3]
+          {
+            (object) new XAttribute((XName) "align", (object) "left"),
+            (object) new XAttribute((XName) "autowidth", (object) ""),
+            (object) new XAttribute((XName) "formatter", (object) "split")
+          }),
+          (object) new XElement((XName) "column", new object[3]
+          {
+            (object) new XAttribute((XName) "align", (object) "right"),
+            (object) new XAttribute((XName) "autowidth", (object) ""),
+            (object) new XAttribute((XName) "formatter", (object) "split")
+          })
+                }),
+        (object) element4
+            });
+            // The order number is printed large with f2 only when the LargeOrderNumber setting is
+            // true. A null setting counts as false.
+            XElement element6 = chequeTask.OrderNumber != 0 ? new XElement((XName)((bool?)ConfigHandler.GetSettings().LargeOrderNumber ?? false ? "f2" : "right"), (object)string.Format("Замовлення: {0}", (object)((BillTask)chequeTask).OrderNumber)) : (XElement)null;
+            XElement element7 = new XElement((XName)"doc", new object[32]
+            {
+        this.documentHandler.fr_settings.PrintLogo.Value ? (object) new XElement((XName)"logo", (object) "1") : (object) null,
+        (object) new XElement((XName)"center", (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value)),
+        (object) new XElement((XName)"center", (object) this.documentHandler.fr_settings.Restaurant.Value),
+        (object) new XElement((XName)"center", (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value)),
+        (object) new XElement((XName)"center", (object) (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
+        ((BillTask)chequeTask).IsRefund ? (object) new XElement((XName)"center", (object) new XElement((XName)"center", (object) "ПОВЕРНЕННЯ")) : (object) new XElement((XName)"center"),
+        (object) new XElement((XName)"line"),
+        (object) element5,
+        (object) new XElement((XName)"line"),
+
+        (object) element2,
+        (object) new XElement((XName)"pair", new object[3]
+        {
+          (object) new XAttribute((XName) "left", (object) "СУМА"),
+          (object) new XAttribute((XName) "right", (object) (((BillTask)chequeTask).ResultSum + chequeTask.RoundSum.Value).getDecimalWithTwoZero().ToString() + " ГРН"),
+          (object) new XAttribute((XName) "fit", (object) "right")
+        }),
+        (object) new XElement((XName)"line"),
+        (object) element1,
+        chequeTask.RoundSum.Value != Decimal.Zero ? (object) new XElement((XName)"pair", new object[3]
+        {
+          (object) new XAttribute((XName) "left", (object) "Заокруглення"),
+          (object) new XAttribute((XName) "right", (object) (chequeTask.RoundSum.Value * Decimal.MinusOne).getDecimalWithTwoZero()),
+          (object) new XAttribute((XName) "fit", (object) "right")
+        }) : (object) null,
+        (object) new XElement((XName)"pair", new object[3]
+        {
+          (object) new XAttribute((XName) "left", (object) "До сплати"),
+          (object) new XAttribute((XName) "right", (object) (((BillTask)chequeTask).ResultSum.getDecimalWithTwoZero().ToString() + " ГРН")),
+          (object) new XAttribute((XName) "fit", (object) "right")
+        }),
+        (object) element3,
+        (object) (((BillTask)chequeTask).OrderNumber != 0 ? new XElement((XName)"line") : (XElement)null),
+        (object) (((BillTask)chequeTask).OrderNumber != 0 ? new XElement((XName)"center", (object) "Службова інформація") : (XElement)null),
+        (object) (((BillTask)chequeTask).OrderNumber != 0 ? element6 : (XElement)null),
+        (object) new XElement((XName)"line"),
+        (object) new XElement((XName)"center", (object) ("ЧЕК № " + fiscal_number)),
+        (object) new XElement((XName)"pair", new object[3]
+        {
+          (object) new XAttribute((XName) "left", (object) DateTime.Now.ToShortDateString()),
+          (object) new XAttribute((XName) "right", (object) DateTime.Now.ToLongTimeString()),
+          (object) new XAttribute((XName) "fit", (object) "right")
+        }),
+        (object) new XElement((XName)"center", (object) new XElement((XName)"qrcode", (object) ("https://cabinet.tax.gov.ua/cashregs/check?mac=" + hashSum + "&date=" + DateTime.Now.ToString("yyyyMMdd") + "&time=" + DateTime.Now.ToString("HHmm") + "&id=" + fiscal_number + "&sm=" + (((BillTask)chequeTask).ResultSum - chequeTask.RoundSum.GetValueOrDefault(new Decimal(0, 0, 0, false, (byte)2))).getDecimalWithTwoZero().ToString((IFormatProvider)CultureInfo.CreateSpecificCulture("en-GB")) + "&fn=" + this.documentHandler.fr_settings.FiscalNumber.Value))),
+        (object) new XElement((XName)"center", (object) ("ФН ПРРО " + this.documentHandler.fr_settings.FiscalNumber.Value)),
+        (object) new XElement((XName)"center", (object) "ОФЛАЙН"),
+        (object) new XElement((XName)"center", (object) this.ControlNumber(hashSum)),
+        (object) new XElement((XName)"center", (object) "ФІСКАЛЬНИЙ ЧЕК"),
+        (object) new XElement((XName)"center", (object) (PrintTemplateCreator.prroVendor ?? "ПРРО «BradeRix»")),
+        (object) new XElement((XName)"np"),
+        (object) new XAttribute((XName) "bell", (object) ""),
+        (object) new XAttribute((XName) "formatter", (object) "split"),
+        PrintTemplateCreator.haveFooter ? (object) new XElement((XName)"center", (object) PrintTemplateCreator.footerText) : (object) null
+            });
+            PluginContext.Log.Info("Template done, printing...");
+            return (Document)element7;
+        }
+
+        /// <summary>
+        /// Rebuilds a printed Z report from the XML stored for report number. Throws
+        /// DeviceException when no stored report contains that number.
+        /// </summary>
+        public Document GetReportFromDB(int number)
+        {
+            return (Document)this.documentHandler.db_connection.GetEntityFromDb<XElement>((Func<Database_Context, XElement>)(db_context =>
+            {
+                PluginContext.Log.Info(string.Format("Start finding Zreport {0}", (object)number));
+                // The number is matched together with its closing quote and the '>' so that report
+                // 1 does not also match the text of report 12 or 100. This is a substring search
+                // over the stored XML and depends on the attribute being written exactly as <Z
+                // NO="n">. The first matching row wins.
+                Z_Reports reportFromDb = db_context.ZReports.FirstOrDefault<Z_Reports>((Expression<Func<Z_Reports, bool>>)(z => z.Report.Contains("<Z NO=\"" + number.ToString() + "\">")));
+                if (reportFromDb == null)
+                    throw new DeviceException("Такого звіту не знайдено", new object[0]);
+                PluginContext.Log.Info("Finding done " + reportFromDb.Report);
+                XMLFormat.RQ rq = this.Load<XMLFormat.RQ>(reportFromDb.Report);
+                XElement element1 = new XElement((XName)"center");
+                XMLFormat.RQDATZTXS[] txs = rq.DAT.Z.TXS;
+                if (txs != null)
+                {
+                    foreach (XMLFormat.RQDATZTXS taxes_ob in txs)
+                    {
+                        Taxes_List taxes = this.documentHandler.taxes_list.Find((Predicate<Taxes_List>)(t => t.TaxId.ToString() == taxes_ob.TX.ToString()));
+                        element1.Add((object)new XElement((XName)"left", (object)(taxes.TaxLetter + " - " + taxes.TaxName)), (object)new XElement((XName)"pair", new object[3]
+                        {
+              (object) new XAttribute((XName) "left", (object) "Діє з:"),
+              (object) new XAttribute((XName) "right", (object) (taxes.CreatedDate.ToString() ?? "")),
+              (object) new XElement((XName) "line")
+                        }), (object)new XElement((XName)"pair", new object[3]
+                        {
+              (object) new XAttribute((XName) "left", (object) "Обіг по податку"),
+              (object) new XAttribute((XName) "right", (object) ((Decimal)(taxes_ob.SMI - taxes_ob.SMO) / new Decimal(100)).getDecimalWithTwoZero()),
+              (object) new XElement((XName) "line")
+                        }), (object)new XElement((XName)"pair", new object[3]
+                        {
+              (object) new XAttribute((XName) "left", (object) "Сума податку"),
+              (object) new XAttribute((XName) "right", (object) ((Decimal)(taxes_ob.DTI + taxes_ob.TXI - taxes_ob.DTO - taxes_ob.TXO) / new Decimal(100)).getDecimalWithTwoZero()),
+              (object) new XElement((XName) "line")
+                        }));
+                        // Tax lines follow the same split as the live report. Algorithm 3 shows
+                        // only excise, no additional fee shows only VAT, and otherwise VAT and
+                        // excise are both shown. Unlike the live report, no VAT base line is
+                        // printed here.
+                        if (taxes.TaxAlgorithm == 3)
+                            element1.Add((object)new XElement((XName)"pair", new object[3]
+                            {
+                (object) new XAttribute((XName) "left", (object) "Акцизний податок"),
+                (object) new XAttribute((XName) "right", (object) ((Decimal)(taxes_ob.DTI - taxes_ob.DTO) / new Decimal(100)).getDecimalWithTwoZero()),
+                (object) new XElement((XName) "line")
+                            }));
+                        else if (taxes.BasicTaxPercent != Decimal.Zero && taxes.AdditionalFeePercent == Decimal.Zero || taxes.BasicTaxPercent == Decimal.Zero && taxes.AdditionalFeePercent == Decimal.Zero)
+                            element1.Add((object)new XElement((XName)"pair", new object[3]
+                            {
+                (object) new XAttribute((XName) "left", (object) "ПДВ"),
+                (object) new XAttribute((XName) "right", (object) ((Decimal)(taxes_ob.TXI - taxes_ob.TXO) / new Decimal(100)).getDecimalWithTwoZero()),
+                (object) new XElement((XName) "line")
+                            }));
+                        else
+                            element1.Add((object)new XElement((XName)"pair", new object[3]
+                            {
+                (object) new XAttribute((XName) "left", (object) "ПДВ"),
+                (object) new XAttribute((XName) "right", (object) ((Decimal)(taxes_ob.TXI - taxes_ob.TXO) / new Decimal(100)).getDecimalWithTwoZero()),
+                (object) new XElement((XName) "line")
+                            }), (object)new XElement((XName)"pair", new object[3]
+                            {
+                (object) new XAttribute((XName) "left", (object) "Акцизний податок"),
+                (object) new XAttribute((XName) "right", (object) ((Decimal)(taxes_ob.DTI - taxes_ob.DTO) / new Decimal(100)).getDecimalWithTwoZero()),
+                (object) new XElement((XName) "line")
+                            }));
+                    }
+                }
+                XElement element2 = new XElement((XName)"center");
+                XElement element3 = new XElement((XName)"center");
+                Decimal num1 = new Decimal(0, 0, 0, false, (byte)2);
+                Decimal num2 = new Decimal(0, 0, 0, false, (byte)2);
+                Decimal d1 = new Decimal(0, 0, 0, false, (byte)2);
+                Decimal d2 = new Decimal(0, 0, 0, false, (byte)2);
+                XMLFormat.RQDATZM[] rqDatzmArray = rq.DAT.Z.M;
+                if (rqDatzmArray != null)
+                {
+                    foreach (XMLFormat.RQDATZM rqDatzm in rqDatzmArray)
+                    {
+                        element2.Add((object)new XElement((XName)"pair", new object[2]
+                        {
+              (object) new XAttribute((XName) "left", (object) (rqDatzm.T == 0 ? PrintTemplateCreator.cashPaymentName : PrintTemplateCreator.nonCashPaymentName)),
+              (object) new XAttribute((XName) "right", (object) ((Decimal)rqDatzm.SMI / new Decimal(100)).getDecimalWithTwoZero())
+                        }));
+                        // Refund rows are printed only for forms that had refunds, but every form
+                        // still adds to the totals below.
+                        if ((Decimal)rqDatzm.SMO != Decimal.Zero)
+                        {
+                            element3.Add((object)new XElement((XName)"pair", new object[2]
+                            {
+                (object) new XAttribute((XName) "left", (object) (rqDatzm.T == 0 ? PrintTemplateCreator.cashPaymentName : PrintTemplateCreator.nonCashPaymentName)),
+                (object) new XAttribute((XName) "right", (object) ((Decimal)rqDatzm.SMO / new Decimal(100)).getDecimalWithTwoZero())
+                            }));
+                            // SMOP and SMOM are the refund rounding up and down. Their difference
+                            // is printed signed, so 5 up and 2 down gives 0.03.
+                            if (rqDatzm.SMOP != 0UL || rqDatzm.SMOM != 0UL)
+                                element3.Add((object)new XElement((XName)"pair", new object[2]
+                                {
+                  (object) new XAttribute((XName) "left", (object) "Заокруглення"),
+                  (object) new XAttribute((XName) "right", (object) (((Decimal)rqDatzm.SMOP - (Decimal)rqDatzm.SMOM) / new Decimal(100)).getDecimalWithTwoZero())
+                                }));
+                        }
+                        // The totals are converted to hryvnias per item, so they are already
+                        // divided by 100, unlike the period reports that divide once at the end.
+                        num1 += (Decimal)rqDatzm.SMI / new Decimal(100);
+                        num2 += (Decimal)rqDatzm.SMO / new Decimal(100);
+                        // Revenue per form is net of refunds. T == 0 counts as cash and every
+                        // other form as non-cash, so 500.00 in and 20.00 out of cash adds 480.00.
+                        if (rqDatzm.T == 0)
+                            d1 += (Decimal)(rqDatzm.SMI - rqDatzm.SMO) / new Decimal(100);
+                        else
+                            d2 += (Decimal)(rqDatzm.SMI - rqDatzm.SMO) / new Decimal(100);
+                        // The rounding line follows its payment row and is printed only when
+                        // either rounding component is non-zero.
+                        if (rqDatzm.SMIM != 0UL || rqDatzm.SMIP != 0UL)
+                            element2.Add((object)new XElement((XName)"pair", new object[2]
+                            {
+                (object) new XAttribute((XName) "left", (object) "Заокруглення"),
+                (object) new XAttribute((XName) "right", (object) (((Decimal)rqDatzm.SMIP - (Decimal)rqDatzm.SMIM) / new Decimal(100)).getDecimalWithTwoZero())
+                            }));
+                    }
+                }
+                element2.Add((object)new XElement((XName)"pair", new object[2]
+                {
+          (object) new XAttribute((XName) "left", (object) "Загальний Обіг"),
+          (object) new XAttribute((XName) "right", (object) num1.getDecimalWithTwoZero())
+                }));
+                element3.Add((object)new XElement((XName)"pair", new object[2]
+                {
+          (object) new XAttribute((XName) "left", (object) "Загальний Обіг"),
+          (object) new XAttribute((XName) "right", (object) num2.getDecimalWithTwoZero())
+                }));
+                return new XElement((XName)"doc", new object[38]
+                {
+          (object) new XElement((XName)"center", (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value)),
+          (object) new XElement((XName)"center", (object) this.documentHandler.fr_settings.Restaurant.Value),
+          (object) new XElement((XName)"center", (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value)),
+          (object) new XElement((XName)"center", (object) (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
+          (object) new XElement((XName)"center", (object) "Z-звіт"),
+          (object) new XElement((XName)"center", (object) string.Format("№ {0} за {1}", (object) rq.DAT.Z.NO, (object) reportFromDb.CreatedDate.ToShortDateString())),
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Валюта звіту"),
+            (object) new XAttribute((XName) "right", (object) "Гривня")
+          }),
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"center", (object) "Реалізація"),
+          (object) element1,
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"center", (object) "Одержано за формами оплати"),
+          (object) element2,
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Кількість чеків"),
+            (object) new XAttribute((XName) "right", (object) (rq.DAT.Z.NC == null ? 0 : rq.DAT.Z.NC.NI))
+          }),
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"center", (object) "Повернення"),
+          (object) element3,
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Кількість чеків"),
+            (object) new XAttribute((XName) "right", (object) (rq.DAT.Z.NC == null ? 0 : rq.DAT.Z.NC.NO))
+          }),
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"center", (object) "Готівкові кошти в касі"),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Службове внесення"),
+            (object) new XAttribute((XName) "right", (object) (rq.DAT.Z.IO == null ? new Decimal(0, 0, 0, false, (byte)2) : ((Decimal)rq.DAT.Z.IO.SMI / new Decimal(100)).getDecimalWithTwoZero()))
+          }),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Службове вилучення"),
+            (object) new XAttribute((XName) "right", (object) (rq.DAT.Z.IO == null ? new Decimal(0, 0, 0, false, (byte)2) : ((Decimal)rq.DAT.Z.IO.SMO / new Decimal(100)).getDecimalWithTwoZero()))
+          }),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Кінцевий залишок"),
+            (object) new XAttribute((XName) "right", (object) "-")
+          }),
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"center", (object) "Виручка"),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Готівкою"),
+            (object) new XAttribute((XName) "right", (object) d1)
+          }),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Безготівкова"),
+            (object) new XAttribute((XName) "right", (object) d2)
+          }),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Всього"),
+            (object) new XAttribute((XName) "right", (object) (d2 + d1))
+          }),
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"center", (object) reportFromDb.Fiscal_Id),
+          (object) new XElement((XName)"center", (object) ("ФН " + this.documentHandler.fr_settings.FiscalNumber.Value)),
+          (object) new XElement((XName)"center", (object) "ОФЛАЙН"),
+          (object) new XElement((XName)"center", (object) this.ControlNumber(DFS.DFSconnector.getHash(Encoding.UTF8.GetBytes(reportFromDb.Report)))),
+          (object) new XElement((XName)"center", (object) "Фіскальний документ"),
+          (object) new XElement((XName)"center", (object) reportFromDb.CreatedDate.ToString()),
+          (object) new XElement((XName)"np"),
+          (object) new XElement((XName)"cut")
+                });
+            }));
+        }
+
+        /// <summary>
+        /// Builds a non-fiscal slip for a cash deposit or withdrawal. Any type other than PayIn is
+        /// printed as a withdrawal.
+        /// </summary>
+        public Document GetPayIOForPrint(PayType type, Decimal sum, string fiscal_number)
+        {
+            return (Document)new XElement((XName)"doc", new object[16]
+            {
+        (object) new XElement((XName)"center", (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value)),
+        (object) new XElement((XName)"center", (object) this.documentHandler.fr_settings.Restaurant.Value),
+        (object) new XElement((XName)"center", (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value)),
+        (object) new XElement((XName)"center", (object) (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
+        (object) new XElement((XName)"line"),
+        type == PayType.PayIn ? (object) new XElement((XName)"center", (object) "Службове внесення коштів") : (object) new XElement((XName)"center", (object) "Службова видача коштів"),
+        (object) new XElement((XName)"line"),
+        (object) new XElement((XName)"pair", new object[2]
+        {
+          (object) new XAttribute((XName) "left", (object) "Сума"),
+          (object) new XAttribute((XName) "right", (object) sum.getDecimalWithTwoZero())
+        }),
+        (object) new XElement((XName)"line"),
+        (object) new XElement((XName)"center", (object) "Всі суми вказані у гривнях"),
+        (object) new XElement((XName)"pair", new object[2]
+        {
+          (object) new XAttribute((XName) "left", (object) DateTime.Now.ToShortDateString()),
+          (object) new XAttribute((XName) "right", (object) DateTime.Now.ToLongTimeString())
+        }),
+        (object) new XElement((XName)"center", (object) ("Номер документу: " + fiscal_number)),
+        (object) new XElement((XName)"center", (object) ("ФН " + this.documentHandler.fr_settings.FiscalNumber.Value)),
+        (object) new XElement((XName)"center", (object) "ОФЛАЙН"),
+        (object) new XElement((XName)"center", (object) "Службовий документ"),
+        (object) new XElement((XName)"cut")
+            });
+        }
+
+        /// <summary>
+        /// Builds a period report by summing every stored Z report whose creation date falls
+        /// between start and end inclusive. Amounts are accumulated in kopecks and divided by 100
+        /// on output.
+        /// </summary>
+        public Document GetPeriodReportTemplate(DateTime start, DateTime end)
+        {
+            // These accumulators live outside the query lambda and are filled once per call. They
+            // hold raw kopeck sums from every Z report in the range until printing.
+            List<Taxes_Circulation> list_turnovers = new List<Taxes_Circulation>();
+            List<Payments_Types> list_payments = new List<Payments_Types>();
+
+            return (Document)this.documentHandler.db_connection.GetEntityFromDb<XElement>((Func<Database_Context, XElement>)(db_context =>
+            {
+                // The upper bound is the day after end, so reports created on the end date at any
+                // time of day still fall inside BETWEEN. The bounds are plain date strings, for
+                // example start 2 and end 5 of a month, which query from the 2nd up to the 6th. A
+                // report stamped exactly at midnight on the day after end is also included,
+                // because BETWEEN is inclusive.
+                IEnumerable<Z_Reports> z_reports = (IEnumerable<Z_Reports>)db_context.ZReports.SqlQuery("SELECT * FROM 'Z_Reports' WHERE CreatedDate BETWEEN @p0 AND @p1", (object)start.ToString("yyyy-MM-dd"), (object)end.AddDays(1.0).ToString("yyyy-MM-dd"));
+                PluginContext.Log.Info("Zreports count: " + z_reports.Count<Z_Reports>().ToString());
+                XElement element1 = new XElement((XName)"center");
+                int num1 = 0;
+                int num2 = 0;
+                foreach (Z_Reports z_Reports in (DbRawSqlQuery<Z_Reports>)z_reports)
+                {
+                    Logger.GetLogger().Info(String.Format("Parse Z-report number: {0}", ((Z_Reports)z_Reports).Number));
+                    XMLFormat.RQ rq = this.Load<XMLFormat.RQ>(((Z_Reports)z_Reports).Report);
+                    if (rq.DAT.Z.TXS != null)
+                        foreach (XMLFormat.RQDATZTXS item_3 in rq.DAT.Z.TXS)
+                        {
+                            // Turnovers are merged across reports by tax id, so the same tax seen
+                            // in several shifts becomes one line. The sums stay in kopecks here
+                            // and are divided by 100 only when rendered.
+                            Taxes_Circulation taxes_ob = list_turnovers.Find((Predicate<Taxes_Circulation>)(x => x.TaxId == item_3.TX.ToString()));
+                            if (taxes_ob != null)
+                            {
+                                taxes_ob.SalesSumForTax += (Decimal)item_3.SMI;
+                                taxes_ob.ReturnsSumForTax += (Decimal)item_3.SMO;
+                                taxes_ob.BasicTaxSum += (Decimal)item_3.TXI;
+                                taxes_ob.BasicTaxReturnSum += (Decimal)item_3.TXO;
+                                taxes_ob.AdditionalFeeSum += (Decimal)item_3.DTI;
+                                taxes_ob.AdditionalFeeReturnSum += (Decimal)item_3.DTO;
+                            }
+                            else
+                                list_turnovers.Add(new Taxes_Circulation()
+                                {
+                                    TaxId = item_3.TX.ToString(),
+                                    SalesSumForTax = (Decimal)item_3.SMI,
+                                    ReturnsSumForTax = (Decimal)item_3.SMO,
+                                    BasicTaxSum = (Decimal)item_3.TXI,
+                                    BasicTaxReturnSum = (Decimal)item_3.TXO,
+                                    AdditionalFeeSum = (Decimal)item_3.DTI,
+                                    AdditionalFeeReturnSum = (Decimal)item_3.DTO
+                                });
+                        }
+                    if (rq.DAT.Z.M != null)
+                        foreach (XMLFormat.RQDATZM item_4 in rq.DAT.Z.M)
+                        {
+                            // Payment forms are merged by their name NM, not by form type. Two
+                            // forms with the same name but a different T collapse into the first
+                            // one seen.
+                            Payments_Types pay = list_payments.Find((Predicate<Payments_Types>)(p => p.Name == item_4.NM));
+                            if (pay != null)
+                            {
+                                pay.SumIn += (Decimal)item_4.SMI;
+                                pay.SumOut += (Decimal)item_4.SMO;
+                            }
+                            else
+                                list_payments.Add(new Payments_Types()
+                                {
+                                    Form = item_4.T,
+                                    Name = item_4.NM,
+                                    SumIn = (Decimal)item_4.SMI,
+                                    SumOut = (Decimal)item_4.SMO
+                                });
+                        }
+                    // Check counters are summed across all reports in the range.
+                    num1 += rq.DAT.Z.NC.NI;
+                    num2 += rq.DAT.Z.NC.NO;
+                }
+                // Ordering is by the tax id string, so it is lexical: "10" sorts before "2".
+                foreach (Taxes_Circulation taxes_ob in list_turnovers.OrderBy<Taxes_Circulation, string>((Func<Taxes_Circulation, string>)(i => i.TaxId)))
+                {
+                    Taxes_List taxes = this.documentHandler.taxes_list.Find((Predicate<Taxes_List>)(t => t.TaxId.ToString() == taxes_ob.TaxId));
+                    element1.Add((object)new XElement((XName)"left", (object)(taxes.TaxLetter + " - " + taxes.TaxName)), (object)new XElement((XName)"pair", new object[3]
+                    {
+            (object) new XAttribute((XName) "left", (object) "Діє з:"),
+            (object) new XAttribute((XName) "right", (object) (taxes.CreatedDate.ToString() ?? "")),
+            (object) new XElement((XName) "line")
+                    }), (object)new XElement((XName)"pair", new object[3]
+                    {
+            (object) new XAttribute((XName) "left", (object) "Обіг по податку"),
+            (object) new XAttribute((XName) "right", (object) ((taxes_ob.SalesSumForTax - taxes_ob.ReturnsSumForTax) / new Decimal(100)).getDecimalWithTwoZero()),
+            (object) new XElement((XName) "line")
+                    }), (object)new XElement((XName)"pair", new object[3]
+                    {
+            (object) new XAttribute((XName) "left", (object) "Сума податку"),
+            (object) new XAttribute((XName) "right", (object) ((taxes_ob.AdditionalFeeSum + taxes_ob.BasicTaxSum - taxes_ob.AdditionalFeeReturnSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+            (object) new XElement((XName) "line")
+                    }));
+                    // This extra line repeats the total tax and appears only when some sales tax
+                    // or fee was recorded. Returns alone do not trigger it.
+                    if (taxes_ob.AdditionalFeeSum != Decimal.Zero || taxes_ob.BasicTaxSum != Decimal.Zero)
+                        element1.Add((object)new XElement((XName)"pair", new object[3]
+                        {
+              (object) new XAttribute((XName) "left", (object) "Сума податку від обігу"),
+              (object) new XAttribute((XName) "right", (object) ((taxes_ob.AdditionalFeeSum + taxes_ob.BasicTaxSum - taxes_ob.AdditionalFeeReturnSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+              (object) new XElement((XName)"line")
+                        }));
+                    if (taxes.TaxAlgorithm == 3)
+                        element1.Add((object)new XElement((XName)"pair", new object[3]
+                        {
+              (object) new XAttribute((XName) "left", (object) "Акцизний податок"),
+              (object) new XAttribute((XName) "right", (object) ((taxes_ob.AdditionalFeeSum - taxes_ob.AdditionalFeeReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+              (object) new XElement((XName) "line")
+                        }));
+                    else if (taxes.BasicTaxPercent != Decimal.Zero && taxes.AdditionalFeePercent == Decimal.Zero || taxes.BasicTaxPercent == Decimal.Zero && taxes.AdditionalFeePercent == Decimal.Zero)
+                        element1.Add((object)new XElement((XName)"pair", new object[3]
+                        {
+              (object) new XAttribute((XName) "left", (object) "ПДВ"),
+              (object) new XAttribute((XName) "right", (object) ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+              (object) new XElement((XName) "line")
+                        }));
+                    else
+                        element1.Add((object)new XElement((XName)"pair", new object[3]
+                        {
+              (object) new XAttribute((XName) "left", (object) "ПДВ"),
+              (object) new XAttribute((XName) "right", (object) ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+              (object) new XElement((XName) "line")
+                        }), (object)new XElement((XName)"pair", new object[3]
+                        {
+              (object) new XAttribute((XName) "left", (object) "Акцизний податок"),
+              (object) new XAttribute((XName) "right", (object) ((taxes_ob.AdditionalFeeSum - taxes_ob.AdditionalFeeReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+              (object) new XElement((XName) "line")
+                        }));
+                }
+                XElement element5 = new XElement((XName)"center");
+                XElement element6 = new XElement((XName)"center");
+                Decimal d1 = new Decimal();
+                Decimal d2 = new Decimal();
+                Decimal d3 = new Decimal();
+                Decimal d4 = new Decimal();
+                // Period payment rows print the stored form name as is. The X report instead
+                // substitutes the cash label for form 0.
+                foreach (Payments_Types payments_Types in list_payments)
+                {
+                    element5.Add((object)new XElement((XName)"pair", new object[2]
+                    {
+            (object) new XAttribute((XName) "left", (object) payments_Types.Name),
+            (object) new XAttribute((XName) "right", (object) (payments_Types.SumIn / new Decimal(100)).getDecimalWithTwoZero())
+                    }));
+                    if (payments_Types.SumOut != Decimal.Zero)
+                        element6.Add((object)new XElement((XName)"pair", new object[2]
+                        {
+              (object) new XAttribute((XName) "left", (object) payments_Types.Name),
+              (object) new XAttribute((XName) "right", (object) (payments_Types.SumOut / new Decimal(100)).getDecimalWithTwoZero())
+                        }));
+                    d1 += payments_Types.SumIn;
+                    d2 += payments_Types.SumOut;
+                    // Form 0 counts as cash and every other form as non-cash. Both are kept in
+                    // kopecks until the division below, so 48000 cash prints as 480.00.
+                    if (payments_Types.Form == 0)
+                        d3 += payments_Types.SumIn - payments_Types.SumOut;
+                    else
+                        d4 += payments_Types.SumIn - payments_Types.SumOut;
+                }
+                element5.Add((object)new XElement((XName)"pair", new object[2]
+                {
+          (object) new XAttribute((XName) "left", (object) "Загальний Обіг"),
+          (object) new XAttribute((XName) "right", (object) (d1 / new Decimal(100)).getDecimalWithTwoZero())
+                }));
+                element6.Add((object)new XElement((XName)"pair", new object[2]
+                {
+          (object) new XAttribute((XName) "left", (object) "Загальний Обіг"),
+          (object) new XAttribute((XName) "right", (object) (d2 / new Decimal(100)).getDecimalWithTwoZero())
+                }));
+                return new XElement((XName)"doc", new object[29]
+                {
+          (object) new XElement((XName)"center", (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value)),
+          (object) new XElement((XName)"center", (object) this.documentHandler.fr_settings.Restaurant.Value),
+          (object) new XElement((XName)"center", (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value)),
+          (object) new XElement((XName)"center", (object) (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
+          (object) new XElement((XName)"center", (object) "Періодичний звіт"),
+          (object) new XElement((XName)"center", (object) ("від " + start.ToShortDateString() + " до " + end.ToShortDateString())),
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Валюта звіту"),
+            (object) new XAttribute((XName) "right", (object) "Гривня")
+          }),
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"center", (object) "Реалізація"),
+          (object) element1,
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"center", (object) "Одержано за формами оплати"),
+          (object) element5,
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Кількість чеків"),
+            (object) new XAttribute((XName) "right", (object) num1)
+          }),
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"center", (object) "Повернення"),
+          (object) element6,
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Кількість чеків"),
+            (object) new XAttribute((XName) "right", (object) num2)
+          }),
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"center", (object) "Виручка"),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Готівкою"),
+            (object) new XAttribute((XName) "right", (object) (d3 / new Decimal(100)).getDecimalWithTwoZero())
+          }),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Безготівкова"),
+            (object) new XAttribute((XName) "right", (object) (d4 / new Decimal(100)).getDecimalWithTwoZero())
+          }),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Всього"),
+            (object) new XAttribute((XName) "right", (object) ((d4 + d3) / new Decimal(100)).getDecimalWithTwoZero())
+          }),
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"center", (object) ("ФН " + this.documentHandler.fr_settings.FiscalNumber.Value)),
+          (object) new XElement((XName)"center", (object) DateTime.Now.ToString()),
+          (object) new XElement((XName)"np"),
+          (object) new XElement((XName)"cut")
+                });
+            }));
+        }
+
+
+
+        /// <summary>
+        /// Builds the full period report from the Z reports stored between start and end inclusive.
+        /// It uses the same kopeck aggregation as GetPeriodReportTemplate.
+        /// </summary>
+        public Document GetPeriodReportByDayTemplate(DateTime start, DateTime end)
+        {
+            List<Taxes_Circulation> list_turnovers = new List<Taxes_Circulation>();
+            List<Payments_Types> list_payments = new List<Payments_Types>();
+
+            return (Document)this.documentHandler.db_connection.GetEntityFromDb<XElement>((Func<Database_Context, XElement>)(db_context =>
+            {
+                // Same window as the period report. The upper bound is end plus one day, so the
+                // whole end date is included.
+                IEnumerable<Z_Reports> z_reports = (IEnumerable<Z_Reports>)db_context.ZReports.SqlQuery("SELECT * FROM 'Z_Reports' WHERE CreatedDate BETWEEN @p0 AND @p1", (object)start.ToString("yyyy-MM-dd"), (object)end.AddDays(1.0).ToString("yyyy-MM-dd"));
+                PluginContext.Log.Info("Zreports count: " + z_reports.Count<Z_Reports>().ToString());
+                XElement element1 = new XElement((XName)"center");
+                int num1 = 0;
+                int num2 = 0;
+                foreach (Z_Reports z_Reports in (DbRawSqlQuery<Z_Reports>)z_reports)
+                {
+                    Logger.GetLogger().Info(String.Format("Parse Z-report number: {0}", ((Z_Reports)z_Reports).Number));
+                    XMLFormat.RQ rq = this.Load<XMLFormat.RQ>(((Z_Reports)z_Reports).Report);
+                    if (rq.DAT.Z.TXS != null)
+                        foreach (XMLFormat.RQDATZTXS item_3 in rq.DAT.Z.TXS)
+                        {
+                            Taxes_Circulation taxes_ob = list_turnovers.Find((Predicate<Taxes_Circulation>)(x => x.TaxId == item_3.TX.ToString()));
+                            if (taxes_ob != null)
+                            {
+                                taxes_ob.SalesSumForTax += (Decimal)item_3.SMI;
+                                taxes_ob.ReturnsSumForTax += (Decimal)item_3.SMO;
+                                taxes_ob.BasicTaxSum += (Decimal)item_3.TXI;
+                                taxes_ob.BasicTaxReturnSum += (Decimal)item_3.TXO;
+                                taxes_ob.AdditionalFeeSum += (Decimal)item_3.DTI;
+                                taxes_ob.AdditionalFeeReturnSum += (Decimal)item_3.DTO;
+                            }
+                            else
+                                list_turnovers.Add(new Taxes_Circulation()
+                                {
+                                    TaxId = item_3.TX.ToString(),
+                                    SalesSumForTax = (Decimal)item_3.SMI,
+                                    ReturnsSumForTax = (Decimal)item_3.SMO,
+                                    BasicTaxSum = (Decimal)item_3.TXI,
+                                    BasicTaxReturnSum = (Decimal)item_3.TXO,
+                                    AdditionalFeeSum = (Decimal)item_3.DTI,
+                                    AdditionalFeeReturnSum = (Decimal)item_3.DTO
+                                });
+                        }
+                    if (rq.DAT.Z.M != null)
+                        foreach (XMLFormat.RQDATZM item_4 in rq.DAT.Z.M)
+                        {
+                            Payments_Types pay = list_payments.Find((Predicate<Payments_Types>)(p => p.Name == item_4.NM));
+                            if (pay != null)
+                            {
+                                pay.SumIn += (Decimal)item_4.SMI;
+                                pay.SumOut += (Decimal)item_4.SMO;
+                            }
+                            else
+                                list_payments.Add(new Payments_Types()
+                                {
+                                    Form = item_4.T,
+                                    Name = item_4.NM,
+                                    SumIn = (Decimal)item_4.SMI,
+                                    SumOut = (Decimal)item_4.SMO
+                                });
+                        }
+                    num1 += rq.DAT.Z.NC.NI;
+                    num2 += rq.DAT.Z.NC.NO;
+                }
+                // The aggregation and tax split are identical to the plain period report. Only the
+                // title differs.
+                foreach (Taxes_Circulation taxes_ob in list_turnovers.OrderBy<Taxes_Circulation, string>((Func<Taxes_Circulation, string>)(i => i.TaxId)))
+                {
+                    Taxes_List taxes = this.documentHandler.taxes_list.Find((Predicate<Taxes_List>)(t => t.TaxId.ToString() == taxes_ob.TaxId));
+                    element1.Add((object)new XElement((XName)"left", (object)(taxes.TaxLetter + " - " + taxes.TaxName)), (object)new XElement((XName)"pair", new object[3]
+                    {
+            (object) new XAttribute((XName) "left", (object) "Діє з:"),
+            (object) new XAttribute((XName) "right", (object) (taxes.CreatedDate.ToString() ?? "")),
+            (object) new XElement((XName) "line")
+                    }), (object)new XElement((XName)"pair", new object[3]
+                    {
+            (object) new XAttribute((XName) "left", (object) "Обіг по податку"),
+            (object) new XAttribute((XName) "right", (object) ((taxes_ob.SalesSumForTax - taxes_ob.ReturnsSumForTax) / new Decimal(100)).getDecimalWithTwoZero()),
+            (object) new XElement((XName) "line")
+                    }), (object)new XElement((XName)"pair", new object[3]
+                    {
+            (object) new XAttribute((XName) "left", (object) "Сума податку"),
+            (object) new XAttribute((XName) "right", (object) ((taxes_ob.AdditionalFeeSum + taxes_ob.BasicTaxSum - taxes_ob.AdditionalFeeReturnSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+            (object) new XElement((XName) "line")
+                    }));
+                    if (taxes.TaxAlgorithm == 3)
+                        element1.Add((object)new XElement((XName)"pair", new object[3]
+                        {
+              (object) new XAttribute((XName) "left", (object) "Акцизний податок"),
+              (object) new XAttribute((XName) "right", (object) ((taxes_ob.AdditionalFeeSum - taxes_ob.AdditionalFeeReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+              (object) new XElement((XName) "line")
+                        }));
+                    else if (taxes.BasicTaxPercent != Decimal.Zero && taxes.AdditionalFeePercent == Decimal.Zero || taxes.BasicTaxPercent == Decimal.Zero && taxes.AdditionalFeePercent == Decimal.Zero)
+                        element1.Add((object)new XElement((XName)"pair", new object[3]
+                        {
+              (object) new XAttribute((XName) "left", (object) "ПДВ"),
+              (object) new XAttribute((XName) "right", (object) ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+              (object) new XElement((XName) "line")
+                        }));
+                    else
+                        element1.Add((object)new XElement((XName)"pair", new object[3]
+                        {
+              (object) new XAttribute((XName) "left", (object) "ПДВ"),
+              (object) new XAttribute((XName) "right", (object) ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+              (object) new XElement((XName) "line")
+                        }), (object)new XElement((XName)"pair", new object[3]
+                        {
+              (object) new XAttribute((XName) "left", (object) "Акцизний податок"),
+              (object) new XAttribute((XName) "right", (object) ((taxes_ob.AdditionalFeeSum - taxes_ob.AdditionalFeeReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+              (object) new XElement((XName) "line")
+                        }));
+                }
+                XElement element5 = new XElement((XName)"center");
+                XElement element6 = new XElement((XName)"center");
+                Decimal d1 = new Decimal();
+                Decimal d2 = new Decimal();
+                Decimal d3 = new Decimal();
+                Decimal d4 = new Decimal();
+                foreach (Payments_Types payments_Types in list_payments)
+                {
+                    element5.Add((object)new XElement((XName)"pair", new object[2]
+                    {
+            (object) new XAttribute((XName) "left", (object) payments_Types.Name),
+            (object) new XAttribute((XName) "right", (object) (payments_Types.SumIn / new Decimal(100)).getDecimalWithTwoZero())
+                    }));
+                    if (payments_Types.SumOut != Decimal.Zero)
+                        element6.Add((object)new XElement((XName)"pair", new object[2]
+                        {
+              (object) new XAttribute((XName) "left", (object) payments_Types.Name),
+              (object) new XAttribute((XName) "right", (object) (payments_Types.SumOut / new Decimal(100)).getDecimalWithTwoZero())
+                        }));
+                    d1 += payments_Types.SumIn;
+                    d2 += payments_Types.SumOut;
+                    if (payments_Types.Form == 0)
+                        d3 += payments_Types.SumIn - payments_Types.SumOut;
+                    else
+                        d4 += payments_Types.SumIn - payments_Types.SumOut;
+                }
+                element5.Add((object)new XElement((XName)"pair", new object[2]
+                {
+          (object) new XAttribute((XName) "left", (object) "Загальний Обіг"),
+          (object) new XAttribute((XName) "right", (object) (d1 / new Decimal(100)).getDecimalWithTwoZero())
+                }));
+                element6.Add((object)new XElement((XName)"pair", new object[2]
+                {
+          (object) new XAttribute((XName) "left", (object) "Загальний Обіг"),
+          (object) new XAttribute((XName) "right", (object) (d2 / new Decimal(100)).getDecimalWithTwoZero())
+                }));
+                return new XElement((XName)"doc", new object[29]
+                {
+          (object) new XElement((XName)"center", (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value)),
+          (object) new XElement((XName)"center", (object) this.documentHandler.fr_settings.Restaurant.Value),
+          (object) new XElement((XName)"center", (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value)),
+          (object) new XElement((XName)"center", (object) (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
+          (object) new XElement((XName)"center", (object) "Періодичний звіт (повний)"),
+          (object) new XElement((XName)"center", (object) ("від " + start.ToShortDateString() + " до " + end.ToShortDateString())),
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Валюта звіту"),
+            (object) new XAttribute((XName) "right", (object) "Гривня")
+          }),
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"center", (object) "Реалізація"),
+          (object) element1,
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"center", (object) "Одержано за формами оплати"),
+          (object) element5,
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Кількість чеків"),
+            (object) new XAttribute((XName) "right", (object) num1)
+          }),
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"center", (object) "Повернення"),
+          (object) element6,
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Кількість чеків"),
+            (object) new XAttribute((XName) "right", (object) num2)
+          }),
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"center", (object) "Виручка"),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Готівкою"),
+            (object) new XAttribute((XName) "right", (object) (d3 / new Decimal(100)).getDecimalWithTwoZero())
+          }),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Безготівкова"),
+            (object) new XAttribute((XName) "right", (object) (d4 / new Decimal(100)).getDecimalWithTwoZero())
+          }),
+          (object) new XElement((XName)"pair", new object[2]
+          {
+            (object) new XAttribute((XName) "left", (object) "Всього"),
+            (object) new XAttribute((XName) "right", (object) ((d4 + d3) / new Decimal(100)).getDecimalWithTwoZero())
+          }),
+          (object) new XElement((XName)"line"),
+          (object) new XElement((XName)"center", (object) ("ФН " + this.documentHandler.fr_settings.FiscalNumber.Value)),
+          (object) new XElement((XName)"center", (object) DateTime.Now.ToString()),
+          (object) new XElement((XName)"np"),
+          (object) new XElement((XName)"cut")
+                });
+            }));
+        }
+
+        /// <summary>
+        /// Deserialises xml_text into T with XmlSerializer. Throws InvalidOperationException when
+        /// the text does not match T.
+        /// </summary>
+        public T Load<T>(string xml_text)
+        {
+            StringReader stringReader = new StringReader(xml_text);
+            return (T)new XmlSerializer(typeof(T)).Deserialize((TextReader)stringReader);
+        }
+
+        /// <summary>
+        /// Returns the hash unchanged. Both the receipt and the reprinted Z report print it through
+        /// this method.
+        /// </summary>
+        public string ControlNumber(string hash)
+        {
+            return hash;
+        }
+
+        /// <summary>
+        /// Prints a report of scanned excise stamps straight to the report printer. Items without
+        /// either date are dropped. The rest are sorted by sale date, or by incoming date for
+        /// unsold items.
+        /// </summary>
+        public static void PrintStampsReportByDays(IEnumerable<GridTableStampItem> stamps)
+        {
+            string format = "MM.dd HH:mm";
+            XElement element1 = new XElement((XName)"cells");
+            element1.Add((object)new XElement((XName)"ct", (object)"Марка"), (object)new XElement((XName)"ct", (object)"Дата приходу"), (object)new XElement((XName)"ct", (object)"Номер чеку"), (object)new XElement((XName)"ct", (object)"Дата продажу"));
+            DateTime dateTime1;
+            DateTime dateTime2 = new DateTime();
+            // A stamp is kept when it has an incoming date or a sale date.
+            foreach (GridTableStampItem stampItem in stamps.Where<GridTableStampItem>((Func<GridTableStampItem, bool>)(stamp =>
+            {
+                if (!stamp.IncomingDate.HasValue)
+                    return stamp.WhenClosedInOrderDate.HasValue;
+                return true;
+            })).OrderBy<GridTableStampItem, DateTime?>((Func<GridTableStampItem, DateTime?>)(y =>
+            {
+                if (!y.WhenClosedInOrderDate.HasValue)
+                    return y.IncomingDate;
+                return new DateTime?(y.WhenClosedInOrderDate.Value);
+            })))
+            {
+                // An item is grouped under its sale day when it was sold, otherwise under its
+                // arrival day.
+                DateTime dateTime3;
+                if (stampItem.WhenClosedInOrderDate.HasValue)
+                {
+                    dateTime1 = stampItem.WhenClosedInOrderDate.Value;
+                    dateTime3 = dateTime1.Date;
+                }
+                else
+                {
+                    dateTime1 = stampItem.IncomingDate.Value;
+                    dateTime3 = dateTime1.Date;
+                }
+                // A date header row is inserted whenever the day changes from the previous item.
+                // Only month and day are compared. The header fills four cells so the four-column
+                // grid stays aligned.
+                if (dateTime3.Month != dateTime2.Month || dateTime3.Day != dateTime2.Day)
+                    element1.Add((object)new XElement((XName)"ct", (object)("  " + dateTime3.ToString("yyyy.MM.dd"))), (object)new XElement((XName)"ct", (object)""), (object)new XElement((XName)"ct", (object)""), (object)new XElement((XName)"ct", (object)""));
+                // A missing date is printed as a dash in its column.
+                element1.Add((object)new XElement((XName)"ct", (object)stampItem.Id), (object)new XElement((XName)"ct", (object)(stampItem.IncomingDate.HasValue ? ((DateTime)stampItem.IncomingDate).ToString(format) : "-")), (object)new XElement((XName)"ct", (object)stampItem.SyrveOrderNumber), (object)new XElement((XName)"ct", (object)(stampItem.WhenClosedInOrderDate.HasValue ? ((DateTime)stampItem.WhenClosedInOrderDate).ToString(format) : "-")));
+                dateTime2 = dateTime3;
+            }
+            XElement content1 = new XElement((XName)"table", new object[2]
+            {
+        (object) new XElement((XName) "columns", new object[4]
+        {
+          (object) new XElement((XName) "column", new object[3]
+          {
+            (object) new XAttribute((XName) "align", (object) "left"),
+            (object) new XAttribute((XName) "autowidth", (object) ""),
+            (object) new XAttribute((XName) "formatter", (object) "split")
+          }),
+          (object) new XElement((XName) "column", new object[3]
+          {
+            (object) new XAttribute((XName) "align", (object) "left"),
+            (object) new XAttribute((XName) "autowidth", (object) ""),
+            (object) new XAttribute((XName) "formatter", (object) "split")
+          }),
+          (object) new XElement((XName) "column", new object[3]
+          {
+            (object) new XAttribute((XName) "align", (object) "left"),
+            (object) new XAttribute((XName) "autowidth", (object) ""),
+            (object) new XAttribute((XName) "formatter", (object) "split")
+          }),
+          (object) new XElement((XName) "column", new object[3]
+          {
+            (object) new XAttribute((XName) "align", (object) "right"),
+            (object) new XAttribute((XName) "autowidth", (object) ""),
+            (object) new XAttribute((XName) "formatter", (object) "split")
+          })
+                }),
+        (object) element1
+            });
+            XElement content2 = new XElement((XName)"doc", new object[3]
+            {
+        (object) new XElement((XName)"center", (object) "Звіт відсканованих акцизних марок"),
+        (object) new XElement((XName)"line"),
+        (object) content1
+            });
+            IPrinterRef printer = PluginContext.Operations.GetReportPrinter();
+            PluginContext.Operations.Print(printer, (Document)content2, false);
+        }
+
+        /// <summary>
+        /// Splits a settings string into centred lines separated by np line breaks. Returns null
+        /// for null or empty input, which XElement treats as no content when it is passed as a
+        /// child.
+        /// </summary>
+        private XElement SplitByRowsAndGetCentered(string input)
+        {
+            if (string.IsNullOrEmpty(input))
+                return (XElement)null;
+            // The separators are a literal <np> tag, its XML-escaped form, and the literal four
+            // characters backslash r backslash n as typed into settings, not a real line break.
+            // Empty pieces are dropped, so "A<np><np>B" gives two lines.
+            string[] strArray = input.Split(new string[3]
+            {
+        "<np>",
+        "&lt;np&gt;",
+        "\\r\\n"
+            }, StringSplitOptions.RemoveEmptyEntries);
+            XElement element = new XElement((XName)"center");
+            foreach (string str in strArray)
+            {
+                element.Add((object)str);
+                // No break is added after the last piece, so no trailing empty line is printed.
+                if (((IEnumerable<string>)strArray).Last<string>() != str)
+                    element.Add((object)new XElement((XName)"np"));
+            }
+            return element;
+        }
+    }
+}

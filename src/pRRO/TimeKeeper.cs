@@ -1,0 +1,9 @@
+namespace pRRO
+{
+	/// <summary>
+	/// Declares no members, so instances carry no state.
+	/// </summary>
+	internal class TimeKeeper
+	{
+	}
+}
