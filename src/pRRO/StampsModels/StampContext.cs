@@ -13,6 +13,7 @@ namespace pRRO.StampsModels
     /// InitConnection must run before the first instance is created. The constructor reads the
     /// static path that it sets, and the tables are created by hand there.
     /// </summary>
+    [DbConfigurationType(typeof(SQLiteConfiguration))]
     public class StampContext : DbContext
     {
         /// <summary>

@@ -9,6 +9,7 @@ namespace Resto.Front.Api.pRRO
     /// Entity Framework context over a SQLite file; the context owns the connection it creates and
     /// disposes it with itself.
     /// </summary>
+    [DbConfigurationType(typeof(global::pRRO.StampsModels.SQLiteConfiguration))]
     public class Database_Context : DbContext
     {
         /// <summary>
@@ -62,5 +63,9 @@ namespace Resto.Front.Api.pRRO
         
         public DbSet<Synchronization> Synchronization { get; set; }
         public DbSet<Rounds> Rounds { get; set; }
+
+        // The tables carry the class names.
+        protected override void OnModelCreating(DbModelBuilder modelBuilder) =>
+            modelBuilder.Conventions.Remove<System.Data.Entity.ModelConfiguration.Conventions.PluralizingTableNameConvention>();
     }
 }
