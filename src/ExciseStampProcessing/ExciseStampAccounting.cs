@@ -30,5 +30,22 @@ namespace ExciseStampProcessing
 				.GetStampAccountings(from, to)
 				.Select(x => x.StampId);
 		}
+
+		public void StampScanned(string stamp)
+		{
+			exciseStampDatabase.WriteStampScan(stamp, null, null);
+		}
+
+		public IEnumerable<string> ScannedStamps(System.DateTime from, System.DateTime to)
+		{
+			return exciseStampDatabase
+				.GetStampScans(from, to)
+				.Select(x => x.StampId);
+		}
+
+		public bool IsStampScanned(string stamp)
+		{
+			return exciseStampDatabase.IsStampScanned(stamp);
+		}
 	}
 }

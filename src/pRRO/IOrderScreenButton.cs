@@ -14,6 +14,6 @@ namespace pRRO
         /// Resto.Front.Api.IOperationService,
         /// Resto.Front.Api.UI.IViewManager
         /// </summary>
-        Action<(Resto.Front.Api.Data.Orders.IOrder, Resto.Front.Api.IOperationService, Resto.Front.Api.UI.IViewManager)> ButtonCallback {get;}
+        Action<(Resto.Front.Api.Data.Orders.IOrder order, Resto.Front.Api.IOperationService operationService, Resto.Front.Api.UI.IViewManager manager)> ButtonCallback {get;}
     }
 }

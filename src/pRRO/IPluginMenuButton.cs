@@ -12,6 +12,6 @@ namespace pRRO
         /// Resto.Front.Api.UI.IViewManager,
         /// Resto.Front.Api.IReceiptPrinter
         /// </summary>
-        Action<(Resto.Front.Api.UI.IViewManager, Resto.Front.Api.IReceiptPrinter)> ButtonCallback { get; }
+        Action<(Resto.Front.Api.UI.IViewManager viewManager, Resto.Front.Api.IReceiptPrinter print)> ButtonCallback { get; }
     }
 }

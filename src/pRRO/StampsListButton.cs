@@ -1,5 +1,4 @@
 using pRRO.GlobalConfig;
-using pRRO.Models;
 using pRRO.StampsModels;
 using pRRO.UI;
 using pRRO.UI.Stamps;
@@ -24,7 +23,7 @@ namespace pRRO
 		private static ScaningMarkUserControl scaningMarkControl;
 		public string ButtonName { get => "Список акцизних марок"; }
 		private static Window window { get; set; } = null;
-		public Action<(IViewManager manager, IReceiptPrinter printer)> ButtonCallback
+		public Action<(IViewManager viewManager, IReceiptPrinter print)> ButtonCallback
 		{
 			get => (x) =>
 			{				

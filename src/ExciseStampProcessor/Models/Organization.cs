@@ -1,4 +1,4 @@
-namespace ExciseStampProcessor.Models {
+namespace ExciseStampProcessing.Models {
     using System.ComponentModel.DataAnnotations;
     using System.ComponentModel.DataAnnotations.Schema;
     public class Organization {

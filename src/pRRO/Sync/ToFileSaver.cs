@@ -1,10 +1,8 @@
 using ChequeXmlModel;
-using DFSconnector;
 using ExceptionsLibrary;
 using Resto.Front.Api;
 using Resto.Front.Api.pRRO;
 using Resto.Front.Api.Services;
-using SerializeModels.DTO;
 using System;
 using System.Data.SQLite;
 using System.IO;

@@ -1,6 +1,3 @@
-using ChequeXmlModel;
-using DFSconnector;
-using Newtonsoft.Json;
 using pRRO.StampsModels;
 using pRRO.Stamps.Wpf;
 using pRRO.UI.Stamps.Wpf;
@@ -9,7 +6,6 @@ using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.UI;
-using SerializeModels.DTO;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
@@ -20,7 +16,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Collections.ObjectModel;
-using ExceptionsLibrary;
 
 namespace pRRO.UI
 {

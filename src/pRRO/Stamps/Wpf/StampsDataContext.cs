@@ -1,4 +1,3 @@
-using pRRO.Extensions;
 using pRRO.UI.Stamps.Wpf;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,4 +1,3 @@
-using EDS_Handler;
 using pRRO;
 using pRRO.Database.Models;
 using pRRO.GlobalConfig;
@@ -213,7 +212,7 @@ namespace Resto.Front.Api.pRRO
           (object) new XElement((XName)"center", (object) this.documentHandler.fr_settings.Restaurant.Value),
           (object) new XElement(this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value)),
           (object) new XElement((XName)"center", (object) (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
-          reportType == ReportType.XReport ? (object) new XElement((XName)"center", (object) "X-звіт") : (object) new XElement((XName)"center", (object) "Z-звіт"),
+          reportType == ReportType.Xreport ? (object) new XElement((XName)"center", (object) "X-звіт") : (object) new XElement((XName)"center", (object) "Z-звіт"),
           (object) new XElement((XName)"center", (object) string.Format("№ {0} за {1}", (object) db_context.Sessions.FirstOrDefault<Current_session>().Number, (object) DateTime.Now.ToShortDateString())),
           (object) new XElement((XName)"line"),
           (object) new XElement((XName)"pair", new object[3]
@@ -301,9 +300,9 @@ namespace Resto.Front.Api.pRRO
             (object) new XAttribute((XName) "right", (object) (num2 + num1))
           }),
           (object) new XElement((XName)"line"),
-          reportType == ReportType.XReport ? (object) new XElement((XName)"center", (object) "") : (object) new XElement((XName)"center", (object) fiscal_number),
+          reportType == ReportType.Xreport ? (object) new XElement((XName)"center", (object) "") : (object) new XElement((XName)"center", (object) fiscal_number),
           (object) new XElement((XName)"center", (object) ("ФН " + this.documentHandler.fr_settings.FiscalNumber.Value)),
-          reportType == ReportType.XReport ? (object) null : (object) new XElement((XName)"center", (object) "Фіскальний документ"),
+          reportType == ReportType.Xreport ? (object) null : (object) new XElement((XName)"center", (object) "Фіскальний документ"),
           (object) new XElement((XName)"center", (object) DateTime.Now.ToString()),
           (object) new XElement((XName)"np"),
           (object) new XElement((XName)"cut")

@@ -1,4 +1,3 @@
-using code_first_prro;
 
 namespace Resto.Front.Api.pRRO
 {

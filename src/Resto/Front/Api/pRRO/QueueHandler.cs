@@ -1,21 +1,9 @@
-using pRRO.Cash_Register;
-using pRRO.Cash_Register.Decoder;
-using pRRO.Cash_Register.Encoder;
 using pRRO.Database;
-using pRRO.Database.EDS_Lib;
 using pRRO.Database.Models;
-using pRRO.ExceptionsHandling.CustomExceptions_;
-using pRRO.Front;
 using pRRO.GlobalConfig;
-using pRRO.MonitorZRepeatCheckControl;
-using pRRO.Printers.Helpers;
-using pRRO.Properties.Svg_Resources;
-using pRRO.Settings_Models;
 using pRRO.Sync;
-using pRRO.Visual_Interface;
 using Resto.Front.Api;
 using Resto.Front.Api.pRRO;
-using Svg;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -28,11 +16,9 @@ using System.Windows;
 using Resto.Front.Api.UI;
 using System.Xml.Linq;
 using DFS;
-using EDS_Handler;
 using ExceptionsLibrary;
 using System.Xml;
 using ChequeXmlModel;
-using IDocModel;
 
 namespace Resto.Front.Api.pRRO
 {

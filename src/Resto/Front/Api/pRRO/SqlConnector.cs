@@ -1,4 +1,3 @@
-using code_first_prro;
 using pRRO.Database.Models;
 using System;
 using System.IO;

@@ -4,7 +4,6 @@ namespace Resto.Front.Api.pRRO
     using global::pRRO.Database;
     using global::pRRO.Database.Models;
     using global::pRRO.Helpers;
-    using ChequeXmlCreator;
     using DFS;
     using Resto.Front.Api.Data.Assortment;
     using StringExtensions;
