@@ -23,5 +23,10 @@ namespace pRRO.GlobalConfig
         /// This one has no attribute, so a null value is written to the file as an explicit null.
         /// </summary>
         public bool? LargeOrderNumber { get; set; }
+        /// <summary>
+        /// Address of the tax service's fiscal server (DFS.DFSconnector).
+        /// </summary>
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public string TaxServerUrl { get; set; }
     }
 }
