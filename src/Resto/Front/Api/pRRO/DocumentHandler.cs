@@ -22,8 +22,6 @@ using Resto.Front.Api.pRRO.Json;
 using Resto.Front.Api.UI;
 using pRRO.Database.Models;
 
-using TcpConnectWrap;
-using DFS.Model;
 using Resto.Front.Api.Data.Device.Results;
 using ChequeXmlModel;
 using System.Threading;
@@ -47,8 +45,6 @@ namespace Resto.Front.Api.pRRO {
 		private Timer timer;
 		public List<Taxes_List> taxes_list;
 		private BackupClient backupHandler;
-
-		private Restrict restrict;
 
 		private Task pingTask;
 
@@ -92,6 +88,54 @@ namespace Resto.Front.Api.pRRO {
 
 
 		#region Initilize/Destruct
+
+		/// <summary>
+		/// Создаёт базу устройства и все рабочие объекты; состояние сбрасывается в NotInitialized
+		/// </summary>
+		public DocumentHandler(ref PrroCashRegisterSettings frSettings, ref Data.Device.Settings.CashRegisterSettings crSettings, PrroState state) {
+			fr_settings = frSettings;
+			cr_settings = crSettings;
+			stateReference = state;
+			stateReference.ChangeState(Api.Data.Device.State.NotInitialized, "");
+			log = Logger.GetLogger();
+
+			object dbLocker = new object();
+			db_connection = new SqlConnector(ref dbLocker);
+			db_connection.InitilizeConection(fr_settings.FiscalNumber.Value);
+			pathToDb = db_connection.dbFullPath;
+			setPrroInfo(fr_settings.FiscalNumber.Value, fr_settings.TaxNumber.Value, cr_settings.DeviceId.ToString());
+			db_connection.SetChangesToDb((Database_Context db) => {
+				if (db.Sessions.FirstOrDefault() == null) {
+					db.Sessions.Add(new Current_session { DeviceId = cr_settings.DeviceId.ToString() });
+					db.SaveChanges();
+				}
+			});
+			SetOrUpdateTaxesInDB();
+
+			xml_handler = new XMLCreator(this);
+			offlineQueuer = new QueueHandler(this);
+
+			// Выбранный ключ - значение списка с IsDefault, его Name - индекс в keysInfo.json
+			var selectedKey = fr_settings.ListKeys?.Values.FirstOrDefault(v => v.IsDefault);
+			int keyIndex = -1;
+			keyIsOk = JsonConfigs.keysInfos != null && int.TryParse(selectedKey?.Name, out keyIndex) && keyIndex < JsonConfigs.keysInfos.Count;
+			KeysInfo key = keyIsOk ? JsonConfigs.keysInfos[keyIndex] : null;
+			if (keyIsOk) {
+				signerWrapper = new SignerWrap(key.keyPath, key.passWord);
+			}
+
+			dfs_client = new DFSconnector(global::pRRO.GlobalConfig.ConfigHandler.GetSettings().TaxServerUrl ?? "http://fs.tax.gov.ua:8609/fs/");
+			taxWrapper = new TaxConnectionWrapper(dfs_client);
+			exceptionHandler = new TaxExceptionHandler(this, stateReference);
+			signExceptionHandler = new SignExceptionHandler(this);
+
+			printerHandler = new Printer(fr_settings.ListPrinters.Values);
+			printTemplateCreator = new PrintTemplateCreator(this);
+			documentForPrintBuilder = new DocumentForPrintBuilder(fr_settings.Restaurant.Value, fr_settings.Address.Value, key?.cashierName, fr_settings.FOP.Value, taxes_list.ToDictionary(t => t.TaxId, t => t.TaxLetter));
+
+			backupHandler = new BackupClient(fr_settings.FiscalNumber.Value, db_connection);
+			cancelTransferQueueToken = pingCancelTokenSource.Token;
+		}
 
 		/// <summary>
 		/// Эта функция описывает сценарии при начале регистрации чека пользователем

@@ -12,6 +12,7 @@ using Resto.Front.Api.Data.Device.Settings;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.UI;
 using Resto.Front.Api.Data.Security;
+using Resto.Front.Api.Data.Print;
 
 namespace Resto.Front.Api.pRRO
 {
@@ -130,7 +131,7 @@ namespace Resto.Front.Api.pRRO
                 stateObject.state = _state;
                 stateObject.statusMessage = statusMessage;
             }
-           
+            NotifyAboutStateChange();
         }
 
         public void CustomerDisplayIdle(TimeSpan timeToIdle)
@@ -591,6 +592,7 @@ namespace Resto.Front.Api.pRRO
             {
                 handlerDoc.Dispose();
             }
+            PrroPlugin.licenseControl.Free(DeviceId);
         }
         /// <summary>
         /// Вызывается при изменении настроек пользователем в BackOffice.
@@ -700,6 +702,7 @@ namespace Resto.Front.Api.pRRO
 
                     handlerDoc.OnStartRegister();
                     handlerDoc.checkStartRestriction();
+                    PrroPlugin.licenseControl.Aquire(DeviceId);
                 }
                 catch (Exception e)
                 {
