@@ -14,7 +14,7 @@ class Program
     {
         string configs = Path.GetFullPath(args.Length > 0 ? args[0] : "configs");
         var host = StubHost.Host.Install(configs);
-        host.Log.Echo = true;
+        host.Log.Echo = false;
         using (var plugin = new PrroPlugin())
         {
             var factory = host.CashRegisterFactories.Single();

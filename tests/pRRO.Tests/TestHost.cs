@@ -1,5 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using Newtonsoft.Json;
+using Resto.Front.Api.Data.Device.Settings;
+using Resto.Front.Api.pRRO;
 using Xunit;
 
 namespace pRRO.Tests
@@ -13,13 +18,72 @@ namespace pRRO.Tests
     static class TestHost
     {
         /// <summary>
-        /// A stand-in host with a fresh configs folder.
+        /// One configs folder a process (the plug-in reads keysInfo.json and taxes.json once): the
+        /// test key and the tax server stand-in's address.
         /// </summary>
-        public static StubHost.Host Install()
+        public static readonly string ConfigsDir = CreateConfigs();
+
+        static string CreateConfigs()
         {
             var dir = Path.Combine(Path.GetTempPath(), "prro-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            return StubHost.Host.Install(dir);
+            var key = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "device-key.p12");
+            File.WriteAllText(Path.Combine(dir, "keysInfo.json"), JsonConvert.SerializeObject(new[] { new { keyPath = key, passWord = "test", cashierName = "Касир Тестовий", ACSK = 0 } }));
+            File.WriteAllText(Path.Combine(dir, "prro_config.json"), JsonConvert.SerializeObject(new { TaxServerUrl = Environment.GetEnvironmentVariable("TAX_SERVER_URL") ?? "http://127.0.0.1:8609/" }));
+            return dir;
+        }
+
+        public static StubHost.Host Install()
+        {
+            var host = StubHost.Host.Install(ConfigsDir);
+            host.Log.Echo = false;
+            return host;
+        }
+    }
+
+    /// <summary>
+    /// A device as the host makes one: the plug-in started, the device created through the registered
+    /// factory, set up and started. The start ends at the licence check (no key is made here), so a
+    /// working device gets the state a passed start leaves (Online).
+    /// </summary>
+    sealed class TestDevice : IDisposable
+    {
+        static long lastNumber = 4000000000 + DateTime.Now.Ticks % 100000000;
+        public readonly StubHost.Host Host = TestHost.Install();
+        public readonly StubHost.ViewManager View = new StubHost.ViewManager();
+        public readonly PrroPlugin Plugin;
+        public readonly PrroCashRegister Device;
+        public readonly string FN = (++lastNumber).ToString();
+
+        public TestDevice(bool working = true)
+        {
+            Plugin = new PrroPlugin();
+            var factory = Host.CashRegisterFactories.Single();
+            var defaults = (CashRegisterSettings)factory.DefaultDeviceSettings;
+            var settings = new CashRegisterSettings
+            {
+                Code = defaults.Code,
+                FiscalRegisterPaymentTypes = defaults.FiscalRegisterPaymentTypes,
+                FiscalRegisterTaxItems = defaults.FiscalRegisterTaxItems,
+                Settings = defaults.Settings.Select(s =>
+                    s.Name == "FiscalNumber" ? new DeviceStringSetting { Name = s.Name, Value = FN } :
+                    s.Name == "TaxNumber" ? new DeviceStringSetting { Name = s.Name, Value = "1234567890" } :
+                    s.Name == "ListKeys" ? new DeviceCustomEnumSetting { Name = s.Name, Values = ((DeviceCustomEnumSetting)s).Values.Select(v => new DeviceCustomEnumSettingValue { Name = v.Name, Label = v.Label, IsDefault = v.Name == "0" }).ToList() } :
+                    s).ToList()
+            };
+            Device = (PrroCashRegister)factory.Create(Guid.NewGuid(), settings);
+            Device.Setup(settings);
+            Device.Start();
+            if (working)
+                Device.stateObject.state = Resto.Front.Api.Data.Device.State.Online;
+        }
+
+        public DocumentHandler Handler => (DocumentHandler)typeof(PrroCashRegister).GetField("handlerDoc", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Device);
+
+        public void Dispose()
+        {
+            Device.RemoveDevice();
+            Plugin.Dispose();
         }
     }
 }
