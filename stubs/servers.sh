@@ -7,6 +7,7 @@ here=$(cd "$(dirname "$0")" && pwd)
 state=${PRRO_STANDINS:-/tmp/prro-standins}
 case "${1:-}" in
 start)
+	bash "$0" stop
 	bash "$here/tls/install.sh"
 	rm -rf "$state"; mkdir -p "$state/backup" "$state/update"
 	for s in TaxServer BackupServer UpdateServer; do dotnet build -nologo -v q "$here/$s" >/dev/null; done
