@@ -4,6 +4,8 @@ using Resto.Front.Api.pRRO;
 using Resto.Front.Api.UI;
 using Resto.Front.Api.Data.View;
 using pRRO.StampsModels;
+using System.Data.Entity;
+using System.Linq;
 
 namespace pRRO
 {
@@ -27,8 +29,9 @@ namespace pRRO
 				{
 					using (var db = new StampContext())
 					{
-						// Stamp id is the key, so Find reveals an earlier registration.
-						Stamp entry = db.Stamps.Find(stamp);
+						// Stamp id is the key, so this reveals an earlier registration; the incoming
+						// record is not virtual and loads only with Include.
+						Stamp entry = db.Stamps.Include(s => s.IncomingMark).FirstOrDefault(s => s.Id == stamp);
 						if (entry == null)
 						{
 							db.Stamps.Add(new Stamp

@@ -7,6 +7,7 @@ namespace Resto.Front.Api.Data.Assortment
 {
     public interface IProduct
     {
+        Guid Id { get; }
         string ForeignName { get; }
         string DescriptionForeign { get; }
     }
@@ -14,9 +15,24 @@ namespace Resto.Front.Api.Data.Assortment
 
 namespace Resto.Front.Api.Data.Orders
 {
+    using Resto.Front.Api.Data.Assortment;
+
     public interface IOrder
     {
+        Guid Id { get; }
+        int Number { get; }
+        /// <summary>The dishes of the order.</summary>
+        IReadOnlyList<IOrderItem> Items { get; }
         IReadOnlyList<IPaymentItem> Payments { get; }
+    }
+
+    /// <summary>A dish of an order: its name as the order shows it, and the cashier's comment.</summary>
+    public interface IOrderItem
+    {
+        Guid Id { get; }
+        string Name { get; }
+        string Comment { get; }
+        IProduct Product { get; }
     }
 }
 

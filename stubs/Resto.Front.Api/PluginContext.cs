@@ -46,6 +46,8 @@ namespace Resto.Front.Api
         IPrinterRef GetReportPrinter();
         IPrinterRef TryGetBillPrinter(IRestaurantSection section, bool useDefault);
         IOrder TryGetOrderById(Guid orderId);
+        /// <summary>Sets the name and the comment of a dish of the order.</summary>
+        void ChangeOrderItem(IOrder order, IOrderItem item, string name, string comment);
         IProduct TryGetProductById(Guid productId);
         IProduct GetProductById(Guid productId);
         IRestaurant GetHostRestaurant();

@@ -72,6 +72,14 @@ namespace StubHost
         public IPrinterRef GetReportPrinter() => ReportPrinter;
         public IPrinterRef TryGetBillPrinter(IRestaurantSection section, bool useDefault) => BillPrinter;
         public IOrder TryGetOrderById(Guid orderId) => Orders.TryGetValue(orderId, out var o) ? o : null;
+        public void ChangeOrderItem(IOrder order, IOrderItem item, string name, string comment)
+        {
+            var dish = (order as StubOrder)?.Items.FirstOrDefault(i => i.Id == item?.Id)
+                ?? throw new InvalidOperationException("No such dish in the order");
+            dish.Name = name;
+            dish.Comment = comment;
+        }
+
         public IProduct TryGetProductById(Guid productId) => Products.TryGetValue(productId, out var p) ? p : null;
         public IProduct GetProductById(Guid productId) =>
             TryGetProductById(productId) ?? throw new KeyNotFoundException("Product " + productId + " not found");

@@ -14,8 +14,20 @@ namespace StubHost
     public class StubOrder : IOrder
     {
         public Guid Id { get; set; } = Guid.NewGuid();
+        public int Number { get; set; }
+        public List<StubOrderItem> Items { get; set; } = new List<StubOrderItem>();
+        IReadOnlyList<IOrderItem> IOrder.Items => Items;
         public List<IPaymentItem> Payments { get; set; } = new List<IPaymentItem>();
         IReadOnlyList<IPaymentItem> IOrder.Payments => Payments;
+    }
+
+    public class StubOrderItem : IOrderItem
+    {
+        public Guid Id { get; set; } = Guid.NewGuid();
+        public string Name { get; set; }
+        public string Comment { get; set; }
+        public StubProduct Product { get; set; }
+        IProduct IOrderItem.Product => Product;
     }
 
     public class StubPaymentItem : IPaymentItem
@@ -25,6 +37,7 @@ namespace StubHost
 
     public class StubProduct : IProduct
     {
+        public Guid Id { get; set; } = Guid.NewGuid();
         public string ForeignName { get; set; }
         public string DescriptionForeign { get; set; }
     }
