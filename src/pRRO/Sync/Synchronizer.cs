@@ -67,6 +67,7 @@ namespace pRRO.Sync
                     db.SaveChanges();
                 }
             }
+            timer = new System.Threading.Timer(_ => { if (exchangeTask?.IsCompleted != false) exchangeTask = SynchronizeAsync(); }, null, timerStart, timerDelay);
         }
 
         public async System.Threading.Tasks.Task SynchronizeAsync()
@@ -103,9 +104,9 @@ namespace pRRO.Sync
                     // any other identity the connection is left without a reply.
                     if (serverMessage.databaseId == syncInformationInDb.DatabaseId) // базы синхронизированы
                     {
-                        // Either a matching revision or a matching last document number counts as
-                        // already up to date, and the exchange ends here.
-                        if (serverMessage.revision == syncInformationInDb.Revision || serverMessage.lastDocumentId == syncInformationInDb.LastDocumentNumber)
+                        // Up to date when the server holds this revision and no archived document
+                        // is newer than its last one; the exchange ends here.
+                        if (serverMessage.revision == syncInformationInDb.Revision && !db.ArchivedDocuments.Any(x => x.Id > serverMessage.lastDocumentId))
                         {
                             EndConnection(client);
                             return;
@@ -231,6 +232,7 @@ namespace pRRO.Sync
 
         public void Dispose()
         {
+            timer?.Dispose();
         }
     }
 }

@@ -45,6 +45,7 @@ namespace Resto.Front.Api.pRRO {
 		private Timer timer;
 		public List<Taxes_List> taxes_list;
 		private BackupClient backupHandler;
+		private global::pRRO.Sync.Synchronizer synchronizer;
 
 		private Task pingTask;
 
@@ -134,6 +135,7 @@ namespace Resto.Front.Api.pRRO {
 			documentForPrintBuilder = new DocumentForPrintBuilder(fr_settings.Restaurant.Value, fr_settings.Address.Value, key?.cashierName, fr_settings.FOP.Value, taxes_list.ToDictionary(t => t.TaxId, t => t.TaxLetter));
 
 			backupHandler = new BackupClient(fr_settings.FiscalNumber.Value, db_connection);
+			synchronizer = new global::pRRO.Sync.Synchronizer(fr_settings.FiscalNumber.Value, pathToDb, pingCancelTokenSource.Token);
 			cancelTransferQueueToken = pingCancelTokenSource.Token;
 		}
 
@@ -932,7 +934,7 @@ namespace Resto.Front.Api.pRRO {
 			this.pingCancelTokenSource?.Cancel();
 
 			this.pingGarantTask?.GetAwaiter().GetResult();
-			this.pingTask?.GetAwaiter().GetResult();
+			try { this.pingTask?.GetAwaiter().GetResult(); } catch (OperationCanceledException) { } // the loop ends in its cancelled 2-minute delay
 		}
 
 		/// <summary>
@@ -2219,6 +2221,7 @@ namespace Resto.Front.Api.pRRO {
 			if (backupHandler != null) {
 				backupHandler.DeleteTimer();
 			}
+			synchronizer?.Dispose();
 
 			PluginContext.Log.Info($"Cancel tax transfer token");
 			StopPing();
