@@ -5,6 +5,7 @@
 //   POST /Update/        JSON UpdateRequest -> JSON UpdateResponse for the newest archive (404 if none)
 //   GET  /Update/        the updater program
 //   GET  /Update/<name>  a file of DIR (the archive named by partUriForUpdate)
+// While DIR holds a file named "unreachable", every connection is dropped as soon as it is accepted (an outage).
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
@@ -19,7 +20,17 @@ string filesDir = Path.GetFullPath(args[at + 1]);
 var cert = X509Certificate2.CreateFromPemFile(Path.Combine(AppContext.BaseDirectory, "server.crt"), Path.Combine(AppContext.BaseDirectory, "server.key"));
 
 var builder = WebApplication.CreateSlimBuilder();
-builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 8990, l => l.UseHttps(cert)));
+builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 8990, l =>
+{
+    l.Use(next => connection =>
+    {
+        if (!File.Exists(Path.Combine(filesDir, "unreachable")))
+            return next(connection);
+        connection.Abort();
+        return Task.CompletedTask;
+    });
+    l.UseHttps(cert);
+}));
 var app = builder.Build();
 
 app.MapPost("/Update/", (UpdateRequest request) =>

@@ -44,7 +44,7 @@ namespace Resto.Front.Api.pRRO
         static Version pluginVersion = Assembly.GetExecutingAssembly().GetName().Version;
         static Version iikoVersion = new Version();
         static Version nowDownloadedVersion;
-        static HttpClient client = new HttpClient();
+        HttpClient client = new HttpClient();
         bool needUpdate;
         bool checkUpdatePossible = true;
         bool successCheckVersion;
@@ -222,8 +222,8 @@ namespace Resto.Front.Api.pRRO
                         if (updateDownloaded)
                         {
                             await UnZipUpdateFiles();
-                            unzipSuccess = true;
-                            PluginContext.Operations.AddNotificationMessage("Оновлення пРРО завантажено, очікує перезапуску iikoFront для застосування", $"пРРО");
+                            if (unzipSuccess)
+                                PluginContext.Operations.AddNotificationMessage("Оновлення пРРО завантажено, очікує перезапуску iikoFront для застосування", $"пРРО");
                         }
                     }
                     else

@@ -1,0 +1,122 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Resto.Front.Api.pRRO;
+using Xunit;
+
+namespace pRRO.Tests
+{
+    /// <summary>
+    /// Updater against the update server stand-in (stubs/UpdateServer), which serves the folder named by
+    /// UPDATE_FILES_DIR and re-reads it on every request. The tests put data/update/* there under the names
+    /// the server offers, and read the Update folder beside the plug-in and the host's notifications.
+    /// </summary>
+    [Collection("host")]
+    public class UpdaterTests : IDisposable
+    {
+        static int offers;
+        static readonly string data = Path.Combine(Path.GetDirectoryName(typeof(UpdaterTests).Assembly.Location), "data", "update");
+        static readonly string updateDir = Path.Combine(Path.GetDirectoryName(typeof(Updater).Assembly.Location), "Update");
+        static readonly Version current = typeof(Updater).Assembly.GetName().Version;
+        readonly string files = Environment.GetEnvironmentVariable("UPDATE_FILES_DIR")
+            ?? throw new InvalidOperationException("UPDATE_FILES_DIR is not set: start stubs/UpdateServer with --files DIR and export DIR");
+        readonly StubHost.Host host = TestHost.Install();
+        Updater updater;
+
+        public UpdaterTests()
+        {
+            Clean();
+            if (Directory.Exists(updateDir)) Directory.Delete(updateDir, true);
+        }
+
+        public void Dispose()
+        {
+            updater?.DeleteTimer();
+            Clean();
+        }
+
+        [Fact]
+        public void NewerVersionIsDownloadedUnpackedAndAnnounced()
+        {
+            string archive = Offer(Newer());
+            Run(60000, () => Notifications() > 0);
+
+            Assert.Equal(("Оновлення пРРО завантажено, очікує перезапуску iikoFront для застосування", "пРРО"), host.Notifications.Single());
+            Assert.Equal(File.ReadAllBytes(Path.Combine(data, "pRROUpdater.exe")), File.ReadAllBytes(Path.Combine(updateDir, "pRROUpdater.exe")));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(data, "update.zip")), File.ReadAllBytes(Path.Combine(updateDir, archive)));
+            Assert.Equal("pRRO update payload\n", File.ReadAllText(Path.Combine(updateDir, "update.txt")));
+        }
+
+        [Fact]
+        public void SameOrOlderVersionDownloadsNothing()
+        {
+            Offer(current);
+            Run(300, () => Logged($"version on server: {current},") > 0);
+            Clean();
+            var older = new Version(current.Major - 1, 9);
+            Offer(older);
+            Wait(() => Logged($"version on server: {older},") > 0);
+
+            Assert.False(Directory.Exists(updateDir));
+            Assert.Equal(0, Notifications());
+        }
+
+        [Fact]
+        public void UnreachableServerIsLoggedAndRetried()
+        {
+            File.WriteAllText(Path.Combine(files, "unreachable"), "");
+            Offer(Newer());
+            Run(1500, () => Logged("Check update ecxeption") >= 2);
+            Assert.Equal(0, Notifications());
+            Assert.False(Directory.Exists(updateDir));
+
+            File.Delete(Path.Combine(files, "unreachable"));
+            Wait(() => Notifications() > 0);
+            Assert.Equal("pRRO update payload\n", File.ReadAllText(Path.Combine(updateDir, "update.txt")));
+        }
+
+        /// <summary>Each newer offer is above every earlier one: Updater remembers the last downloaded version per process.</summary>
+        static Version Newer() => new Version(current.Major + 1, 0, 0, Interlocked.Increment(ref offers));
+
+        string Offer(Version version)
+        {
+            string archive = $"pRRO_{version}.zip";
+            File.Copy(Path.Combine(data, "pRROUpdater.exe"), Path.Combine(files, "pRROUpdater.exe"), true);
+            File.Copy(Path.Combine(data, "update.zip"), Path.Combine(files, archive), true);
+            return archive;
+        }
+
+        void Clean()
+        {
+            foreach (var file in Directory.GetFiles(files)) File.Delete(file);
+        }
+
+        void Run(int period, Func<bool> until)
+        {
+            updater = new Updater();
+            updater.SetTimer(period, 0);
+            Wait(until);
+        }
+
+        static void Wait(Func<bool> until)
+        {
+            var end = DateTime.UtcNow.AddSeconds(30);
+            while (!until())
+            {
+                Assert.True(DateTime.UtcNow < end, "Updater did not get there in 30 s");
+                Thread.Sleep(100);
+            }
+        }
+
+        int Logged(string text)
+        {
+            lock (host.Log.Lines) return host.Log.Lines.Count(line => line.Contains(text));
+        }
+
+        int Notifications()
+        {
+            lock (host.Notifications) return host.Notifications.Count;
+        }
+    }
+}
