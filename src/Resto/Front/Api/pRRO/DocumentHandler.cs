@@ -1976,7 +1976,10 @@ namespace Resto.Front.Api.pRRO {
 					}
 
 					log.Info($"Before lock");
-					lock (threadLock) {
+					// RemoveDevice/Setup hold threadLock while Dispose waits for this cycle: stop waiting once cancelled
+					while (!Monitor.TryEnter(threadLock, 100))
+						if (cancellationToken.IsCancellationRequested) return false;
+					try {
 						log.Info($"After lock");
 						// Если это был последний элемент очереди, а пРРО в офлайне, создаём документ перехода в онлайн
 						var sizeQueue = db_connection.GetEntityFromDb((Database_Context db) => db.OfflineQueues.Count());
@@ -1987,7 +1990,7 @@ namespace Resto.Front.Api.pRRO {
 							log.Info("Додаємо документ переходу в онлайн, і відзначаємо пРРО як онлайн");
 							continue;
 						}
-					}
+					} finally { Monitor.Exit(threadLock); }
 
 				}
 			}
