@@ -219,7 +219,7 @@ byte[] Ticket(string fn, string id, string head) =>
 
 static bool Verifies(SignerInformation signer, X509Certificate cert)
 {
-    try { return signer.Verify(cert); }
+    try { return signer.Verify(cert.GetPublicKey()); }
     catch (Exception) { return false; }
 }
 
