@@ -23,19 +23,11 @@ namespace pRRO.Tests
 
         static string Stored(TestDevice d, string kind, object id) => Path.Combine(Dir, $"{kind}_{d.FN}_{id}.json");
 
-        static T Db<T>(TestDevice d, Func<Database_Context, T> action) => d.Handler.db_connection.GetEntityFromDb(action);
-
-        static void Until(Func<bool> condition, int seconds = 20)
-        {
-            for (int i = 0; i < seconds * 10 && !condition(); i++) Thread.Sleep(100);
-            Assert.True(condition());
-        }
-
         static string[] Log(TestDevice d) { lock (d.Host.Log.Lines) return d.Host.Log.Lines.ToArray(); }
 
         static void ArchiveDb(TestDevice d) => d.Device.DirectIo(new CommandExecute { Name = "ArchiveDB" });
 
-        static void SeedZReports(TestDevice d, params int[] numbers) => Db(d, db =>
+        static void SeedZReports(TestDevice d, params int[] numbers) => d.Db(db =>
         {
             foreach (var n in numbers)
                 db.ZReports.Add(new Z_Reports { Number = n, Report = $"<Z NO=\"{n}\"/>", Fiscal_Id = d.FN + "-" + n, CreatedDate = DateTime.Now.AddMinutes(n - 10) });
@@ -58,18 +50,18 @@ namespace pRRO.Tests
             {
                 SeedZReports(d, 1, 2);
                 ArchiveDb(d);
-                Until(() => File.Exists(Stored(d, "report", 1)) && File.Exists(Stored(d, "report", 2)));
+                TestHost.Until(() => File.Exists(Stored(d, "report", 1)) && File.Exists(Stored(d, "report", 2)));
 
                 SeedZReports(d, 3);
                 File.Delete(Stored(d, "report", 1));
                 File.Delete(Stored(d, "report", 2));
                 ArchiveDb(d);
-                Until(() => File.Exists(Stored(d, "report", 3)));
+                TestHost.Until(() => File.Exists(Stored(d, "report", 3)));
                 Assert.False(File.Exists(Stored(d, "report", 1)) || File.Exists(Stored(d, "report", 2)));
 
                 // A finished exchange removes the timer; a failed one schedules the next try in 30 s, then hourly.
-                Until(() => Log(d).Last(l => l.Contains("Prepare reports for sending") || l.Contains("Delete backup timer")).Contains("Delete"));
-                ServerDown(typeof(BackupClient), () => { ArchiveDb(d); Until(() => Log(d).Reverse().TakeWhile(l => !l.Contains("Delete backup timer")).Any(l => l.Contains("Set backup timer: start 30 sec, repeat 3600 sec"))); });
+                TestHost.Until(() => Log(d).Last(l => l.Contains("Prepare reports for sending") || l.Contains("Delete backup timer")).Contains("Delete"));
+                ServerDown(typeof(BackupClient), () => { ArchiveDb(d); TestHost.Until(() => Log(d).Reverse().TakeWhile(l => !l.Contains("Delete backup timer")).Any(l => l.Contains("Set backup timer: start 30 sec, repeat 3600 sec"))); });
             }
         }
 
@@ -78,11 +70,11 @@ namespace pRRO.Tests
         {
             using (var d = new TestDevice())
             {
-                Until(() => Db(d, db => db.OfflineIds.Count()) > 8);
+                TestHost.Until(() => d.Db(db => db.OfflineIds.Count()) > 8);
                 d.Device.DoOpenSession("Касир", "", d.View);
                 d.Device.DoZReport("Касир", "", false, d.View);
-                var z = Db(d, db => db.ZReports.Single());
-                Until(() => File.Exists(Stored(d, "report", z.Number)), 10);
+                var z = d.Db(db => db.ZReports.Single());
+                TestHost.Until(() => File.Exists(Stored(d, "report", z.Number)), 10);
                 Assert.Equal(z.Fiscal_Id, (string)JObject.Parse(File.ReadAllText(Stored(d, "report", z.Number)))["FiscalId"]);
             }
         }
@@ -93,13 +85,13 @@ namespace pRRO.Tests
             using (var d = new TestDevice())
             {
                 var sync = (Synchronizer)typeof(DocumentHandler).GetField("synchronizer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(d.Handler);
-                Func<string, int> archive = xml => Db(d, db =>
+                Func<string, int> archive = xml => d.Db(db =>
                 {
                     var a = db.ArchivedDocuments.Add(new ArchivedQueueElement(new QueueElement(xml, DFS.PacketFormat.fmtCheckDoc)));
                     db.SaveChanges();
                     return a.Id;
                 });
-                Func<Synchronization> local = () => Db(d, db => db.Synchronization.Single());
+                Func<Synchronization> local = () => d.Db(db => db.Synchronization.Single());
                 Func<int> serverRevision = () => (int)JObject.Parse(File.ReadAllText(Stored(d, "sync", local().DatabaseId)))["revision"];
 
                 int first = archive("<CHECK>1</CHECK>");

@@ -33,7 +33,7 @@ namespace pRRO.Tests
                 Assert.Contains(d.Host.Log.Lines, l => l.Contains("Status RRO: new")); // the stand-in's answer
                 // The device's database is created and the key is loaded into it.
                 Assert.True(File.Exists(d.Handler.pathToDb));
-                Assert.NotEmpty(Db(d, db => db.LastKeyInfo.Single().KeyId));
+                Assert.NotEmpty(d.Db(db => db.LastKeyInfo.Single().KeyId));
                 d.Device.Stop();
                 Assert.Equal("Зупинено", d.Device.GetDeviceInfo().Comment);
             }
@@ -87,19 +87,19 @@ namespace pRRO.Tests
             using (var d = new TestDevice())
             {
                 Idle(d);
-                Assert.Equal(PacketFormat.fmtOfflineIdRetailRQ, Db(d, db => db.ArchivedDocuments.Single().Type));
-                int ids = Db(d, db => db.OfflineIds.Count());
+                Assert.Equal(PacketFormat.fmtOfflineIdRetailRQ, d.Db(db => db.ArchivedDocuments.Single().Type));
+                int ids = d.Db(db => db.OfflineIds.Count());
                 Assert.True(ids > 500);
 
                 d.Device.DoOpenSession("Касир", "", d.View);
                 Idle(d);
                 // Each batch runs in offline mode: the offline-begin document and the documents take
                 // offline ids, the to-online document ends it; all chained and accepted in order.
-                var archived = Db(d, db => db.ArchivedDocuments.OrderBy(a => a.Id).ToList());
+                var archived = d.Db(db => db.ArchivedDocuments.OrderBy(a => a.Id).ToList());
                 Assert.Equal(new[] { PacketFormat.fmtOfflineIdRetailRQ, PacketFormat.OfflineBegin, PacketFormat.fmtOpenShiftDoc, PacketFormat.fmtStartShiftOfflineRetailRQ }, archived.Select(a => a.Type).ToArray());
                 Assert.All(archived.Skip(1), a => Assert.Equal(a.PreviousHashSum, archived[archived.IndexOf(a) - 1].Hash_sum));
                 Assert.Equal(new[] { false, true, true, false }, archived.Select(a => a.OfflineId != null));
-                Assert.Equal(ids - 2, Db(d, db => db.OfflineIds.Count()));
+                Assert.Equal(ids - 2, d.Db(db => db.OfflineIds.Count()));
                 AssertChainMatchesServer(d);
 
                 // Marked offline with nothing to send, the device asks the server and comes back online.
@@ -149,7 +149,7 @@ namespace pRRO.Tests
                 Idle(d);
                 Assert.Contains(d.Host.Log.Lines, l => l.Contains("Не вірний хеш попереднього документу"));
                 Assert.Contains(d.Host.Log.Lines, l => l.Contains("Циклічно замінюємо хешсуми в черзі"));
-                Assert.Contains(Db(d, db => db.ArchivedDocuments.ToList()), a => a.Type == PacketFormat.fmtOpenShiftDoc);
+                Assert.Contains(d.Db(db => db.ArchivedDocuments.ToList()), a => a.Type == PacketFormat.fmtOpenShiftDoc);
                 AssertChainMatchesServer(d);
             }
         }
@@ -164,7 +164,7 @@ namespace pRRO.Tests
                 d.Device.DoOpenSession("Касир", "", d.View);
                 Idle(d);
                 Assert.Contains(d.Host.Log.Lines, l => l.Contains("Замінюємо на новий offline id"));
-                var begin = Db(d, db => db.ArchivedDocuments.Single(a => a.Type == PacketFormat.OfflineBegin));
+                var begin = d.Db(db => db.ArchivedDocuments.Single(a => a.Type == PacketFormat.OfflineBegin));
                 Assert.NotEqual("unknown", begin.OfflineId);
                 AssertChainMatchesServer(d);
             }
@@ -186,8 +186,6 @@ namespace pRRO.Tests
             return device;
         }
 
-        static T Db<T>(TestDevice d, Func<Database_Context, T> read) => d.Handler.db_connection.GetEntityFromDb(read);
-
         static void Change(TestDevice d, Action<Database_Context> change) =>
             d.Handler.db_connection.SetChangesToDb(db => { change(db); db.SaveChanges(); });
 
@@ -196,7 +194,7 @@ namespace pRRO.Tests
         {
             var running = typeof(DocumentHandler).GetField("_pingIsRunning", BindingFlags.NonPublic | BindingFlags.Instance);
             var watch = Stopwatch.StartNew();
-            while (!(Db(d, db => db.OfflineIds.Count() > 0 && db.OfflineQueues.Count() == 0 && !db.PRRO_Info.First().OfflineIsActive) && (int)running.GetValue(d.Handler) == 0))
+            while (!(d.Db(db => db.OfflineIds.Count() > 0 && db.OfflineQueues.Count() == 0 && !db.PRRO_Info.First().OfflineIsActive) && (int)running.GetValue(d.Handler) == 0))
             {
                 Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), "the queue was not sent: " + d.Device.GetDeviceInfo().Comment);
                 Thread.Sleep(100);
@@ -206,6 +204,6 @@ namespace pRRO.Tests
 
         /// <summary>The device's chain head is the hash of the last document the server accepted.</summary>
         static void AssertChainMatchesServer(TestDevice d) =>
-            Assert.Equal(DFSconnector.getHash(Encoding.UTF8.GetBytes(d.Handler.ReadLastDocumentFromTaxAnswer())), Db(d, db => db.Sessions.First().Last_MAC));
+            Assert.Equal(DFSconnector.getHash(Encoding.UTF8.GetBytes(d.Handler.ReadLastDocumentFromTaxAnswer())), d.Db(db => db.Sessions.First().Last_MAC));
     }
 }

@@ -38,19 +38,13 @@ namespace pRRO.Tests
             });
         }
 
-        static void Until(Func<bool> condition)
-        {
-            for (int i = 0; i < 300 && !condition(); i++) Thread.Sleep(100);
-            Assert.True(condition());
-        }
-
-        static int OfflineIds(TestDevice d) => d.Handler.db_connection.GetEntityFromDb(db => db.OfflineIds.Count());
+        static int OfflineIds(TestDevice d) => d.Db(db => db.OfflineIds.Count());
 
         /// <summary>The first ping cycle has brought offline ids and no cycle is running.</summary>
         static void Ready(TestDevice d)
         {
             var running = typeof(DocumentHandler).GetField("_pingIsRunning", BindingFlags.NonPublic | BindingFlags.Instance);
-            Until(() => OfflineIds(d) > 8 && (int)running.GetValue(d.Handler) == 0);
+            TestHost.Until(() => OfflineIds(d) > 8 && (int)running.GetValue(d.Handler) == 0);
         }
 
         static void Sell(TestDevice d, decimal sum) => d.Device.DoCheque(new ChequeTask
@@ -83,7 +77,7 @@ namespace pRRO.Tests
                 Shift(d, 100);
                 Shift(d, 50);
                 var to = DateTime.Now.AddSeconds(1);
-                var stored = d.Handler.db_connection.GetEntityFromDb(db => db.ClosedCheques.OrderBy(c => c.CreatedDate).ToList());
+                var stored = d.Db(db => db.ClosedCheques.OrderBy(c => c.CreatedDate).ToList());
                 var ids = stored.Select(c => c.Fiscal_id).ToList();
 
                 var copy = PrintedBy(d, () => Run(d, "ChequeCopy", stored[0].CreatedDate));
@@ -132,7 +126,7 @@ namespace pRRO.Tests
                 d.Handler.db_connection.SetChangesToDb(db => { db.OfflineIds.RemoveRange(db.OfflineIds.ToList()); db.SaveChanges(); });
                 Run(d, "ToOnline");
                 // The background loop sleeps for two minutes: only this cycle can fetch new ids.
-                Until(() => OfflineIds(d) > 8);
+                TestHost.Until(() => OfflineIds(d) > 8);
             }
         }
 
@@ -173,12 +167,12 @@ namespace pRRO.Tests
                 Ready(d);
                 d.Handler.signerWrapper = new EDS.SignerWrap(ExpiredKey(), "test");
                 Run(d, "ToOnline");
-                Until(() => d.Device.GetDeviceInfo().State == State.Error);
+                TestHost.Until(() => d.Device.GetDeviceInfo().State == State.Error);
 
                 Run(d, "EgnoreNoSignerException");
                 Assert.Equal((State.Online, "Працює у режимі ігнорування помилки ДФС"), (d.Device.GetDeviceInfo().State, d.Device.GetDeviceInfo().Comment));
                 Run(d, "ToOnline");
-                Until(() => d.Device.GetDeviceInfo().Comment == "Ігнорування помилки касира");
+                TestHost.Until(() => d.Device.GetDeviceInfo().Comment == "Ігнорування помилки касира");
                 Assert.Equal(State.Online, d.Device.GetDeviceInfo().State);
             }
         }

@@ -19,19 +19,14 @@ namespace pRRO.Tests
     [Collection("host")]
     public class FiscalDocumentTests
     {
-        static T Db<T>(TestDevice d, Func<Database_Context, T> read)
-        {
-            using (var db = new Database_Context(d.Handler.pathToDb)) return read(db);
-        }
-
         static void WaitFor(TestDevice d, Func<Database_Context, bool> done)
         {
-            for (int i = 0; i < 150 && !Db(d, done); i++)
+            for (int i = 0; i < 150 && !d.Db(done); i++)
             {
                 d.Handler.PingTrigger();
                 Thread.Sleep(200);
             }
-            Assert.True(Db(d, done), "the ping cycle did not get there");
+            Assert.True(d.Db(done), "the ping cycle did not get there");
         }
 
         /// <summary>A device with offline ids fetched from the stand-in and a shift opened.</summary>
@@ -47,7 +42,7 @@ namespace pRRO.Tests
         static XElement Accepted(TestDevice d, DFS.PacketFormat type)
         {
             WaitFor(d, db => !db.OfflineQueues.Any());
-            return XElement.Parse(Db(d, db => db.ArchivedDocuments.Where(a => a.Type == type).OrderByDescending(a => a.Id).First().Xml));
+            return XElement.Parse(d.Db(db => db.ArchivedDocuments.Where(a => a.Type == type).OrderByDescending(a => a.Id).First().Xml));
         }
 
         static ChequeTask Sale(decimal cash, params (string name, decimal sum, string tax)[] sales) => new ChequeTask
@@ -65,12 +60,12 @@ namespace pRRO.Tests
         {
             using (var d = Opened())
             {
-                Assert.True(Db(d, db => db.Sessions.First().IsOpened));
+                Assert.True(d.Db(db => db.Sessions.First().IsOpened));
                 Assert.Equal("108", Accepted(d, DFS.PacketFormat.fmtOpenShiftDoc).Descendants("C").Single().Attribute("T").Value);
                 d.View.YesNoAnswers.Enqueue(false);
                 d.Device.DoOpenSession("Касир", "", d.View);
                 Assert.Contains(d.View.Popups, p => p.Title == "Зміна уже відкрита!");
-                Assert.Equal(1, Db(d, db => db.Sessions.First().Number));
+                Assert.Equal(1, d.Db(db => db.Sessions.First().Number));
             }
         }
 
@@ -88,7 +83,7 @@ namespace pRRO.Tests
                 task.RoundSum = 0.03m;
                 d.Device.DoCheque(task, d.View);
 
-                var cheque = Db(d, db => db.ClosedCheques.Single());
+                var cheque = d.Db(db => db.ClosedCheques.Single());
                 var c = Accepted(d, DFS.PacketFormat.fmtCheckDoc).Descendants("C").Single();
                 Assert.Equal(XElement.Parse(cheque.Xml).Descendants("C").Single().ToString(), c.ToString());
                 Assert.Equal(new[] { "Кава|13000|6", "Пиво|10500|1" }, c.Elements("P").Select(p => (string)p.Attribute("NM") + "|" + (string)p.Attribute("SM") + "|" + (string)p.Attribute("TX")));
@@ -100,14 +95,14 @@ namespace pRRO.Tests
                 Assert.Equal(new[] { "6|2000|0", "1|0|500" }, e.Elements("TX").Select(t => (string)t.Attribute("TX") + "|" + (string)t.Attribute("TXSM") + "|" + (string)t.Attribute("DTSM")));
                 Assert.Equal("Замовлення: 7", c.Element("L").Value);
 
-                Assert.Equal(("Готівка", 225m), Db(d, db => db.PaymentsTypes.Select(p => new { p.Name, p.SumIn }).ToList().Select(p => (p.Name, p.SumIn)).Single()));
-                Assert.Equal((225m, 1), Db(d, db => db.Sessions.Select(s => new { s.CashSum, s.ChequeCount }).ToList().Select(s => (s.CashSum, s.ChequeCount)).Single()));
-                Assert.Equal(new[] { "1|105|5|0", "6|120|0|20" }, Db(d, db => db.TaxesCirculation.OrderBy(t => t.TaxId).ToList()).Select(t => $"{t.TaxId}|{t.SalesSumForTax:0}|{t.AdditionalFeeSum:0}|{t.BasicTaxSum:0}"));
-                Assert.Equal(0.03m, Db(d, db => db.Rounds.Single(r => r.PaymentName == "Готівка").RoundingDown));
+                Assert.Equal(("Готівка", 225m), d.Db(db => db.PaymentsTypes.Select(p => new { p.Name, p.SumIn }).ToList().Select(p => (p.Name, p.SumIn)).Single()));
+                Assert.Equal((225m, 1), d.Db(db => db.Sessions.Select(s => new { s.CashSum, s.ChequeCount }).ToList().Select(s => (s.CashSum, s.ChequeCount)).Single()));
+                Assert.Equal(new[] { "1|105|5|0", "6|120|0|20" }, d.Db(db => db.TaxesCirculation.OrderBy(t => t.TaxId).ToList()).Select(t => $"{t.TaxId}|{t.SalesSumForTax:0}|{t.AdditionalFeeSum:0}|{t.BasicTaxSum:0}"));
+                Assert.Equal(0.03m, d.Db(db => db.Rounds.Single(r => r.PaymentName == "Готівка").RoundingDown));
 
                 var receipt = d.Host.Printed.Last();
                 Assert.Contains("ЧЕК № " + cheque.Fiscal_id, receipt);
-                Assert.Contains("mac=" + Db(d, db => db.ArchivedDocuments.Single(a => a.Type == DFS.PacketFormat.fmtCheckDoc).Hash_sum), receipt);
+                Assert.Contains("mac=" + d.Db(db => db.ArchivedDocuments.Single(a => a.Type == DFS.PacketFormat.fmtCheckDoc).Hash_sum), receipt);
                 Assert.Contains("ОФЛАЙН", receipt);
                 Assert.Contains("ПДВ Е  20.00%", receipt);
             }
@@ -125,12 +120,12 @@ namespace pRRO.Tests
                 int printed = d.Host.Printed.Count;
                 d.Device.DoCheque(task, d.View);
                 Assert.Contains(d.View.Popups, p => p.Title == null && p.Message.Contains("Такий чек уже існує"));
-                Assert.Equal(1, Db(d, db => db.ClosedCheques.Count()));
+                Assert.Equal(1, d.Db(db => db.ClosedCheques.Count()));
                 Assert.Equal(printed, d.Host.Printed.Count);
 
-                Db(d, db => { db.Sessions.First().OpenTime = DateTime.Now.AddHours(-25); return db.SaveChanges(); });
+                d.Db(db => { db.Sessions.First().OpenTime = DateTime.Now.AddHours(-25); return db.SaveChanges(); });
                 Assert.Contains("більше 24 годин", Assert.Throws<DeviceException>(() => d.Device.DoCheque(Sale(50m, ("Кава", 50m, "6")), d.View)).Message);
-                Assert.Equal(1, Db(d, db => db.ClosedCheques.Count()));
+                Assert.Equal(1, d.Db(db => db.ClosedCheques.Count()));
             }
         }
 
@@ -146,15 +141,15 @@ namespace pRRO.Tests
                 refund.IsRefund = true;
                 d.Device.DoCheque(refund, d.View);
 
-                var original = Db(d, db => db.ClosedCheques.Single());
+                var original = d.Db(db => db.ClosedCheques.Single());
                 Assert.True(original.IsCanceled);
                 Assert.Contains("ПОВЕРНЕННЯ", d.Host.Printed.Last());
                 Accepted(d, DFS.PacketFormat.fmtCheckDoc);
-                var sent = Db(d, db => db.ArchivedDocuments.Where(a => a.Type == DFS.PacketFormat.fmtCheckDoc).OrderByDescending(a => a.Id).First());
+                var sent = d.Db(db => db.ArchivedDocuments.Where(a => a.Type == DFS.PacketFormat.fmtCheckDoc).OrderByDescending(a => a.Id).First());
                 Assert.Equal(original.Fiscal_id, sent.CancelId);
                 Assert.Equal("1", (string)XElement.Parse(sent.Xml).Descendants("C").Single().Attribute("T"));
-                Assert.Equal((0m, 100m), Db(d, db => db.Sessions.ToList().Select(s => (s.CashSum, db.PaymentsTypes.Find("Готівка").SumOut)).Single()));
-                Assert.Equal(100m, Db(d, db => db.TaxesCirculation.Find("6").ReturnsSumForTax));
+                Assert.Equal((0m, 100m), d.Db(db => db.Sessions.ToList().Select(s => (s.CashSum, db.PaymentsTypes.Find("Готівка").SumOut)).Single()));
+                Assert.Equal(100m, d.Db(db => db.TaxesCirculation.Find("6").ReturnsSumForTax));
 
                 var unknown = Sale(30m, ("Кава", 30m, "6"));
                 unknown.IsRefund = true;
@@ -162,7 +157,7 @@ namespace pRRO.Tests
                 Assert.Equal("Операцію відмінено", Assert.Throws<DeviceException>(() => d.Device.DoCheque(unknown, d.View)).Message);
                 d.View.YesNoAnswers.Enqueue(true);
                 d.Device.DoCheque(unknown, d.View);
-                Assert.Equal(2, Db(d, db => db.CanceledCheques.Count()));
+                Assert.Equal(2, d.Db(db => db.CanceledCheques.Count()));
             }
         }
 
@@ -180,7 +175,7 @@ namespace pRRO.Tests
                 Assert.Equal(300m, d.Device.DoPayOut(200m, user, d.View).CashSum);
                 Assert.Contains("Службова видача коштів", d.Host.Printed.Last());
                 Assert.Equal("20000", (string)Accepted(d, DFS.PacketFormat.fmtPayOutDoc).Descendants("O").Single().Attribute("SM"));
-                Assert.Equal((500m, 200m), Db(d, db => db.Sessions.ToList().Select(s => (s.PayIn, s.PayOut)).Single()));
+                Assert.Equal((500m, 200m), d.Db(db => db.Sessions.ToList().Select(s => (s.PayIn, s.PayOut)).Single()));
             }
         }
 
@@ -212,7 +207,7 @@ namespace pRRO.Tests
                 d.Device.DoCheque(card, d.View);
                 d.Device.DoZReport(new StubCafeSession(), user, false, d.View);
 
-                var stored = Db(d, db => db.ZReports.Single());
+                var stored = d.Db(db => db.ZReports.Single());
                 var z = Accepted(d, DFS.PacketFormat.fmtZReportDoc).Descendants("Z").Single();
                 Assert.Equal(XElement.Parse(stored.Report).Descendants("Z").Single().ToString(), z.ToString());
                 Assert.Equal((1, "1"), (stored.Number, (string)z.Attribute("NO")));
@@ -221,12 +216,12 @@ namespace pRRO.Tests
                 Assert.Equal("5000", (string)z.Element("IO").Attribute("SMI"));
                 Assert.Contains("Z-звіт", d.Host.Printed.Last());
                 Assert.Contains(stored.Fiscal_Id, d.Host.Printed.Last());
-                Assert.Equal((false, 0m, 0m, 0), Db(d, db => db.Sessions.ToList().Select(s => (s.IsOpened, s.PayIn, s.BankSum, s.ChequeCount)).Single()));
-                Assert.Equal(0, Db(d, db => db.PaymentsTypes.Count() + db.TaxesCirculation.Count() + db.Rounds.Count()));
+                Assert.Equal((false, 0m, 0m, 0), d.Db(db => db.Sessions.ToList().Select(s => (s.IsOpened, s.PayIn, s.BankSum, s.ChequeCount)).Single()));
+                Assert.Equal(0, d.Db(db => db.PaymentsTypes.Count() + db.TaxesCirculation.Count() + db.Rounds.Count()));
 
                 d.Device.DoOpenSession("Касир", "", d.View);
                 d.Device.DoZReport("Касир", "", false, d.View);
-                Assert.Equal(new[] { 1, 2 }, Db(d, db => db.ZReports.Select(r => r.Number).OrderBy(n => n).ToList()));
+                Assert.Equal(new[] { 1, 2 }, d.Db(db => db.ZReports.Select(r => r.Number).OrderBy(n => n).ToList()));
                 Accepted(d, DFS.PacketFormat.fmtZReportDoc);
             }
         }
@@ -243,10 +238,10 @@ namespace pRRO.Tests
                 var receipt = d.Host.Printed.Last();
                 foreach (var line in new[] { "КОД ТРАНЗ. 123456789012", "ПЛАТІЖНА СИСТЕМА: MasterCard", "Еквайер: ПриватБанк", "Ідентифікатор платіжного пристрою: T0001", "ЕПЗ: 5168****1234", "Код авторизації: A1B2C3", "Комісія: 1", "Банківська картка" })
                     Assert.Contains(line, receipt);
-                var m = XElement.Parse(Db(d, db => db.ClosedCheques.Single().Xml)).Descendants("M").Single();
+                var m = XElement.Parse(d.Db(db => db.ClosedCheques.Single().Xml)).Descendants("M").Single();
                 Assert.Equal("1|Банківська картка|10000|123456789012|ОПЛАТА|MasterCard|ПриватБанк|T0001|5168****1234|A1B2C3|150",
                     string.Join("|", new[] { "T", "NM", "SM", "RRN", "PC", "PSNM", "PA", "PB", "PD", "PE", "PF" }.Select(a => (string)m.Attribute(a))));
-                Assert.Equal(100m, Db(d, db => db.PaymentsTypes.Find("Банківська картка").SumIn));
+                Assert.Equal(100m, d.Db(db => db.PaymentsTypes.Find("Банківська картка").SumIn));
 
                 var external = Sale(0m, ("Кава", 40m, "6"));
                 external.CardPayments.Add(new ChequePayment { Sum = 40m, Name = "Картка" });
@@ -267,8 +262,8 @@ namespace pRRO.Tests
                 d.Device.DoCheque(Sale(60m, ("Кава", 60m, "6")), d.View);
                 d.Device.DoZReport("Касир", "", false, d.View);
                 var backup = System.IO.Path.Combine(PrroPlugin.newPathToPluginData, "BackUp");
-                var cheque = Db(d, db => db.ClosedCheques.Single().Fiscal_id);
-                var z = Db(d, db => db.ZReports.Single().Fiscal_Id);
+                var cheque = d.Db(db => db.ClosedCheques.Single().Fiscal_id);
+                var z = d.Db(db => db.ZReports.Single().Fiscal_Id);
                 string Saved(string folder, string id)
                 {
                     var path = System.IO.Path.Combine(backup, folder);

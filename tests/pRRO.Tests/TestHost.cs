@@ -33,6 +33,15 @@ namespace pRRO.Tests
             return dir;
         }
 
+        /// <summary>
+        /// Waits, bounded, for what a background job does.
+        /// </summary>
+        public static void Until(Func<bool> condition, int seconds = 30)
+        {
+            for (int i = 0; i < seconds * 10 && !condition(); i++) System.Threading.Thread.Sleep(100);
+            Assert.True(condition(), "timed out");
+        }
+
         public static StubHost.Host Install()
         {
             var host = StubHost.Host.Install(ConfigsDir);
@@ -77,6 +86,8 @@ namespace pRRO.Tests
             if (working)
                 Device.stateObject.state = Resto.Front.Api.Data.Device.State.Online;
         }
+
+        public T Db<T>(Func<Database_Context, T> read) => Handler.db_connection.GetEntityFromDb(read);
 
         public DocumentHandler Handler => (DocumentHandler)typeof(PrroCashRegister).GetField("handlerDoc", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Device);
 

@@ -56,7 +56,7 @@ namespace pRRO.Tests
             Clean();
             var older = new Version(current.Major - 1, 9);
             Offer(older);
-            Wait(() => Logged($"version on server: {older},") > 0);
+            TestHost.Until(() => Logged($"version on server: {older},") > 0);
 
             Assert.False(Directory.Exists(updateDir));
             Assert.Equal(0, Notifications());
@@ -72,7 +72,7 @@ namespace pRRO.Tests
             Assert.False(Directory.Exists(updateDir));
 
             File.Delete(Path.Combine(files, "unreachable"));
-            Wait(() => Notifications() > 0);
+            TestHost.Until(() => Notifications() > 0);
             Assert.Equal("pRRO update payload\n", File.ReadAllText(Path.Combine(updateDir, "update.txt")));
         }
 
@@ -96,18 +96,9 @@ namespace pRRO.Tests
         {
             updater = new Updater();
             updater.SetTimer(period, 0);
-            Wait(until);
+            TestHost.Until(until);
         }
 
-        static void Wait(Func<bool> until)
-        {
-            var end = DateTime.UtcNow.AddSeconds(30);
-            while (!until())
-            {
-                Assert.True(DateTime.UtcNow < end, "Updater did not get there in 30 s");
-                Thread.Sleep(100);
-            }
-        }
 
         int Logged(string text)
         {
