@@ -192,9 +192,8 @@ namespace pRRO.Tests
         /// <summary>Waits until the queue is sent, the device is online and no ping runs.</summary>
         static void Idle(TestDevice d)
         {
-            var running = typeof(DocumentHandler).GetField("_pingIsRunning", BindingFlags.NonPublic | BindingFlags.Instance);
             var watch = Stopwatch.StartNew();
-            while (!(d.Db(db => db.OfflineIds.Count() > 0 && db.OfflineQueues.Count() == 0 && !db.PRRO_Info.First().OfflineIsActive) && (int)running.GetValue(d.Handler) == 0))
+            while (!(d.Db(db => db.OfflineIds.Count() > 0 && db.OfflineQueues.Count() == 0 && !db.PRRO_Info.First().OfflineIsActive) && !d.PingRunning))
             {
                 Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), "the queue was not sent: " + d.Device.GetDeviceInfo().Comment);
                 Thread.Sleep(100);

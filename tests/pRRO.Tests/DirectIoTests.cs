@@ -43,8 +43,7 @@ namespace pRRO.Tests
         /// <summary>The first ping cycle has brought offline ids and no cycle is running.</summary>
         static void Ready(TestDevice d)
         {
-            var running = typeof(DocumentHandler).GetField("_pingIsRunning", BindingFlags.NonPublic | BindingFlags.Instance);
-            TestHost.Until(() => OfflineIds(d) > 8 && (int)running.GetValue(d.Handler) == 0);
+            TestHost.Until(() => OfflineIds(d) > 8 && !d.PingRunning);
         }
 
         static void Sell(TestDevice d, decimal sum) => d.Device.DoCheque(new ChequeTask

@@ -87,6 +87,9 @@ namespace pRRO.Tests
                 Device.stateObject.state = Resto.Front.Api.Data.Device.State.Online;
         }
 
+        /// <summary>A ping-and-transfer cycle is running now.</summary>
+        public bool PingRunning => (int)typeof(DocumentHandler).GetField("_pingIsRunning", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Handler) != 0;
+
         public T Db<T>(Func<Database_Context, T> read) => Handler.db_connection.GetEntityFromDb(read);
 
         public DocumentHandler Handler => (DocumentHandler)typeof(PrroCashRegister).GetField("handlerDoc", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Device);
