@@ -60,7 +60,7 @@ void BackupReports(Stream stream, RequestExchange request)
 {
     Report last;
     lock (gate)
-        last = reports.TryGetValue(request.FN, out var held) ? held.Values.OrderBy(r => r.CreatedDate).ThenBy(r => r.Number).Last() : null;
+        last = reports.TryGetValue(request.FN, out var held) && held.Count > 0 ? held.Values.OrderBy(r => r.CreatedDate).ThenBy(r => r.Number).Last() : null;
     SerializeHelpers.SerializeAndSend(stream, new RequestAnswer { lastReportId = last?.FiscalId, lastReportNumber = last?.Number ?? 0 });
     var received = SerializeHelpers.DeserializeFromStream<List<Report>>(stream);
     lock (gate)

@@ -71,6 +71,9 @@ namespace pRRO.Tests
             using (var d = new TestDevice())
             {
                 TestHost.Until(() => d.Db(db => db.OfflineIds.Count()) > 8);
+                // An exchange before the first Z report leaves the server with no report for this FN.
+                ArchiveDb(d);
+                TestHost.Until(() => Log(d).Any(l => l.Contains("Delete backup timer")));
                 d.Device.DoOpenSession("Касир", "", d.View);
                 d.Device.DoZReport("Касир", "", false, d.View);
                 var z = d.Db(db => db.ZReports.Single());
