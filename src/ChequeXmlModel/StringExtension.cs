@@ -88,9 +88,8 @@ namespace ChequeXmlModel.Extensions
             };
         }
 
-        /// <summary>The DAT/TS format yyyyMMddHHmmss, as XMLCreator.getDateTimeFromTSstring.</summary>
-        public static DateTime ToDateTimeXmlFormat(this string ts) =>
-            DateTime.ParseExact(ts, "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+        /// <summary>The DAT/TS format yyyyMMddHHmmss.</summary>
+        public static DateTime ToDateTimeXmlFormat(this string ts) => Resto.Front.Api.pRRO.XMLCreator.getDateTimeFromTSstring(ts);
 
         private static decimal Num(XElement x, string name)
         {
