@@ -23,8 +23,6 @@ namespace pRRO.Tests
 
         static string Stored(TestDevice d, string kind, object id) => Path.Combine(Dir, $"{kind}_{d.FN}_{id}.json");
 
-        static string[] Log(TestDevice d) { lock (d.Host.Log.Lines) return d.Host.Log.Lines.ToArray(); }
-
         static void ArchiveDb(TestDevice d) => d.Device.DirectIo(new CommandExecute { Name = "ArchiveDB" });
 
         static void SeedZReports(TestDevice d, params int[] numbers) => d.Db(db =>
@@ -60,8 +58,8 @@ namespace pRRO.Tests
                 Assert.False(File.Exists(Stored(d, "report", 1)) || File.Exists(Stored(d, "report", 2)));
 
                 // A finished exchange removes the timer; a failed one schedules the next try in 30 s, then hourly.
-                TestHost.Until(() => Log(d).Last(l => l.Contains("Prepare reports for sending") || l.Contains("Delete backup timer")).Contains("Delete"));
-                ServerDown(typeof(BackupClient), () => { ArchiveDb(d); TestHost.Until(() => Log(d).Reverse().TakeWhile(l => !l.Contains("Delete backup timer")).Any(l => l.Contains("Set backup timer: start 30 sec, repeat 3600 sec"))); });
+                TestHost.Until(() => TestHost.Logged(d.Host).Last(l => l.Contains("Prepare reports for sending") || l.Contains("Delete backup timer")).Contains("Delete"));
+                ServerDown(typeof(BackupClient), () => { ArchiveDb(d); TestHost.Until(() => TestHost.Logged(d.Host).Reverse().TakeWhile(l => !l.Contains("Delete backup timer")).Any(l => l.Contains("Set backup timer: start 30 sec, repeat 3600 sec"))); });
             }
         }
 
@@ -73,7 +71,7 @@ namespace pRRO.Tests
                 TestHost.Until(() => d.Db(db => db.OfflineIds.Count()) > 8);
                 // An exchange before the first Z report leaves the server with no report for this FN.
                 ArchiveDb(d);
-                TestHost.Until(() => Log(d).Any(l => l.Contains("Delete backup timer")));
+                TestHost.Until(() => TestHost.Logged(d.Host).Any(l => l.Contains("Delete backup timer")));
                 d.Device.DoOpenSession("Касир", "", d.View);
                 d.Device.DoZReport("Касир", "", false, d.View);
                 var z = d.Db(db => db.ZReports.Single());

@@ -29,8 +29,8 @@ namespace pRRO.Tests
                 var info = d.Device.GetDeviceInfo();
                 Assert.Equal(State.Error, info.State);
                 Assert.Contains("Не вірна ліцензія", info.Comment);
-                Assert.Contains(d.Host.Log.Lines, l => l.Contains("GetPrroInfoAsync success"));
-                Assert.Contains(d.Host.Log.Lines, l => l.Contains("Status RRO: new")); // the stand-in's answer
+                Assert.Contains(TestHost.Logged(d.Host), l => l.Contains("GetPrroInfoAsync success"));
+                Assert.Contains(TestHost.Logged(d.Host), l => l.Contains("Status RRO: new")); // the stand-in's answer
                 // The device's database is created and the key is loaded into it.
                 Assert.True(File.Exists(d.Handler.pathToDb));
                 Assert.NotEmpty(d.Db(db => db.LastKeyInfo.Single().KeyId));
@@ -45,10 +45,10 @@ namespace pRRO.Tests
             using (var d = new TestDevice(working: false))
             {
                 var noKey = Create(d, s => s.Name == "ListKeys" ? new DeviceCustomEnumSetting { Name = s.Name, Values = new List<DeviceCustomEnumSettingValue> { new DeviceCustomEnumSettingValue { Name = "nokey", IsDefault = true } } } : s);
-                int before = d.Host.Log.Lines.Count(l => l.Contains("GetPrroInfoAsync()"));
+                int before = TestHost.Logged(d.Host).Count(l => l.Contains("GetPrroInfoAsync()"));
                 noKey.Start();
-                Assert.Contains(d.Host.Log.Lines, l => l.Contains("Ключ не завантажено"));
-                Assert.Equal(before, d.Host.Log.Lines.Count(l => l.Contains("GetPrroInfoAsync()")));
+                Assert.Contains(TestHost.Logged(d.Host), l => l.Contains("Ключ не завантажено"));
+                Assert.Equal(before, TestHost.Logged(d.Host).Count(l => l.Contains("GetPrroInfoAsync()")));
                 // Behind the licence the first restriction check refuses every operation.
                 noKey.stateObject.state = State.Online;
                 Assert.Contains("ключа", Assert.Throws<DeviceException>(() => noKey.DoOpenSession("Касир", "", d.View)).Message);
@@ -147,8 +147,8 @@ namespace pRRO.Tests
                 Change(d, db => { db.Sessions.First().Last_MAC = "00ff"; db.PRRO_Info.First().LastMacBeforeOffline = "00ff"; });
                 d.Device.DoOpenSession("Касир", "", d.View);
                 Idle(d);
-                Assert.Contains(d.Host.Log.Lines, l => l.Contains("Не вірний хеш попереднього документу"));
-                Assert.Contains(d.Host.Log.Lines, l => l.Contains("Циклічно замінюємо хешсуми в черзі"));
+                Assert.Contains(TestHost.Logged(d.Host), l => l.Contains("Не вірний хеш попереднього документу"));
+                Assert.Contains(TestHost.Logged(d.Host), l => l.Contains("Циклічно замінюємо хешсуми в черзі"));
                 Assert.Contains(d.Db(db => db.ArchivedDocuments.ToList()), a => a.Type == PacketFormat.fmtOpenShiftDoc);
                 AssertChainMatchesServer(d);
             }
@@ -163,7 +163,7 @@ namespace pRRO.Tests
                 Change(d, db => db.Database.ExecuteSqlCommand("UPDATE Offline_Ids SET Id = 'unknown' WHERE rowid = (SELECT min(rowid) FROM Offline_Ids)"));
                 d.Device.DoOpenSession("Касир", "", d.View);
                 Idle(d);
-                Assert.Contains(d.Host.Log.Lines, l => l.Contains("Замінюємо на новий offline id"));
+                Assert.Contains(TestHost.Logged(d.Host), l => l.Contains("Замінюємо на новий offline id"));
                 var begin = d.Db(db => db.ArchivedDocuments.Single(a => a.Type == PacketFormat.OfflineBegin));
                 Assert.NotEqual("unknown", begin.OfflineId);
                 AssertChainMatchesServer(d);

@@ -46,11 +46,7 @@ namespace pRRO.Tests
             TestHost.Until(() => OfflineIds(d) > 8 && !d.PingRunning);
         }
 
-        static void Sell(TestDevice d, decimal sum) => d.Device.DoCheque(new ChequeTask
-        {
-            Id = Guid.NewGuid(), OrderId = Guid.NewGuid(), OrderNumber = 7, ResultSum = sum, CashPayment = sum,
-            Sales = { new ChequeSale { Name = "Кава", Price = sum, Amount = 1, Sum = sum, TaxId = "6", Discount = 0, DiscountSum = 0, Increase = 0, IncreaseSum = 0 } }
-        }, d.View);
+        static void Sell(TestDevice d, decimal sum) => d.Device.DoCheque(TestHost.Sale(sum, ("Кава", sum, "6")), d.View);
 
         static void Shift(TestDevice d, decimal sum)
         {

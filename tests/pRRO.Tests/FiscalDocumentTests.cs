@@ -45,15 +45,6 @@ namespace pRRO.Tests
             return XElement.Parse(d.Db(db => db.ArchivedDocuments.Where(a => a.Type == type).OrderByDescending(a => a.Id).First().Xml));
         }
 
-        static ChequeTask Sale(decimal cash, params (string name, decimal sum, string tax)[] sales) => new ChequeTask
-        {
-            Id = Guid.NewGuid(),
-            OrderId = Guid.NewGuid(),
-            OrderNumber = 7,
-            ResultSum = sales.Sum(s => s.sum),
-            CashPayment = cash,
-            Sales = sales.Select(s => new ChequeSale { ProductId = Guid.NewGuid(), Name = s.name, Code = "1", TaxId = s.tax, Price = s.sum, Amount = 1, Sum = s.sum, Discount = 0, DiscountSum = 0, Increase = 0, IncreaseSum = 0 }).ToList()
-        };
 
         [Fact]
         public void OpenShiftIsQueuedSentAndTheRepeatIsAsked()
@@ -76,7 +67,7 @@ namespace pRRO.Tests
             {
                 var settings = d.Device.FR_settings.Settings;
                 settings[settings.FindIndex(s => s.Name == "DefaultTax")] = new DeviceNumberSetting { Name = "DefaultTax", Value = 6 };
-                var task = Sale(250m, ("Кава", 120m, null), ("Пиво", 105m, "1"));
+                var task = TestHost.Sale(250m, ("Кава", 120m, null), ("Пиво", 105m, "1"));
                 task.Sales[0].DiscountSum = 10m;
                 task.Sales[0].Discount = 7.69m;
                 task.Sales[0].Price = 130m;
@@ -113,9 +104,9 @@ namespace pRRO.Tests
         {
             using (var d = Opened())
             {
-                Assert.Contains("копійки", Assert.Throws<DeviceException>(() => d.Device.DoCheque(Sale(10.05m, ("Кава", 10.05m, "6")), d.View)).Message);
+                Assert.Contains("копійки", Assert.Throws<DeviceException>(() => d.Device.DoCheque(TestHost.Sale(10.05m, ("Кава", 10.05m, "6")), d.View)).Message);
 
-                var task = Sale(50m, ("Кава", 50m, "6"));
+                var task = TestHost.Sale(50m, ("Кава", 50m, "6"));
                 d.Device.DoCheque(task, d.View);
                 int printed = d.Host.Printed.Count;
                 d.Device.DoCheque(task, d.View);
@@ -124,7 +115,7 @@ namespace pRRO.Tests
                 Assert.Equal(printed, d.Host.Printed.Count);
 
                 d.Db(db => { db.Sessions.First().OpenTime = DateTime.Now.AddHours(-25); return db.SaveChanges(); });
-                Assert.Contains("більше 24 годин", Assert.Throws<DeviceException>(() => d.Device.DoCheque(Sale(50m, ("Кава", 50m, "6")), d.View)).Message);
+                Assert.Contains("більше 24 годин", Assert.Throws<DeviceException>(() => d.Device.DoCheque(TestHost.Sale(50m, ("Кава", 50m, "6")), d.View)).Message);
                 Assert.Equal(1, d.Db(db => db.ClosedCheques.Count()));
             }
         }
@@ -134,9 +125,9 @@ namespace pRRO.Tests
         {
             using (var d = Opened())
             {
-                var sale = Sale(100m, ("Кава", 100m, "6"));
+                var sale = TestHost.Sale(100m, ("Кава", 100m, "6"));
                 d.Device.DoCheque(sale, d.View);
-                var refund = Sale(100m, ("Кава", 100m, "6"));
+                var refund = TestHost.Sale(100m, ("Кава", 100m, "6"));
                 refund.OrderId = sale.OrderId;
                 refund.IsRefund = true;
                 d.Device.DoCheque(refund, d.View);
@@ -151,7 +142,7 @@ namespace pRRO.Tests
                 Assert.Equal((0m, 100m), d.Db(db => db.Sessions.ToList().Select(s => (s.CashSum, db.PaymentsTypes.Find("Готівка").SumOut)).Single()));
                 Assert.Equal(100m, d.Db(db => db.TaxesCirculation.Find("6").ReturnsSumForTax));
 
-                var unknown = Sale(30m, ("Кава", 30m, "6"));
+                var unknown = TestHost.Sale(30m, ("Кава", 30m, "6"));
                 unknown.IsRefund = true;
                 d.View.YesNoAnswers.Enqueue(false);
                 Assert.Equal("Операцію відмінено", Assert.Throws<DeviceException>(() => d.Device.DoCheque(unknown, d.View)).Message);
@@ -184,7 +175,7 @@ namespace pRRO.Tests
         {
             using (var d = Opened())
             {
-                d.Device.DoCheque(Sale(120m, ("Кава", 120m, "6")), d.View);
+                d.Device.DoCheque(TestHost.Sale(120m, ("Кава", 120m, "6")), d.View);
                 d.Device.DoXReport(new StubUser(), d.View);
                 d.Device.DoXReport("Касир", "", d.View);
                 var x = d.Host.Printed.Last();
@@ -201,8 +192,8 @@ namespace pRRO.Tests
             {
                 var user = new StubUser { Name = "Касир" };
                 d.Device.DoPayIn(50m, user, d.View);
-                d.Device.DoCheque(Sale(120m, ("Кава", 120m, "6")), d.View);
-                var card = Sale(0m, ("Пиво", 105m, "1"));
+                d.Device.DoCheque(TestHost.Sale(120m, ("Кава", 120m, "6")), d.View);
+                var card = TestHost.Sale(0m, ("Пиво", 105m, "1"));
                 card.CardPayments.Add(new ChequePayment { Sum = 105m, Name = "Картка", PaymentRegisterId = "0" });
                 d.Device.DoCheque(card, d.View);
                 d.Device.DoZReport(new StubCafeSession(), user, false, d.View);
@@ -231,7 +222,7 @@ namespace pRRO.Tests
         {
             using (var d = Opened())
             {
-                var slip = Sale(0m, ("Кава", 100m, "6"));
+                var slip = TestHost.Sale(0m, ("Кава", 100m, "6"));
                 slip.CardPayments.Add(new ChequePayment { Sum = 100m, Name = "Visa", PaymentRegisterId = "9" });
                 slip.TextAfterCheque = "RRN: 123456789012\nПлатіжна система: MasterCard\nЕквайр: ПриватБанк\nТермінал: T0001\nКартка: 5168****1234\nКод авторизації: A1B2C3\nКомісія: 1,50 грн";
                 d.Device.DoCheque(slip, d.View);
@@ -243,7 +234,7 @@ namespace pRRO.Tests
                     string.Join("|", new[] { "T", "NM", "SM", "RRN", "PC", "PSNM", "PA", "PB", "PD", "PE", "PF" }.Select(a => (string)m.Attribute(a))));
                 Assert.Equal(100m, d.Db(db => db.PaymentsTypes.Find("Банківська картка").SumIn));
 
-                var external = Sale(0m, ("Кава", 40m, "6"));
+                var external = TestHost.Sale(0m, ("Кава", 40m, "6"));
                 external.CardPayments.Add(new ChequePayment { Sum = 40m, Name = "Картка" });
                 d.Host.Orders[external.OrderId] = new StubOrder { Id = external.OrderId, Payments = { new StubPaymentItem { AdditionalData = new Resto.Front.Api.Data.Payments.ExternalPaymentItemAdditionalData { CustomData = "RRN=999\nTID=T2" } } } };
                 d.Device.DoCheque(external, d.View);
@@ -259,7 +250,7 @@ namespace pRRO.Tests
             using (var d = Opened())
             {
                 global::pRRO.GlobalConfig.ConfigHandler.GetSettings().SaveChequesAsFiles = true;
-                d.Device.DoCheque(Sale(60m, ("Кава", 60m, "6")), d.View);
+                d.Device.DoCheque(TestHost.Sale(60m, ("Кава", 60m, "6")), d.View);
                 d.Device.DoZReport("Касир", "", false, d.View);
                 var backup = System.IO.Path.Combine(PrroPlugin.newPathToPluginData, "BackUp");
                 var cheque = d.Db(db => db.ClosedCheques.Single().Fiscal_id);
@@ -286,7 +277,7 @@ namespace pRRO.Tests
                 {
                     System.IO.File.WriteAllText(options, Newtonsoft.Json.JsonConvert.SerializeObject(new { StartTime = DateTime.Now.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss"), StopTime = DateTime.Now.AddHours(1).ToString("yyyy-MM-dd HH:mm:ss"), DefaultTax = "5" }));
                     typeof(ExciseStampProcessing.SaleReplacement).TypeInitializer.Invoke(null, null);
-                    var task = Sale(80m, ("Горілка", 50m, "1"), ("Кава", 30m, "6"));
+                    var task = TestHost.Sale(80m, ("Горілка", 50m, "1"), ("Кава", 30m, "6"));
                     d.Host.Products[task.Sales[0].ProductId] = new StubProduct { Id = task.Sales[0].ProductId, ForeignName = "Напій" };
                     d.Host.Products[task.Sales[1].ProductId] = new StubProduct { Id = task.Sales[1].ProductId };
                     d.Device.DoCheque(task, d.View);

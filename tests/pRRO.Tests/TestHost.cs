@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using Newtonsoft.Json;
 using Resto.Front.Api.Data.Device.Settings;
+using Resto.Front.Api.Data.Device.Tasks;
 using Resto.Front.Api.pRRO;
 using Xunit;
 
@@ -41,6 +42,23 @@ namespace pRRO.Tests
             for (int i = 0; i < seconds * 10 && !condition(); i++) System.Threading.Thread.Sleep(100);
             Assert.True(condition(), "timed out");
         }
+
+        /// <summary>The host's log so far, read under its lock (background jobs keep writing to it).</summary>
+        public static string[] Logged(StubHost.Host host)
+        {
+            lock (host.Log.Lines) return host.Log.Lines.ToArray();
+        }
+
+        /// <summary>A cheque of one order: a sale line a (name, sum, tax id), cash the cash paid.</summary>
+        public static ChequeTask Sale(decimal cash, params (string name, decimal sum, string tax)[] sales) => new ChequeTask
+        {
+            Id = Guid.NewGuid(),
+            OrderId = Guid.NewGuid(),
+            OrderNumber = 7,
+            ResultSum = sales.Sum(s => s.sum),
+            CashPayment = cash,
+            Sales = sales.Select(s => new ChequeSale { ProductId = Guid.NewGuid(), Name = s.name, Code = "1", TaxId = s.tax, Price = s.sum, Amount = 1, Sum = s.sum, Discount = 0, DiscountSum = 0, Increase = 0, IncreaseSum = 0 }).ToList()
+        };
 
         public static StubHost.Host Install()
         {

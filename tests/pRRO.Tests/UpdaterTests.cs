@@ -100,10 +100,7 @@ namespace pRRO.Tests
         }
 
 
-        int Logged(string text)
-        {
-            lock (host.Log.Lines) return host.Log.Lines.Count(line => line.Contains(text));
-        }
+        int Logged(string text) => TestHost.Logged(host).Count(line => line.Contains(text));
 
         int Notifications()
         {
