@@ -155,6 +155,8 @@ namespace Resto.Front.Api.pRRO
             
             // Thes command:
             string status = "Готово";
+            if (handlerDoc == null)
+                throw new DeviceNotStartedException("Пристрій не запущений, " + stateObject.statusMessage);
             // Для всіх команд іде блокування хендлера!
             lock (handlerDoc.threadLock)
             {
@@ -588,9 +590,9 @@ namespace Resto.Front.Api.pRRO
         {
             PluginContext.Log.InfoFormat("Delete {0}", FR_settings.DeviceId.ToString());
             // Почистим поріг, хендлер
-            lock (handlerDoc.threadLock)
+            lock (handlerDoc?.threadLock ?? locker)
             {
-                handlerDoc.Dispose();
+                handlerDoc?.Dispose();
             }
             PrroPlugin.licenseControl.Free(DeviceId);
         }
