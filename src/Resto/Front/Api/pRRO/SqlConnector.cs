@@ -35,6 +35,7 @@ namespace Resto.Front.Api.pRRO
                     Logger logger = Logger.GetLogger();
                     logger.Info($"Move file {filename}");
                     File.Copy(file, Path.Combine(PrroPlugin.oldPathToPluginData, filenamewithoutformat + backupSufix), true);
+                    Directory.CreateDirectory(PrroPlugin.newPathToPluginData);
                     File.Move(file, Path.Combine(PrroPlugin.newPathToPluginData, filename));
                 }
             }
@@ -151,7 +152,7 @@ namespace Resto.Front.Api.pRRO
                 }
                 else
                 {
-                    if (DateTime.Now.Day == 15 && DateTime.Now - offlineTimer.ResetCounterDate > TimeSpan.FromDays(1))
+                    if (offlineTimer.ResetCounterDate < DateTime.Today.AddDays(15 - DateTime.Today.Day).AddMonths(DateTime.Today.Day < 15 ? -1 : 0)) // з останнього 15-го числа лічильники ще не скидали
                     {
                         Logger.GetLogger().Info("Reset offline timer counters");
                         offlineTimer.ResetCounterDate = DateTime.Now;
