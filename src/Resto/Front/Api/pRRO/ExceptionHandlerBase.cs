@@ -47,7 +47,7 @@ public class SignExceptionHandler : ExceptionHandlerBase
 		{
 			log.Warn("Помилка підпису: " + ex.Message);
 			log.Warn(ex.StackTrace);
-			throw ex;
+			throw;
 		}
 	}
 }
