@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using DFS;
@@ -58,6 +59,11 @@ namespace pRRO.Tests
                 badNumber.Start();
                 Assert.Equal("Не вірний ФН", badNumber.GetDeviceInfo().Comment);
                 badNumber.RemoveDevice();
+
+                // No database can be opened for this number: the device has no handler and is still removed.
+                var noHandler = Create(d, s => s.Name == "FiscalNumber" ? new DeviceStringSetting { Name = s.Name, Value = "no/such" } : s);
+                Assert.Equal(State.Error, noHandler.GetDeviceInfo().State);
+                noHandler.RemoveDevice();
             }
         }
 
@@ -152,6 +158,64 @@ namespace pRRO.Tests
                 Assert.Contains(d.Db(db => db.ArchivedDocuments.ToList()), a => a.Type == PacketFormat.fmtOpenShiftDoc);
                 AssertChainMatchesServer(d);
             }
+        }
+
+        [Fact]
+        public void AcceptedDocumentStillQueuedIsDroppedOnTheServersHash()
+        {
+            using (var d = new TestDevice(working: false))
+            {
+                string hash = DFSconnector.getHash(Encoding.UTF8.GetBytes("<RQ />"));
+                Change(d, db => db.OfflineQueues.Add(new QueueElement("<RQ />", PacketFormat.fmtCheckDoc) { Hash_sum = hash }));
+                var handler = (TaxExceptionHandler)typeof(DocumentHandler).GetField("exceptionHandler", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(d.Handler);
+                var ping = new TaxRequestData(d.FN, PacketFormat.Ping, new byte[0]);
+                Assert.Equal(ResultTaxType.BadHash, handler.ExceptionHandle(() => throw new ExceptionsLibrary.BadHashException("", hash), ping).Result.resultType);
+                Assert.Equal(0, d.Db(db => db.OfflineQueues.Count()));
+                Assert.Equal(hash, d.Db(db => db.ArchivedDocuments.Single().Hash_sum));
+            }
+        }
+
+        [Fact]
+        public void DocumentRefusedAgainAndAgainWaitsForTheNextPing()
+        {
+            using (var d = new TestDevice())
+            {
+                Idle(d);
+                Change(d, db => db.Database.ExecuteSqlCommand("UPDATE Offline_Ids SET Id = 'unknown' || rowid"));
+                d.Device.DoOpenSession("Касир", "", d.View);
+                Func<int> tries = () => TestHost.Logged(d.Host).Count(l => l.Contains("Спроба відправки документа"));
+                TestHost.Until(() => tries() > 0 && !d.PingRunning);
+                Assert.InRange(tries(), 1, 10);
+                Assert.NotEqual(0, d.Db(db => db.OfflineQueues.Count()));
+            }
+        }
+
+        [Fact]
+        public void MonthlyOfflineCountersAreResetOnceAMonth()
+        {
+            using (var d = new TestDevice(working: false))
+            {
+                Change(d, db => { var t = db.OfflineTimer.First(); t.OfflineCount = 3; t.MonthlyToOfflineTimer = 100; t.ResetCounterDate = DateTime.Now.AddDays(-40); });
+                // Another device of this fiscal number opens the database again.
+                Create(d, s => s).RemoveDevice();
+                Assert.Equal((0, 0), d.Db(db => (db.OfflineTimer.First().OfflineCount, db.OfflineTimer.First().MonthlyToOfflineTimer)));
+            }
+        }
+
+        [Fact]
+        public void RemovedDeviceIsNotFinalizedAgain()
+        {
+            var (host, fn) = RemovedDevice();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.DoesNotContain(TestHost.Logged(host), l => l.Contains("Starting destruct DocHandler " + fn));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static (StubHost.Host, string) RemovedDevice()
+        {
+            using (var d = new TestDevice())
+                return (d.Host, d.FN);
         }
 
         [Fact]

@@ -577,6 +577,9 @@ namespace Resto.Front.Api.pRRO {
 						}
 
 						if (!viewManager.ShowYesNoPopup("Зверніть увагу!", "Такого чеку не знайдено серед закритих у базі даних, все одно відправити у ДФС такий чек відміни?")) {
+							db_context.PRRO_Info.First().GeneralChequeNumber--;
+							db_context.Sessions.First().ChequeNumber--;
+							db_context.SaveChanges();
 							throw new DeviceException("Операцію відмінено");
 						}
 					});
@@ -1652,6 +1655,9 @@ namespace Resto.Front.Api.pRRO {
 			var dt = XMLCreator.getCurrentDateTime();
 
 			var signResult = await doesTask;
+			if (!signResult.IsSucces) {
+				return new RequestTaxResult(signResult);
+			}
 			var taxRequest = factoryRequest.CreateTaxRequest(PacketFormat.fmtOutOfflineIdRetailRQ, signResult.SignData);
 			return await exceptionHandler.ExceptionHandle(async () => {
 				var taxResponse = await taxWrapper.SendDocumentAsync(taxRequest);
@@ -1954,8 +1960,13 @@ namespace Resto.Front.Api.pRRO {
 				trySendCount++;
 				RequestTaxResult responseDocument = await taskDoc;
 
+				if (responseDocument.needSecondRequest && trySendCount > 5) { // сервер знову і знову просить повторити: до наступного пінгу
+					log.Info($"Документ не прийнято після {trySendCount - 1} спроб {responseDocument.resultType}");
+					return false;
+				}
 				if (!responseDocument.needSecondRequest) {
 					if (responseDocument.isSucces) {
+						trySendCount = 1;
 						offlineQueuer.MoveToArchive(queueEntity);
 						if (queueEntity.Type == PacketFormat.fmtOfflineIdRetailRQ) //Handle offlineId answer and write them in db.
 						{
@@ -2234,6 +2245,7 @@ namespace Resto.Front.Api.pRRO {
 			}
 
 			PluginContext.Log.Info($"DocHandler disposed");
+			GC.SuppressFinalize(this);
 		}
 		#endregion
 	}
