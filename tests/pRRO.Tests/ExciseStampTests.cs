@@ -92,6 +92,13 @@ namespace pRRO.Tests
         }
 
         [Fact]
+        public void DocumentScanKeepsTheInvoiceNumberOfANewStamp()
+        {
+            Run(db => db.OnStampScannedInDocument("ABCD123456", DocumentType.Invoice, "ПН-1"));
+            Assert.Equal("ПН-1", Db(db => db.IncomingMarks.Single().InvoiceNumber));
+        }
+
+        [Fact]
         public void OrderButtonAttachesListsAndClearsStamps()
         {
             Press(order, 1, "ABCD 123456", dish: 0);

@@ -158,7 +158,8 @@ namespace pRRO.StampsModels
                         IncomingMark = new IncomingMark()
                         {
                             IncomingDate = DateTime.Now,
-                            StampId = mark
+                            StampId = mark,
+                            InvoiceNumber = invoiceNumber
                         }
                     });
                 await SaveChangesAsync();
