@@ -51,22 +51,29 @@ namespace pRRO.UI
 
 		private void Button_Save_invoice_Click(object sender, RoutedEventArgs e)
 		{
-			using(StampContext db = new StampContext())
+			try
 			{
-				// Rows without a stamp are skipped, and every saved row gets the same invoice
-				// number. Each write finishes before the next starts.
-				foreach (var stamp in StampsBarcodes)
+				using(StampContext db = new StampContext())
 				{
-					if(!String.IsNullOrEmpty(stamp.Id))
+					// Rows without a stamp are skipped, and every saved row gets the same invoice
+					// number. Each write finishes before the next starts.
+					foreach (var stamp in StampsBarcodes)
 					{
-						db.OnStampScannedInDocument(stamp.Id, DocumentType.Invoice, stamp.Barcode, invoiceNum_textBlock.Text).Wait();
+						if(!String.IsNullOrEmpty(stamp.Id))
+						{
+							db.OnStampScannedInDocument(stamp.Id, DocumentType.Invoice, stamp.Barcode, invoiceNum_textBlock.Text).Wait();
+						}
 					}
 				}
+				// Cleared only after the whole loop, so a failing write leaves every row, saved ones
+				// included, in the grid; saving again skips the stamps already received.
+				StampsBarcodes.Clear();
+				MessageBox.Show("Збережено");
 			}
-			// Cleared only after the whole loop, so a failing write leaves every row, saved ones
-			// included, in the grid.
-			StampsBarcodes.Clear();
-			MessageBox.Show("Збережено");
+			catch (Exception ex)
+			{
+				MessageBox.Show(ex.GetBaseException().Message, "Помилка");
+			}
 		}
 
 		private void Button_clear_cell_Click(object sender, RoutedEventArgs e)
