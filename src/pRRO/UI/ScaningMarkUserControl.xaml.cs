@@ -94,15 +94,16 @@ namespace pRRO.UI
 		{
 			Console.WriteLine("UP "+e.Key.ToString());
 			DataGrid grid = (DataGrid)sender;
-			// By KeyUp, Enter has already moved the current cell one row down. From Id, focus
-			// returns to that row's Barcode; from Barcode, it goes to the new row's Id.
+			// By KeyUp, Enter has already moved the current cell one row down (if it stayed on the
+			// first row, that row is meant). From Id, focus returns to that row's Barcode; from
+			// Barcode, it goes to the new row's Id.
 			if (e.Key == Key.Return)
 			{
 				int rowIndex = 0;
 				int colIndex = 1;
 				if (grid.CurrentColumn.SortMemberPath.Contains("Id"))
 				{
-					rowIndex = grid.Items.IndexOf(grid.CurrentItem)-1;
+					rowIndex = Math.Max(grid.Items.IndexOf(grid.CurrentItem)-1, 0);
 				}
 				else
 				{
