@@ -195,8 +195,9 @@ namespace pRRO.UI
 		private void Button_keyboard_Click(object sender, RoutedEventArgs e)
 		{
 			// Sysnative reaches the 64-bit system folder from a 32-bit process.
-			var process = Process.Start(@"c:\Windows\Sysnative\cmd.exe", "/c osk.exe");
+			var process = new Process { StartInfo = new ProcessStartInfo(@"c:\Windows\Sysnative\cmd.exe", "/c osk.exe") };
 			process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+			process.Start();
 		}
 	}
 }
