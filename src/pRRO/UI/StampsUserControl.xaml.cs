@@ -37,9 +37,9 @@ private readonly Action<IEnumerable<GridTableStampItem>> m_printReport;
             m_changeControlAction = changeControl;
             InitializeComponent();
             DataContext = this.stampsDataContext;
-            // Starts the range on the first day of the current month: subtracting Day - 1 days
-            // keeps the time of day, so on the 15th at 14:30 the start is the 1st at 14:30.
-            datePickerFrom.SelectedDate = DateTime.Now - new TimeSpan(DateTime.Now.Day - 1, 0, 0, 0);
+            // Starts the range at midnight on the first day of the current month: Day - 1 days
+            // before today's midnight.
+            datePickerFrom.SelectedDate = DateTime.Today - new TimeSpan(DateTime.Today.Day - 1, 0, 0, 0);
             datePickerTo.SelectedDate = DateTime.Now;
 m_printReport = printReport;
         }
