@@ -48,6 +48,7 @@ namespace pRRO
 			window.SizeToContent = SizeToContent.WidthAndHeight;
 			window.ResizeMode = ResizeMode.NoResize;
 			stampsControl = new StampsUserControl(CloseWindow, ChangeUserControl, PrintTemplateCreator.PrintStampsReportByDays);
+			scaningMarkControl = null;
 			window.Content = stampsControl;
 			window.Title = "Test";
 			window.WindowStyle = WindowStyle.None;
@@ -80,7 +81,7 @@ namespace pRRO
 		private static void ChangeUserControl()
 		{
 			// Toggles between the list and invoice input views; the input control is created once
-			// and then reused.
+			// per window, on its thread, and then reused.
 			if(window == null) throw new InvalidOperationException("Window is not open.");
 			if (window.Content.GetType() == typeof(StampsUserControl))
 			{
