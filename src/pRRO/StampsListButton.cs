@@ -23,18 +23,19 @@ namespace pRRO
 		private static ScaningMarkUserControl scaningMarkControl;
 		public string ButtonName { get => "Список акцизних марок"; }
 		private static Window window { get; set; } = null;
+		private static Thread thread;
 		public Action<(IViewManager viewManager, IReceiptPrinter print)> ButtonCallback
 		{
 			get => (x) =>
 			{				
-				// Only one list window at a time; pressing the button while it is open does
+				// Only one list window at a time; pressing the button while its thread runs does
 				// nothing.
-				if (window != null) return;
+				if (thread != null && thread.IsAlive) return;
 				else
 				{
 					// WPF windows need an STA thread with its own dispatcher. ShowDialog in Entry
 					// keeps this thread alive until the window closes.
-					Thread thread = 	new Thread(()=> Entry());
+					thread = 	new Thread(()=> Entry());
 					thread.SetApartmentState(ApartmentState.STA);
 					thread.Start();
 					return;
@@ -68,7 +69,7 @@ namespace pRRO
 		private static void CloseWindow()
 		{
 			// Closing runs on the window's own thread. Shutting down its dispatcher lets that
-			// thread end, and clearing window allows a new one to open.
+			// thread end, which allows a new one to open.
 			window.Dispatcher.Invoke(() =>
 			{
 				window.Close();
