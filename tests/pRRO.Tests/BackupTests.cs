@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -102,6 +103,7 @@ namespace pRRO.Tests
                 // The next run after a failure sends what the failed one did not.
                 sync.SynchronizeAsync().Wait();
                 Assert.True(File.Exists(Stored(d, "document", first)));
+                Assert.False(((TcpClient)typeof(Synchronizer).GetField("client", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sync)).Connected);
                 Assert.Equal(serverRevision(), local().Revision);
 
                 int second = archive("<CHECK>2</CHECK>");

@@ -101,7 +101,7 @@ namespace pRRO.Sync
                     var serverMessage = await SendHandshakeAsync(stream, helloMessage);
 
                     // Documents are sent only when the server knows this database identity; for
-                    // any other identity the connection is left without a reply.
+                    // any other identity the connection is closed without a reply.
                     if (serverMessage.databaseId == syncInformationInDb.DatabaseId) // базы синхронизированы
                     {
                         // Up to date when the server holds this revision and no archived document
@@ -136,7 +136,7 @@ namespace pRRO.Sync
                         await db.SaveChangesAsync();
                     }
                 }
-
+                EndConnection(client);
             }
             catch (AuthenticationException e)
             {   // Ошибка аунтефикации - какой-то глобальный сбой
@@ -156,6 +156,7 @@ namespace pRRO.Sync
                 {
                     PluginContext.Log.Warn("Error connection to backup server " + e.Message);
                 }
+                EndConnection(client);
             }
         }
 
