@@ -305,6 +305,7 @@ namespace Resto.Front.Api.pRRO
                     await fileResult.Content.CopyToAsync(fileStream).ContinueWith((copyTask) =>
                     {
                         fileStream.Close();
+                        copyTask.GetAwaiter().GetResult();
                     });
                     updaterDownloaded = true;
                 }
@@ -349,6 +350,7 @@ namespace Resto.Front.Api.pRRO
                     await fileResult.Content.CopyToAsync(fileStream).ContinueWith((copyTask) =>
                     {
                         fileStream.Close();
+                        copyTask.GetAwaiter().GetResult();
                     });
                     updateDownloaded = true;
                 }
