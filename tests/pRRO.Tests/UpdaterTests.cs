@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -74,6 +75,19 @@ namespace pRRO.Tests
             File.Delete(Path.Combine(files, "unreachable"));
             TestHost.Until(() => Notifications() > 0);
             Assert.Equal("pRRO update payload\n", File.ReadAllText(Path.Combine(updateDir, "update.txt")));
+        }
+
+        [Fact]
+        public void FailedArchiveDownloadIsRetried()
+        {
+            string archive = Path.Combine(files, Offer(Newer())), held = Path.Combine(files, "held");
+            File.Move(archive, held);
+            Process.Start("ln", $"-s missing {archive}").WaitForExit(); // offered, but its download fails
+            Run(500, () => Logged("Error download") > 0);
+
+            File.Delete(archive);
+            File.Move(held, archive);
+            TestHost.Until(() => Notifications() > 0);
         }
 
         /// <summary>Each newer offer is above every earlier one: Updater remembers the last downloaded version per process.</summary>

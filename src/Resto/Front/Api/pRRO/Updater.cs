@@ -215,7 +215,8 @@ namespace Resto.Front.Api.pRRO
                         if (updaterDownloaded)
                         {
                             updateDownloaded = await DownloadUpdateFile(updatePartPathUri); //скачиваем обновление
-                            nowDownloadedVersion = lastRequestVersion;
+                            if (updateDownloaded)
+                                nowDownloadedVersion = lastRequestVersion;
                         }
                         downloadingInProgress = false;
 
