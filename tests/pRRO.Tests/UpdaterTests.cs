@@ -43,6 +43,7 @@ namespace pRRO.Tests
             string archive = Offer(Newer());
             Run(60000, () => Notifications() > 0);
 
+            Assert.True(updater.isNeedUpdate());
             Assert.Equal(("Оновлення пРРО завантажено, очікує перезапуску iikoFront для застосування", "пРРО"), host.Notifications.Single());
             Assert.Equal(File.ReadAllBytes(Path.Combine(data, "pRROUpdater.exe")), File.ReadAllBytes(Path.Combine(updateDir, "pRROUpdater.exe")));
             Assert.Equal(File.ReadAllBytes(Path.Combine(data, "update.zip")), File.ReadAllBytes(Path.Combine(updateDir, archive)));

@@ -281,6 +281,7 @@ namespace Resto.Front.Api.pRRO
             {
                 throw new Exception("Version from server is null");
             }
+            pluginVersionOnServer = newPluginVersion;
             return newPluginVersion;
         }
 
