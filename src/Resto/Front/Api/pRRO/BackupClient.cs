@@ -158,6 +158,7 @@ namespace Resto.Front.Api.pRRO
 							e = e.InnerException;
 						}
 					}
+					client.Close();
 					// The default arguments restore the hourly period with a 30-second first
 					// retry.
 					SetTimer();
