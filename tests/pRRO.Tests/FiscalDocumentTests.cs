@@ -96,6 +96,7 @@ namespace pRRO.Tests
                 Assert.Contains("mac=" + d.Db(db => db.ArchivedDocuments.Single(a => a.Type == DFS.PacketFormat.fmtCheckDoc).Hash_sum), receipt);
                 Assert.Contains("ОФЛАЙН", receipt);
                 Assert.Contains("ПДВ Е  20.00%", receipt);
+                Assert.Contains("&sm=225.03&", receipt);
             }
         }
 
