@@ -187,6 +187,19 @@ namespace pRRO.Tests
         }
 
         [Fact]
+        public void XReportIsPrintedWithoutOwnerAndAddress()
+        {
+            using (var d = Opened())
+            {
+                var settings = d.Device.FR_settings.Settings;
+                foreach (var name in new[] { "FOP", "Address" })
+                    settings[settings.FindIndex(s => s.Name == name)] = new DeviceStringSetting { Name = name, Value = "" };
+                d.Device.DoXReport("Касир", "", d.View);
+                Assert.Contains("X-звіт", d.Host.Printed.Last());
+            }
+        }
+
+        [Fact]
         public void ZReportIsSentPrintedStoredAndResetsTheShiftInBothForms()
         {
             using (var d = Opened())

@@ -208,9 +208,9 @@ namespace Resto.Front.Api.pRRO
                 }));
                 return new XElement((XName)"doc", new object[41]
                 {
-          (object) new XElement(this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value)),
+          (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value),
           (object) new XElement((XName)"center", (object) this.documentHandler.fr_settings.Restaurant.Value),
-          (object) new XElement(this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value)),
+          (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value),
           (object) new XElement((XName)"center", (object) (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
           reportType == ReportType.Xreport ? (object) new XElement((XName)"center", (object) "X-звіт") : (object) new XElement((XName)"center", (object) "Z-звіт"),
           (object) new XElement((XName)"center", (object) string.Format("№ {0} за {1}", (object) db_context.Sessions.FirstOrDefault<Current_session>().Number, (object) DateTime.Now.ToShortDateString())),
