@@ -101,6 +101,19 @@ namespace pRRO.Tests
         }
 
         [Fact]
+        public void SaleLineWithoutDiscountAndIncreaseSumsIsSentAndPrinted()
+        {
+            using (var d = Opened())
+            {
+                var task = TestHost.Sale(40m, ("Кава", 40m, "6"));
+                (task.Sales[0].DiscountSum, task.Sales[0].IncreaseSum) = (null, null);
+                d.Device.DoCheque(task, d.View);
+                Assert.Equal("4000", (string)XElement.Parse(d.Db(db => db.ClosedCheques.Single().Xml)).Descendants("P").Single().Attribute("SM"));
+                Assert.Contains("ФІСКАЛЬНИЙ ЧЕК", d.Host.Printed.Last());
+            }
+        }
+
+        [Fact]
         public void CreateChequeRefusesKopecksInCashRepeatsAndAStaleShift()
         {
             using (var d = Opened())

@@ -491,7 +491,7 @@ namespace Resto.Front.Api.pRRO
                 Decimal? nullable1 = sale_line.DiscountSum;
                 Decimal num2 = new Decimal();
                 // Null and zero discount sums both skip the discount row.
-                if (!(nullable1.GetValueOrDefault() == num2 & nullable1.HasValue))
+                if (nullable1.GetValueOrDefault() != num2)
                 {
                     nullable1 = sale_line.Discount;
                     Decimal num3 = new Decimal();
@@ -510,7 +510,7 @@ namespace Resto.Front.Api.pRRO
                 }
                 nullable1 = sale_line.IncreaseSum;
                 Decimal num4 = new Decimal();
-                if (!(nullable1.GetValueOrDefault() == num4 & nullable1.HasValue))
+                if (nullable1.GetValueOrDefault() != num4)
                 {
                     element4.Add((object)new XElement((XName)"ct", (object)"Надбавка"), (object)new XElement((XName)"ct", (object)string.Format("+{0}%", (object)sale_line.Increase.Value.getDecimalWithTwoZero())), (object)new XElement((XName)"ct", (object)string.Format("+{0}", (object)sale_line.IncreaseSum.Value.getDecimalWithTwoZero())));
                 }

@@ -371,7 +371,7 @@ namespace Resto.Front.Api.pRRO
                     // increase is taken off. The D and S nodes below then carry those adjustments
                     // separately. Example: Sum 90, DiscountSum 10 and IncreaseSum 0 give SM
                     // 100.00.
-                    SM.Value = (sale.Sum.Value + sale.DiscountSum.Value - sale.IncreaseSum.Value).getRoundSumFromDecimal();
+                    SM.Value = (sale.Sum.Value + sale.DiscountSum.GetValueOrDefault() - sale.IncreaseSum.GetValueOrDefault()).getRoundSumFromDecimal();
                     P.Attributes.Append(SM);
                     XmlAttribute TX = doc.CreateAttribute("TX");
                     TX.Value = sale.TaxId;
@@ -382,7 +382,7 @@ namespace Resto.Front.Api.pRRO
                     // D and S rows take the next free N and point back through NI = n - 1 to the
                     // row just appended. If both are present, the S row's NI points at the D row,
                     // not at the P row.
-                    if (sale.DiscountSum != 0)
+                    if (sale.DiscountSum.GetValueOrDefault() != 0)
                     {
                         XmlNode DS = doc.CreateElement("D");
 
@@ -416,7 +416,7 @@ namespace Resto.Front.Api.pRRO
                         n += 1;
                     }
 
-                    if (sale.IncreaseSum != 0)
+                    if (sale.IncreaseSum.GetValueOrDefault() != 0)
                     {
                         XmlNode SS = doc.CreateElement("S");
 
