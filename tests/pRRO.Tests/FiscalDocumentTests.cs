@@ -114,6 +114,18 @@ namespace pRRO.Tests
         }
 
         [Fact]
+        public void ChequeWithoutRoundingSumIsFormedAndPrinted()
+        {
+            using (var d = new TestDevice())
+            {
+                var task = TestHost.Sale(40m, ("Кава", 40m, "6"));
+                var xml = d.Handler.xml_handler.createRQ_Check(d.Handler.xml_handler.createCheque_node, task, XMLCreator.getCurrentDateTime(), "");
+                Assert.Equal("4000", (string)XElement.Parse(xml).Descendants("E").Single().Attribute("SM"));
+                Assert.Contains("СУМА", Host.Render(d.Handler.printTemplateCreator.GetCheckForPrint(in task, "1", true, "h")));
+            }
+        }
+
+        [Fact]
         public void CreateChequeRefusesKopecksInCashRepeatsAndAStaleShift()
         {
             using (var d = Opened())

@@ -559,12 +559,12 @@ namespace Resto.Front.Api.pRRO
         (object) new XElement((XName)"pair", new object[3]
         {
           (object) new XAttribute((XName) "left", (object) "СУМА"),
-          (object) new XAttribute((XName) "right", (object) (((BillTask)chequeTask).ResultSum + chequeTask.RoundSum.Value).getDecimalWithTwoZero().ToString() + " ГРН"),
+          (object) new XAttribute((XName) "right", (object) (((BillTask)chequeTask).ResultSum + chequeTask.RoundSum.GetValueOrDefault()).getDecimalWithTwoZero().ToString() + " ГРН"),
           (object) new XAttribute((XName) "fit", (object) "right")
         }),
         (object) new XElement((XName)"line"),
         (object) element1,
-        chequeTask.RoundSum.Value != Decimal.Zero ? (object) new XElement((XName)"pair", new object[3]
+        chequeTask.RoundSum.GetValueOrDefault() != Decimal.Zero ? (object) new XElement((XName)"pair", new object[3]
         {
           (object) new XAttribute((XName) "left", (object) "Заокруглення"),
           (object) new XAttribute((XName) "right", (object) (chequeTask.RoundSum.Value * Decimal.MinusOne).getDecimalWithTwoZero()),

@@ -642,10 +642,9 @@ namespace Resto.Front.Api.pRRO
                 E.Attributes.Append(NO);
                 XmlAttribute E_SM = doc.CreateAttribute("SM");
                 // E.SM adds RoundSum to ResultSum, so the receipt total is the rounded amount.
-                // Example: ResultSum 99.97 and RoundSum 0.03 give "100.00". RoundSum.Value is read
-                // without a HasValue check, so a null RoundSum throws here even though the payment
-                // blocks above test HasValue.
-                E_SM.Value = (cheque.ResultSum + cheque.RoundSum.Value).getRoundSumFromDecimal();
+                // Example: ResultSum 99.97 and RoundSum 0.03 give "100.00". A null RoundSum counts
+                // as no rounding, as in the payment blocks above.
+                E_SM.Value = (cheque.ResultSum + cheque.RoundSum.GetValueOrDefault()).getRoundSumFromDecimal();
                 E.Attributes.Append(E_SM);
                 XmlAttribute FN = doc.CreateAttribute("FN");
                 FN.Value = fiscal_settings.FiscalNumber.Value;
