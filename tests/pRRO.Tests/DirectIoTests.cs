@@ -98,6 +98,19 @@ namespace pRRO.Tests
         }
 
         [Fact]
+        public void PeriodReportsTakeAStoredZReportWithoutCheckCounts()
+        {
+            using (var d = new TestDevice())
+            {
+                d.Db(db => { db.ZReports.Add(new global::pRRO.Database.Models.Z_Reports { Number = 1, CreatedDate = DateTime.Now, Fiscal_Id = "1", Report = "<RQ><DAT><Z NO=\"1\"><M T=\"0\" NM=\"Готівка\" SMI=\"5000\" /></Z></DAT></RQ>" }); return db.SaveChanges(); });
+                var period = PrintedBy(d, () => Run(d, "GetPeriodReport", DateTime.Now.AddDays(-1), DateTime.Now)).Single();
+                Assert.Contains(period.Split('\n'), l => l.StartsWith("Загальний Обіг") && l.EndsWith(" 50.00"));
+                var full = StubHost.Host.Render(d.Handler.printTemplateCreator.GetPeriodReportByDayTemplate(DateTime.Now.AddDays(-1), DateTime.Now));
+                Assert.Contains(full.Split('\n'), l => l.StartsWith("Кількість чеків") && l.EndsWith(" 0"));
+            }
+        }
+
+        [Fact]
         public void ChequeCopyArrayRefusesMoreThan100Cheques()
         {
             using (var d = new TestDevice())

@@ -933,8 +933,8 @@ namespace Resto.Front.Api.pRRO
                                 });
                         }
                     // Check counters are summed across all reports in the range.
-                    num1 += rq.DAT.Z.NC.NI;
-                    num2 += rq.DAT.Z.NC.NO;
+                    num1 += rq.DAT.Z.NC == null ? 0 : rq.DAT.Z.NC.NI;
+                    num2 += rq.DAT.Z.NC == null ? 0 : rq.DAT.Z.NC.NO;
                 }
                 // Ordering is by the tax id string, so it is lexical: "10" sorts before "2".
                 foreach (Taxes_Circulation taxes_ob in list_turnovers.OrderBy<Taxes_Circulation, string>((Func<Taxes_Circulation, string>)(i => i.TaxId)))
@@ -1158,8 +1158,8 @@ namespace Resto.Front.Api.pRRO
                                     SumOut = (Decimal)item_4.SMO
                                 });
                         }
-                    num1 += rq.DAT.Z.NC.NI;
-                    num2 += rq.DAT.Z.NC.NO;
+                    num1 += rq.DAT.Z.NC == null ? 0 : rq.DAT.Z.NC.NI;
+                    num2 += rq.DAT.Z.NC == null ? 0 : rq.DAT.Z.NC.NO;
                 }
                 // The aggregation and tax split are identical to the plain period report. Only the
                 // title differs.
