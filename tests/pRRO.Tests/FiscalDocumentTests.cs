@@ -126,6 +126,16 @@ namespace pRRO.Tests
         }
 
         [Fact]
+        public void OnlineReceiptIsNotMarkedOffline()
+        {
+            using (var d = new TestDevice())
+            {
+                var task = TestHost.Sale(40m, ("Кава", 40m, "6"));
+                Assert.DoesNotContain("ОФЛАЙН", Host.Render(d.Handler.printTemplateCreator.GetCheckForPrint(in task, "1", false, "h")));
+            }
+        }
+
+        [Fact]
         public void CreateChequeRefusesKopecksInCashRepeatsAndAStaleShift()
         {
             using (var d = Opened())

@@ -590,7 +590,7 @@ namespace Resto.Front.Api.pRRO
         }),
         (object) new XElement((XName)"center", (object) new XElement((XName)"qrcode", (object) ("https://cabinet.tax.gov.ua/cashregs/check?mac=" + hashSum + "&date=" + DateTime.Now.ToString("yyyyMMdd") + "&time=" + DateTime.Now.ToString("HHmm") + "&id=" + fiscal_number + "&sm=" + (((BillTask)chequeTask).ResultSum + chequeTask.RoundSum.GetValueOrDefault(new Decimal(0, 0, 0, false, (byte)2))).getDecimalWithTwoZero().ToString((IFormatProvider)CultureInfo.CreateSpecificCulture("en-GB")) + "&fn=" + this.documentHandler.fr_settings.FiscalNumber.Value))),
         (object) new XElement((XName)"center", (object) ("ФН ПРРО " + this.documentHandler.fr_settings.FiscalNumber.Value)),
-        (object) new XElement((XName)"center", (object) "ОФЛАЙН"),
+        isOfflineMode ? (object) new XElement((XName)"center", (object) "ОФЛАЙН") : (object) null,
         (object) new XElement((XName)"center", (object) this.ControlNumber(hashSum)),
         (object) new XElement((XName)"center", (object) "ФІСКАЛЬНИЙ ЧЕК"),
         (object) new XElement((XName)"center", (object) (PrintTemplateCreator.prroVendor ?? "ПРРО «BradeRix»")),
