@@ -38,6 +38,12 @@ namespace pRRO.Tests
         }
 
         [Fact]
+        public void ReadsAThreePartVersionInText()
+        {
+            Assert.Equal(new System.Version(0, 11, 2), " Tax Office v:0.011.02 ".ParseVersionInPartString());
+        }
+
+        [Fact]
         public void RewritesQueuedDocuments()
         {
             string xml = XMLCreator.SetOfflineIdForXML(XMLCreator.UpdateMacForXML(Doc, "bb"), "777");

@@ -192,9 +192,9 @@ public static class StringExtension
 
 		/// Тестовая XML при переходе в офлайн содержит в себе строку " Tax Office v:0.011.02 ",
 		/// Необходимо убрать из нее лишние знаки и символы
-		/// regex: ^(\d+\.\d+\.\d+\.\d+)
+		/// regex: (\d+\.\d+\.\d+(\.\d+)?)
 
-		var version = Regex.Match(inputString, @"(\d+\.\d+\.\d+\.\d+)").Value;
+		var version = Regex.Match(inputString, @"(\d+\.\d+\.\d+(\.\d+)?)").Value;
 		return new Version(version);
 	}
 
