@@ -1430,11 +1430,12 @@ namespace Resto.Front.Api.pRRO
         "\\r\\n"
             }, StringSplitOptions.RemoveEmptyEntries);
             XElement element = new XElement((XName)"center");
+            int count = 0;
             foreach (string str in strArray)
             {
                 element.Add((object)str);
                 // No break is added after the last piece, so no trailing empty line is printed.
-                if (((IEnumerable<string>)strArray).Last<string>() != str)
+                if (++count != strArray.Length)
                     element.Add((object)new XElement((XName)"np"));
             }
             return element;
