@@ -1362,9 +1362,9 @@ namespace Resto.Front.Api.pRRO
                     dateTime3 = dateTime1.Date;
                 }
                 // A date header row is inserted whenever the day changes from the previous item.
-                // Only month and day are compared. The header fills four cells so the four-column
+                // The whole date is compared. The header fills four cells so the four-column
                 // grid stays aligned.
-                if (dateTime3.Month != dateTime2.Month || dateTime3.Day != dateTime2.Day)
+                if (dateTime3 != dateTime2)
                     element1.Add((object)new XElement((XName)"ct", (object)("  " + dateTime3.ToString("yyyy.MM.dd"))), (object)new XElement((XName)"ct", (object)""), (object)new XElement((XName)"ct", (object)""), (object)new XElement((XName)"ct", (object)""));
                 // A missing date is printed as a dash in its column.
                 element1.Add((object)new XElement((XName)"ct", (object)stampItem.Id), (object)new XElement((XName)"ct", (object)(stampItem.IncomingDate.HasValue ? ((DateTime)stampItem.IncomingDate).ToString(format) : "-")), (object)new XElement((XName)"ct", (object)stampItem.SyrveOrderNumber), (object)new XElement((XName)"ct", (object)(stampItem.WhenClosedInOrderDate.HasValue ? ((DateTime)stampItem.WhenClosedInOrderDate).ToString(format) : "-")));
