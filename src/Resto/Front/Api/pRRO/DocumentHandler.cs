@@ -58,7 +58,7 @@ namespace Resto.Front.Api.pRRO {
 
 		private bool needSessionClose = false;
 
-		private QueueHandler offlineQueuer;
+		internal QueueHandler offlineQueuer;
 		private PrroState stateReference;
 		public SignerWrap signerWrapper;
 		public Printer printerHandler;

@@ -38,9 +38,7 @@ public class TaxExceptionHandler : ExceptionHandlerBase
 				if (string.Equals(dbHash.Hash_sum, ex.newHash))
 				{
 					log.Warn($"Previous hashSum {ex.newHash} equal hashSum in db, drop queue document {dbHash.Xml}");
-					db.OfflineQueues.Remove(dbHash);
-					db.ArchivedDocuments.Add(new global::pRRO.Database.Models.ArchivedQueueElement(dbHash));
-					db.SaveChanges();
+					documentHandlerRef.offlineQueuer.MoveToArchive(dbHash);
 				}
 			});
 		}
