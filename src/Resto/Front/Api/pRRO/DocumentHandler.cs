@@ -1606,12 +1606,12 @@ namespace Resto.Front.Api.pRRO {
 			var factoryRequest = new TaxRequestFactory(fr_settings.FiscalNumber.Value);
 
 			//Ошибка работы с ЕЦП
-			var doesTask = signExceptionHandler.ExceptionHandle(async () => {
+			var signTask = signExceptionHandler.ExceptionHandle(async () => {
 				return await signerWrapper.DoSignAsync(elementFromQueue.Xml);
 			});
 			var xmlFormationTime = XMLCreator.GetXmlFormationTime(elementFromQueue.Xml);
 
-			var signResult = await doesTask;
+			var signResult = await signTask;
 			if (!signResult.IsSucces) {
 				return new RequestTaxResult(signResult);
 			}
@@ -1649,12 +1649,12 @@ namespace Resto.Front.Api.pRRO {
 			var factoryRequest = new TaxRequestFactory(fr_settings.FiscalNumber.Value);
 
 			//Ошибка работы с ЕЦП
-			Task<SignResult> doesTask = signExceptionHandler.ExceptionHandle(async () => {
+			Task<SignResult> signTask = signExceptionHandler.ExceptionHandle(async () => {
 				return await signerWrapper.DoSignAsync(fr_settings.FiscalNumber.Value);
 			});
 			var dt = XMLCreator.getCurrentDateTime();
 
-			var signResult = await doesTask;
+			var signResult = await signTask;
 			if (!signResult.IsSucces) {
 				return new RequestTaxResult(signResult);
 			}
@@ -1994,9 +1994,9 @@ namespace Resto.Front.Api.pRRO {
 						log.Info($"After lock");
 						// Если это был последний элемент очереди, а пРРО в офлайне, создаём документ перехода в онлайн
 						var sizeQueue = db_connection.GetEntityFromDb((Database_Context db) => db.OfflineQueues.Count());
-						var testprrolis = db_connection.GetEntityFromDb((Database_Context db) => db.PRRO_Info.First());
+						var prroInfo = db_connection.GetEntityFromDb((Database_Context db) => db.PRRO_Info.First());
 
-						if (sizeQueue == 0 && testprrolis.OfflineIsActive) {
+						if (sizeQueue == 0 && prroInfo.OfflineIsActive) {
 							CreateToOnlineInQueue();
 							log.Info("Додаємо документ переходу в онлайн, і відзначаємо пРРО як онлайн");
 							continue;
@@ -2131,18 +2131,18 @@ namespace Resto.Front.Api.pRRO {
 						// Старая очередь из версии 1.0 не пуста, переносим документы в новую
 						log.Info($"Стара черга не пуста, переносимо в нову");
 
-						var prevMac2 = db.PRRO_Info.First().LastMacBeforeOffline;
+						var prevMac = db.PRRO_Info.First().LastMacBeforeOffline;
 						foreach (Documents_queue old_queue_element in db.Queue)
 						{
 							var newElement = new QueueElement(old_queue_element);
-							newElement.PreviousHashSum = prevMac2;
+							newElement.PreviousHashSum = prevMac;
 							db.OfflineQueues.Add(newElement);
-							prevMac2 = newElement.Hash_sum;
-							log.Info($"Переносимо документ {prevMac2}");
+							prevMac = newElement.Hash_sum;
+							log.Info($"Переносимо документ {prevMac}");
 							db.Queue.Remove(old_queue_element);
 						}
 
-						db.Sessions.First().Last_MAC = prevMac2;
+						db.Sessions.First().Last_MAC = prevMac;
 						db.SaveChanges();
 					}
 					else
