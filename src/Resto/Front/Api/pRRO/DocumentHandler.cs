@@ -164,7 +164,7 @@ namespace Resto.Front.Api.pRRO {
 							ExpirationDate = signResult.keyInfo.expirationDate,
 							KeyId = signResult.keyInfo.publicKeyId,
 #pragma warning disable CS0618 // Тип или член устарел
-							KeyPath = ((SignerKeyInfo)signResult.keyInfo).keyPath
+							KeyPath = signResult.keyInfo.keyPath
 #pragma warning restore CS0618 // Тип или член устарел
 						});
 						db.SaveChanges();
@@ -190,7 +190,7 @@ namespace Resto.Front.Api.pRRO {
 							ExpirationDate = signResult.keyInfo.expirationDate,
 							KeyId = signResult.keyInfo.publicKeyId,
 #pragma warning disable CS0618 // Тип или член устарел
-							KeyPath = ((SignerKeyInfo)signResult.keyInfo).keyPath
+							KeyPath = signResult.keyInfo.keyPath
 #pragma warning restore CS0618 // Тип или член устарел
 							});
 						db.SaveChanges();
