@@ -155,7 +155,6 @@ namespace Resto.Front.Api.pRRO {
 				CheckFirstStart(); // Проверка 
 
 				SignResult signResult = signerWrapper.Initalize(); // Если подгрузка сертификата прошла успешно, заполним и их поля в FR - для отображения в настройках
-				var key_info = signResult.keyInfo;
 
 				using (var db = new Database_Context(pathToDb)) {
 					LastKeyInfo oldKeyInfo = db.LastKeyInfo.FirstOrDefault(); // если сертификат раньше подгружался у нас уже бинарник загружен
@@ -1652,7 +1651,6 @@ namespace Resto.Front.Api.pRRO {
 			Task<SignResult> signTask = signExceptionHandler.ExceptionHandle(async () => {
 				return await signerWrapper.DoSignAsync(fr_settings.FiscalNumber.Value);
 			});
-			var dt = XMLCreator.getCurrentDateTime();
 
 			var signResult = await signTask;
 			if (!signResult.IsSucces) {
