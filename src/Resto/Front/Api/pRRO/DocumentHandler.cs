@@ -1949,7 +1949,7 @@ namespace Resto.Front.Api.pRRO {
 			while (db_connection.GetEntityFromDb((Database_Context db) => db.OfflineQueues.Count() != 0)) { // Цикл пока в очереди есть элементы
 
 				if (cancellationToken.IsCancellationRequested) {
-					log.Info($"Відміна передачі, документів в черзі: {db_connection.GetEntityFromDb<int>((Database_Context db) => db.OfflineQueues.Count())}");
+					log.Info($"Відміна передачі, документів в черзі: {db_connection.GetEntityFromDb((Database_Context db) => db.OfflineQueues.Count())}");
 					return false;
 				}
 
@@ -1971,7 +1971,7 @@ namespace Resto.Front.Api.pRRO {
 							WriteOfflineIds(responseDocument.taxResponse.signData);
 						}
 
-						log.Info($"Залишилось документів: {db_connection.GetEntityFromDb<int>((Database_Context db) => db.OfflineQueues.Count())}");
+						log.Info($"Залишилось документів: {db_connection.GetEntityFromDb((Database_Context db) => db.OfflineQueues.Count())}");
 					}
 					else {
 						log.Info($"Помилка передачі документу {responseDocument.resultType}");
