@@ -82,71 +82,71 @@ namespace Resto.Front.Api.pRRO
         {
             return (Document)this.documentHandler.db_connection.GetEntityFromDb<XElement>((Func<Database_Context, XElement>)(db_context =>
             {
-                XElement element1 = new XElement((XName)"center");
+                XElement element1 = new XElement("center");
                 // Ordering is by the tax id string, so it is lexical: "10" sorts before "2".
                 foreach (Taxes_Circulation taxes_ob in db_context.TaxesCirculation.OrderBy<Taxes_Circulation, string>((Expression<Func<Taxes_Circulation, string>>)(i => i.TaxId)))
                 {
                     // Each circulation row must have a matching tax in taxes_list, because the
                     // result is used without a null check.
                     Taxes_List taxes = this.documentHandler.taxes_list.Find((Predicate<Taxes_List>)(t => t.TaxId.ToString() == taxes_ob.TaxId));
-                    element1.Add((object)new XElement((XName)"left", (object)(taxes.TaxLetter + " - " + taxes.TaxName)), (object)new XElement((XName)"pair", new object[3]
+                    element1.Add(new XElement("left", (taxes.TaxLetter + " - " + taxes.TaxName)), new XElement("pair", new object[3]
                     {
-            (object) new XAttribute((XName) "left", (object) "Діє з:"),
-            (object) new XAttribute((XName) "right", (object) (taxes.CreatedDate.ToString() ?? "")),
-            (object) new XElement((XName) "line")
-                    }), (object)new XElement((XName)"pair", new object[3]
+            new XAttribute("left", "Діє з:"),
+            new XAttribute("right", (taxes.CreatedDate.ToString() ?? "")),
+            new XElement("line")
+                    }), new XElement("pair", new object[3]
                     {
-            (object) new XAttribute((XName) "left", (object) "Обіг по податку"),
-            (object) new XAttribute((XName) "right", (object) ((taxes_ob.SalesSumForTax - taxes_ob.ReturnsSumForTax).getDecimalWithTwoZero())),
-            (object) new XElement((XName) "line")
-                    }), (object)new XElement((XName)"pair", new object[3]
+            new XAttribute("left", "Обіг по податку"),
+            new XAttribute("right", ((taxes_ob.SalesSumForTax - taxes_ob.ReturnsSumForTax).getDecimalWithTwoZero())),
+            new XElement("line")
+                    }), new XElement("pair", new object[3]
                     {
-            (object) new XAttribute((XName) "left", (object) "Сума податку"),
-            (object) new XAttribute((XName) "right", (object) ((taxes_ob.AdditionalFeeSum + taxes_ob.BasicTaxSum - taxes_ob.AdditionalFeeReturnSum - taxes_ob.BasicTaxReturnSum).getDecimalWithTwoZero())),
-            (object) new XElement((XName) "line")
+            new XAttribute("left", "Сума податку"),
+            new XAttribute("right", ((taxes_ob.AdditionalFeeSum + taxes_ob.BasicTaxSum - taxes_ob.AdditionalFeeReturnSum - taxes_ob.BasicTaxReturnSum).getDecimalWithTwoZero())),
+            new XElement("line")
                     }));
                     // Algorithm 3 shows only excise. Without an additional fee, VAT is shown,
                     // preceded by its base when the VAT rate is non-zero. Otherwise VAT and excise
                     // are both shown.
                     if (taxes.TaxAlgorithm == 3)
-                        element1.Add((object)new XElement((XName)"pair", new object[3]
+                        element1.Add(new XElement("pair", new object[3]
                         {
-              (object) new XAttribute((XName) "left", (object) "Акцизний податок"),
-              (object) new XAttribute((XName) "right", (object) ((taxes_ob.AdditionalFeeSum - taxes_ob.AdditionalFeeReturnSum).getDecimalWithTwoZero())),
-              (object) new XElement((XName) "line")
+              new XAttribute("left", "Акцизний податок"),
+              new XAttribute("right", ((taxes_ob.AdditionalFeeSum - taxes_ob.AdditionalFeeReturnSum).getDecimalWithTwoZero())),
+              new XElement("line")
                         }));
                     else if (taxes.AdditionalFeePercent == Decimal.Zero)
-                        element1.Add((object)(taxes.BasicTaxPercent != Decimal.Zero ? new XElement((XName)"pair", new object[3]
+                        element1.Add((taxes.BasicTaxPercent != Decimal.Zero ? new XElement("pair", new object[3]
                         {
-                (object) new XAttribute((XName) "left", (object) "База нарахування ПДВ"),
-                (object) new XAttribute((XName) "right", (object) ((taxes_ob.SalesSumForTax - taxes_ob.ReturnsSumForTax - taxes_ob.AdditionalFeeSum + taxes_ob.AdditionalFeeReturnSum).getDecimalWithTwoZero())),
-                (object) new XElement((XName) "line")
-                        }) : (XElement)null), (object)new XElement((XName)"pair", new object[3]
+                new XAttribute("left", "База нарахування ПДВ"),
+                new XAttribute("right", ((taxes_ob.SalesSumForTax - taxes_ob.ReturnsSumForTax - taxes_ob.AdditionalFeeSum + taxes_ob.AdditionalFeeReturnSum).getDecimalWithTwoZero())),
+                new XElement("line")
+                        }) : (XElement)null), new XElement("pair", new object[3]
                         {
-              (object) new XAttribute((XName) "left", (object) "ПДВ"),
-              (object) new XAttribute((XName) "right", (object) ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum).getDecimalWithTwoZero())),
-              (object) new XElement((XName) "line")
+              new XAttribute("left", "ПДВ"),
+              new XAttribute("right", ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum).getDecimalWithTwoZero())),
+              new XElement("line")
                         }));
                     else
-                        element1.Add((object)(taxes.BasicTaxPercent != Decimal.Zero ? new XElement((XName)"pair", new object[3]
+                        element1.Add((taxes.BasicTaxPercent != Decimal.Zero ? new XElement("pair", new object[3]
                         {
-                (object) new XAttribute((XName) "left", (object) "База нарахування ПДВ"),
-                (object) new XAttribute((XName) "right", (object) ((taxes_ob.SalesSumForTax - taxes_ob.ReturnsSumForTax - taxes_ob.AdditionalFeeSum + taxes_ob.AdditionalFeeReturnSum).getDecimalWithTwoZero())),
-                (object) new XElement((XName) "line")
-                        }) : (XElement)null), (object)new XElement((XName)"pair", new object[3]
+                new XAttribute("left", "База нарахування ПДВ"),
+                new XAttribute("right", ((taxes_ob.SalesSumForTax - taxes_ob.ReturnsSumForTax - taxes_ob.AdditionalFeeSum + taxes_ob.AdditionalFeeReturnSum).getDecimalWithTwoZero())),
+                new XElement("line")
+                        }) : (XElement)null), new XElement("pair", new object[3]
                         {
-              (object) new XAttribute((XName) "left", (object) "ПДВ"),
-              (object) new XAttribute((XName) "right", (object) ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum).getDecimalWithTwoZero())),
-              (object) new XElement((XName) "line")
-                        }), (object)new XElement((XName)"pair", new object[3]
+              new XAttribute("left", "ПДВ"),
+              new XAttribute("right", ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum).getDecimalWithTwoZero())),
+              new XElement("line")
+                        }), new XElement("pair", new object[3]
                         {
-              (object) new XAttribute((XName) "left", (object) "Акцизний податок"),
-              (object) new XAttribute((XName) "right", (object) ((taxes_ob.AdditionalFeeSum - taxes_ob.AdditionalFeeReturnSum).getDecimalWithTwoZero())),
-              (object) new XElement((XName) "line")
+              new XAttribute("left", "Акцизний податок"),
+              new XAttribute("right", ((taxes_ob.AdditionalFeeSum - taxes_ob.AdditionalFeeReturnSum).getDecimalWithTwoZero())),
+              new XElement("line")
                         }));
                 }
-                XElement element2 = new XElement((XName)"center");
-                XElement element3 = new XElement((XName)"center");
+                XElement element2 = new XElement("center");
+                XElement element3 = new XElement("center");
                 // Zero with scale 2 prints as 0.00. The cash and non-cash revenue totals are
                 // printed without formatting, so they rely on this scale.
                 Decimal d1 = new Decimal(0, 0, 0, false, (byte)2);
@@ -156,27 +156,27 @@ namespace Resto.Front.Api.pRRO
                 foreach (Payments_Types paymentsType in (IEnumerable<Payments_Types>)db_context.PaymentsTypes)
                 {
                     Payments_Types pay = paymentsType;
-                    element2.Add((object)new XElement((XName)"pair", new object[2]
+                    element2.Add(new XElement("pair", new object[2]
                     {
-            (object) new XAttribute((XName) "left", (object) (pay.Form == 0 ? PrintTemplateCreator.cashPaymentName : pay.Name)),
-            (object) new XAttribute((XName) "right", (object) pay.SumIn.getDecimalWithTwoZero())
+            new XAttribute("left", (pay.Form == 0 ? PrintTemplateCreator.cashPaymentName : pay.Name)),
+            new XAttribute("right", pay.SumIn.getDecimalWithTwoZero())
                     }));
                     // Rounding totals are matched to a payment form by its name.
                     Rounds db = db_context.Rounds.FirstOrDefault<Rounds>((Expression<Func<Rounds, bool>>)(x => x.PaymentName == pay.Name));
                     if (pay.SumOut != Decimal.Zero)
                     {
-                        element3.Add((object)new XElement((XName)"pair", new object[2]
+                        element3.Add(new XElement("pair", new object[2]
                         {
-              (object) new XAttribute((XName) "left", (object) (pay.Form == 0 ? PrintTemplateCreator.cashPaymentName : pay.Name)),
-              (object) new XAttribute((XName) "right", (object) pay.SumOut.getDecimalWithTwoZero())
+              new XAttribute("left", (pay.Form == 0 ? PrintTemplateCreator.cashPaymentName : pay.Name)),
+              new XAttribute("right", pay.SumOut.getDecimalWithTwoZero())
                         }));
                         // Refund rounding is printed only for forms that had refunds and a
                         // non-zero rounding in either direction. The value is up minus down.
                         if (db != null && (db.RefundRoundingUp != Decimal.Zero || db.RefundRoundingDown != Decimal.Zero))
-                            element3.Add((object)new XElement((XName)"pair", new object[2]
+                            element3.Add(new XElement("pair", new object[2]
                             {
-                (object) new XAttribute((XName) "left", (object) "Заокруглення"),
-                (object) new XAttribute((XName) "right", (object) (-db.RefundRoundingDown + db.RefundRoundingUp))
+                new XAttribute("left", "Заокруглення"),
+                new XAttribute("right", (-db.RefundRoundingDown + db.RefundRoundingUp))
                             }));
                     }
                     d1 += pay.SumIn;
@@ -190,122 +190,122 @@ namespace Resto.Front.Api.pRRO
                     // Sales rounding is printed for every form that has a Rounds row, even when it
                     // is zero.
                     if (db != null)
-                        element2.Add((object)new XElement((XName)"pair", new object[2]
+                        element2.Add(new XElement("pair", new object[2]
                         {
-              (object) new XAttribute((XName) "left", (object) "Заокруглення"),
-              (object) new XAttribute((XName) "right", (object) (-db.RoundingDown + db.RoundingUp))
+              new XAttribute("left", "Заокруглення"),
+              new XAttribute("right", (-db.RoundingDown + db.RoundingUp))
                         }));
                 }
-                element2.Add((object)new XElement((XName)"pair", new object[2]
+                element2.Add(new XElement("pair", new object[2]
                 {
-          (object) new XAttribute((XName) "left", (object) "Загальний Обіг"),
-          (object) new XAttribute((XName) "right", (object) d1.getDecimalWithTwoZero())
+          new XAttribute("left", "Загальний Обіг"),
+          new XAttribute("right", d1.getDecimalWithTwoZero())
                 }));
-                element3.Add((object)new XElement((XName)"pair", new object[2]
+                element3.Add(new XElement("pair", new object[2]
                 {
-          (object) new XAttribute((XName) "left", (object) "Загальний Обіг"),
-          (object) new XAttribute((XName) "right", (object) d2.getDecimalWithTwoZero())
+          new XAttribute("left", "Загальний Обіг"),
+          new XAttribute("right", d2.getDecimalWithTwoZero())
                 }));
-                return new XElement((XName)"doc", new object[41]
+                return new XElement("doc", new object[41]
                 {
-          (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value),
-          (object) new XElement((XName)"center", (object) this.documentHandler.fr_settings.Restaurant.Value),
-          (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value),
-          (object) new XElement((XName)"center", (object) (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
-          reportType == ReportType.Xreport ? (object) new XElement((XName)"center", (object) "X-звіт") : (object) new XElement((XName)"center", (object) "Z-звіт"),
-          (object) new XElement((XName)"center", (object) string.Format("№ {0} за {1}", (object) db_context.Sessions.FirstOrDefault<Current_session>().Number, (object) DateTime.Now.ToShortDateString())),
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"pair", new object[3]
+          this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value),
+          new XElement("center", this.documentHandler.fr_settings.Restaurant.Value),
+          this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value),
+          new XElement("center", (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
+          reportType == ReportType.Xreport ? new XElement("center", "X-звіт") : new XElement("center", "Z-звіт"),
+          new XElement("center", string.Format("№ {0} за {1}", db_context.Sessions.FirstOrDefault<Current_session>().Number, DateTime.Now.ToShortDateString())),
+          new XElement("line"),
+          new XElement("pair", new object[3]
           {
-            (object) new XAttribute((XName) "left", (object) "Зміна відкрита"),
-            (object) new XAttribute((XName) "right", (object) (db_context.Sessions.FirstOrDefault<Current_session>().OpenTime == DateTime.MinValue ? "-" : (db_context.Sessions.FirstOrDefault<Current_session>().OpenTime.ToString() ?? ""))),
+            new XAttribute("left", "Зміна відкрита"),
+            new XAttribute("right", (db_context.Sessions.FirstOrDefault<Current_session>().OpenTime == DateTime.MinValue ? "-" : (db_context.Sessions.FirstOrDefault<Current_session>().OpenTime.ToString() ?? ""))),
             null
           }),
-          (object) new XElement((XName)"pair", new object[3]
+          new XElement("pair", new object[3]
           {
-            (object) new XAttribute((XName) "left", (object) "Останній фіскальний чек"),
-            (object) new XAttribute((XName) "right", (object) (db_context.PRRO_Info.FirstOrDefault<PrroInfo>().LastChequeDate == DateTime.MinValue ? "-" : (db_context.PRRO_Info.FirstOrDefault<PrroInfo>().LastChequeDate.ToString() ?? ""))),
+            new XAttribute("left", "Останній фіскальний чек"),
+            new XAttribute("right", (db_context.PRRO_Info.FirstOrDefault<PrroInfo>().LastChequeDate == DateTime.MinValue ? "-" : (db_context.PRRO_Info.FirstOrDefault<PrroInfo>().LastChequeDate.ToString() ?? ""))),
             null
           }),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Номер останнього чеку"),
-            (object) new XAttribute((XName) "right", (object) (db_context.PRRO_Info.FirstOrDefault<PrroInfo>().GeneralChequeNumber == 0 ? "-" : string.Format("{0}", (object) db_context.PRRO_Info.FirstOrDefault<PrroInfo>().GeneralChequeNumber)))
+            new XAttribute("left", "Номер останнього чеку"),
+            new XAttribute("right", (db_context.PRRO_Info.FirstOrDefault<PrroInfo>().GeneralChequeNumber == 0 ? "-" : string.Format("{0}", db_context.PRRO_Info.FirstOrDefault<PrroInfo>().GeneralChequeNumber)))
           }),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("pair", new object[2]
             {
-            (object) new XAttribute((XName) "left", (object) "Фіскальний номер чеку"),
-            (object) new XAttribute((XName) "right", (object) (db_context.Sessions.FirstOrDefault<Current_session>().Last_cheque_id ?? ""))
-          }), (object)new XElement((XName)"pair", new object[2]
+            new XAttribute("left", "Фіскальний номер чеку"),
+            new XAttribute("right", (db_context.Sessions.FirstOrDefault<Current_session>().Last_cheque_id ?? ""))
+          }), new XElement("pair", new object[2]
         {
-          (object) new XAttribute((XName) "left", (object) "Валюта звіту"),
-          (object) new XAttribute((XName) "right", (object) "Гривня")
+          new XAttribute("left", "Валюта звіту"),
+          new XAttribute("right", "Гривня")
         }),
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"center", (object) "Реалізація"),
-          (object) element1,
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"center", (object) "Одержано за формами оплати"),
-          (object) element2,
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("line"),
+          new XElement("center", "Реалізація"),
+          element1,
+          new XElement("line"),
+          new XElement("center", "Одержано за формами оплати"),
+          element2,
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Кількість чеків"),
-            (object) new XAttribute((XName) "right", (object) db_context.Sessions.FirstOrDefault<Current_session>().ChequeCount)
+            new XAttribute("left", "Кількість чеків"),
+            new XAttribute("right", db_context.Sessions.FirstOrDefault<Current_session>().ChequeCount)
           }),
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"center", (object) "Повернення"),
-          (object) element3,
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("line"),
+          new XElement("center", "Повернення"),
+          element3,
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Кількість чеків"),
-            (object) new XAttribute((XName) "right", (object) db_context.Sessions.FirstOrDefault<Current_session>().ReturnedChequeCount)
+            new XAttribute("left", "Кількість чеків"),
+            new XAttribute("right", db_context.Sessions.FirstOrDefault<Current_session>().ReturnedChequeCount)
           }),
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"center", (object) "Готівкові кошти в касі"),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("line"),
+          new XElement("center", "Готівкові кошти в касі"),
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Початковий залишок"),
-            (object) new XAttribute((XName) "right", (object) db_context.Sessions.FirstOrDefault<Current_session>().StartCashSum.getDecimalWithTwoZero())
+            new XAttribute("left", "Початковий залишок"),
+            new XAttribute("right", db_context.Sessions.FirstOrDefault<Current_session>().StartCashSum.getDecimalWithTwoZero())
           }),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Службове внесення"),
-            (object) new XAttribute((XName) "right", (object) db_context.Sessions.FirstOrDefault<Current_session>().PayIn.getDecimalWithTwoZero())
+            new XAttribute("left", "Службове внесення"),
+            new XAttribute("right", db_context.Sessions.FirstOrDefault<Current_session>().PayIn.getDecimalWithTwoZero())
           }),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Службове вилучення"),
-            (object) new XAttribute((XName) "right", (object) db_context.Sessions.FirstOrDefault<Current_session>().PayOut.getDecimalWithTwoZero())
+            new XAttribute("left", "Службове вилучення"),
+            new XAttribute("right", db_context.Sessions.FirstOrDefault<Current_session>().PayOut.getDecimalWithTwoZero())
           }),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Кінцевий залишок"),
-            (object) new XAttribute((XName) "right", (object) db_context.Sessions.FirstOrDefault<Current_session>().CashSum.getDecimalWithTwoZero())
+            new XAttribute("left", "Кінцевий залишок"),
+            new XAttribute("right", db_context.Sessions.FirstOrDefault<Current_session>().CashSum.getDecimalWithTwoZero())
           }),
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"center", (object) "Виручка"),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("line"),
+          new XElement("center", "Виручка"),
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Готівкою"),
-            (object) new XAttribute((XName) "right", (object) num1)
+            new XAttribute("left", "Готівкою"),
+            new XAttribute("right", num1)
           }),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Безготівкова"),
-            (object) new XAttribute((XName) "right", (object) num2)
+            new XAttribute("left", "Безготівкова"),
+            new XAttribute("right", num2)
           }),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Всього"),
-            (object) new XAttribute((XName) "right", (object) (num2 + num1))
+            new XAttribute("left", "Всього"),
+            new XAttribute("right", (num2 + num1))
           }),
-          (object) new XElement((XName)"line"),
-          reportType == ReportType.Xreport ? (object) new XElement((XName)"center", (object) "") : (object) new XElement((XName)"center", (object) fiscal_number),
-          (object) new XElement((XName)"center", (object) ("ФН " + this.documentHandler.fr_settings.FiscalNumber.Value)),
-          reportType == ReportType.Xreport ? (object) null : (object) new XElement((XName)"center", (object) "Фіскальний документ"),
-          (object) new XElement((XName)"center", (object) DateTime.Now.ToString()),
-          (object) new XElement((XName)"np"),
-          (object) new XElement((XName)"cut")
+          new XElement("line"),
+          reportType == ReportType.Xreport ? new XElement("center", "") : new XElement("center", fiscal_number),
+          new XElement("center", ("ФН " + this.documentHandler.fr_settings.FiscalNumber.Value)),
+          reportType == ReportType.Xreport ? null : new XElement("center", "Фіскальний документ"),
+          new XElement("center", DateTime.Now.ToString()),
+          new XElement("np"),
+          new XElement("cut")
                 });
             }));
         }
@@ -317,7 +317,7 @@ namespace Resto.Front.Api.pRRO
         public Document GetCheckForPrint(in ChequeTask chequeTask, string fiscal_number, bool isOfflineMode, string hashSum)
         {
             PluginContext.Log.Info("Prepare cheque template");
-            XElement element1 = new XElement((XName)"center");
+            XElement element1 = new XElement("center");
             PluginContext.Operations.TryGetOrderById(((BillTask)chequeTask).OrderId);
             foreach (Taxes_Circulation taxes_ob in this.documentHandler.TaxTurnOverForCheck(in chequeTask))
             {
@@ -326,35 +326,35 @@ namespace Resto.Front.Api.pRRO
                 // only the VAT line, labelled "Без ПДВ" when its rate is zero. Any other tax
                 // prints both lines.
                 if (taxes.TaxAlgorithm == 3)
-                    element1.Add((object)new XElement((XName)"pair", new object[2]
+                    element1.Add(new XElement("pair", new object[2]
                     {
-            (object) new XAttribute((XName) "left", (object) string.Format("Акцизний податок {0}  {1}%", (object) taxes.TaxLetter, (object) taxes.AdditionalFeePercent.getDecimalWithTwoZero())),
-            (object) new XAttribute((XName) "right", (object) taxes_ob.AdditionalFeeSum.getDecimalWithTwoZero())
+            new XAttribute("left", string.Format("Акцизний податок {0}  {1}%", taxes.TaxLetter, taxes.AdditionalFeePercent.getDecimalWithTwoZero())),
+            new XAttribute("right", taxes_ob.AdditionalFeeSum.getDecimalWithTwoZero())
                     }));
                 else if (taxes.AdditionalFeePercent == Decimal.Zero)
-                    element1.Add((object)new XElement((XName)"pair", new object[2]
+                    element1.Add(new XElement("pair", new object[2]
                     {
-            (object) new XAttribute((XName) "left", (object) string.Format("{0} {1}  {2}%", (object) (taxes.BasicTaxPercent == Decimal.Zero ? "Без ПДВ" : "ПДВ"), (object) taxes.TaxLetter, (object) taxes.BasicTaxPercent.getDecimalWithTwoZero())),
-            (object) new XAttribute((XName) "right", (object) taxes_ob.BasicTaxSum.getDecimalWithTwoZero())
+            new XAttribute("left", string.Format("{0} {1}  {2}%", (taxes.BasicTaxPercent == Decimal.Zero ? "Без ПДВ" : "ПДВ"), taxes.TaxLetter, taxes.BasicTaxPercent.getDecimalWithTwoZero())),
+            new XAttribute("right", taxes_ob.BasicTaxSum.getDecimalWithTwoZero())
                     }));
                 else
                 {
-                    element1.Add((object)new XElement((XName)"pair", new object[2]
+                    element1.Add(new XElement("pair", new object[2]
                     {
-            (object) new XAttribute((XName) "left", (object) string.Format("{0} {1}  {2}%", (object) (taxes.BasicTaxPercent == Decimal.Zero ? "Без ПДВ" : "ПДВ"), (object) taxes.TaxLetter, (object) taxes.BasicTaxPercent.getDecimalWithTwoZero())),
-            (object) new XAttribute((XName) "right", (object) taxes_ob.BasicTaxSum.getDecimalWithTwoZero())
+            new XAttribute("left", string.Format("{0} {1}  {2}%", (taxes.BasicTaxPercent == Decimal.Zero ? "Без ПДВ" : "ПДВ"), taxes.TaxLetter, taxes.BasicTaxPercent.getDecimalWithTwoZero())),
+            new XAttribute("right", taxes_ob.BasicTaxSum.getDecimalWithTwoZero())
                     }));
-                    element1.Add((object)new XElement((XName)"pair", new object[2]
+                    element1.Add(new XElement("pair", new object[2]
                     {
-            (object) new XAttribute((XName) "left", (object) string.Format("Акцизний податок {0}  {1}%", (object) taxes.TaxLetter, (object) taxes.AdditionalFeePercent.getDecimalWithTwoZero())),
-            (object) new XAttribute((XName) "right", (object) taxes_ob.AdditionalFeeSum.getDecimalWithTwoZero())
+            new XAttribute("left", string.Format("Акцизний податок {0}  {1}%", taxes.TaxLetter, taxes.AdditionalFeePercent.getDecimalWithTwoZero())),
+            new XAttribute("right", taxes_ob.AdditionalFeeSum.getDecimalWithTwoZero())
                     }));
                 }
             }
 
-            XElement element2 = new XElement((XName)"left", new object[1]
+            XElement element2 = new XElement("left", new object[1]
             {
-        (object) new XAttribute((XName) "autowidth", (object) "")
+        new XAttribute("autowidth", "")
             });
             // Sum of all card payments, used below to work out what part of the total was due in
             // cash.
@@ -376,57 +376,57 @@ namespace Resto.Front.Api.pRRO
                     string RRN = paytForm.GetRRN();
                     string str1 = paytForm.BankId();
                     if (str1 != null)
-                        element2.Add((object)new XElement((XName)"f0"), (object)("Еквайер: " + str1));
+                        element2.Add(new XElement("f0"), ("Еквайер: " + str1));
                     string str2 = paytForm.PaymentTerminalId();
                     if (str2 != null)
-                        element2.Add((object)new XElement((XName)"f0"), (object)("Ідентифікатор платіжного пристрою: " + str2));
+                        element2.Add(new XElement("f0"), ("Ідентифікатор платіжного пристрою: " + str2));
                     string str3 = paytForm.Commission();
                     if (str3 != null)
-                        element2.Add((object)new XElement((XName)"f0"), (object)("Комісія: " + str3 + " грн"));
-                    element2.Add((object)new XElement((XName)"f0"), (object)"Вид операції: Оплата");
+                        element2.Add(new XElement("f0"), ("Комісія: " + str3 + " грн"));
+                    element2.Add(new XElement("f0"), "Вид операції: Оплата");
                     string str4 = paytForm.CreditCardNUmber();
                     if (str4 != null)
-                        element2.Add((object)new XElement((XName)"f0"), (object)("ЕПЗ: " + str4));
+                        element2.Add(new XElement("f0"), ("ЕПЗ: " + str4));
                     string str5 = paytForm.PaymentSystemName();
                     if (str5 != null)
-                        element2.Add((object)new XElement((XName)"f0"), (object)("ПЛАТІЖНА СИСТЕМА: " + str5));
+                        element2.Add(new XElement("f0"), ("ПЛАТІЖНА СИСТЕМА: " + str5));
                     if (RRN != null)
-                        element2.Add((object)new XElement((XName)"f0"), (object)("КОД ТРАНЗ. " + RRN));
+                        element2.Add(new XElement("f0"), ("КОД ТРАНЗ. " + RRN));
                     string str6 = paytForm.ConfirmationCode();
                     if (str6 != null)
-                        element2.Add((object)new XElement((XName)"f0"), (object)("Код авторизації: " + str6));
+                        element2.Add(new XElement("f0"), ("Код авторизації: " + str6));
                 }
                 // The amount row and the payment name are printed for every card payment, with or
                 // without transaction details.
-                element2.Add((object)new XElement((XName)"pair", new object[2]
+                element2.Add(new XElement("pair", new object[2]
                 {
-          (object) new XAttribute((XName) "left", (object) PrintTemplateCreator.nonCashPaymentName),
-          (object) new XAttribute((XName) "right", (object) (cardPayment.Sum.getDecimalWithTwoZero().ToString() + " ГРН"))
+          new XAttribute("left", PrintTemplateCreator.nonCashPaymentName),
+          new XAttribute("right", (cardPayment.Sum.getDecimalWithTwoZero().ToString() + " ГРН"))
                 }));
-                element2.Add((object)new XElement((XName)"right", (object)cardPayment.Name));
+                element2.Add(new XElement("right", cardPayment.Name));
             }
             XElement element3;
             if (chequeTask.CashPayment != Decimal.Zero)
             {
-                element2.Add((object)new XElement((XName)"pair", new object[2]
+                element2.Add(new XElement("pair", new object[2]
                 {
-          (object) new XAttribute((XName) "left", (object) PrintTemplateCreator.cashPaymentName),
-          (object) new XAttribute((XName) "right", (object) (chequeTask.CashPayment.getDecimalWithTwoZero().ToString() + " ГРН"))
+          new XAttribute("left", PrintTemplateCreator.cashPaymentName),
+          new XAttribute("right", (chequeTask.CashPayment.getDecimalWithTwoZero().ToString() + " ГРН"))
                 }));
-                element2.Add((object)new XElement((XName)"right", (object)"Готівка"));
+                element2.Add(new XElement("right", "Готівка"));
                 // The change is the cash handed over minus what remained due after card payments.
                 // For example, a total of 250.00 with 100.00 by card and 200.00 in cash gives
                 // 50.00. The result is negative if cash does not cover the remainder.
                 Decimal num2 = (chequeTask.CashPayment - (((BillTask)chequeTask).ResultSum - num1)).getDecimalWithTwoZero();
-                element3 = new XElement((XName)"pair", new object[2]
+                element3 = new XElement("pair", new object[2]
                 {
-          (object) new XAttribute((XName) "left", (object) "Решта"),
-          (object) new XAttribute((XName) "right", (object) (num2.ToString() + " ГРН"))
+          new XAttribute("left", "Решта"),
+          new XAttribute("right", (num2.ToString() + " ГРН"))
                 });
             }
             else
                 element3 = (XElement)null;
-            XElement element4 = new XElement((XName)"cells");
+            XElement element4 = new XElement("cells");
             foreach (ChequeSale sale_line in ((BillTask)chequeTask).Sales)
             {
                 IProduct product = PluginContext.Operations.TryGetProductById(sale_line.ProductId);
@@ -457,9 +457,9 @@ namespace Resto.Front.Api.pRRO
                     str1 = ((string)sale_line.Name).IsCodeInName() ? ((string)sale_line.Name).DeleteCodeFromName() : (string)sale_line.Name;
                 // Every row of the cells grid has exactly three ct cells. The empty ones keep the
                 // three columns aligned, and a missing cell would shift every later row.
-                element4.Add((object)new XElement((XName)"ct", (object)string.Format("{0} x {1}", (object)sale_line.Amount.Value.getDecimalWithThreeZero(), (object)sale_line.Price.Value.getDecimalWithTwoZero())), (object)new XElement((XName)"ct", (object)""), (object)new XElement((XName)"ct", (object)""));
+                element4.Add(new XElement("ct", string.Format("{0} x {1}", sale_line.Amount.Value.getDecimalWithThreeZero(), sale_line.Price.Value.getDecimalWithTwoZero())), new XElement("ct", ""), new XElement("ct", ""));
                 if (flag)
-                    element4.Add((object)new XElement((XName)"ct", (object)("КОД УКТЗЕД: " + str2)), (object)new XElement((XName)"ct", (object)""), (object)new XElement((XName)"ct", (object)""));
+                    element4.Add(new XElement("ct", ("КОД УКТЗЕД: " + str2)), new XElement("ct", ""), new XElement("ct", ""));
                 // Excise marks and barcodes are lists separated by ';'. Blank pieces such as a
                 // trailing ';' are skipped. Barcodes are printed only for lines that also carry
                 // marks.
@@ -469,7 +469,7 @@ namespace Resto.Front.Api.pRRO
                     {
                         if (!string.IsNullOrWhiteSpace(str3))
                         {
-                            element4.Add((object)new XElement((XName)"ct", (object)("Акцизна марка: " + str3)), (object)new XElement((XName)"ct", (object)""), (object)new XElement((XName)"ct", (object)""));
+                            element4.Add(new XElement("ct", ("Акцизна марка: " + str3)), new XElement("ct", ""), new XElement("ct", ""));
                         }
                     }
 
@@ -478,16 +478,16 @@ namespace Resto.Front.Api.pRRO
                         {
                             if (!string.IsNullOrWhiteSpace(str3))
                             {
-                                element4.Add((object)new XElement((XName)"ct", (object)("Штрихкод: " + str3)), (object)new XElement((XName)"ct", (object)""), (object)new XElement((XName)"ct", (object)""));
+                                element4.Add(new XElement("ct", ("Штрихкод: " + str3)), new XElement("ct", ""), new XElement("ct", ""));
                             }
                         }
                 }
                 else if (!string.IsNullOrEmpty(sale_line.Comment) && ((string)sale_line.Comment).IsExciseStamp())
-                    element4.Add((object)new XElement((XName)"ct", (object)("Акцизна марка: " + ((string)sale_line.Comment).FindExciseStamp())), (object)new XElement((XName)"ct", (object)""), (object)new XElement((XName)"ct", (object)""));
+                    element4.Add(new XElement("ct", ("Акцизна марка: " + ((string)sale_line.Comment).FindExciseStamp())), new XElement("ct", ""), new XElement("ct", ""));
                 Taxes_List taxes = this.documentHandler.taxes_list.Find((Predicate<Taxes_List>)(t => t.TaxId.ToString() == sale_line.TaxId));
                 // The line total is price times quantity, before any discount or increase. For
                 // example, 2.000 x 35.50 prints 71.00 followed by the tax letter.
-                element4.Add((object)new XElement((XName)"ct", (object)str1), (object)new XElement((XName)"ct", (object)""), (object)new XElement((XName)"ct", (object)string.Format("{0} {1}", (object)(sale_line.Price.Value * sale_line.Amount.Value).getDecimalWithTwoZero(), (object)taxes.TaxLetter)));
+                element4.Add(new XElement("ct", str1), new XElement("ct", ""), new XElement("ct", string.Format("{0} {1}", (sale_line.Price.Value * sale_line.Amount.Value).getDecimalWithTwoZero(), taxes.TaxLetter)));
                 Decimal? nullable1 = sale_line.DiscountSum;
                 Decimal num2 = new Decimal();
                 // Null and zero discount sums both skip the discount row.
@@ -504,100 +504,100 @@ namespace Resto.Front.Api.pRRO
                     }
                     else
                     {
-                        discountPercent = string.Format("-{0}%", (object)sale_line.Discount.Value.getDecimalWithTwoZero());
+                        discountPercent = string.Format("-{0}%", sale_line.Discount.Value.getDecimalWithTwoZero());
                     }
-                    element4.Add((object)new XElement((XName)"ct", (object)"Знижка"), (object)new XElement((XName)"ct", (object)discountPercent), (object)new XElement((XName)"ct", (object)string.Format("-{0}", (object)sale_line.DiscountSum.Value.getDecimalWithTwoZero())));
+                    element4.Add(new XElement("ct", "Знижка"), new XElement("ct", discountPercent), new XElement("ct", string.Format("-{0}", sale_line.DiscountSum.Value.getDecimalWithTwoZero())));
                 }
                 nullable1 = sale_line.IncreaseSum;
                 Decimal num4 = new Decimal();
                 if (nullable1.GetValueOrDefault() != num4)
                 {
-                    element4.Add((object)new XElement((XName)"ct", (object)"Надбавка"), (object)new XElement((XName)"ct", (object)string.Format("+{0}%", (object)sale_line.Increase.Value.getDecimalWithTwoZero())), (object)new XElement((XName)"ct", (object)string.Format("+{0}", (object)sale_line.IncreaseSum.Value.getDecimalWithTwoZero())));
+                    element4.Add(new XElement("ct", "Надбавка"), new XElement("ct", string.Format("+{0}%", sale_line.Increase.Value.getDecimalWithTwoZero())), new XElement("ct", string.Format("+{0}", sale_line.IncreaseSum.Value.getDecimalWithTwoZero())));
                 }
             }
 
-            XElement element5 = new XElement((XName)"table", new object[2]
+            XElement element5 = new XElement("table", new object[2]
             {
-        (object) new XElement((XName) "columns", new object[3]
+        new XElement("columns", new object[3]
         {
-          (object) new XElement((XName) "column", new object[2]
+          new XElement("column", new object[2]
           {
-            (object) new XAttribute((XName) "align", (object) "left"),
-            (object) new XAttribute((XName) "formatter", (object) "split")
+            new XAttribute("align", "left"),
+            new XAttribute("formatter", "split")
           }),
-          (object) new XElement((XName) "column", new object[3]
+          new XElement("column", new object[3]
           {
-            (object) new XAttribute((XName) "align", (object) "left"),
-            (object) new XAttribute((XName) "autowidth", (object) ""),
-            (object) new XAttribute((XName) "formatter", (object) "split")
+            new XAttribute("align", "left"),
+            new XAttribute("autowidth", ""),
+            new XAttribute("formatter", "split")
           }),
-          (object) new XElement((XName) "column", new object[3]
+          new XElement("column", new object[3]
           {
-            (object) new XAttribute((XName) "align", (object) "right"),
-            (object) new XAttribute((XName) "autowidth", (object) ""),
-            (object) new XAttribute((XName) "formatter", (object) "split")
+            new XAttribute("align", "right"),
+            new XAttribute("autowidth", ""),
+            new XAttribute("formatter", "split")
           })
                 }),
-        (object) element4
+        element4
             });
             // The order number is printed large with f2 only when the LargeOrderNumber setting is
             // true. A null setting counts as false.
-            XElement element6 = chequeTask.OrderNumber != 0 ? new XElement((XName)((bool?)ConfigHandler.GetSettings().LargeOrderNumber ?? false ? "f2" : "right"), (object)string.Format("Замовлення: {0}", (object)((BillTask)chequeTask).OrderNumber)) : (XElement)null;
-            XElement element7 = new XElement((XName)"doc", new object[32]
+            XElement element6 = chequeTask.OrderNumber != 0 ? new XElement(((bool?)ConfigHandler.GetSettings().LargeOrderNumber ?? false ? "f2" : "right"), string.Format("Замовлення: {0}", ((BillTask)chequeTask).OrderNumber)) : (XElement)null;
+            XElement element7 = new XElement("doc", new object[32]
             {
-        this.documentHandler.fr_settings.PrintLogo.Value ? (object) new XElement((XName)"logo", (object) "1") : (object) null,
-        (object) new XElement((XName)"center", (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value)),
-        (object) new XElement((XName)"center", (object) this.documentHandler.fr_settings.Restaurant.Value),
-        (object) new XElement((XName)"center", (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value)),
-        (object) new XElement((XName)"center", (object) (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
-        ((BillTask)chequeTask).IsRefund ? (object) new XElement((XName)"center", (object) new XElement((XName)"center", (object) "ПОВЕРНЕННЯ")) : (object) new XElement((XName)"center"),
-        (object) new XElement((XName)"line"),
-        (object) element5,
-        (object) new XElement((XName)"line"),
+        this.documentHandler.fr_settings.PrintLogo.Value ? new XElement("logo", "1") : null,
+        new XElement("center", this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value)),
+        new XElement("center", this.documentHandler.fr_settings.Restaurant.Value),
+        new XElement("center", this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value)),
+        new XElement("center", (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
+        ((BillTask)chequeTask).IsRefund ? new XElement("center", new XElement("center", "ПОВЕРНЕННЯ")) : new XElement("center"),
+        new XElement("line"),
+        element5,
+        new XElement("line"),
 
-        (object) element2,
-        (object) new XElement((XName)"pair", new object[3]
+        element2,
+        new XElement("pair", new object[3]
         {
-          (object) new XAttribute((XName) "left", (object) "СУМА"),
-          (object) new XAttribute((XName) "right", (object) (((BillTask)chequeTask).ResultSum + chequeTask.RoundSum.GetValueOrDefault()).getDecimalWithTwoZero().ToString() + " ГРН"),
-          (object) new XAttribute((XName) "fit", (object) "right")
+          new XAttribute("left", "СУМА"),
+          new XAttribute("right", (((BillTask)chequeTask).ResultSum + chequeTask.RoundSum.GetValueOrDefault()).getDecimalWithTwoZero().ToString() + " ГРН"),
+          new XAttribute("fit", "right")
         }),
-        (object) new XElement((XName)"line"),
-        (object) element1,
-        chequeTask.RoundSum.GetValueOrDefault() != Decimal.Zero ? (object) new XElement((XName)"pair", new object[3]
+        new XElement("line"),
+        element1,
+        chequeTask.RoundSum.GetValueOrDefault() != Decimal.Zero ? new XElement("pair", new object[3]
         {
-          (object) new XAttribute((XName) "left", (object) "Заокруглення"),
-          (object) new XAttribute((XName) "right", (object) (chequeTask.RoundSum.Value * Decimal.MinusOne).getDecimalWithTwoZero()),
-          (object) new XAttribute((XName) "fit", (object) "right")
-        }) : (object) null,
-        (object) new XElement((XName)"pair", new object[3]
+          new XAttribute("left", "Заокруглення"),
+          new XAttribute("right", (chequeTask.RoundSum.Value * Decimal.MinusOne).getDecimalWithTwoZero()),
+          new XAttribute("fit", "right")
+        }) : null,
+        new XElement("pair", new object[3]
         {
-          (object) new XAttribute((XName) "left", (object) "До сплати"),
-          (object) new XAttribute((XName) "right", (object) (((BillTask)chequeTask).ResultSum.getDecimalWithTwoZero().ToString() + " ГРН")),
-          (object) new XAttribute((XName) "fit", (object) "right")
+          new XAttribute("left", "До сплати"),
+          new XAttribute("right", (((BillTask)chequeTask).ResultSum.getDecimalWithTwoZero().ToString() + " ГРН")),
+          new XAttribute("fit", "right")
         }),
-        (object) element3,
-        (object) (((BillTask)chequeTask).OrderNumber != 0 ? new XElement((XName)"line") : (XElement)null),
-        (object) (((BillTask)chequeTask).OrderNumber != 0 ? new XElement((XName)"center", (object) "Службова інформація") : (XElement)null),
-        (object) (((BillTask)chequeTask).OrderNumber != 0 ? element6 : (XElement)null),
-        (object) new XElement((XName)"line"),
-        (object) new XElement((XName)"center", (object) ("ЧЕК № " + fiscal_number)),
-        (object) new XElement((XName)"pair", new object[3]
+        element3,
+        (((BillTask)chequeTask).OrderNumber != 0 ? new XElement("line") : (XElement)null),
+        (((BillTask)chequeTask).OrderNumber != 0 ? new XElement("center", "Службова інформація") : (XElement)null),
+        (((BillTask)chequeTask).OrderNumber != 0 ? element6 : (XElement)null),
+        new XElement("line"),
+        new XElement("center", ("ЧЕК № " + fiscal_number)),
+        new XElement("pair", new object[3]
         {
-          (object) new XAttribute((XName) "left", (object) DateTime.Now.ToShortDateString()),
-          (object) new XAttribute((XName) "right", (object) DateTime.Now.ToLongTimeString()),
-          (object) new XAttribute((XName) "fit", (object) "right")
+          new XAttribute("left", DateTime.Now.ToShortDateString()),
+          new XAttribute("right", DateTime.Now.ToLongTimeString()),
+          new XAttribute("fit", "right")
         }),
-        (object) new XElement((XName)"center", (object) new XElement((XName)"qrcode", (object) ("https://cabinet.tax.gov.ua/cashregs/check?mac=" + hashSum + "&date=" + DateTime.Now.ToString("yyyyMMdd") + "&time=" + DateTime.Now.ToString("HHmm") + "&id=" + fiscal_number + "&sm=" + (((BillTask)chequeTask).ResultSum + chequeTask.RoundSum.GetValueOrDefault(new Decimal(0, 0, 0, false, (byte)2))).getDecimalWithTwoZero().ToString((IFormatProvider)CultureInfo.CreateSpecificCulture("en-GB")) + "&fn=" + this.documentHandler.fr_settings.FiscalNumber.Value))),
-        (object) new XElement((XName)"center", (object) ("ФН ПРРО " + this.documentHandler.fr_settings.FiscalNumber.Value)),
-        isOfflineMode ? (object) new XElement((XName)"center", (object) "ОФЛАЙН") : (object) null,
-        (object) new XElement((XName)"center", (object) this.ControlNumber(hashSum)),
-        (object) new XElement((XName)"center", (object) "ФІСКАЛЬНИЙ ЧЕК"),
-        (object) new XElement((XName)"center", (object) (PrintTemplateCreator.prroVendor ?? "ПРРО «BradeRix»")),
-        (object) new XElement((XName)"np"),
-        (object) new XAttribute((XName) "bell", (object) ""),
-        (object) new XAttribute((XName) "formatter", (object) "split"),
-        PrintTemplateCreator.haveFooter ? (object) new XElement((XName)"center", (object) PrintTemplateCreator.footerText) : (object) null
+        new XElement("center", new XElement("qrcode", ("https://cabinet.tax.gov.ua/cashregs/check?mac=" + hashSum + "&date=" + DateTime.Now.ToString("yyyyMMdd") + "&time=" + DateTime.Now.ToString("HHmm") + "&id=" + fiscal_number + "&sm=" + (((BillTask)chequeTask).ResultSum + chequeTask.RoundSum.GetValueOrDefault(new Decimal(0, 0, 0, false, (byte)2))).getDecimalWithTwoZero().ToString((IFormatProvider)CultureInfo.CreateSpecificCulture("en-GB")) + "&fn=" + this.documentHandler.fr_settings.FiscalNumber.Value))),
+        new XElement("center", ("ФН ПРРО " + this.documentHandler.fr_settings.FiscalNumber.Value)),
+        isOfflineMode ? new XElement("center", "ОФЛАЙН") : null,
+        new XElement("center", this.ControlNumber(hashSum)),
+        new XElement("center", "ФІСКАЛЬНИЙ ЧЕК"),
+        new XElement("center", (PrintTemplateCreator.prroVendor ?? "ПРРО «BradeRix»")),
+        new XElement("np"),
+        new XAttribute("bell", ""),
+        new XAttribute("formatter", "split"),
+        PrintTemplateCreator.haveFooter ? new XElement("center", PrintTemplateCreator.footerText) : null
             });
             PluginContext.Log.Info("Template done, printing...");
             return (Document)element7;
@@ -611,7 +611,7 @@ namespace Resto.Front.Api.pRRO
         {
             return (Document)this.documentHandler.db_connection.GetEntityFromDb<XElement>((Func<Database_Context, XElement>)(db_context =>
             {
-                PluginContext.Log.Info(string.Format("Start finding Zreport {0}", (object)number));
+                PluginContext.Log.Info(string.Format("Start finding Zreport {0}", number));
                 // The number is matched together with its closing quote and the '>' so that report
                 // 1 does not also match the text of report 12 or 100. This is a substring search
                 // over the stored XML and depends on the attribute being written exactly as <Z
@@ -621,63 +621,63 @@ namespace Resto.Front.Api.pRRO
                     throw new DeviceException("Такого звіту не знайдено", new object[0]);
                 PluginContext.Log.Info("Finding done " + reportFromDb.Report);
                 XMLFormat.RQ rq = this.Load<XMLFormat.RQ>(reportFromDb.Report);
-                XElement element1 = new XElement((XName)"center");
+                XElement element1 = new XElement("center");
                 XMLFormat.RQDATZTXS[] txs = rq.DAT.Z.TXS;
                 if (txs != null)
                 {
                     foreach (XMLFormat.RQDATZTXS taxes_ob in txs)
                     {
                         Taxes_List taxes = this.documentHandler.taxes_list.Find((Predicate<Taxes_List>)(t => t.TaxId.ToString() == taxes_ob.TX.ToString()));
-                        element1.Add((object)new XElement((XName)"left", (object)(taxes.TaxLetter + " - " + taxes.TaxName)), (object)new XElement((XName)"pair", new object[3]
+                        element1.Add(new XElement("left", (taxes.TaxLetter + " - " + taxes.TaxName)), new XElement("pair", new object[3]
                         {
-              (object) new XAttribute((XName) "left", (object) "Діє з:"),
-              (object) new XAttribute((XName) "right", (object) (taxes.CreatedDate.ToString() ?? "")),
-              (object) new XElement((XName) "line")
-                        }), (object)new XElement((XName)"pair", new object[3]
+              new XAttribute("left", "Діє з:"),
+              new XAttribute("right", (taxes.CreatedDate.ToString() ?? "")),
+              new XElement("line")
+                        }), new XElement("pair", new object[3]
                         {
-              (object) new XAttribute((XName) "left", (object) "Обіг по податку"),
-              (object) new XAttribute((XName) "right", (object) ((Decimal)(taxes_ob.SMI - taxes_ob.SMO) / new Decimal(100)).getDecimalWithTwoZero()),
-              (object) new XElement((XName) "line")
-                        }), (object)new XElement((XName)"pair", new object[3]
+              new XAttribute("left", "Обіг по податку"),
+              new XAttribute("right", ((Decimal)(taxes_ob.SMI - taxes_ob.SMO) / new Decimal(100)).getDecimalWithTwoZero()),
+              new XElement("line")
+                        }), new XElement("pair", new object[3]
                         {
-              (object) new XAttribute((XName) "left", (object) "Сума податку"),
-              (object) new XAttribute((XName) "right", (object) ((Decimal)(taxes_ob.DTI + taxes_ob.TXI - taxes_ob.DTO - taxes_ob.TXO) / new Decimal(100)).getDecimalWithTwoZero()),
-              (object) new XElement((XName) "line")
+              new XAttribute("left", "Сума податку"),
+              new XAttribute("right", ((Decimal)(taxes_ob.DTI + taxes_ob.TXI - taxes_ob.DTO - taxes_ob.TXO) / new Decimal(100)).getDecimalWithTwoZero()),
+              new XElement("line")
                         }));
                         // Tax lines follow the same split as the live report. Algorithm 3 shows
                         // only excise, no additional fee shows only VAT, and otherwise VAT and
                         // excise are both shown. Unlike the live report, no VAT base line is
                         // printed here.
                         if (taxes.TaxAlgorithm == 3)
-                            element1.Add((object)new XElement((XName)"pair", new object[3]
+                            element1.Add(new XElement("pair", new object[3]
                             {
-                (object) new XAttribute((XName) "left", (object) "Акцизний податок"),
-                (object) new XAttribute((XName) "right", (object) ((Decimal)(taxes_ob.DTI - taxes_ob.DTO) / new Decimal(100)).getDecimalWithTwoZero()),
-                (object) new XElement((XName) "line")
+                new XAttribute("left", "Акцизний податок"),
+                new XAttribute("right", ((Decimal)(taxes_ob.DTI - taxes_ob.DTO) / new Decimal(100)).getDecimalWithTwoZero()),
+                new XElement("line")
                             }));
                         else if (taxes.BasicTaxPercent != Decimal.Zero && taxes.AdditionalFeePercent == Decimal.Zero || taxes.BasicTaxPercent == Decimal.Zero && taxes.AdditionalFeePercent == Decimal.Zero)
-                            element1.Add((object)new XElement((XName)"pair", new object[3]
+                            element1.Add(new XElement("pair", new object[3]
                             {
-                (object) new XAttribute((XName) "left", (object) "ПДВ"),
-                (object) new XAttribute((XName) "right", (object) ((Decimal)(taxes_ob.TXI - taxes_ob.TXO) / new Decimal(100)).getDecimalWithTwoZero()),
-                (object) new XElement((XName) "line")
+                new XAttribute("left", "ПДВ"),
+                new XAttribute("right", ((Decimal)(taxes_ob.TXI - taxes_ob.TXO) / new Decimal(100)).getDecimalWithTwoZero()),
+                new XElement("line")
                             }));
                         else
-                            element1.Add((object)new XElement((XName)"pair", new object[3]
+                            element1.Add(new XElement("pair", new object[3]
                             {
-                (object) new XAttribute((XName) "left", (object) "ПДВ"),
-                (object) new XAttribute((XName) "right", (object) ((Decimal)(taxes_ob.TXI - taxes_ob.TXO) / new Decimal(100)).getDecimalWithTwoZero()),
-                (object) new XElement((XName) "line")
-                            }), (object)new XElement((XName)"pair", new object[3]
+                new XAttribute("left", "ПДВ"),
+                new XAttribute("right", ((Decimal)(taxes_ob.TXI - taxes_ob.TXO) / new Decimal(100)).getDecimalWithTwoZero()),
+                new XElement("line")
+                            }), new XElement("pair", new object[3]
                             {
-                (object) new XAttribute((XName) "left", (object) "Акцизний податок"),
-                (object) new XAttribute((XName) "right", (object) ((Decimal)(taxes_ob.DTI - taxes_ob.DTO) / new Decimal(100)).getDecimalWithTwoZero()),
-                (object) new XElement((XName) "line")
+                new XAttribute("left", "Акцизний податок"),
+                new XAttribute("right", ((Decimal)(taxes_ob.DTI - taxes_ob.DTO) / new Decimal(100)).getDecimalWithTwoZero()),
+                new XElement("line")
                             }));
                     }
                 }
-                XElement element2 = new XElement((XName)"center");
-                XElement element3 = new XElement((XName)"center");
+                XElement element2 = new XElement("center");
+                XElement element3 = new XElement("center");
                 Decimal num1 = new Decimal(0, 0, 0, false, (byte)2);
                 Decimal num2 = new Decimal(0, 0, 0, false, (byte)2);
                 Decimal d1 = new Decimal(0, 0, 0, false, (byte)2);
@@ -687,27 +687,27 @@ namespace Resto.Front.Api.pRRO
                 {
                     foreach (XMLFormat.RQDATZM rqDatzm in rqDatzmArray)
                     {
-                        element2.Add((object)new XElement((XName)"pair", new object[2]
+                        element2.Add(new XElement("pair", new object[2]
                         {
-              (object) new XAttribute((XName) "left", (object) (rqDatzm.T == 0 ? PrintTemplateCreator.cashPaymentName : PrintTemplateCreator.nonCashPaymentName)),
-              (object) new XAttribute((XName) "right", (object) ((Decimal)rqDatzm.SMI / new Decimal(100)).getDecimalWithTwoZero())
+              new XAttribute("left", (rqDatzm.T == 0 ? PrintTemplateCreator.cashPaymentName : PrintTemplateCreator.nonCashPaymentName)),
+              new XAttribute("right", ((Decimal)rqDatzm.SMI / new Decimal(100)).getDecimalWithTwoZero())
                         }));
                         // Refund rows are printed only for forms that had refunds, but every form
                         // still adds to the totals below.
                         if ((Decimal)rqDatzm.SMO != Decimal.Zero)
                         {
-                            element3.Add((object)new XElement((XName)"pair", new object[2]
+                            element3.Add(new XElement("pair", new object[2]
                             {
-                (object) new XAttribute((XName) "left", (object) (rqDatzm.T == 0 ? PrintTemplateCreator.cashPaymentName : PrintTemplateCreator.nonCashPaymentName)),
-                (object) new XAttribute((XName) "right", (object) ((Decimal)rqDatzm.SMO / new Decimal(100)).getDecimalWithTwoZero())
+                new XAttribute("left", (rqDatzm.T == 0 ? PrintTemplateCreator.cashPaymentName : PrintTemplateCreator.nonCashPaymentName)),
+                new XAttribute("right", ((Decimal)rqDatzm.SMO / new Decimal(100)).getDecimalWithTwoZero())
                             }));
                             // SMOP and SMOM are the refund rounding up and down. Their difference
                             // is printed signed, so 5 up and 2 down gives 0.03.
                             if (rqDatzm.SMOP != 0UL || rqDatzm.SMOM != 0UL)
-                                element3.Add((object)new XElement((XName)"pair", new object[2]
+                                element3.Add(new XElement("pair", new object[2]
                                 {
-                  (object) new XAttribute((XName) "left", (object) "Заокруглення"),
-                  (object) new XAttribute((XName) "right", (object) (((Decimal)rqDatzm.SMOP - (Decimal)rqDatzm.SMOM) / new Decimal(100)).getDecimalWithTwoZero())
+                  new XAttribute("left", "Заокруглення"),
+                  new XAttribute("right", (((Decimal)rqDatzm.SMOP - (Decimal)rqDatzm.SMOM) / new Decimal(100)).getDecimalWithTwoZero())
                                 }));
                         }
                         // The totals are converted to hryvnias per item, so they are already
@@ -723,99 +723,99 @@ namespace Resto.Front.Api.pRRO
                         // The rounding line follows its payment row and is printed only when
                         // either rounding component is non-zero.
                         if (rqDatzm.SMIM != 0UL || rqDatzm.SMIP != 0UL)
-                            element2.Add((object)new XElement((XName)"pair", new object[2]
+                            element2.Add(new XElement("pair", new object[2]
                             {
-                (object) new XAttribute((XName) "left", (object) "Заокруглення"),
-                (object) new XAttribute((XName) "right", (object) (((Decimal)rqDatzm.SMIP - (Decimal)rqDatzm.SMIM) / new Decimal(100)).getDecimalWithTwoZero())
+                new XAttribute("left", "Заокруглення"),
+                new XAttribute("right", (((Decimal)rqDatzm.SMIP - (Decimal)rqDatzm.SMIM) / new Decimal(100)).getDecimalWithTwoZero())
                             }));
                     }
                 }
-                element2.Add((object)new XElement((XName)"pair", new object[2]
+                element2.Add(new XElement("pair", new object[2]
                 {
-          (object) new XAttribute((XName) "left", (object) "Загальний Обіг"),
-          (object) new XAttribute((XName) "right", (object) num1.getDecimalWithTwoZero())
+          new XAttribute("left", "Загальний Обіг"),
+          new XAttribute("right", num1.getDecimalWithTwoZero())
                 }));
-                element3.Add((object)new XElement((XName)"pair", new object[2]
+                element3.Add(new XElement("pair", new object[2]
                 {
-          (object) new XAttribute((XName) "left", (object) "Загальний Обіг"),
-          (object) new XAttribute((XName) "right", (object) num2.getDecimalWithTwoZero())
+          new XAttribute("left", "Загальний Обіг"),
+          new XAttribute("right", num2.getDecimalWithTwoZero())
                 }));
-                return new XElement((XName)"doc", new object[38]
+                return new XElement("doc", new object[38]
                 {
-          (object) new XElement((XName)"center", (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value)),
-          (object) new XElement((XName)"center", (object) this.documentHandler.fr_settings.Restaurant.Value),
-          (object) new XElement((XName)"center", (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value)),
-          (object) new XElement((XName)"center", (object) (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
-          (object) new XElement((XName)"center", (object) "Z-звіт"),
-          (object) new XElement((XName)"center", (object) string.Format("№ {0} за {1}", (object) rq.DAT.Z.NO, (object) reportFromDb.CreatedDate.ToShortDateString())),
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("center", this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value)),
+          new XElement("center", this.documentHandler.fr_settings.Restaurant.Value),
+          new XElement("center", this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value)),
+          new XElement("center", (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
+          new XElement("center", "Z-звіт"),
+          new XElement("center", string.Format("№ {0} за {1}", rq.DAT.Z.NO, reportFromDb.CreatedDate.ToShortDateString())),
+          new XElement("line"),
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Валюта звіту"),
-            (object) new XAttribute((XName) "right", (object) "Гривня")
+            new XAttribute("left", "Валюта звіту"),
+            new XAttribute("right", "Гривня")
           }),
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"center", (object) "Реалізація"),
-          (object) element1,
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"center", (object) "Одержано за формами оплати"),
-          (object) element2,
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("line"),
+          new XElement("center", "Реалізація"),
+          element1,
+          new XElement("line"),
+          new XElement("center", "Одержано за формами оплати"),
+          element2,
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Кількість чеків"),
-            (object) new XAttribute((XName) "right", (object) (rq.DAT.Z.NC == null ? 0 : rq.DAT.Z.NC.NI))
+            new XAttribute("left", "Кількість чеків"),
+            new XAttribute("right", (rq.DAT.Z.NC == null ? 0 : rq.DAT.Z.NC.NI))
           }),
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"center", (object) "Повернення"),
-          (object) element3,
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("line"),
+          new XElement("center", "Повернення"),
+          element3,
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Кількість чеків"),
-            (object) new XAttribute((XName) "right", (object) (rq.DAT.Z.NC == null ? 0 : rq.DAT.Z.NC.NO))
+            new XAttribute("left", "Кількість чеків"),
+            new XAttribute("right", (rq.DAT.Z.NC == null ? 0 : rq.DAT.Z.NC.NO))
           }),
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"center", (object) "Готівкові кошти в касі"),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("line"),
+          new XElement("center", "Готівкові кошти в касі"),
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Службове внесення"),
-            (object) new XAttribute((XName) "right", (object) (rq.DAT.Z.IO == null ? new Decimal(0, 0, 0, false, (byte)2) : ((Decimal)rq.DAT.Z.IO.SMI / new Decimal(100)).getDecimalWithTwoZero()))
+            new XAttribute("left", "Службове внесення"),
+            new XAttribute("right", (rq.DAT.Z.IO == null ? new Decimal(0, 0, 0, false, (byte)2) : ((Decimal)rq.DAT.Z.IO.SMI / new Decimal(100)).getDecimalWithTwoZero()))
           }),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Службове вилучення"),
-            (object) new XAttribute((XName) "right", (object) (rq.DAT.Z.IO == null ? new Decimal(0, 0, 0, false, (byte)2) : ((Decimal)rq.DAT.Z.IO.SMO / new Decimal(100)).getDecimalWithTwoZero()))
+            new XAttribute("left", "Службове вилучення"),
+            new XAttribute("right", (rq.DAT.Z.IO == null ? new Decimal(0, 0, 0, false, (byte)2) : ((Decimal)rq.DAT.Z.IO.SMO / new Decimal(100)).getDecimalWithTwoZero()))
           }),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Кінцевий залишок"),
-            (object) new XAttribute((XName) "right", (object) "-")
+            new XAttribute("left", "Кінцевий залишок"),
+            new XAttribute("right", "-")
           }),
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"center", (object) "Виручка"),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("line"),
+          new XElement("center", "Виручка"),
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Готівкою"),
-            (object) new XAttribute((XName) "right", (object) d1)
+            new XAttribute("left", "Готівкою"),
+            new XAttribute("right", d1)
           }),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Безготівкова"),
-            (object) new XAttribute((XName) "right", (object) d2)
+            new XAttribute("left", "Безготівкова"),
+            new XAttribute("right", d2)
           }),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Всього"),
-            (object) new XAttribute((XName) "right", (object) (d2 + d1))
+            new XAttribute("left", "Всього"),
+            new XAttribute("right", (d2 + d1))
           }),
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"center", (object) reportFromDb.Fiscal_Id),
-          (object) new XElement((XName)"center", (object) ("ФН " + this.documentHandler.fr_settings.FiscalNumber.Value)),
-          (object) new XElement((XName)"center", (object) "ОФЛАЙН"),
-          (object) new XElement((XName)"center", (object) this.ControlNumber(DFS.DFSconnector.getHash(Encoding.UTF8.GetBytes(reportFromDb.Report)))),
-          (object) new XElement((XName)"center", (object) "Фіскальний документ"),
-          (object) new XElement((XName)"center", (object) reportFromDb.CreatedDate.ToString()),
-          (object) new XElement((XName)"np"),
-          (object) new XElement((XName)"cut")
+          new XElement("line"),
+          new XElement("center", reportFromDb.Fiscal_Id),
+          new XElement("center", ("ФН " + this.documentHandler.fr_settings.FiscalNumber.Value)),
+          new XElement("center", "ОФЛАЙН"),
+          new XElement("center", this.ControlNumber(DFS.DFSconnector.getHash(Encoding.UTF8.GetBytes(reportFromDb.Report)))),
+          new XElement("center", "Фіскальний документ"),
+          new XElement("center", reportFromDb.CreatedDate.ToString()),
+          new XElement("np"),
+          new XElement("cut")
                 });
             }));
         }
@@ -826,32 +826,32 @@ namespace Resto.Front.Api.pRRO
         /// </summary>
         public Document GetPayIOForPrint(PayType type, Decimal sum, string fiscal_number)
         {
-            return (Document)new XElement((XName)"doc", new object[16]
+            return (Document)new XElement("doc", new object[16]
             {
-        (object) new XElement((XName)"center", (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value)),
-        (object) new XElement((XName)"center", (object) this.documentHandler.fr_settings.Restaurant.Value),
-        (object) new XElement((XName)"center", (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value)),
-        (object) new XElement((XName)"center", (object) (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
-        (object) new XElement((XName)"line"),
-        type == PayType.PayIn ? (object) new XElement((XName)"center", (object) "Службове внесення коштів") : (object) new XElement((XName)"center", (object) "Службова видача коштів"),
-        (object) new XElement((XName)"line"),
-        (object) new XElement((XName)"pair", new object[2]
+        new XElement("center", this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value)),
+        new XElement("center", this.documentHandler.fr_settings.Restaurant.Value),
+        new XElement("center", this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value)),
+        new XElement("center", (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
+        new XElement("line"),
+        type == PayType.PayIn ? new XElement("center", "Службове внесення коштів") : new XElement("center", "Службова видача коштів"),
+        new XElement("line"),
+        new XElement("pair", new object[2]
         {
-          (object) new XAttribute((XName) "left", (object) "Сума"),
-          (object) new XAttribute((XName) "right", (object) sum.getDecimalWithTwoZero())
+          new XAttribute("left", "Сума"),
+          new XAttribute("right", sum.getDecimalWithTwoZero())
         }),
-        (object) new XElement((XName)"line"),
-        (object) new XElement((XName)"center", (object) "Всі суми вказані у гривнях"),
-        (object) new XElement((XName)"pair", new object[2]
+        new XElement("line"),
+        new XElement("center", "Всі суми вказані у гривнях"),
+        new XElement("pair", new object[2]
         {
-          (object) new XAttribute((XName) "left", (object) DateTime.Now.ToShortDateString()),
-          (object) new XAttribute((XName) "right", (object) DateTime.Now.ToLongTimeString())
+          new XAttribute("left", DateTime.Now.ToShortDateString()),
+          new XAttribute("right", DateTime.Now.ToLongTimeString())
         }),
-        (object) new XElement((XName)"center", (object) ("Номер документу: " + fiscal_number)),
-        (object) new XElement((XName)"center", (object) ("ФН " + this.documentHandler.fr_settings.FiscalNumber.Value)),
-        (object) new XElement((XName)"center", (object) "ОФЛАЙН"),
-        (object) new XElement((XName)"center", (object) "Службовий документ"),
-        (object) new XElement((XName)"cut")
+        new XElement("center", ("Номер документу: " + fiscal_number)),
+        new XElement("center", ("ФН " + this.documentHandler.fr_settings.FiscalNumber.Value)),
+        new XElement("center", "ОФЛАЙН"),
+        new XElement("center", "Службовий документ"),
+        new XElement("cut")
             });
         }
 
@@ -874,9 +874,9 @@ namespace Resto.Front.Api.pRRO
                 // example start 2 and end 5 of a month, which query from the 2nd up to the 6th. A
                 // report stamped exactly at midnight on the day after end is also included,
                 // because BETWEEN is inclusive.
-                IEnumerable<Z_Reports> z_reports = (IEnumerable<Z_Reports>)db_context.ZReports.SqlQuery("SELECT * FROM 'Z_Reports' WHERE CreatedDate BETWEEN @p0 AND @p1", (object)start.ToString("yyyy-MM-dd"), (object)end.AddDays(1.0).ToString("yyyy-MM-dd"));
+                IEnumerable<Z_Reports> z_reports = (IEnumerable<Z_Reports>)db_context.ZReports.SqlQuery("SELECT * FROM 'Z_Reports' WHERE CreatedDate BETWEEN @p0 AND @p1", start.ToString("yyyy-MM-dd"), end.AddDays(1.0).ToString("yyyy-MM-dd"));
                 PluginContext.Log.Info("Zreports count: " + z_reports.Count<Z_Reports>().ToString());
-                XElement element1 = new XElement((XName)"center");
+                XElement element1 = new XElement("center");
                 int num1 = 0;
                 int num2 = 0;
                 foreach (Z_Reports z_Reports in (DbRawSqlQuery<Z_Reports>)z_reports)
@@ -940,60 +940,60 @@ namespace Resto.Front.Api.pRRO
                 foreach (Taxes_Circulation taxes_ob in list_turnovers.OrderBy<Taxes_Circulation, string>((Func<Taxes_Circulation, string>)(i => i.TaxId)))
                 {
                     Taxes_List taxes = this.documentHandler.taxes_list.Find((Predicate<Taxes_List>)(t => t.TaxId.ToString() == taxes_ob.TaxId));
-                    element1.Add((object)new XElement((XName)"left", (object)(taxes.TaxLetter + " - " + taxes.TaxName)), (object)new XElement((XName)"pair", new object[3]
+                    element1.Add(new XElement("left", (taxes.TaxLetter + " - " + taxes.TaxName)), new XElement("pair", new object[3]
                     {
-            (object) new XAttribute((XName) "left", (object) "Діє з:"),
-            (object) new XAttribute((XName) "right", (object) (taxes.CreatedDate.ToString() ?? "")),
-            (object) new XElement((XName) "line")
-                    }), (object)new XElement((XName)"pair", new object[3]
+            new XAttribute("left", "Діє з:"),
+            new XAttribute("right", (taxes.CreatedDate.ToString() ?? "")),
+            new XElement("line")
+                    }), new XElement("pair", new object[3]
                     {
-            (object) new XAttribute((XName) "left", (object) "Обіг по податку"),
-            (object) new XAttribute((XName) "right", (object) ((taxes_ob.SalesSumForTax - taxes_ob.ReturnsSumForTax) / new Decimal(100)).getDecimalWithTwoZero()),
-            (object) new XElement((XName) "line")
-                    }), (object)new XElement((XName)"pair", new object[3]
+            new XAttribute("left", "Обіг по податку"),
+            new XAttribute("right", ((taxes_ob.SalesSumForTax - taxes_ob.ReturnsSumForTax) / new Decimal(100)).getDecimalWithTwoZero()),
+            new XElement("line")
+                    }), new XElement("pair", new object[3]
                     {
-            (object) new XAttribute((XName) "left", (object) "Сума податку"),
-            (object) new XAttribute((XName) "right", (object) ((taxes_ob.AdditionalFeeSum + taxes_ob.BasicTaxSum - taxes_ob.AdditionalFeeReturnSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
-            (object) new XElement((XName) "line")
+            new XAttribute("left", "Сума податку"),
+            new XAttribute("right", ((taxes_ob.AdditionalFeeSum + taxes_ob.BasicTaxSum - taxes_ob.AdditionalFeeReturnSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+            new XElement("line")
                     }));
                     // This extra line repeats the total tax and appears only when some sales tax
                     // or fee was recorded. Returns alone do not trigger it.
                     if (taxes_ob.AdditionalFeeSum != Decimal.Zero || taxes_ob.BasicTaxSum != Decimal.Zero)
-                        element1.Add((object)new XElement((XName)"pair", new object[3]
+                        element1.Add(new XElement("pair", new object[3]
                         {
-              (object) new XAttribute((XName) "left", (object) "Сума податку від обігу"),
-              (object) new XAttribute((XName) "right", (object) ((taxes_ob.AdditionalFeeSum + taxes_ob.BasicTaxSum - taxes_ob.AdditionalFeeReturnSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
-              (object) new XElement((XName)"line")
+              new XAttribute("left", "Сума податку від обігу"),
+              new XAttribute("right", ((taxes_ob.AdditionalFeeSum + taxes_ob.BasicTaxSum - taxes_ob.AdditionalFeeReturnSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+              new XElement("line")
                         }));
                     if (taxes.TaxAlgorithm == 3)
-                        element1.Add((object)new XElement((XName)"pair", new object[3]
+                        element1.Add(new XElement("pair", new object[3]
                         {
-              (object) new XAttribute((XName) "left", (object) "Акцизний податок"),
-              (object) new XAttribute((XName) "right", (object) ((taxes_ob.AdditionalFeeSum - taxes_ob.AdditionalFeeReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
-              (object) new XElement((XName) "line")
+              new XAttribute("left", "Акцизний податок"),
+              new XAttribute("right", ((taxes_ob.AdditionalFeeSum - taxes_ob.AdditionalFeeReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+              new XElement("line")
                         }));
                     else if (taxes.BasicTaxPercent != Decimal.Zero && taxes.AdditionalFeePercent == Decimal.Zero || taxes.BasicTaxPercent == Decimal.Zero && taxes.AdditionalFeePercent == Decimal.Zero)
-                        element1.Add((object)new XElement((XName)"pair", new object[3]
+                        element1.Add(new XElement("pair", new object[3]
                         {
-              (object) new XAttribute((XName) "left", (object) "ПДВ"),
-              (object) new XAttribute((XName) "right", (object) ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
-              (object) new XElement((XName) "line")
+              new XAttribute("left", "ПДВ"),
+              new XAttribute("right", ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+              new XElement("line")
                         }));
                     else
-                        element1.Add((object)new XElement((XName)"pair", new object[3]
+                        element1.Add(new XElement("pair", new object[3]
                         {
-              (object) new XAttribute((XName) "left", (object) "ПДВ"),
-              (object) new XAttribute((XName) "right", (object) ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
-              (object) new XElement((XName) "line")
-                        }), (object)new XElement((XName)"pair", new object[3]
+              new XAttribute("left", "ПДВ"),
+              new XAttribute("right", ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+              new XElement("line")
+                        }), new XElement("pair", new object[3]
                         {
-              (object) new XAttribute((XName) "left", (object) "Акцизний податок"),
-              (object) new XAttribute((XName) "right", (object) ((taxes_ob.AdditionalFeeSum - taxes_ob.AdditionalFeeReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
-              (object) new XElement((XName) "line")
+              new XAttribute("left", "Акцизний податок"),
+              new XAttribute("right", ((taxes_ob.AdditionalFeeSum - taxes_ob.AdditionalFeeReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+              new XElement("line")
                         }));
                 }
-                XElement element5 = new XElement((XName)"center");
-                XElement element6 = new XElement((XName)"center");
+                XElement element5 = new XElement("center");
+                XElement element6 = new XElement("center");
                 Decimal d1 = new Decimal();
                 Decimal d2 = new Decimal();
                 Decimal d3 = new Decimal();
@@ -1002,16 +1002,16 @@ namespace Resto.Front.Api.pRRO
                 // substitutes the cash label for form 0.
                 foreach (Payments_Types payments_Types in list_payments)
                 {
-                    element5.Add((object)new XElement((XName)"pair", new object[2]
+                    element5.Add(new XElement("pair", new object[2]
                     {
-            (object) new XAttribute((XName) "left", (object) payments_Types.Name),
-            (object) new XAttribute((XName) "right", (object) (payments_Types.SumIn / new Decimal(100)).getDecimalWithTwoZero())
+            new XAttribute("left", payments_Types.Name),
+            new XAttribute("right", (payments_Types.SumIn / new Decimal(100)).getDecimalWithTwoZero())
                     }));
                     if (payments_Types.SumOut != Decimal.Zero)
-                        element6.Add((object)new XElement((XName)"pair", new object[2]
+                        element6.Add(new XElement("pair", new object[2]
                         {
-              (object) new XAttribute((XName) "left", (object) payments_Types.Name),
-              (object) new XAttribute((XName) "right", (object) (payments_Types.SumOut / new Decimal(100)).getDecimalWithTwoZero())
+              new XAttribute("left", payments_Types.Name),
+              new XAttribute("right", (payments_Types.SumOut / new Decimal(100)).getDecimalWithTwoZero())
                         }));
                     d1 += payments_Types.SumIn;
                     d2 += payments_Types.SumOut;
@@ -1022,71 +1022,71 @@ namespace Resto.Front.Api.pRRO
                     else
                         d4 += payments_Types.SumIn - payments_Types.SumOut;
                 }
-                element5.Add((object)new XElement((XName)"pair", new object[2]
+                element5.Add(new XElement("pair", new object[2]
                 {
-          (object) new XAttribute((XName) "left", (object) "Загальний Обіг"),
-          (object) new XAttribute((XName) "right", (object) (d1 / new Decimal(100)).getDecimalWithTwoZero())
+          new XAttribute("left", "Загальний Обіг"),
+          new XAttribute("right", (d1 / new Decimal(100)).getDecimalWithTwoZero())
                 }));
-                element6.Add((object)new XElement((XName)"pair", new object[2]
+                element6.Add(new XElement("pair", new object[2]
                 {
-          (object) new XAttribute((XName) "left", (object) "Загальний Обіг"),
-          (object) new XAttribute((XName) "right", (object) (d2 / new Decimal(100)).getDecimalWithTwoZero())
+          new XAttribute("left", "Загальний Обіг"),
+          new XAttribute("right", (d2 / new Decimal(100)).getDecimalWithTwoZero())
                 }));
-                return new XElement((XName)"doc", new object[29]
+                return new XElement("doc", new object[29]
                 {
-          (object) new XElement((XName)"center", (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value)),
-          (object) new XElement((XName)"center", (object) this.documentHandler.fr_settings.Restaurant.Value),
-          (object) new XElement((XName)"center", (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value)),
-          (object) new XElement((XName)"center", (object) (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
-          (object) new XElement((XName)"center", (object) "Періодичний звіт"),
-          (object) new XElement((XName)"center", (object) ("від " + start.ToShortDateString() + " до " + end.ToShortDateString())),
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("center", this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value)),
+          new XElement("center", this.documentHandler.fr_settings.Restaurant.Value),
+          new XElement("center", this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value)),
+          new XElement("center", (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
+          new XElement("center", "Періодичний звіт"),
+          new XElement("center", ("від " + start.ToShortDateString() + " до " + end.ToShortDateString())),
+          new XElement("line"),
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Валюта звіту"),
-            (object) new XAttribute((XName) "right", (object) "Гривня")
+            new XAttribute("left", "Валюта звіту"),
+            new XAttribute("right", "Гривня")
           }),
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"center", (object) "Реалізація"),
-          (object) element1,
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"center", (object) "Одержано за формами оплати"),
-          (object) element5,
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("line"),
+          new XElement("center", "Реалізація"),
+          element1,
+          new XElement("line"),
+          new XElement("center", "Одержано за формами оплати"),
+          element5,
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Кількість чеків"),
-            (object) new XAttribute((XName) "right", (object) num1)
+            new XAttribute("left", "Кількість чеків"),
+            new XAttribute("right", num1)
           }),
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"center", (object) "Повернення"),
-          (object) element6,
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("line"),
+          new XElement("center", "Повернення"),
+          element6,
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Кількість чеків"),
-            (object) new XAttribute((XName) "right", (object) num2)
+            new XAttribute("left", "Кількість чеків"),
+            new XAttribute("right", num2)
           }),
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"center", (object) "Виручка"),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("line"),
+          new XElement("center", "Виручка"),
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Готівкою"),
-            (object) new XAttribute((XName) "right", (object) (d3 / new Decimal(100)).getDecimalWithTwoZero())
+            new XAttribute("left", "Готівкою"),
+            new XAttribute("right", (d3 / new Decimal(100)).getDecimalWithTwoZero())
           }),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Безготівкова"),
-            (object) new XAttribute((XName) "right", (object) (d4 / new Decimal(100)).getDecimalWithTwoZero())
+            new XAttribute("left", "Безготівкова"),
+            new XAttribute("right", (d4 / new Decimal(100)).getDecimalWithTwoZero())
           }),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Всього"),
-            (object) new XAttribute((XName) "right", (object) ((d4 + d3) / new Decimal(100)).getDecimalWithTwoZero())
+            new XAttribute("left", "Всього"),
+            new XAttribute("right", ((d4 + d3) / new Decimal(100)).getDecimalWithTwoZero())
           }),
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"center", (object) ("ФН " + this.documentHandler.fr_settings.FiscalNumber.Value)),
-          (object) new XElement((XName)"center", (object) DateTime.Now.ToString()),
-          (object) new XElement((XName)"np"),
-          (object) new XElement((XName)"cut")
+          new XElement("line"),
+          new XElement("center", ("ФН " + this.documentHandler.fr_settings.FiscalNumber.Value)),
+          new XElement("center", DateTime.Now.ToString()),
+          new XElement("np"),
+          new XElement("cut")
                 });
             }));
         }
@@ -1106,9 +1106,9 @@ namespace Resto.Front.Api.pRRO
             {
                 // Same window as the period report. The upper bound is end plus one day, so the
                 // whole end date is included.
-                IEnumerable<Z_Reports> z_reports = (IEnumerable<Z_Reports>)db_context.ZReports.SqlQuery("SELECT * FROM 'Z_Reports' WHERE CreatedDate BETWEEN @p0 AND @p1", (object)start.ToString("yyyy-MM-dd"), (object)end.AddDays(1.0).ToString("yyyy-MM-dd"));
+                IEnumerable<Z_Reports> z_reports = (IEnumerable<Z_Reports>)db_context.ZReports.SqlQuery("SELECT * FROM 'Z_Reports' WHERE CreatedDate BETWEEN @p0 AND @p1", start.ToString("yyyy-MM-dd"), end.AddDays(1.0).ToString("yyyy-MM-dd"));
                 PluginContext.Log.Info("Zreports count: " + z_reports.Count<Z_Reports>().ToString());
-                XElement element1 = new XElement((XName)"center");
+                XElement element1 = new XElement("center");
                 int num1 = 0;
                 int num2 = 0;
                 foreach (Z_Reports z_Reports in (DbRawSqlQuery<Z_Reports>)z_reports)
@@ -1166,67 +1166,67 @@ namespace Resto.Front.Api.pRRO
                 foreach (Taxes_Circulation taxes_ob in list_turnovers.OrderBy<Taxes_Circulation, string>((Func<Taxes_Circulation, string>)(i => i.TaxId)))
                 {
                     Taxes_List taxes = this.documentHandler.taxes_list.Find((Predicate<Taxes_List>)(t => t.TaxId.ToString() == taxes_ob.TaxId));
-                    element1.Add((object)new XElement((XName)"left", (object)(taxes.TaxLetter + " - " + taxes.TaxName)), (object)new XElement((XName)"pair", new object[3]
+                    element1.Add(new XElement("left", (taxes.TaxLetter + " - " + taxes.TaxName)), new XElement("pair", new object[3]
                     {
-            (object) new XAttribute((XName) "left", (object) "Діє з:"),
-            (object) new XAttribute((XName) "right", (object) (taxes.CreatedDate.ToString() ?? "")),
-            (object) new XElement((XName) "line")
-                    }), (object)new XElement((XName)"pair", new object[3]
+            new XAttribute("left", "Діє з:"),
+            new XAttribute("right", (taxes.CreatedDate.ToString() ?? "")),
+            new XElement("line")
+                    }), new XElement("pair", new object[3]
                     {
-            (object) new XAttribute((XName) "left", (object) "Обіг по податку"),
-            (object) new XAttribute((XName) "right", (object) ((taxes_ob.SalesSumForTax - taxes_ob.ReturnsSumForTax) / new Decimal(100)).getDecimalWithTwoZero()),
-            (object) new XElement((XName) "line")
-                    }), (object)new XElement((XName)"pair", new object[3]
+            new XAttribute("left", "Обіг по податку"),
+            new XAttribute("right", ((taxes_ob.SalesSumForTax - taxes_ob.ReturnsSumForTax) / new Decimal(100)).getDecimalWithTwoZero()),
+            new XElement("line")
+                    }), new XElement("pair", new object[3]
                     {
-            (object) new XAttribute((XName) "left", (object) "Сума податку"),
-            (object) new XAttribute((XName) "right", (object) ((taxes_ob.AdditionalFeeSum + taxes_ob.BasicTaxSum - taxes_ob.AdditionalFeeReturnSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
-            (object) new XElement((XName) "line")
+            new XAttribute("left", "Сума податку"),
+            new XAttribute("right", ((taxes_ob.AdditionalFeeSum + taxes_ob.BasicTaxSum - taxes_ob.AdditionalFeeReturnSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+            new XElement("line")
                     }));
                     if (taxes.TaxAlgorithm == 3)
-                        element1.Add((object)new XElement((XName)"pair", new object[3]
+                        element1.Add(new XElement("pair", new object[3]
                         {
-              (object) new XAttribute((XName) "left", (object) "Акцизний податок"),
-              (object) new XAttribute((XName) "right", (object) ((taxes_ob.AdditionalFeeSum - taxes_ob.AdditionalFeeReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
-              (object) new XElement((XName) "line")
+              new XAttribute("left", "Акцизний податок"),
+              new XAttribute("right", ((taxes_ob.AdditionalFeeSum - taxes_ob.AdditionalFeeReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+              new XElement("line")
                         }));
                     else if (taxes.BasicTaxPercent != Decimal.Zero && taxes.AdditionalFeePercent == Decimal.Zero || taxes.BasicTaxPercent == Decimal.Zero && taxes.AdditionalFeePercent == Decimal.Zero)
-                        element1.Add((object)new XElement((XName)"pair", new object[3]
+                        element1.Add(new XElement("pair", new object[3]
                         {
-              (object) new XAttribute((XName) "left", (object) "ПДВ"),
-              (object) new XAttribute((XName) "right", (object) ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
-              (object) new XElement((XName) "line")
+              new XAttribute("left", "ПДВ"),
+              new XAttribute("right", ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+              new XElement("line")
                         }));
                     else
-                        element1.Add((object)new XElement((XName)"pair", new object[3]
+                        element1.Add(new XElement("pair", new object[3]
                         {
-              (object) new XAttribute((XName) "left", (object) "ПДВ"),
-              (object) new XAttribute((XName) "right", (object) ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
-              (object) new XElement((XName) "line")
-                        }), (object)new XElement((XName)"pair", new object[3]
+              new XAttribute("left", "ПДВ"),
+              new XAttribute("right", ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+              new XElement("line")
+                        }), new XElement("pair", new object[3]
                         {
-              (object) new XAttribute((XName) "left", (object) "Акцизний податок"),
-              (object) new XAttribute((XName) "right", (object) ((taxes_ob.AdditionalFeeSum - taxes_ob.AdditionalFeeReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
-              (object) new XElement((XName) "line")
+              new XAttribute("left", "Акцизний податок"),
+              new XAttribute("right", ((taxes_ob.AdditionalFeeSum - taxes_ob.AdditionalFeeReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
+              new XElement("line")
                         }));
                 }
-                XElement element5 = new XElement((XName)"center");
-                XElement element6 = new XElement((XName)"center");
+                XElement element5 = new XElement("center");
+                XElement element6 = new XElement("center");
                 Decimal d1 = new Decimal();
                 Decimal d2 = new Decimal();
                 Decimal d3 = new Decimal();
                 Decimal d4 = new Decimal();
                 foreach (Payments_Types payments_Types in list_payments)
                 {
-                    element5.Add((object)new XElement((XName)"pair", new object[2]
+                    element5.Add(new XElement("pair", new object[2]
                     {
-            (object) new XAttribute((XName) "left", (object) payments_Types.Name),
-            (object) new XAttribute((XName) "right", (object) (payments_Types.SumIn / new Decimal(100)).getDecimalWithTwoZero())
+            new XAttribute("left", payments_Types.Name),
+            new XAttribute("right", (payments_Types.SumIn / new Decimal(100)).getDecimalWithTwoZero())
                     }));
                     if (payments_Types.SumOut != Decimal.Zero)
-                        element6.Add((object)new XElement((XName)"pair", new object[2]
+                        element6.Add(new XElement("pair", new object[2]
                         {
-              (object) new XAttribute((XName) "left", (object) payments_Types.Name),
-              (object) new XAttribute((XName) "right", (object) (payments_Types.SumOut / new Decimal(100)).getDecimalWithTwoZero())
+              new XAttribute("left", payments_Types.Name),
+              new XAttribute("right", (payments_Types.SumOut / new Decimal(100)).getDecimalWithTwoZero())
                         }));
                     d1 += payments_Types.SumIn;
                     d2 += payments_Types.SumOut;
@@ -1235,71 +1235,71 @@ namespace Resto.Front.Api.pRRO
                     else
                         d4 += payments_Types.SumIn - payments_Types.SumOut;
                 }
-                element5.Add((object)new XElement((XName)"pair", new object[2]
+                element5.Add(new XElement("pair", new object[2]
                 {
-          (object) new XAttribute((XName) "left", (object) "Загальний Обіг"),
-          (object) new XAttribute((XName) "right", (object) (d1 / new Decimal(100)).getDecimalWithTwoZero())
+          new XAttribute("left", "Загальний Обіг"),
+          new XAttribute("right", (d1 / new Decimal(100)).getDecimalWithTwoZero())
                 }));
-                element6.Add((object)new XElement((XName)"pair", new object[2]
+                element6.Add(new XElement("pair", new object[2]
                 {
-          (object) new XAttribute((XName) "left", (object) "Загальний Обіг"),
-          (object) new XAttribute((XName) "right", (object) (d2 / new Decimal(100)).getDecimalWithTwoZero())
+          new XAttribute("left", "Загальний Обіг"),
+          new XAttribute("right", (d2 / new Decimal(100)).getDecimalWithTwoZero())
                 }));
-                return new XElement((XName)"doc", new object[29]
+                return new XElement("doc", new object[29]
                 {
-          (object) new XElement((XName)"center", (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value)),
-          (object) new XElement((XName)"center", (object) this.documentHandler.fr_settings.Restaurant.Value),
-          (object) new XElement((XName)"center", (object) this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value)),
-          (object) new XElement((XName)"center", (object) (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
-          (object) new XElement((XName)"center", (object) "Періодичний звіт (повний)"),
-          (object) new XElement((XName)"center", (object) ("від " + start.ToShortDateString() + " до " + end.ToShortDateString())),
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("center", this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value)),
+          new XElement("center", this.documentHandler.fr_settings.Restaurant.Value),
+          new XElement("center", this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value)),
+          new XElement("center", (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
+          new XElement("center", "Періодичний звіт (повний)"),
+          new XElement("center", ("від " + start.ToShortDateString() + " до " + end.ToShortDateString())),
+          new XElement("line"),
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Валюта звіту"),
-            (object) new XAttribute((XName) "right", (object) "Гривня")
+            new XAttribute("left", "Валюта звіту"),
+            new XAttribute("right", "Гривня")
           }),
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"center", (object) "Реалізація"),
-          (object) element1,
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"center", (object) "Одержано за формами оплати"),
-          (object) element5,
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("line"),
+          new XElement("center", "Реалізація"),
+          element1,
+          new XElement("line"),
+          new XElement("center", "Одержано за формами оплати"),
+          element5,
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Кількість чеків"),
-            (object) new XAttribute((XName) "right", (object) num1)
+            new XAttribute("left", "Кількість чеків"),
+            new XAttribute("right", num1)
           }),
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"center", (object) "Повернення"),
-          (object) element6,
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("line"),
+          new XElement("center", "Повернення"),
+          element6,
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Кількість чеків"),
-            (object) new XAttribute((XName) "right", (object) num2)
+            new XAttribute("left", "Кількість чеків"),
+            new XAttribute("right", num2)
           }),
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"center", (object) "Виручка"),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("line"),
+          new XElement("center", "Виручка"),
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Готівкою"),
-            (object) new XAttribute((XName) "right", (object) (d3 / new Decimal(100)).getDecimalWithTwoZero())
+            new XAttribute("left", "Готівкою"),
+            new XAttribute("right", (d3 / new Decimal(100)).getDecimalWithTwoZero())
           }),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Безготівкова"),
-            (object) new XAttribute((XName) "right", (object) (d4 / new Decimal(100)).getDecimalWithTwoZero())
+            new XAttribute("left", "Безготівкова"),
+            new XAttribute("right", (d4 / new Decimal(100)).getDecimalWithTwoZero())
           }),
-          (object) new XElement((XName)"pair", new object[2]
+          new XElement("pair", new object[2]
           {
-            (object) new XAttribute((XName) "left", (object) "Всього"),
-            (object) new XAttribute((XName) "right", (object) ((d4 + d3) / new Decimal(100)).getDecimalWithTwoZero())
+            new XAttribute("left", "Всього"),
+            new XAttribute("right", ((d4 + d3) / new Decimal(100)).getDecimalWithTwoZero())
           }),
-          (object) new XElement((XName)"line"),
-          (object) new XElement((XName)"center", (object) ("ФН " + this.documentHandler.fr_settings.FiscalNumber.Value)),
-          (object) new XElement((XName)"center", (object) DateTime.Now.ToString()),
-          (object) new XElement((XName)"np"),
-          (object) new XElement((XName)"cut")
+          new XElement("line"),
+          new XElement("center", ("ФН " + this.documentHandler.fr_settings.FiscalNumber.Value)),
+          new XElement("center", DateTime.Now.ToString()),
+          new XElement("np"),
+          new XElement("cut")
                 });
             }));
         }
@@ -1331,8 +1331,8 @@ namespace Resto.Front.Api.pRRO
         public static void PrintStampsReportByDays(IEnumerable<GridTableStampItem> stamps)
         {
             string format = "MM.dd HH:mm";
-            XElement element1 = new XElement((XName)"cells");
-            element1.Add((object)new XElement((XName)"ct", (object)"Марка"), (object)new XElement((XName)"ct", (object)"Дата приходу"), (object)new XElement((XName)"ct", (object)"Номер чеку"), (object)new XElement((XName)"ct", (object)"Дата продажу"));
+            XElement element1 = new XElement("cells");
+            element1.Add(new XElement("ct", "Марка"), new XElement("ct", "Дата приходу"), new XElement("ct", "Номер чеку"), new XElement("ct", "Дата продажу"));
             DateTime dateTime1;
             DateTime dateTime2 = new DateTime();
             // A stamp is kept when it has an incoming date or a sale date.
@@ -1365,47 +1365,47 @@ namespace Resto.Front.Api.pRRO
                 // The whole date is compared. The header fills four cells so the four-column
                 // grid stays aligned.
                 if (dateTime3 != dateTime2)
-                    element1.Add((object)new XElement((XName)"ct", (object)("  " + dateTime3.ToString("yyyy.MM.dd"))), (object)new XElement((XName)"ct", (object)""), (object)new XElement((XName)"ct", (object)""), (object)new XElement((XName)"ct", (object)""));
+                    element1.Add(new XElement("ct", ("  " + dateTime3.ToString("yyyy.MM.dd"))), new XElement("ct", ""), new XElement("ct", ""), new XElement("ct", ""));
                 // A missing date is printed as a dash in its column.
-                element1.Add((object)new XElement((XName)"ct", (object)stampItem.Id), (object)new XElement((XName)"ct", (object)(stampItem.IncomingDate.HasValue ? ((DateTime)stampItem.IncomingDate).ToString(format) : "-")), (object)new XElement((XName)"ct", (object)stampItem.SyrveOrderNumber), (object)new XElement((XName)"ct", (object)(stampItem.WhenClosedInOrderDate.HasValue ? ((DateTime)stampItem.WhenClosedInOrderDate).ToString(format) : "-")));
+                element1.Add(new XElement("ct", stampItem.Id), new XElement("ct", (stampItem.IncomingDate.HasValue ? ((DateTime)stampItem.IncomingDate).ToString(format) : "-")), new XElement("ct", stampItem.SyrveOrderNumber), new XElement("ct", (stampItem.WhenClosedInOrderDate.HasValue ? ((DateTime)stampItem.WhenClosedInOrderDate).ToString(format) : "-")));
                 dateTime2 = dateTime3;
             }
-            XElement content1 = new XElement((XName)"table", new object[2]
+            XElement content1 = new XElement("table", new object[2]
             {
-        (object) new XElement((XName) "columns", new object[4]
+        new XElement("columns", new object[4]
         {
-          (object) new XElement((XName) "column", new object[3]
+          new XElement("column", new object[3]
           {
-            (object) new XAttribute((XName) "align", (object) "left"),
-            (object) new XAttribute((XName) "autowidth", (object) ""),
-            (object) new XAttribute((XName) "formatter", (object) "split")
+            new XAttribute("align", "left"),
+            new XAttribute("autowidth", ""),
+            new XAttribute("formatter", "split")
           }),
-          (object) new XElement((XName) "column", new object[3]
+          new XElement("column", new object[3]
           {
-            (object) new XAttribute((XName) "align", (object) "left"),
-            (object) new XAttribute((XName) "autowidth", (object) ""),
-            (object) new XAttribute((XName) "formatter", (object) "split")
+            new XAttribute("align", "left"),
+            new XAttribute("autowidth", ""),
+            new XAttribute("formatter", "split")
           }),
-          (object) new XElement((XName) "column", new object[3]
+          new XElement("column", new object[3]
           {
-            (object) new XAttribute((XName) "align", (object) "left"),
-            (object) new XAttribute((XName) "autowidth", (object) ""),
-            (object) new XAttribute((XName) "formatter", (object) "split")
+            new XAttribute("align", "left"),
+            new XAttribute("autowidth", ""),
+            new XAttribute("formatter", "split")
           }),
-          (object) new XElement((XName) "column", new object[3]
+          new XElement("column", new object[3]
           {
-            (object) new XAttribute((XName) "align", (object) "right"),
-            (object) new XAttribute((XName) "autowidth", (object) ""),
-            (object) new XAttribute((XName) "formatter", (object) "split")
+            new XAttribute("align", "right"),
+            new XAttribute("autowidth", ""),
+            new XAttribute("formatter", "split")
           })
                 }),
-        (object) element1
+        element1
             });
-            XElement content2 = new XElement((XName)"doc", new object[3]
+            XElement content2 = new XElement("doc", new object[3]
             {
-        (object) new XElement((XName)"center", (object) "Звіт відсканованих акцизних марок"),
-        (object) new XElement((XName)"line"),
-        (object) content1
+        new XElement("center", "Звіт відсканованих акцизних марок"),
+        new XElement("line"),
+        content1
             });
             IPrinterRef printer = PluginContext.Operations.GetReportPrinter();
             PluginContext.Operations.Print(printer, (Document)content2, false);
@@ -1429,14 +1429,14 @@ namespace Resto.Front.Api.pRRO
         "&lt;np&gt;",
         "\\r\\n"
             }, StringSplitOptions.RemoveEmptyEntries);
-            XElement element = new XElement((XName)"center");
+            XElement element = new XElement("center");
             int count = 0;
             foreach (string str in strArray)
             {
-                element.Add((object)str);
+                element.Add(str);
                 // No break is added after the last piece, so no trailing empty line is printed.
                 if (++count != strArray.Length)
-                    element.Add((object)new XElement((XName)"np"));
+                    element.Add(new XElement("np"));
             }
             return element;
         }
