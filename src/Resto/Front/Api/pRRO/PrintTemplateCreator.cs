@@ -80,15 +80,15 @@ namespace Resto.Front.Api.pRRO
         /// </summary>
         public Document GetReportForPrint(ReportType reportType, string fiscal_number)
         {
-            return (Document)this.documentHandler.db_connection.GetEntityFromDb<XElement>((Func<Database_Context, XElement>)(db_context =>
+            return this.documentHandler.db_connection.GetEntityFromDb<XElement>(db_context =>
             {
                 XElement element1 = new XElement("center");
                 // Ordering is by the tax id string, so it is lexical: "10" sorts before "2".
-                foreach (Taxes_Circulation taxes_ob in db_context.TaxesCirculation.OrderBy<Taxes_Circulation, string>((Expression<Func<Taxes_Circulation, string>>)(i => i.TaxId)))
+                foreach (Taxes_Circulation taxes_ob in db_context.TaxesCirculation.OrderBy<Taxes_Circulation, string>(i => i.TaxId))
                 {
                     // Each circulation row must have a matching tax in taxes_list, because the
                     // result is used without a null check.
-                    Taxes_List taxes = this.documentHandler.taxes_list.Find((Predicate<Taxes_List>)(t => t.TaxId.ToString() == taxes_ob.TaxId));
+                    Taxes_List taxes = this.documentHandler.taxes_list.Find(t => t.TaxId.ToString() == taxes_ob.TaxId);
                     element1.Add(new XElement("left", (taxes.TaxLetter + " - " + taxes.TaxName)), new XElement("pair", new object[3]
                     {
             new XAttribute("left", "Діє з:"),
@@ -121,7 +121,7 @@ namespace Resto.Front.Api.pRRO
                 new XAttribute("left", "База нарахування ПДВ"),
                 new XAttribute("right", ((taxes_ob.SalesSumForTax - taxes_ob.ReturnsSumForTax - taxes_ob.AdditionalFeeSum + taxes_ob.AdditionalFeeReturnSum).getDecimalWithTwoZero())),
                 new XElement("line")
-                        }) : (XElement)null), new XElement("pair", new object[3]
+                        }) : null), new XElement("pair", new object[3]
                         {
               new XAttribute("left", "ПДВ"),
               new XAttribute("right", ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum).getDecimalWithTwoZero())),
@@ -133,7 +133,7 @@ namespace Resto.Front.Api.pRRO
                 new XAttribute("left", "База нарахування ПДВ"),
                 new XAttribute("right", ((taxes_ob.SalesSumForTax - taxes_ob.ReturnsSumForTax - taxes_ob.AdditionalFeeSum + taxes_ob.AdditionalFeeReturnSum).getDecimalWithTwoZero())),
                 new XElement("line")
-                        }) : (XElement)null), new XElement("pair", new object[3]
+                        }) : null), new XElement("pair", new object[3]
                         {
               new XAttribute("left", "ПДВ"),
               new XAttribute("right", ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum).getDecimalWithTwoZero())),
@@ -153,7 +153,7 @@ namespace Resto.Front.Api.pRRO
                 Decimal d2 = new Decimal(0, 0, 0, false, (byte)2);
                 Decimal num1 = new Decimal(0, 0, 0, false, (byte)2);
                 Decimal num2 = new Decimal(0, 0, 0, false, (byte)2);
-                foreach (Payments_Types paymentsType in (IEnumerable<Payments_Types>)db_context.PaymentsTypes)
+                foreach (Payments_Types paymentsType in db_context.PaymentsTypes)
                 {
                     Payments_Types pay = paymentsType;
                     element2.Add(new XElement("pair", new object[2]
@@ -162,7 +162,7 @@ namespace Resto.Front.Api.pRRO
             new XAttribute("right", pay.SumIn.getDecimalWithTwoZero())
                     }));
                     // Rounding totals are matched to a payment form by its name.
-                    Rounds db = db_context.Rounds.FirstOrDefault<Rounds>((Expression<Func<Rounds, bool>>)(x => x.PaymentName == pay.Name));
+                    Rounds db = db_context.Rounds.FirstOrDefault<Rounds>(x => x.PaymentName == pay.Name);
                     if (pay.SumOut != Decimal.Zero)
                     {
                         element3.Add(new XElement("pair", new object[2]
@@ -307,7 +307,7 @@ namespace Resto.Front.Api.pRRO
           new XElement("np"),
           new XElement("cut")
                 });
-            }));
+            });
         }
 
         /// <summary>
@@ -318,10 +318,10 @@ namespace Resto.Front.Api.pRRO
         {
             PluginContext.Log.Info("Prepare cheque template");
             XElement element1 = new XElement("center");
-            PluginContext.Operations.TryGetOrderById(((BillTask)chequeTask).OrderId);
+            PluginContext.Operations.TryGetOrderById(chequeTask.OrderId);
             foreach (Taxes_Circulation taxes_ob in this.documentHandler.TaxTurnOverForCheck(in chequeTask))
             {
-                Taxes_List taxes = this.documentHandler.taxes_list.Find((Predicate<Taxes_List>)(t => t.TaxId.ToString() == taxes_ob.TaxId));
+                Taxes_List taxes = this.documentHandler.taxes_list.Find(t => t.TaxId.ToString() == taxes_ob.TaxId);
                 // Algorithm 3 prints only the excise line. A tax without an additional fee prints
                 // only the VAT line, labelled "Без ПДВ" when its rate is zero. Any other tax
                 // prints both lines.
@@ -417,7 +417,7 @@ namespace Resto.Front.Api.pRRO
                 // The change is the cash handed over minus what remained due after card payments.
                 // For example, a total of 250.00 with 100.00 by card and 200.00 in cash gives
                 // 50.00. The result is negative if cash does not cover the remainder.
-                Decimal num2 = (chequeTask.CashPayment - (((BillTask)chequeTask).ResultSum - num1)).getDecimalWithTwoZero();
+                Decimal num2 = (chequeTask.CashPayment - (chequeTask.ResultSum - num1)).getDecimalWithTwoZero();
                 element3 = new XElement("pair", new object[2]
                 {
           new XAttribute("left", "Решта"),
@@ -425,36 +425,36 @@ namespace Resto.Front.Api.pRRO
                 });
             }
             else
-                element3 = (XElement)null;
+                element3 = null;
             XElement element4 = new XElement("cells");
-            foreach (ChequeSale sale_line in ((BillTask)chequeTask).Sales)
+            foreach (ChequeSale sale_line in chequeTask.Sales)
             {
                 IProduct product = PluginContext.Operations.TryGetProductById(sale_line.ProductId);
-                string str1 = (string)null;
+                string str1 = null;
                 bool flag = false;
-                string str2 = (string)null;
+                string str2 = null;
                 // The product code is taken from the first source that has one: the TARIC code,
                 // then the line name, then the product's foreign description. When none has a
                 // code, the plain name is printed and no code row is added.
-                if (!string.IsNullOrWhiteSpace(sale_line.TaricCode) && ((string)sale_line.TaricCode).IsCodeInString())
+                if (!string.IsNullOrWhiteSpace(sale_line.TaricCode) && sale_line.TaricCode.IsCodeInString())
                 {
                     flag = true;
-                    str2 = ((string)sale_line.TaricCode).FindCodeInString();
+                    str2 = sale_line.TaricCode.FindCodeInString();
                 }
-                else if (((string)sale_line.Name).IsCodeInName())
+                else if (sale_line.Name.IsCodeInName())
                 {
                     flag = true;
-                    str2 = ((string)sale_line.Name).FindCodeInString();
+                    str2 = sale_line.Name.FindCodeInString();
                 }
-                else if (product != null && ((string)product.DescriptionForeign).IsCodeInString())
+                else if (product != null && product.DescriptionForeign.IsCodeInString())
                 {
                     flag = true;
-                    str2 = ((string)product.DescriptionForeign).FindCodeInString();
+                    str2 = product.DescriptionForeign.FindCodeInString();
                 }
                 else
-                    str1 = (string)sale_line.Name;
+                    str1 = sale_line.Name;
                 if (flag)
-                    str1 = ((string)sale_line.Name).IsCodeInName() ? ((string)sale_line.Name).DeleteCodeFromName() : (string)sale_line.Name;
+                    str1 = sale_line.Name.IsCodeInName() ? sale_line.Name.DeleteCodeFromName() : sale_line.Name;
                 // Every row of the cells grid has exactly three ct cells. The empty ones keep the
                 // three columns aligned, and a missing cell would shift every later row.
                 element4.Add(new XElement("ct", string.Format("{0} x {1}", sale_line.Amount.Value.getDecimalWithThreeZero(), sale_line.Price.Value.getDecimalWithTwoZero())), new XElement("ct", ""), new XElement("ct", ""));
@@ -465,7 +465,7 @@ namespace Resto.Front.Api.pRRO
                 // marks.
                 if (!string.IsNullOrEmpty(sale_line.CommodityMark))
                 {
-                    foreach (string str3 in ((string)sale_line.CommodityMark).Split(new char[1] { ';' }))
+                    foreach (string str3 in sale_line.CommodityMark.Split(new char[1] { ';' }))
                     {
                         if (!string.IsNullOrWhiteSpace(str3))
                         {
@@ -474,7 +474,7 @@ namespace Resto.Front.Api.pRRO
                     }
 
                     if (!string.IsNullOrEmpty(sale_line.CommodityCode))
-                        foreach (string str3 in ((string)sale_line.CommodityCode).Split(new char[1] { ';' }))
+                        foreach (string str3 in sale_line.CommodityCode.Split(new char[1] { ';' }))
                         {
                             if (!string.IsNullOrWhiteSpace(str3))
                             {
@@ -482,9 +482,9 @@ namespace Resto.Front.Api.pRRO
                             }
                         }
                 }
-                else if (!string.IsNullOrEmpty(sale_line.Comment) && ((string)sale_line.Comment).IsExciseStamp())
-                    element4.Add(new XElement("ct", ("Акцизна марка: " + ((string)sale_line.Comment).FindExciseStamp())), new XElement("ct", ""), new XElement("ct", ""));
-                Taxes_List taxes = this.documentHandler.taxes_list.Find((Predicate<Taxes_List>)(t => t.TaxId.ToString() == sale_line.TaxId));
+                else if (!string.IsNullOrEmpty(sale_line.Comment) && sale_line.Comment.IsExciseStamp())
+                    element4.Add(new XElement("ct", ("Акцизна марка: " + sale_line.Comment.FindExciseStamp())), new XElement("ct", ""), new XElement("ct", ""));
+                Taxes_List taxes = this.documentHandler.taxes_list.Find(t => t.TaxId.ToString() == sale_line.TaxId);
                 // The line total is price times quantity, before any discount or increase. For
                 // example, 2.000 x 35.50 prints 71.00 followed by the tax letter.
                 element4.Add(new XElement("ct", str1), new XElement("ct", ""), new XElement("ct", string.Format("{0} {1}", (sale_line.Price.Value * sale_line.Amount.Value).getDecimalWithTwoZero(), taxes.TaxLetter)));
@@ -542,7 +542,7 @@ namespace Resto.Front.Api.pRRO
             });
             // The order number is printed large with f2 only when the LargeOrderNumber setting is
             // true. A null setting counts as false.
-            XElement element6 = chequeTask.OrderNumber != 0 ? new XElement(((bool?)ConfigHandler.GetSettings().LargeOrderNumber ?? false ? "f2" : "right"), string.Format("Замовлення: {0}", ((BillTask)chequeTask).OrderNumber)) : (XElement)null;
+            XElement element6 = chequeTask.OrderNumber != 0 ? new XElement((ConfigHandler.GetSettings().LargeOrderNumber ?? false ? "f2" : "right"), string.Format("Замовлення: {0}", chequeTask.OrderNumber)) : null;
             XElement element7 = new XElement("doc", new object[32]
             {
         this.documentHandler.fr_settings.PrintLogo.Value ? new XElement("logo", "1") : null,
@@ -550,7 +550,7 @@ namespace Resto.Front.Api.pRRO
         new XElement("center", this.documentHandler.fr_settings.Restaurant.Value),
         new XElement("center", this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value)),
         new XElement("center", (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
-        ((BillTask)chequeTask).IsRefund ? new XElement("center", new XElement("center", "ПОВЕРНЕННЯ")) : new XElement("center"),
+        chequeTask.IsRefund ? new XElement("center", new XElement("center", "ПОВЕРНЕННЯ")) : new XElement("center"),
         new XElement("line"),
         element5,
         new XElement("line"),
@@ -559,7 +559,7 @@ namespace Resto.Front.Api.pRRO
         new XElement("pair", new object[3]
         {
           new XAttribute("left", "СУМА"),
-          new XAttribute("right", (((BillTask)chequeTask).ResultSum + chequeTask.RoundSum.GetValueOrDefault()).getDecimalWithTwoZero().ToString() + " ГРН"),
+          new XAttribute("right", (chequeTask.ResultSum + chequeTask.RoundSum.GetValueOrDefault()).getDecimalWithTwoZero().ToString() + " ГРН"),
           new XAttribute("fit", "right")
         }),
         new XElement("line"),
@@ -573,13 +573,13 @@ namespace Resto.Front.Api.pRRO
         new XElement("pair", new object[3]
         {
           new XAttribute("left", "До сплати"),
-          new XAttribute("right", (((BillTask)chequeTask).ResultSum.getDecimalWithTwoZero().ToString() + " ГРН")),
+          new XAttribute("right", (chequeTask.ResultSum.getDecimalWithTwoZero().ToString() + " ГРН")),
           new XAttribute("fit", "right")
         }),
         element3,
-        (((BillTask)chequeTask).OrderNumber != 0 ? new XElement("line") : (XElement)null),
-        (((BillTask)chequeTask).OrderNumber != 0 ? new XElement("center", "Службова інформація") : (XElement)null),
-        (((BillTask)chequeTask).OrderNumber != 0 ? element6 : (XElement)null),
+        (chequeTask.OrderNumber != 0 ? new XElement("line") : null),
+        (chequeTask.OrderNumber != 0 ? new XElement("center", "Службова інформація") : null),
+        (chequeTask.OrderNumber != 0 ? element6 : null),
         new XElement("line"),
         new XElement("center", ("ЧЕК № " + fiscal_number)),
         new XElement("pair", new object[3]
@@ -588,7 +588,7 @@ namespace Resto.Front.Api.pRRO
           new XAttribute("right", DateTime.Now.ToLongTimeString()),
           new XAttribute("fit", "right")
         }),
-        new XElement("center", new XElement("qrcode", ("https://cabinet.tax.gov.ua/cashregs/check?mac=" + hashSum + "&date=" + DateTime.Now.ToString("yyyyMMdd") + "&time=" + DateTime.Now.ToString("HHmm") + "&id=" + fiscal_number + "&sm=" + (((BillTask)chequeTask).ResultSum + chequeTask.RoundSum.GetValueOrDefault(new Decimal(0, 0, 0, false, (byte)2))).getDecimalWithTwoZero().ToString((IFormatProvider)CultureInfo.CreateSpecificCulture("en-GB")) + "&fn=" + this.documentHandler.fr_settings.FiscalNumber.Value))),
+        new XElement("center", new XElement("qrcode", ("https://cabinet.tax.gov.ua/cashregs/check?mac=" + hashSum + "&date=" + DateTime.Now.ToString("yyyyMMdd") + "&time=" + DateTime.Now.ToString("HHmm") + "&id=" + fiscal_number + "&sm=" + (chequeTask.ResultSum + chequeTask.RoundSum.GetValueOrDefault(new Decimal(0, 0, 0, false, (byte)2))).getDecimalWithTwoZero().ToString(CultureInfo.CreateSpecificCulture("en-GB")) + "&fn=" + this.documentHandler.fr_settings.FiscalNumber.Value))),
         new XElement("center", ("ФН ПРРО " + this.documentHandler.fr_settings.FiscalNumber.Value)),
         isOfflineMode ? new XElement("center", "ОФЛАЙН") : null,
         new XElement("center", this.ControlNumber(hashSum)),
@@ -600,7 +600,7 @@ namespace Resto.Front.Api.pRRO
         PrintTemplateCreator.haveFooter ? new XElement("center", PrintTemplateCreator.footerText) : null
             });
             PluginContext.Log.Info("Template done, printing...");
-            return (Document)element7;
+            return element7;
         }
 
         /// <summary>
@@ -609,14 +609,14 @@ namespace Resto.Front.Api.pRRO
         /// </summary>
         public Document GetReportFromDB(int number)
         {
-            return (Document)this.documentHandler.db_connection.GetEntityFromDb<XElement>((Func<Database_Context, XElement>)(db_context =>
+            return this.documentHandler.db_connection.GetEntityFromDb<XElement>(db_context =>
             {
                 PluginContext.Log.Info(string.Format("Start finding Zreport {0}", number));
                 // The number is matched together with its closing quote and the '>' so that report
                 // 1 does not also match the text of report 12 or 100. This is a substring search
                 // over the stored XML and depends on the attribute being written exactly as <Z
                 // NO="n">. The first matching row wins.
-                Z_Reports reportFromDb = db_context.ZReports.FirstOrDefault<Z_Reports>((Expression<Func<Z_Reports, bool>>)(z => z.Report.Contains("<Z NO=\"" + number.ToString() + "\">")));
+                Z_Reports reportFromDb = db_context.ZReports.FirstOrDefault<Z_Reports>(z => z.Report.Contains("<Z NO=\"" + number.ToString() + "\">"));
                 if (reportFromDb == null)
                     throw new DeviceException("Такого звіту не знайдено", new object[0]);
                 PluginContext.Log.Info("Finding done " + reportFromDb.Report);
@@ -627,7 +627,7 @@ namespace Resto.Front.Api.pRRO
                 {
                     foreach (XMLFormat.RQDATZTXS taxes_ob in txs)
                     {
-                        Taxes_List taxes = this.documentHandler.taxes_list.Find((Predicate<Taxes_List>)(t => t.TaxId.ToString() == taxes_ob.TX.ToString()));
+                        Taxes_List taxes = this.documentHandler.taxes_list.Find(t => t.TaxId.ToString() == taxes_ob.TX.ToString());
                         element1.Add(new XElement("left", (taxes.TaxLetter + " - " + taxes.TaxName)), new XElement("pair", new object[3]
                         {
               new XAttribute("left", "Діє з:"),
@@ -694,7 +694,7 @@ namespace Resto.Front.Api.pRRO
                         }));
                         // Refund rows are printed only for forms that had refunds, but every form
                         // still adds to the totals below.
-                        if ((Decimal)rqDatzm.SMO != Decimal.Zero)
+                        if (rqDatzm.SMO != Decimal.Zero)
                         {
                             element3.Add(new XElement("pair", new object[2]
                             {
@@ -817,7 +817,7 @@ namespace Resto.Front.Api.pRRO
           new XElement("np"),
           new XElement("cut")
                 });
-            }));
+            });
         }
 
         /// <summary>
@@ -826,7 +826,7 @@ namespace Resto.Front.Api.pRRO
         /// </summary>
         public Document GetPayIOForPrint(PayType type, Decimal sum, string fiscal_number)
         {
-            return (Document)new XElement("doc", new object[16]
+            return new XElement("doc", new object[16]
             {
         new XElement("center", this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value)),
         new XElement("center", this.documentHandler.fr_settings.Restaurant.Value),
@@ -867,48 +867,48 @@ namespace Resto.Front.Api.pRRO
             List<Taxes_Circulation> list_turnovers = new List<Taxes_Circulation>();
             List<Payments_Types> list_payments = new List<Payments_Types>();
 
-            return (Document)this.documentHandler.db_connection.GetEntityFromDb<XElement>((Func<Database_Context, XElement>)(db_context =>
+            return this.documentHandler.db_connection.GetEntityFromDb<XElement>(db_context =>
             {
                 // The upper bound is the day after end, so reports created on the end date at any
                 // time of day still fall inside BETWEEN. The bounds are plain date strings, for
                 // example start 2 and end 5 of a month, which query from the 2nd up to the 6th. A
                 // report stamped exactly at midnight on the day after end is also included,
                 // because BETWEEN is inclusive.
-                IEnumerable<Z_Reports> z_reports = (IEnumerable<Z_Reports>)db_context.ZReports.SqlQuery("SELECT * FROM 'Z_Reports' WHERE CreatedDate BETWEEN @p0 AND @p1", start.ToString("yyyy-MM-dd"), end.AddDays(1.0).ToString("yyyy-MM-dd"));
+                IEnumerable<Z_Reports> z_reports = db_context.ZReports.SqlQuery("SELECT * FROM 'Z_Reports' WHERE CreatedDate BETWEEN @p0 AND @p1", start.ToString("yyyy-MM-dd"), end.AddDays(1.0).ToString("yyyy-MM-dd"));
                 PluginContext.Log.Info("Zreports count: " + z_reports.Count<Z_Reports>().ToString());
                 XElement element1 = new XElement("center");
                 int num1 = 0;
                 int num2 = 0;
-                foreach (Z_Reports z_Reports in (DbRawSqlQuery<Z_Reports>)z_reports)
+                foreach (Z_Reports z_Reports in z_reports)
                 {
-                    Logger.GetLogger().Info(String.Format("Parse Z-report number: {0}", ((Z_Reports)z_Reports).Number));
-                    XMLFormat.RQ rq = this.Load<XMLFormat.RQ>(((Z_Reports)z_Reports).Report);
+                    Logger.GetLogger().Info(String.Format("Parse Z-report number: {0}", z_Reports.Number));
+                    XMLFormat.RQ rq = this.Load<XMLFormat.RQ>(z_Reports.Report);
                     if (rq.DAT.Z.TXS != null)
                         foreach (XMLFormat.RQDATZTXS item_3 in rq.DAT.Z.TXS)
                         {
                             // Turnovers are merged across reports by tax id, so the same tax seen
                             // in several shifts becomes one line. The sums stay in kopecks here
                             // and are divided by 100 only when rendered.
-                            Taxes_Circulation taxes_ob = list_turnovers.Find((Predicate<Taxes_Circulation>)(x => x.TaxId == item_3.TX.ToString()));
+                            Taxes_Circulation taxes_ob = list_turnovers.Find(x => x.TaxId == item_3.TX.ToString());
                             if (taxes_ob != null)
                             {
-                                taxes_ob.SalesSumForTax += (Decimal)item_3.SMI;
-                                taxes_ob.ReturnsSumForTax += (Decimal)item_3.SMO;
-                                taxes_ob.BasicTaxSum += (Decimal)item_3.TXI;
-                                taxes_ob.BasicTaxReturnSum += (Decimal)item_3.TXO;
-                                taxes_ob.AdditionalFeeSum += (Decimal)item_3.DTI;
-                                taxes_ob.AdditionalFeeReturnSum += (Decimal)item_3.DTO;
+                                taxes_ob.SalesSumForTax += item_3.SMI;
+                                taxes_ob.ReturnsSumForTax += item_3.SMO;
+                                taxes_ob.BasicTaxSum += item_3.TXI;
+                                taxes_ob.BasicTaxReturnSum += item_3.TXO;
+                                taxes_ob.AdditionalFeeSum += item_3.DTI;
+                                taxes_ob.AdditionalFeeReturnSum += item_3.DTO;
                             }
                             else
                                 list_turnovers.Add(new Taxes_Circulation()
                                 {
                                     TaxId = item_3.TX.ToString(),
-                                    SalesSumForTax = (Decimal)item_3.SMI,
-                                    ReturnsSumForTax = (Decimal)item_3.SMO,
-                                    BasicTaxSum = (Decimal)item_3.TXI,
-                                    BasicTaxReturnSum = (Decimal)item_3.TXO,
-                                    AdditionalFeeSum = (Decimal)item_3.DTI,
-                                    AdditionalFeeReturnSum = (Decimal)item_3.DTO
+                                    SalesSumForTax = item_3.SMI,
+                                    ReturnsSumForTax = item_3.SMO,
+                                    BasicTaxSum = item_3.TXI,
+                                    BasicTaxReturnSum = item_3.TXO,
+                                    AdditionalFeeSum = item_3.DTI,
+                                    AdditionalFeeReturnSum = item_3.DTO
                                 });
                         }
                     if (rq.DAT.Z.M != null)
@@ -917,19 +917,19 @@ namespace Resto.Front.Api.pRRO
                             // Payment forms are merged by their name NM, not by form type. Two
                             // forms with the same name but a different T collapse into the first
                             // one seen.
-                            Payments_Types pay = list_payments.Find((Predicate<Payments_Types>)(p => p.Name == item_4.NM));
+                            Payments_Types pay = list_payments.Find(p => p.Name == item_4.NM);
                             if (pay != null)
                             {
-                                pay.SumIn += (Decimal)item_4.SMI;
-                                pay.SumOut += (Decimal)item_4.SMO;
+                                pay.SumIn += item_4.SMI;
+                                pay.SumOut += item_4.SMO;
                             }
                             else
                                 list_payments.Add(new Payments_Types()
                                 {
                                     Form = item_4.T,
                                     Name = item_4.NM,
-                                    SumIn = (Decimal)item_4.SMI,
-                                    SumOut = (Decimal)item_4.SMO
+                                    SumIn = item_4.SMI,
+                                    SumOut = item_4.SMO
                                 });
                         }
                     // Check counters are summed across all reports in the range.
@@ -937,9 +937,9 @@ namespace Resto.Front.Api.pRRO
                     num2 += rq.DAT.Z.NC == null ? 0 : rq.DAT.Z.NC.NO;
                 }
                 // Ordering is by the tax id string, so it is lexical: "10" sorts before "2".
-                foreach (Taxes_Circulation taxes_ob in list_turnovers.OrderBy<Taxes_Circulation, string>((Func<Taxes_Circulation, string>)(i => i.TaxId)))
+                foreach (Taxes_Circulation taxes_ob in list_turnovers.OrderBy<Taxes_Circulation, string>(i => i.TaxId))
                 {
-                    Taxes_List taxes = this.documentHandler.taxes_list.Find((Predicate<Taxes_List>)(t => t.TaxId.ToString() == taxes_ob.TaxId));
+                    Taxes_List taxes = this.documentHandler.taxes_list.Find(t => t.TaxId.ToString() == taxes_ob.TaxId);
                     element1.Add(new XElement("left", (taxes.TaxLetter + " - " + taxes.TaxName)), new XElement("pair", new object[3]
                     {
             new XAttribute("left", "Діє з:"),
@@ -1088,7 +1088,7 @@ namespace Resto.Front.Api.pRRO
           new XElement("np"),
           new XElement("cut")
                 });
-            }));
+            });
         }
 
 
@@ -1102,60 +1102,60 @@ namespace Resto.Front.Api.pRRO
             List<Taxes_Circulation> list_turnovers = new List<Taxes_Circulation>();
             List<Payments_Types> list_payments = new List<Payments_Types>();
 
-            return (Document)this.documentHandler.db_connection.GetEntityFromDb<XElement>((Func<Database_Context, XElement>)(db_context =>
+            return this.documentHandler.db_connection.GetEntityFromDb<XElement>(db_context =>
             {
                 // Same window as the period report. The upper bound is end plus one day, so the
                 // whole end date is included.
-                IEnumerable<Z_Reports> z_reports = (IEnumerable<Z_Reports>)db_context.ZReports.SqlQuery("SELECT * FROM 'Z_Reports' WHERE CreatedDate BETWEEN @p0 AND @p1", start.ToString("yyyy-MM-dd"), end.AddDays(1.0).ToString("yyyy-MM-dd"));
+                IEnumerable<Z_Reports> z_reports = db_context.ZReports.SqlQuery("SELECT * FROM 'Z_Reports' WHERE CreatedDate BETWEEN @p0 AND @p1", start.ToString("yyyy-MM-dd"), end.AddDays(1.0).ToString("yyyy-MM-dd"));
                 PluginContext.Log.Info("Zreports count: " + z_reports.Count<Z_Reports>().ToString());
                 XElement element1 = new XElement("center");
                 int num1 = 0;
                 int num2 = 0;
-                foreach (Z_Reports z_Reports in (DbRawSqlQuery<Z_Reports>)z_reports)
+                foreach (Z_Reports z_Reports in z_reports)
                 {
-                    Logger.GetLogger().Info(String.Format("Parse Z-report number: {0}", ((Z_Reports)z_Reports).Number));
-                    XMLFormat.RQ rq = this.Load<XMLFormat.RQ>(((Z_Reports)z_Reports).Report);
+                    Logger.GetLogger().Info(String.Format("Parse Z-report number: {0}", z_Reports.Number));
+                    XMLFormat.RQ rq = this.Load<XMLFormat.RQ>(z_Reports.Report);
                     if (rq.DAT.Z.TXS != null)
                         foreach (XMLFormat.RQDATZTXS item_3 in rq.DAT.Z.TXS)
                         {
-                            Taxes_Circulation taxes_ob = list_turnovers.Find((Predicate<Taxes_Circulation>)(x => x.TaxId == item_3.TX.ToString()));
+                            Taxes_Circulation taxes_ob = list_turnovers.Find(x => x.TaxId == item_3.TX.ToString());
                             if (taxes_ob != null)
                             {
-                                taxes_ob.SalesSumForTax += (Decimal)item_3.SMI;
-                                taxes_ob.ReturnsSumForTax += (Decimal)item_3.SMO;
-                                taxes_ob.BasicTaxSum += (Decimal)item_3.TXI;
-                                taxes_ob.BasicTaxReturnSum += (Decimal)item_3.TXO;
-                                taxes_ob.AdditionalFeeSum += (Decimal)item_3.DTI;
-                                taxes_ob.AdditionalFeeReturnSum += (Decimal)item_3.DTO;
+                                taxes_ob.SalesSumForTax += item_3.SMI;
+                                taxes_ob.ReturnsSumForTax += item_3.SMO;
+                                taxes_ob.BasicTaxSum += item_3.TXI;
+                                taxes_ob.BasicTaxReturnSum += item_3.TXO;
+                                taxes_ob.AdditionalFeeSum += item_3.DTI;
+                                taxes_ob.AdditionalFeeReturnSum += item_3.DTO;
                             }
                             else
                                 list_turnovers.Add(new Taxes_Circulation()
                                 {
                                     TaxId = item_3.TX.ToString(),
-                                    SalesSumForTax = (Decimal)item_3.SMI,
-                                    ReturnsSumForTax = (Decimal)item_3.SMO,
-                                    BasicTaxSum = (Decimal)item_3.TXI,
-                                    BasicTaxReturnSum = (Decimal)item_3.TXO,
-                                    AdditionalFeeSum = (Decimal)item_3.DTI,
-                                    AdditionalFeeReturnSum = (Decimal)item_3.DTO
+                                    SalesSumForTax = item_3.SMI,
+                                    ReturnsSumForTax = item_3.SMO,
+                                    BasicTaxSum = item_3.TXI,
+                                    BasicTaxReturnSum = item_3.TXO,
+                                    AdditionalFeeSum = item_3.DTI,
+                                    AdditionalFeeReturnSum = item_3.DTO
                                 });
                         }
                     if (rq.DAT.Z.M != null)
                         foreach (XMLFormat.RQDATZM item_4 in rq.DAT.Z.M)
                         {
-                            Payments_Types pay = list_payments.Find((Predicate<Payments_Types>)(p => p.Name == item_4.NM));
+                            Payments_Types pay = list_payments.Find(p => p.Name == item_4.NM);
                             if (pay != null)
                             {
-                                pay.SumIn += (Decimal)item_4.SMI;
-                                pay.SumOut += (Decimal)item_4.SMO;
+                                pay.SumIn += item_4.SMI;
+                                pay.SumOut += item_4.SMO;
                             }
                             else
                                 list_payments.Add(new Payments_Types()
                                 {
                                     Form = item_4.T,
                                     Name = item_4.NM,
-                                    SumIn = (Decimal)item_4.SMI,
-                                    SumOut = (Decimal)item_4.SMO
+                                    SumIn = item_4.SMI,
+                                    SumOut = item_4.SMO
                                 });
                         }
                     num1 += rq.DAT.Z.NC == null ? 0 : rq.DAT.Z.NC.NI;
@@ -1163,9 +1163,9 @@ namespace Resto.Front.Api.pRRO
                 }
                 // The aggregation and tax split are identical to the plain period report. Only the
                 // title differs.
-                foreach (Taxes_Circulation taxes_ob in list_turnovers.OrderBy<Taxes_Circulation, string>((Func<Taxes_Circulation, string>)(i => i.TaxId)))
+                foreach (Taxes_Circulation taxes_ob in list_turnovers.OrderBy<Taxes_Circulation, string>(i => i.TaxId))
                 {
-                    Taxes_List taxes = this.documentHandler.taxes_list.Find((Predicate<Taxes_List>)(t => t.TaxId.ToString() == taxes_ob.TaxId));
+                    Taxes_List taxes = this.documentHandler.taxes_list.Find(t => t.TaxId.ToString() == taxes_ob.TaxId);
                     element1.Add(new XElement("left", (taxes.TaxLetter + " - " + taxes.TaxName)), new XElement("pair", new object[3]
                     {
             new XAttribute("left", "Діє з:"),
@@ -1301,7 +1301,7 @@ namespace Resto.Front.Api.pRRO
           new XElement("np"),
           new XElement("cut")
                 });
-            }));
+            });
         }
 
         /// <summary>
@@ -1311,7 +1311,7 @@ namespace Resto.Front.Api.pRRO
         public T Load<T>(string xml_text)
         {
             StringReader stringReader = new StringReader(xml_text);
-            return (T)new XmlSerializer(typeof(T)).Deserialize((TextReader)stringReader);
+            return (T)new XmlSerializer(typeof(T)).Deserialize(stringReader);
         }
 
         /// <summary>
@@ -1336,17 +1336,17 @@ namespace Resto.Front.Api.pRRO
             DateTime dateTime1;
             DateTime dateTime2 = new DateTime();
             // A stamp is kept when it has an incoming date or a sale date.
-            foreach (GridTableStampItem stampItem in stamps.Where<GridTableStampItem>((Func<GridTableStampItem, bool>)(stamp =>
+            foreach (GridTableStampItem stampItem in stamps.Where<GridTableStampItem>(stamp =>
             {
                 if (!stamp.IncomingDate.HasValue)
                     return stamp.WhenClosedInOrderDate.HasValue;
                 return true;
-            })).OrderBy<GridTableStampItem, DateTime?>((Func<GridTableStampItem, DateTime?>)(y =>
+            }).OrderBy<GridTableStampItem, DateTime?>(y =>
             {
                 if (!y.WhenClosedInOrderDate.HasValue)
                     return y.IncomingDate;
                 return new DateTime?(y.WhenClosedInOrderDate.Value);
-            })))
+            }))
             {
                 // An item is grouped under its sale day when it was sold, otherwise under its
                 // arrival day.
@@ -1408,7 +1408,7 @@ namespace Resto.Front.Api.pRRO
         content1
             });
             IPrinterRef printer = PluginContext.Operations.GetReportPrinter();
-            PluginContext.Operations.Print(printer, (Document)content2, false);
+            PluginContext.Operations.Print(printer, content2, false);
         }
 
         /// <summary>
@@ -1419,7 +1419,7 @@ namespace Resto.Front.Api.pRRO
         private XElement SplitByRowsAndGetCentered(string input)
         {
             if (string.IsNullOrEmpty(input))
-                return (XElement)null;
+                return null;
             // The separators are a literal <np> tag, its XML-escaped form, and the literal four
             // characters backslash r backslash n as typed into settings, not a real line break.
             // Empty pieces are dropped, so "A<np><np>B" gives two lines.
