@@ -84,7 +84,7 @@ namespace Resto.Front.Api.pRRO
             {
                 XElement element1 = new XElement("center");
                 // Ordering is by the tax id string, so it is lexical: "10" sorts before "2".
-                foreach (Taxes_Circulation taxes_ob in db_context.TaxesCirculation.OrderBy<Taxes_Circulation, string>(i => i.TaxId))
+                foreach (Taxes_Circulation taxes_ob in db_context.TaxesCirculation.OrderBy(i => i.TaxId))
                 {
                     // Each circulation row must have a matching tax in taxes_list, because the
                     // result is used without a null check.
@@ -162,7 +162,7 @@ namespace Resto.Front.Api.pRRO
             new XAttribute("right", pay.SumIn.getDecimalWithTwoZero())
                     }));
                     // Rounding totals are matched to a payment form by its name.
-                    Rounds db = db_context.Rounds.FirstOrDefault<Rounds>(x => x.PaymentName == pay.Name);
+                    Rounds db = db_context.Rounds.FirstOrDefault(x => x.PaymentName == pay.Name);
                     if (pay.SumOut != Decimal.Zero)
                     {
                         element3.Add(new XElement("pair", new object[2]
@@ -213,29 +213,29 @@ namespace Resto.Front.Api.pRRO
           this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.Address.Value),
           new XElement("center", (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
           reportType == ReportType.Xreport ? new XElement("center", "X-звіт") : new XElement("center", "Z-звіт"),
-          new XElement("center", string.Format("№ {0} за {1}", db_context.Sessions.FirstOrDefault<Current_session>().Number, DateTime.Now.ToShortDateString())),
+          new XElement("center", string.Format("№ {0} за {1}", db_context.Sessions.FirstOrDefault().Number, DateTime.Now.ToShortDateString())),
           new XElement("line"),
           new XElement("pair", new object[3]
           {
             new XAttribute("left", "Зміна відкрита"),
-            new XAttribute("right", (db_context.Sessions.FirstOrDefault<Current_session>().OpenTime == DateTime.MinValue ? "-" : (db_context.Sessions.FirstOrDefault<Current_session>().OpenTime.ToString() ?? ""))),
+            new XAttribute("right", (db_context.Sessions.FirstOrDefault().OpenTime == DateTime.MinValue ? "-" : (db_context.Sessions.FirstOrDefault().OpenTime.ToString() ?? ""))),
             null
           }),
           new XElement("pair", new object[3]
           {
             new XAttribute("left", "Останній фіскальний чек"),
-            new XAttribute("right", (db_context.PRRO_Info.FirstOrDefault<PrroInfo>().LastChequeDate == DateTime.MinValue ? "-" : (db_context.PRRO_Info.FirstOrDefault<PrroInfo>().LastChequeDate.ToString() ?? ""))),
+            new XAttribute("right", (db_context.PRRO_Info.FirstOrDefault().LastChequeDate == DateTime.MinValue ? "-" : (db_context.PRRO_Info.FirstOrDefault().LastChequeDate.ToString() ?? ""))),
             null
           }),
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Номер останнього чеку"),
-            new XAttribute("right", (db_context.PRRO_Info.FirstOrDefault<PrroInfo>().GeneralChequeNumber == 0 ? "-" : string.Format("{0}", db_context.PRRO_Info.FirstOrDefault<PrroInfo>().GeneralChequeNumber)))
+            new XAttribute("right", (db_context.PRRO_Info.FirstOrDefault().GeneralChequeNumber == 0 ? "-" : string.Format("{0}", db_context.PRRO_Info.FirstOrDefault().GeneralChequeNumber)))
           }),
           new XElement("pair", new object[2]
             {
             new XAttribute("left", "Фіскальний номер чеку"),
-            new XAttribute("right", (db_context.Sessions.FirstOrDefault<Current_session>().Last_cheque_id ?? ""))
+            new XAttribute("right", (db_context.Sessions.FirstOrDefault().Last_cheque_id ?? ""))
           }), new XElement("pair", new object[2]
         {
           new XAttribute("left", "Валюта звіту"),
@@ -250,7 +250,7 @@ namespace Resto.Front.Api.pRRO
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Кількість чеків"),
-            new XAttribute("right", db_context.Sessions.FirstOrDefault<Current_session>().ChequeCount)
+            new XAttribute("right", db_context.Sessions.FirstOrDefault().ChequeCount)
           }),
           new XElement("line"),
           new XElement("center", "Повернення"),
@@ -258,29 +258,29 @@ namespace Resto.Front.Api.pRRO
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Кількість чеків"),
-            new XAttribute("right", db_context.Sessions.FirstOrDefault<Current_session>().ReturnedChequeCount)
+            new XAttribute("right", db_context.Sessions.FirstOrDefault().ReturnedChequeCount)
           }),
           new XElement("line"),
           new XElement("center", "Готівкові кошти в касі"),
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Початковий залишок"),
-            new XAttribute("right", db_context.Sessions.FirstOrDefault<Current_session>().StartCashSum.getDecimalWithTwoZero())
+            new XAttribute("right", db_context.Sessions.FirstOrDefault().StartCashSum.getDecimalWithTwoZero())
           }),
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Службове внесення"),
-            new XAttribute("right", db_context.Sessions.FirstOrDefault<Current_session>().PayIn.getDecimalWithTwoZero())
+            new XAttribute("right", db_context.Sessions.FirstOrDefault().PayIn.getDecimalWithTwoZero())
           }),
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Службове вилучення"),
-            new XAttribute("right", db_context.Sessions.FirstOrDefault<Current_session>().PayOut.getDecimalWithTwoZero())
+            new XAttribute("right", db_context.Sessions.FirstOrDefault().PayOut.getDecimalWithTwoZero())
           }),
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Кінцевий залишок"),
-            new XAttribute("right", db_context.Sessions.FirstOrDefault<Current_session>().CashSum.getDecimalWithTwoZero())
+            new XAttribute("right", db_context.Sessions.FirstOrDefault().CashSum.getDecimalWithTwoZero())
           }),
           new XElement("line"),
           new XElement("center", "Виручка"),
@@ -616,7 +616,7 @@ namespace Resto.Front.Api.pRRO
                 // 1 does not also match the text of report 12 or 100. This is a substring search
                 // over the stored XML and depends on the attribute being written exactly as <Z
                 // NO="n">. The first matching row wins.
-                Z_Reports reportFromDb = db_context.ZReports.FirstOrDefault<Z_Reports>(z => z.Report.Contains("<Z NO=\"" + number.ToString() + "\">"));
+                Z_Reports reportFromDb = db_context.ZReports.FirstOrDefault(z => z.Report.Contains("<Z NO=\"" + number.ToString() + "\">"));
                 if (reportFromDb == null)
                     throw new DeviceException("Такого звіту не знайдено", new object[0]);
                 PluginContext.Log.Info("Finding done " + reportFromDb.Report);
@@ -875,7 +875,7 @@ namespace Resto.Front.Api.pRRO
                 // report stamped exactly at midnight on the day after end is also included,
                 // because BETWEEN is inclusive.
                 IEnumerable<Z_Reports> z_reports = db_context.ZReports.SqlQuery("SELECT * FROM 'Z_Reports' WHERE CreatedDate BETWEEN @p0 AND @p1", start.ToString("yyyy-MM-dd"), end.AddDays(1.0).ToString("yyyy-MM-dd"));
-                PluginContext.Log.Info("Zreports count: " + z_reports.Count<Z_Reports>().ToString());
+                PluginContext.Log.Info("Zreports count: " + z_reports.Count().ToString());
                 XElement element1 = new XElement("center");
                 int num1 = 0;
                 int num2 = 0;
@@ -937,7 +937,7 @@ namespace Resto.Front.Api.pRRO
                     num2 += rq.DAT.Z.NC == null ? 0 : rq.DAT.Z.NC.NO;
                 }
                 // Ordering is by the tax id string, so it is lexical: "10" sorts before "2".
-                foreach (Taxes_Circulation taxes_ob in list_turnovers.OrderBy<Taxes_Circulation, string>(i => i.TaxId))
+                foreach (Taxes_Circulation taxes_ob in list_turnovers.OrderBy(i => i.TaxId))
                 {
                     Taxes_List taxes = this.documentHandler.taxes_list.Find(t => t.TaxId.ToString() == taxes_ob.TaxId);
                     element1.Add(new XElement("left", (taxes.TaxLetter + " - " + taxes.TaxName)), new XElement("pair", new object[3]
@@ -1107,7 +1107,7 @@ namespace Resto.Front.Api.pRRO
                 // Same window as the period report. The upper bound is end plus one day, so the
                 // whole end date is included.
                 IEnumerable<Z_Reports> z_reports = db_context.ZReports.SqlQuery("SELECT * FROM 'Z_Reports' WHERE CreatedDate BETWEEN @p0 AND @p1", start.ToString("yyyy-MM-dd"), end.AddDays(1.0).ToString("yyyy-MM-dd"));
-                PluginContext.Log.Info("Zreports count: " + z_reports.Count<Z_Reports>().ToString());
+                PluginContext.Log.Info("Zreports count: " + z_reports.Count().ToString());
                 XElement element1 = new XElement("center");
                 int num1 = 0;
                 int num2 = 0;
@@ -1163,7 +1163,7 @@ namespace Resto.Front.Api.pRRO
                 }
                 // The aggregation and tax split are identical to the plain period report. Only the
                 // title differs.
-                foreach (Taxes_Circulation taxes_ob in list_turnovers.OrderBy<Taxes_Circulation, string>(i => i.TaxId))
+                foreach (Taxes_Circulation taxes_ob in list_turnovers.OrderBy(i => i.TaxId))
                 {
                     Taxes_List taxes = this.documentHandler.taxes_list.Find(t => t.TaxId.ToString() == taxes_ob.TaxId);
                     element1.Add(new XElement("left", (taxes.TaxLetter + " - " + taxes.TaxName)), new XElement("pair", new object[3]
@@ -1336,12 +1336,12 @@ namespace Resto.Front.Api.pRRO
             DateTime dateTime1;
             DateTime dateTime2 = new DateTime();
             // A stamp is kept when it has an incoming date or a sale date.
-            foreach (GridTableStampItem stampItem in stamps.Where<GridTableStampItem>(stamp =>
+            foreach (GridTableStampItem stampItem in stamps.Where(stamp =>
             {
                 if (!stamp.IncomingDate.HasValue)
                     return stamp.WhenClosedInOrderDate.HasValue;
                 return true;
-            }).OrderBy<GridTableStampItem, DateTime?>(y =>
+            }).OrderBy(y =>
             {
                 if (!y.WhenClosedInOrderDate.HasValue)
                     return y.IncomingDate;
