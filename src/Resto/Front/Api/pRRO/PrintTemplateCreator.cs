@@ -149,10 +149,10 @@ namespace Resto.Front.Api.pRRO
                 XElement element3 = new XElement("center");
                 // Zero with scale 2 prints as 0.00. The cash and non-cash revenue totals are
                 // printed without formatting, so they rely on this scale.
-                Decimal d1 = new Decimal(0, 0, 0, false, (byte)2);
-                Decimal d2 = new Decimal(0, 0, 0, false, (byte)2);
-                Decimal num1 = new Decimal(0, 0, 0, false, (byte)2);
-                Decimal num2 = new Decimal(0, 0, 0, false, (byte)2);
+                Decimal d1 = 0.00M;
+                Decimal d2 = 0.00M;
+                Decimal num1 = 0.00M;
+                Decimal num2 = 0.00M;
                 foreach (Payments_Types paymentsType in db_context.PaymentsTypes)
                 {
                     Payments_Types pay = paymentsType;
@@ -588,7 +588,7 @@ namespace Resto.Front.Api.pRRO
           new XAttribute("right", DateTime.Now.ToLongTimeString()),
           new XAttribute("fit", "right")
         }),
-        new XElement("center", new XElement("qrcode", ("https://cabinet.tax.gov.ua/cashregs/check?mac=" + hashSum + "&date=" + DateTime.Now.ToString("yyyyMMdd") + "&time=" + DateTime.Now.ToString("HHmm") + "&id=" + fiscal_number + "&sm=" + (chequeTask.ResultSum + chequeTask.RoundSum.GetValueOrDefault(new Decimal(0, 0, 0, false, (byte)2))).getDecimalWithTwoZero().ToString(CultureInfo.CreateSpecificCulture("en-GB")) + "&fn=" + this.documentHandler.fr_settings.FiscalNumber.Value))),
+        new XElement("center", new XElement("qrcode", ("https://cabinet.tax.gov.ua/cashregs/check?mac=" + hashSum + "&date=" + DateTime.Now.ToString("yyyyMMdd") + "&time=" + DateTime.Now.ToString("HHmm") + "&id=" + fiscal_number + "&sm=" + (chequeTask.ResultSum + chequeTask.RoundSum.GetValueOrDefault(0.00M)).getDecimalWithTwoZero().ToString(CultureInfo.CreateSpecificCulture("en-GB")) + "&fn=" + this.documentHandler.fr_settings.FiscalNumber.Value))),
         new XElement("center", ("ФН ПРРО " + this.documentHandler.fr_settings.FiscalNumber.Value)),
         isOfflineMode ? new XElement("center", "ОФЛАЙН") : null,
         new XElement("center", this.ControlNumber(hashSum)),
@@ -678,10 +678,10 @@ namespace Resto.Front.Api.pRRO
                 }
                 XElement element2 = new XElement("center");
                 XElement element3 = new XElement("center");
-                Decimal num1 = new Decimal(0, 0, 0, false, (byte)2);
-                Decimal num2 = new Decimal(0, 0, 0, false, (byte)2);
-                Decimal d1 = new Decimal(0, 0, 0, false, (byte)2);
-                Decimal d2 = new Decimal(0, 0, 0, false, (byte)2);
+                Decimal num1 = 0.00M;
+                Decimal num2 = 0.00M;
+                Decimal d1 = 0.00M;
+                Decimal d2 = 0.00M;
                 XMLFormat.RQDATZM[] rqDatzmArray = rq.DAT.Z.M;
                 if (rqDatzmArray != null)
                 {
@@ -778,12 +778,12 @@ namespace Resto.Front.Api.pRRO
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Службове внесення"),
-            new XAttribute("right", (rq.DAT.Z.IO == null ? new Decimal(0, 0, 0, false, (byte)2) : ((Decimal)rq.DAT.Z.IO.SMI / new Decimal(100)).getDecimalWithTwoZero()))
+            new XAttribute("right", (rq.DAT.Z.IO == null ? 0.00M : ((Decimal)rq.DAT.Z.IO.SMI / new Decimal(100)).getDecimalWithTwoZero()))
           }),
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Службове вилучення"),
-            new XAttribute("right", (rq.DAT.Z.IO == null ? new Decimal(0, 0, 0, false, (byte)2) : ((Decimal)rq.DAT.Z.IO.SMO / new Decimal(100)).getDecimalWithTwoZero()))
+            new XAttribute("right", (rq.DAT.Z.IO == null ? 0.00M : ((Decimal)rq.DAT.Z.IO.SMO / new Decimal(100)).getDecimalWithTwoZero()))
           }),
           new XElement("pair", new object[2]
           {
