@@ -153,9 +153,8 @@ namespace Resto.Front.Api.pRRO
                 Decimal d2 = 0.00M;
                 Decimal num1 = 0.00M;
                 Decimal num2 = 0.00M;
-                foreach (Payments_Types paymentsType in db_context.PaymentsTypes)
+                foreach (Payments_Types pay in db_context.PaymentsTypes)
                 {
-                    Payments_Types pay = paymentsType;
                     element2.Add(new XElement("pair", new object[2]
                     {
             new XAttribute("left", (pay.Form == 0 ? PrintTemplateCreator.cashPaymentName : pay.Name)),
@@ -488,17 +487,13 @@ namespace Resto.Front.Api.pRRO
                 // The line total is price times quantity, before any discount or increase. For
                 // example, 2.000 x 35.50 prints 71.00 followed by the tax letter.
                 element4.Add(new XElement("ct", str1), new XElement("ct", ""), new XElement("ct", string.Format("{0} {1}", (sale_line.Price.Value * sale_line.Amount.Value).getDecimalWithTwoZero(), taxes.TaxLetter)));
-                Decimal? nullable1 = sale_line.DiscountSum;
-                Decimal num2 = new Decimal();
                 // Null and zero discount sums both skip the discount row.
-                if (nullable1.GetValueOrDefault() != num2)
+                if (sale_line.DiscountSum.GetValueOrDefault() != 0M)
                 {
-                    nullable1 = sale_line.Discount;
-                    Decimal num3 = new Decimal();
                     string discountPercent;
                     // A discount sum without a percentage, where Discount is zero, prints only the
                     // amount with the middle cell left blank.
-                    if (nullable1.GetValueOrDefault() == num3 & nullable1.HasValue)
+                    if (sale_line.Discount == 0M)
                     {
                         discountPercent = "";
                     }
@@ -508,9 +503,7 @@ namespace Resto.Front.Api.pRRO
                     }
                     element4.Add(new XElement("ct", "Знижка"), new XElement("ct", discountPercent), new XElement("ct", string.Format("-{0}", sale_line.DiscountSum.Value.getDecimalWithTwoZero())));
                 }
-                nullable1 = sale_line.IncreaseSum;
-                Decimal num4 = new Decimal();
-                if (nullable1.GetValueOrDefault() != num4)
+                if (sale_line.IncreaseSum.GetValueOrDefault() != 0M)
                 {
                     element4.Add(new XElement("ct", "Надбавка"), new XElement("ct", string.Format("+{0}%", sale_line.Increase.Value.getDecimalWithTwoZero())), new XElement("ct", string.Format("+{0}", sale_line.IncreaseSum.Value.getDecimalWithTwoZero())));
                 }
@@ -1333,7 +1326,6 @@ namespace Resto.Front.Api.pRRO
             string format = "MM.dd HH:mm";
             XElement element1 = new XElement("cells");
             element1.Add(new XElement("ct", "Марка"), new XElement("ct", "Дата приходу"), new XElement("ct", "Номер чеку"), new XElement("ct", "Дата продажу"));
-            DateTime dateTime1;
             DateTime dateTime2 = new DateTime();
             // A stamp is kept when it has an incoming date or a sale date.
             foreach (GridTableStampItem stampItem in stamps.Where(stamp =>
@@ -1353,13 +1345,11 @@ namespace Resto.Front.Api.pRRO
                 DateTime dateTime3;
                 if (stampItem.WhenClosedInOrderDate.HasValue)
                 {
-                    dateTime1 = stampItem.WhenClosedInOrderDate.Value;
-                    dateTime3 = dateTime1.Date;
+                    dateTime3 = stampItem.WhenClosedInOrderDate.Value.Date;
                 }
                 else
                 {
-                    dateTime1 = stampItem.IncomingDate.Value;
-                    dateTime3 = dateTime1.Date;
+                    dateTime3 = stampItem.IncomingDate.Value.Date;
                 }
                 // A date header row is inserted whenever the day changes from the previous item.
                 // The whole date is compared. The header fills four cells so the four-column
