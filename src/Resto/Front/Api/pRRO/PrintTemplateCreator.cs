@@ -82,14 +82,14 @@ namespace Resto.Front.Api.pRRO
         {
             return this.documentHandler.db_connection.GetEntityFromDb<XElement>(db_context =>
             {
-                XElement element1 = new XElement("center");
+                XElement taxesBlock = new XElement("center");
                 // Ordering is by the tax id string, so it is lexical: "10" sorts before "2".
                 foreach (Taxes_Circulation taxes_ob in db_context.TaxesCirculation.OrderBy(i => i.TaxId))
                 {
                     // Each circulation row must have a matching tax in taxes_list, because the
                     // result is used without a null check.
                     Taxes_List taxes = this.documentHandler.taxes_list.Find(t => t.TaxId.ToString() == taxes_ob.TaxId);
-                    element1.Add(new XElement("left", (taxes.TaxLetter + " - " + taxes.TaxName)), new XElement("pair", new object[3]
+                    taxesBlock.Add(new XElement("left", (taxes.TaxLetter + " - " + taxes.TaxName)), new XElement("pair", new object[3]
                     {
             new XAttribute("left", "Діє з:"),
             new XAttribute("right", (taxes.CreatedDate.ToString() ?? "")),
@@ -109,14 +109,14 @@ namespace Resto.Front.Api.pRRO
                     // preceded by its base when the VAT rate is non-zero. Otherwise VAT and excise
                     // are both shown.
                     if (taxes.TaxAlgorithm == 3)
-                        element1.Add(new XElement("pair", new object[3]
+                        taxesBlock.Add(new XElement("pair", new object[3]
                         {
               new XAttribute("left", "Акцизний податок"),
               new XAttribute("right", ((taxes_ob.AdditionalFeeSum - taxes_ob.AdditionalFeeReturnSum).getDecimalWithTwoZero())),
               new XElement("line")
                         }));
                     else if (taxes.AdditionalFeePercent == Decimal.Zero)
-                        element1.Add((taxes.BasicTaxPercent != Decimal.Zero ? new XElement("pair", new object[3]
+                        taxesBlock.Add((taxes.BasicTaxPercent != Decimal.Zero ? new XElement("pair", new object[3]
                         {
                 new XAttribute("left", "База нарахування ПДВ"),
                 new XAttribute("right", ((taxes_ob.SalesSumForTax - taxes_ob.ReturnsSumForTax - taxes_ob.AdditionalFeeSum + taxes_ob.AdditionalFeeReturnSum).getDecimalWithTwoZero())),
@@ -128,7 +128,7 @@ namespace Resto.Front.Api.pRRO
               new XElement("line")
                         }));
                     else
-                        element1.Add((taxes.BasicTaxPercent != Decimal.Zero ? new XElement("pair", new object[3]
+                        taxesBlock.Add((taxes.BasicTaxPercent != Decimal.Zero ? new XElement("pair", new object[3]
                         {
                 new XAttribute("left", "База нарахування ПДВ"),
                 new XAttribute("right", ((taxes_ob.SalesSumForTax - taxes_ob.ReturnsSumForTax - taxes_ob.AdditionalFeeSum + taxes_ob.AdditionalFeeReturnSum).getDecimalWithTwoZero())),
@@ -145,65 +145,65 @@ namespace Resto.Front.Api.pRRO
               new XElement("line")
                         }));
                 }
-                XElement element2 = new XElement("center");
-                XElement element3 = new XElement("center");
+                XElement receivedBlock = new XElement("center");
+                XElement refundsBlock = new XElement("center");
                 // Zero with scale 2 prints as 0.00. The cash and non-cash revenue totals are
                 // printed without formatting, so they rely on this scale.
-                Decimal d1 = 0.00M;
-                Decimal d2 = 0.00M;
-                Decimal num1 = 0.00M;
-                Decimal num2 = 0.00M;
+                Decimal totalSumIn = 0.00M;
+                Decimal totalSumOut = 0.00M;
+                Decimal cashRevenue = 0.00M;
+                Decimal nonCashRevenue = 0.00M;
                 foreach (Payments_Types pay in db_context.PaymentsTypes)
                 {
-                    element2.Add(new XElement("pair", new object[2]
+                    receivedBlock.Add(new XElement("pair", new object[2]
                     {
             new XAttribute("left", (pay.Form == 0 ? PrintTemplateCreator.cashPaymentName : pay.Name)),
             new XAttribute("right", pay.SumIn.getDecimalWithTwoZero())
                     }));
                     // Rounding totals are matched to a payment form by its name.
-                    Rounds db = db_context.Rounds.FirstOrDefault(x => x.PaymentName == pay.Name);
+                    Rounds rounding = db_context.Rounds.FirstOrDefault(x => x.PaymentName == pay.Name);
                     if (pay.SumOut != Decimal.Zero)
                     {
-                        element3.Add(new XElement("pair", new object[2]
+                        refundsBlock.Add(new XElement("pair", new object[2]
                         {
               new XAttribute("left", (pay.Form == 0 ? PrintTemplateCreator.cashPaymentName : pay.Name)),
               new XAttribute("right", pay.SumOut.getDecimalWithTwoZero())
                         }));
                         // Refund rounding is printed only for forms that had refunds and a
                         // non-zero rounding in either direction. The value is up minus down.
-                        if (db != null && (db.RefundRoundingUp != Decimal.Zero || db.RefundRoundingDown != Decimal.Zero))
-                            element3.Add(new XElement("pair", new object[2]
+                        if (rounding != null && (rounding.RefundRoundingUp != Decimal.Zero || rounding.RefundRoundingDown != Decimal.Zero))
+                            refundsBlock.Add(new XElement("pair", new object[2]
                             {
                 new XAttribute("left", "Заокруглення"),
-                new XAttribute("right", (-db.RefundRoundingDown + db.RefundRoundingUp))
+                new XAttribute("right", (-rounding.RefundRoundingDown + rounding.RefundRoundingUp))
                             }));
                     }
-                    d1 += pay.SumIn;
-                    d2 += pay.SumOut;
+                    totalSumIn += pay.SumIn;
+                    totalSumOut += pay.SumOut;
                     // Form 0 is cash and every other form is non-cash. Each adds its receipts net
                     // of refunds, so 500.00 in and 20.00 out adds 480.00.
                     if (pay.Form == 0)
-                        num1 += pay.SumIn - pay.SumOut;
+                        cashRevenue += pay.SumIn - pay.SumOut;
                     else
-                        num2 += pay.SumIn - pay.SumOut;
+                        nonCashRevenue += pay.SumIn - pay.SumOut;
                     // Sales rounding is printed for every form that has a Rounds row, even when it
                     // is zero.
-                    if (db != null)
-                        element2.Add(new XElement("pair", new object[2]
+                    if (rounding != null)
+                        receivedBlock.Add(new XElement("pair", new object[2]
                         {
               new XAttribute("left", "Заокруглення"),
-              new XAttribute("right", (-db.RoundingDown + db.RoundingUp))
+              new XAttribute("right", (-rounding.RoundingDown + rounding.RoundingUp))
                         }));
                 }
-                element2.Add(new XElement("pair", new object[2]
+                receivedBlock.Add(new XElement("pair", new object[2]
                 {
           new XAttribute("left", "Загальний Обіг"),
-          new XAttribute("right", d1.getDecimalWithTwoZero())
+          new XAttribute("right", totalSumIn.getDecimalWithTwoZero())
                 }));
-                element3.Add(new XElement("pair", new object[2]
+                refundsBlock.Add(new XElement("pair", new object[2]
                 {
           new XAttribute("left", "Загальний Обіг"),
-          new XAttribute("right", d2.getDecimalWithTwoZero())
+          new XAttribute("right", totalSumOut.getDecimalWithTwoZero())
                 }));
                 return new XElement("doc", new object[41]
                 {
@@ -242,10 +242,10 @@ namespace Resto.Front.Api.pRRO
         }),
           new XElement("line"),
           new XElement("center", "Реалізація"),
-          element1,
+          taxesBlock,
           new XElement("line"),
           new XElement("center", "Одержано за формами оплати"),
-          element2,
+          receivedBlock,
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Кількість чеків"),
@@ -253,7 +253,7 @@ namespace Resto.Front.Api.pRRO
           }),
           new XElement("line"),
           new XElement("center", "Повернення"),
-          element3,
+          refundsBlock,
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Кількість чеків"),
@@ -286,17 +286,17 @@ namespace Resto.Front.Api.pRRO
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Готівкою"),
-            new XAttribute("right", num1)
+            new XAttribute("right", cashRevenue)
           }),
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Безготівкова"),
-            new XAttribute("right", num2)
+            new XAttribute("right", nonCashRevenue)
           }),
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Всього"),
-            new XAttribute("right", (num2 + num1))
+            new XAttribute("right", (nonCashRevenue + cashRevenue))
           }),
           new XElement("line"),
           reportType == ReportType.Xreport ? new XElement("center", "") : new XElement("center", fiscal_number),
@@ -316,7 +316,7 @@ namespace Resto.Front.Api.pRRO
         public Document GetCheckForPrint(in ChequeTask chequeTask, string fiscal_number, bool isOfflineMode, string hashSum)
         {
             PluginContext.Log.Info("Prepare cheque template");
-            XElement element1 = new XElement("center");
+            XElement taxesBlock = new XElement("center");
             PluginContext.Operations.TryGetOrderById(chequeTask.OrderId);
             foreach (Taxes_Circulation taxes_ob in this.documentHandler.TaxTurnOverForCheck(in chequeTask))
             {
@@ -325,25 +325,25 @@ namespace Resto.Front.Api.pRRO
                 // only the VAT line, labelled "Без ПДВ" when its rate is zero. Any other tax
                 // prints both lines.
                 if (taxes.TaxAlgorithm == 3)
-                    element1.Add(new XElement("pair", new object[2]
+                    taxesBlock.Add(new XElement("pair", new object[2]
                     {
             new XAttribute("left", string.Format("Акцизний податок {0}  {1}%", taxes.TaxLetter, taxes.AdditionalFeePercent.getDecimalWithTwoZero())),
             new XAttribute("right", taxes_ob.AdditionalFeeSum.getDecimalWithTwoZero())
                     }));
                 else if (taxes.AdditionalFeePercent == Decimal.Zero)
-                    element1.Add(new XElement("pair", new object[2]
+                    taxesBlock.Add(new XElement("pair", new object[2]
                     {
             new XAttribute("left", string.Format("{0} {1}  {2}%", (taxes.BasicTaxPercent == Decimal.Zero ? "Без ПДВ" : "ПДВ"), taxes.TaxLetter, taxes.BasicTaxPercent.getDecimalWithTwoZero())),
             new XAttribute("right", taxes_ob.BasicTaxSum.getDecimalWithTwoZero())
                     }));
                 else
                 {
-                    element1.Add(new XElement("pair", new object[2]
+                    taxesBlock.Add(new XElement("pair", new object[2]
                     {
             new XAttribute("left", string.Format("{0} {1}  {2}%", (taxes.BasicTaxPercent == Decimal.Zero ? "Без ПДВ" : "ПДВ"), taxes.TaxLetter, taxes.BasicTaxPercent.getDecimalWithTwoZero())),
             new XAttribute("right", taxes_ob.BasicTaxSum.getDecimalWithTwoZero())
                     }));
-                    element1.Add(new XElement("pair", new object[2]
+                    taxesBlock.Add(new XElement("pair", new object[2]
                     {
             new XAttribute("left", string.Format("Акцизний податок {0}  {1}%", taxes.TaxLetter, taxes.AdditionalFeePercent.getDecimalWithTwoZero())),
             new XAttribute("right", taxes_ob.AdditionalFeeSum.getDecimalWithTwoZero())
@@ -351,142 +351,142 @@ namespace Resto.Front.Api.pRRO
                 }
             }
 
-            XElement element2 = new XElement("left", new object[1]
+            XElement paymentsBlock = new XElement("left", new object[1]
             {
         new XAttribute("autowidth", "")
             });
             // Sum of all card payments, used below to work out what part of the total was due in
             // cash.
-            Decimal num1 = new Decimal();
+            Decimal cardPaymentsSum = new Decimal();
             foreach (ChequePayment cardPayment in chequeTask.CardPayments)
             {
-                num1  += cardPayment.Sum;
+                cardPaymentsSum  += cardPayment.Sum;
                 // Card details are taken first from the text added after the cheque. The payment's
                 // own data is used only when that text has no RRN. The lookup repeats for every
                 // card payment.
-                string paytForm = TransactionDataHelper.GetTransactionDataFromAfterChequeText(chequeTask);
-                if (!paytForm.ContainRRN())
-                    paytForm = TransactionDataHelper.GetTransactionDataFromPayment(chequeTask, cardPayment);
+                string transactionData = TransactionDataHelper.GetTransactionDataFromAfterChequeText(chequeTask);
+                if (!transactionData.ContainRRN())
+                    transactionData = TransactionDataHelper.GetTransactionDataFromPayment(chequeTask, cardPayment);
                 // Acquirer details are printed only when an RRN is found. Each optional field is
                 // skipped when it is absent, while the operation type line is always printed in
                 // this block.
-                if (paytForm.ContainRRN())
+                if (transactionData.ContainRRN())
                 {
-                    string RRN = paytForm.GetRRN();
-                    string str1 = paytForm.BankId();
-                    if (str1 != null)
-                        element2.Add(new XElement("f0"), ("Еквайер: " + str1));
-                    string str2 = paytForm.PaymentTerminalId();
-                    if (str2 != null)
-                        element2.Add(new XElement("f0"), ("Ідентифікатор платіжного пристрою: " + str2));
-                    string str3 = paytForm.Commission();
-                    if (str3 != null)
-                        element2.Add(new XElement("f0"), ("Комісія: " + str3 + " грн"));
-                    element2.Add(new XElement("f0"), "Вид операції: Оплата");
-                    string str4 = paytForm.CreditCardNUmber();
-                    if (str4 != null)
-                        element2.Add(new XElement("f0"), ("ЕПЗ: " + str4));
-                    string str5 = paytForm.PaymentSystemName();
-                    if (str5 != null)
-                        element2.Add(new XElement("f0"), ("ПЛАТІЖНА СИСТЕМА: " + str5));
+                    string RRN = transactionData.GetRRN();
+                    string bankId = transactionData.BankId();
+                    if (bankId != null)
+                        paymentsBlock.Add(new XElement("f0"), ("Еквайер: " + bankId));
+                    string terminalId = transactionData.PaymentTerminalId();
+                    if (terminalId != null)
+                        paymentsBlock.Add(new XElement("f0"), ("Ідентифікатор платіжного пристрою: " + terminalId));
+                    string commission = transactionData.Commission();
+                    if (commission != null)
+                        paymentsBlock.Add(new XElement("f0"), ("Комісія: " + commission + " грн"));
+                    paymentsBlock.Add(new XElement("f0"), "Вид операції: Оплата");
+                    string cardNumber = transactionData.CreditCardNUmber();
+                    if (cardNumber != null)
+                        paymentsBlock.Add(new XElement("f0"), ("ЕПЗ: " + cardNumber));
+                    string paymentSystemName = transactionData.PaymentSystemName();
+                    if (paymentSystemName != null)
+                        paymentsBlock.Add(new XElement("f0"), ("ПЛАТІЖНА СИСТЕМА: " + paymentSystemName));
                     if (RRN != null)
-                        element2.Add(new XElement("f0"), ("КОД ТРАНЗ. " + RRN));
-                    string str6 = paytForm.ConfirmationCode();
-                    if (str6 != null)
-                        element2.Add(new XElement("f0"), ("Код авторизації: " + str6));
+                        paymentsBlock.Add(new XElement("f0"), ("КОД ТРАНЗ. " + RRN));
+                    string confirmationCode = transactionData.ConfirmationCode();
+                    if (confirmationCode != null)
+                        paymentsBlock.Add(new XElement("f0"), ("Код авторизації: " + confirmationCode));
                 }
                 // The amount row and the payment name are printed for every card payment, with or
                 // without transaction details.
-                element2.Add(new XElement("pair", new object[2]
+                paymentsBlock.Add(new XElement("pair", new object[2]
                 {
           new XAttribute("left", PrintTemplateCreator.nonCashPaymentName),
           new XAttribute("right", (cardPayment.Sum.getDecimalWithTwoZero().ToString() + " ГРН"))
                 }));
-                element2.Add(new XElement("right", cardPayment.Name));
+                paymentsBlock.Add(new XElement("right", cardPayment.Name));
             }
-            XElement element3;
+            XElement changeSumElement;
             if (chequeTask.CashPayment != Decimal.Zero)
             {
-                element2.Add(new XElement("pair", new object[2]
+                paymentsBlock.Add(new XElement("pair", new object[2]
                 {
           new XAttribute("left", PrintTemplateCreator.cashPaymentName),
           new XAttribute("right", (chequeTask.CashPayment.getDecimalWithTwoZero().ToString() + " ГРН"))
                 }));
-                element2.Add(new XElement("right", "Готівка"));
+                paymentsBlock.Add(new XElement("right", "Готівка"));
                 // The change is the cash handed over minus what remained due after card payments.
                 // For example, a total of 250.00 with 100.00 by card and 200.00 in cash gives
                 // 50.00. The result is negative if cash does not cover the remainder.
-                Decimal num2 = (chequeTask.CashPayment - (chequeTask.ResultSum - num1)).getDecimalWithTwoZero();
-                element3 = new XElement("pair", new object[2]
+                Decimal changeSum = (chequeTask.CashPayment - (chequeTask.ResultSum - cardPaymentsSum)).getDecimalWithTwoZero();
+                changeSumElement = new XElement("pair", new object[2]
                 {
           new XAttribute("left", "Решта"),
-          new XAttribute("right", (num2.ToString() + " ГРН"))
+          new XAttribute("right", (changeSum.ToString() + " ГРН"))
                 });
             }
             else
-                element3 = null;
-            XElement element4 = new XElement("cells");
+                changeSumElement = null;
+            XElement products = new XElement("cells");
             foreach (ChequeSale sale_line in chequeTask.Sales)
             {
                 IProduct product = PluginContext.Operations.TryGetProductById(sale_line.ProductId);
-                string str1 = null;
-                bool flag = false;
-                string str2 = null;
+                string productName = null;
+                bool haveCode = false;
+                string uktzedCode = null;
                 // The product code is taken from the first source that has one: the TARIC code,
                 // then the line name, then the product's foreign description. When none has a
                 // code, the plain name is printed and no code row is added.
                 if (!string.IsNullOrWhiteSpace(sale_line.TaricCode) && sale_line.TaricCode.IsCodeInString())
                 {
-                    flag = true;
-                    str2 = sale_line.TaricCode.FindCodeInString();
+                    haveCode = true;
+                    uktzedCode = sale_line.TaricCode.FindCodeInString();
                 }
                 else if (sale_line.Name.IsCodeInName())
                 {
-                    flag = true;
-                    str2 = sale_line.Name.FindCodeInString();
+                    haveCode = true;
+                    uktzedCode = sale_line.Name.FindCodeInString();
                 }
                 else if (product != null && product.DescriptionForeign.IsCodeInString())
                 {
-                    flag = true;
-                    str2 = product.DescriptionForeign.FindCodeInString();
+                    haveCode = true;
+                    uktzedCode = product.DescriptionForeign.FindCodeInString();
                 }
                 else
-                    str1 = sale_line.Name;
-                if (flag)
-                    str1 = sale_line.Name.IsCodeInName() ? sale_line.Name.DeleteCodeFromName() : sale_line.Name;
+                    productName = sale_line.Name;
+                if (haveCode)
+                    productName = sale_line.Name.IsCodeInName() ? sale_line.Name.DeleteCodeFromName() : sale_line.Name;
                 // Every row of the cells grid has exactly three ct cells. The empty ones keep the
                 // three columns aligned, and a missing cell would shift every later row.
-                element4.Add(new XElement("ct", string.Format("{0} x {1}", sale_line.Amount.Value.getDecimalWithThreeZero(), sale_line.Price.Value.getDecimalWithTwoZero())), new XElement("ct", ""), new XElement("ct", ""));
-                if (flag)
-                    element4.Add(new XElement("ct", ("КОД УКТЗЕД: " + str2)), new XElement("ct", ""), new XElement("ct", ""));
+                products.Add(new XElement("ct", string.Format("{0} x {1}", sale_line.Amount.Value.getDecimalWithThreeZero(), sale_line.Price.Value.getDecimalWithTwoZero())), new XElement("ct", ""), new XElement("ct", ""));
+                if (haveCode)
+                    products.Add(new XElement("ct", ("КОД УКТЗЕД: " + uktzedCode)), new XElement("ct", ""), new XElement("ct", ""));
                 // Excise marks and barcodes are lists separated by ';'. Blank pieces such as a
                 // trailing ';' are skipped. Barcodes are printed only for lines that also carry
                 // marks.
                 if (!string.IsNullOrEmpty(sale_line.CommodityMark))
                 {
-                    foreach (string str3 in sale_line.CommodityMark.Split(new char[1] { ';' }))
+                    foreach (string stamp in sale_line.CommodityMark.Split(new char[1] { ';' }))
                     {
-                        if (!string.IsNullOrWhiteSpace(str3))
+                        if (!string.IsNullOrWhiteSpace(stamp))
                         {
-                            element4.Add(new XElement("ct", ("Акцизна марка: " + str3)), new XElement("ct", ""), new XElement("ct", ""));
+                            products.Add(new XElement("ct", ("Акцизна марка: " + stamp)), new XElement("ct", ""), new XElement("ct", ""));
                         }
                     }
 
                     if (!string.IsNullOrEmpty(sale_line.CommodityCode))
-                        foreach (string str3 in sale_line.CommodityCode.Split(new char[1] { ';' }))
+                        foreach (string barcode in sale_line.CommodityCode.Split(new char[1] { ';' }))
                         {
-                            if (!string.IsNullOrWhiteSpace(str3))
+                            if (!string.IsNullOrWhiteSpace(barcode))
                             {
-                                element4.Add(new XElement("ct", ("Штрихкод: " + str3)), new XElement("ct", ""), new XElement("ct", ""));
+                                products.Add(new XElement("ct", ("Штрихкод: " + barcode)), new XElement("ct", ""), new XElement("ct", ""));
                             }
                         }
                 }
                 else if (!string.IsNullOrEmpty(sale_line.Comment) && sale_line.Comment.IsExciseStamp())
-                    element4.Add(new XElement("ct", ("Акцизна марка: " + sale_line.Comment.FindExciseStamp())), new XElement("ct", ""), new XElement("ct", ""));
+                    products.Add(new XElement("ct", ("Акцизна марка: " + sale_line.Comment.FindExciseStamp())), new XElement("ct", ""), new XElement("ct", ""));
                 Taxes_List taxes = this.documentHandler.taxes_list.Find(t => t.TaxId.ToString() == sale_line.TaxId);
                 // The line total is price times quantity, before any discount or increase. For
                 // example, 2.000 x 35.50 prints 71.00 followed by the tax letter.
-                element4.Add(new XElement("ct", str1), new XElement("ct", ""), new XElement("ct", string.Format("{0} {1}", (sale_line.Price.Value * sale_line.Amount.Value).getDecimalWithTwoZero(), taxes.TaxLetter)));
+                products.Add(new XElement("ct", productName), new XElement("ct", ""), new XElement("ct", string.Format("{0} {1}", (sale_line.Price.Value * sale_line.Amount.Value).getDecimalWithTwoZero(), taxes.TaxLetter)));
                 // Null and zero discount sums both skip the discount row.
                 if (sale_line.DiscountSum.GetValueOrDefault() != 0M)
                 {
@@ -501,15 +501,15 @@ namespace Resto.Front.Api.pRRO
                     {
                         discountPercent = string.Format("-{0}%", sale_line.Discount.Value.getDecimalWithTwoZero());
                     }
-                    element4.Add(new XElement("ct", "Знижка"), new XElement("ct", discountPercent), new XElement("ct", string.Format("-{0}", sale_line.DiscountSum.Value.getDecimalWithTwoZero())));
+                    products.Add(new XElement("ct", "Знижка"), new XElement("ct", discountPercent), new XElement("ct", string.Format("-{0}", sale_line.DiscountSum.Value.getDecimalWithTwoZero())));
                 }
                 if (sale_line.IncreaseSum.GetValueOrDefault() != 0M)
                 {
-                    element4.Add(new XElement("ct", "Надбавка"), new XElement("ct", string.Format("+{0}%", sale_line.Increase.Value.getDecimalWithTwoZero())), new XElement("ct", string.Format("+{0}", sale_line.IncreaseSum.Value.getDecimalWithTwoZero())));
+                    products.Add(new XElement("ct", "Надбавка"), new XElement("ct", string.Format("+{0}%", sale_line.Increase.Value.getDecimalWithTwoZero())), new XElement("ct", string.Format("+{0}", sale_line.IncreaseSum.Value.getDecimalWithTwoZero())));
                 }
             }
 
-            XElement element5 = new XElement("table", new object[2]
+            XElement table = new XElement("table", new object[2]
             {
         new XElement("columns", new object[3]
         {
@@ -531,12 +531,12 @@ namespace Resto.Front.Api.pRRO
             new XAttribute("formatter", "split")
           })
                 }),
-        element4
+        products
             });
             // The order number is printed large with f2 only when the LargeOrderNumber setting is
             // true. A null setting counts as false.
-            XElement element6 = chequeTask.OrderNumber != 0 ? new XElement((ConfigHandler.GetSettings().LargeOrderNumber ?? false ? "f2" : "right"), string.Format("Замовлення: {0}", chequeTask.OrderNumber)) : null;
-            XElement element7 = new XElement("doc", new object[32]
+            XElement orderNumberElement = chequeTask.OrderNumber != 0 ? new XElement((ConfigHandler.GetSettings().LargeOrderNumber ?? false ? "f2" : "right"), string.Format("Замовлення: {0}", chequeTask.OrderNumber)) : null;
+            XElement doc = new XElement("doc", new object[32]
             {
         this.documentHandler.fr_settings.PrintLogo.Value ? new XElement("logo", "1") : null,
         new XElement("center", this.SplitByRowsAndGetCentered(this.documentHandler.fr_settings.FOP.Value)),
@@ -545,10 +545,10 @@ namespace Resto.Front.Api.pRRO
         new XElement("center", (this.pnOrId + " " + this.documentHandler.fr_settings.TaxNumber.Value)),
         chequeTask.IsRefund ? new XElement("center", new XElement("center", "ПОВЕРНЕННЯ")) : new XElement("center"),
         new XElement("line"),
-        element5,
+        table,
         new XElement("line"),
 
-        element2,
+        paymentsBlock,
         new XElement("pair", new object[3]
         {
           new XAttribute("left", "СУМА"),
@@ -556,7 +556,7 @@ namespace Resto.Front.Api.pRRO
           new XAttribute("fit", "right")
         }),
         new XElement("line"),
-        element1,
+        taxesBlock,
         chequeTask.RoundSum.GetValueOrDefault() != Decimal.Zero ? new XElement("pair", new object[3]
         {
           new XAttribute("left", "Заокруглення"),
@@ -569,10 +569,10 @@ namespace Resto.Front.Api.pRRO
           new XAttribute("right", (chequeTask.ResultSum.getDecimalWithTwoZero().ToString() + " ГРН")),
           new XAttribute("fit", "right")
         }),
-        element3,
+        changeSumElement,
         (chequeTask.OrderNumber != 0 ? new XElement("line") : null),
         (chequeTask.OrderNumber != 0 ? new XElement("center", "Службова інформація") : null),
-        (chequeTask.OrderNumber != 0 ? element6 : null),
+        (chequeTask.OrderNumber != 0 ? orderNumberElement : null),
         new XElement("line"),
         new XElement("center", ("ЧЕК № " + fiscal_number)),
         new XElement("pair", new object[3]
@@ -593,7 +593,7 @@ namespace Resto.Front.Api.pRRO
         PrintTemplateCreator.haveFooter ? new XElement("center", PrintTemplateCreator.footerText) : null
             });
             PluginContext.Log.Info("Template done, printing...");
-            return element7;
+            return doc;
         }
 
         /// <summary>
@@ -614,14 +614,14 @@ namespace Resto.Front.Api.pRRO
                     throw new DeviceException("Такого звіту не знайдено", new object[0]);
                 PluginContext.Log.Info("Finding done " + reportFromDb.Report);
                 XMLFormat.RQ rq = this.Load<XMLFormat.RQ>(reportFromDb.Report);
-                XElement element1 = new XElement("center");
+                XElement taxesBlock = new XElement("center");
                 XMLFormat.RQDATZTXS[] txs = rq.DAT.Z.TXS;
                 if (txs != null)
                 {
                     foreach (XMLFormat.RQDATZTXS taxes_ob in txs)
                     {
                         Taxes_List taxes = this.documentHandler.taxes_list.Find(t => t.TaxId.ToString() == taxes_ob.TX.ToString());
-                        element1.Add(new XElement("left", (taxes.TaxLetter + " - " + taxes.TaxName)), new XElement("pair", new object[3]
+                        taxesBlock.Add(new XElement("left", (taxes.TaxLetter + " - " + taxes.TaxName)), new XElement("pair", new object[3]
                         {
               new XAttribute("left", "Діє з:"),
               new XAttribute("right", (taxes.CreatedDate.ToString() ?? "")),
@@ -642,21 +642,21 @@ namespace Resto.Front.Api.pRRO
                         // excise are both shown. Unlike the live report, no VAT base line is
                         // printed here.
                         if (taxes.TaxAlgorithm == 3)
-                            element1.Add(new XElement("pair", new object[3]
+                            taxesBlock.Add(new XElement("pair", new object[3]
                             {
                 new XAttribute("left", "Акцизний податок"),
                 new XAttribute("right", ((Decimal)(taxes_ob.DTI - taxes_ob.DTO) / new Decimal(100)).getDecimalWithTwoZero()),
                 new XElement("line")
                             }));
                         else if (taxes.BasicTaxPercent != Decimal.Zero && taxes.AdditionalFeePercent == Decimal.Zero || taxes.BasicTaxPercent == Decimal.Zero && taxes.AdditionalFeePercent == Decimal.Zero)
-                            element1.Add(new XElement("pair", new object[3]
+                            taxesBlock.Add(new XElement("pair", new object[3]
                             {
                 new XAttribute("left", "ПДВ"),
                 new XAttribute("right", ((Decimal)(taxes_ob.TXI - taxes_ob.TXO) / new Decimal(100)).getDecimalWithTwoZero()),
                 new XElement("line")
                             }));
                         else
-                            element1.Add(new XElement("pair", new object[3]
+                            taxesBlock.Add(new XElement("pair", new object[3]
                             {
                 new XAttribute("left", "ПДВ"),
                 new XAttribute("right", ((Decimal)(taxes_ob.TXI - taxes_ob.TXO) / new Decimal(100)).getDecimalWithTwoZero()),
@@ -669,69 +669,69 @@ namespace Resto.Front.Api.pRRO
                             }));
                     }
                 }
-                XElement element2 = new XElement("center");
-                XElement element3 = new XElement("center");
-                Decimal num1 = 0.00M;
-                Decimal num2 = 0.00M;
-                Decimal d1 = 0.00M;
-                Decimal d2 = 0.00M;
-                XMLFormat.RQDATZM[] rqDatzmArray = rq.DAT.Z.M;
-                if (rqDatzmArray != null)
+                XElement receivedBlock = new XElement("center");
+                XElement refundsBlock = new XElement("center");
+                Decimal totalSumIn = 0.00M;
+                Decimal totalSumOut = 0.00M;
+                Decimal cashRevenue = 0.00M;
+                Decimal nonCashRevenue = 0.00M;
+                XMLFormat.RQDATZM[] paymentForms = rq.DAT.Z.M;
+                if (paymentForms != null)
                 {
-                    foreach (XMLFormat.RQDATZM rqDatzm in rqDatzmArray)
+                    foreach (XMLFormat.RQDATZM paymentForm in paymentForms)
                     {
-                        element2.Add(new XElement("pair", new object[2]
+                        receivedBlock.Add(new XElement("pair", new object[2]
                         {
-              new XAttribute("left", (rqDatzm.T == 0 ? PrintTemplateCreator.cashPaymentName : PrintTemplateCreator.nonCashPaymentName)),
-              new XAttribute("right", ((Decimal)rqDatzm.SMI / new Decimal(100)).getDecimalWithTwoZero())
+              new XAttribute("left", (paymentForm.T == 0 ? PrintTemplateCreator.cashPaymentName : PrintTemplateCreator.nonCashPaymentName)),
+              new XAttribute("right", ((Decimal)paymentForm.SMI / new Decimal(100)).getDecimalWithTwoZero())
                         }));
                         // Refund rows are printed only for forms that had refunds, but every form
                         // still adds to the totals below.
-                        if (rqDatzm.SMO != Decimal.Zero)
+                        if (paymentForm.SMO != Decimal.Zero)
                         {
-                            element3.Add(new XElement("pair", new object[2]
+                            refundsBlock.Add(new XElement("pair", new object[2]
                             {
-                new XAttribute("left", (rqDatzm.T == 0 ? PrintTemplateCreator.cashPaymentName : PrintTemplateCreator.nonCashPaymentName)),
-                new XAttribute("right", ((Decimal)rqDatzm.SMO / new Decimal(100)).getDecimalWithTwoZero())
+                new XAttribute("left", (paymentForm.T == 0 ? PrintTemplateCreator.cashPaymentName : PrintTemplateCreator.nonCashPaymentName)),
+                new XAttribute("right", ((Decimal)paymentForm.SMO / new Decimal(100)).getDecimalWithTwoZero())
                             }));
                             // SMOP and SMOM are the refund rounding up and down. Their difference
                             // is printed signed, so 5 up and 2 down gives 0.03.
-                            if (rqDatzm.SMOP != 0UL || rqDatzm.SMOM != 0UL)
-                                element3.Add(new XElement("pair", new object[2]
+                            if (paymentForm.SMOP != 0UL || paymentForm.SMOM != 0UL)
+                                refundsBlock.Add(new XElement("pair", new object[2]
                                 {
                   new XAttribute("left", "Заокруглення"),
-                  new XAttribute("right", (((Decimal)rqDatzm.SMOP - (Decimal)rqDatzm.SMOM) / new Decimal(100)).getDecimalWithTwoZero())
+                  new XAttribute("right", (((Decimal)paymentForm.SMOP - (Decimal)paymentForm.SMOM) / new Decimal(100)).getDecimalWithTwoZero())
                                 }));
                         }
                         // The totals are converted to hryvnias per item, so they are already
                         // divided by 100, unlike the period reports that divide once at the end.
-                        num1 += (Decimal)rqDatzm.SMI / new Decimal(100);
-                        num2 += (Decimal)rqDatzm.SMO / new Decimal(100);
+                        totalSumIn += (Decimal)paymentForm.SMI / new Decimal(100);
+                        totalSumOut += (Decimal)paymentForm.SMO / new Decimal(100);
                         // Revenue per form is net of refunds. T == 0 counts as cash and every
                         // other form as non-cash, so 500.00 in and 20.00 out of cash adds 480.00.
-                        if (rqDatzm.T == 0)
-                            d1 += (Decimal)(rqDatzm.SMI - rqDatzm.SMO) / new Decimal(100);
+                        if (paymentForm.T == 0)
+                            cashRevenue += (Decimal)(paymentForm.SMI - paymentForm.SMO) / new Decimal(100);
                         else
-                            d2 += (Decimal)(rqDatzm.SMI - rqDatzm.SMO) / new Decimal(100);
+                            nonCashRevenue += (Decimal)(paymentForm.SMI - paymentForm.SMO) / new Decimal(100);
                         // The rounding line follows its payment row and is printed only when
                         // either rounding component is non-zero.
-                        if (rqDatzm.SMIM != 0UL || rqDatzm.SMIP != 0UL)
-                            element2.Add(new XElement("pair", new object[2]
+                        if (paymentForm.SMIM != 0UL || paymentForm.SMIP != 0UL)
+                            receivedBlock.Add(new XElement("pair", new object[2]
                             {
                 new XAttribute("left", "Заокруглення"),
-                new XAttribute("right", (((Decimal)rqDatzm.SMIP - (Decimal)rqDatzm.SMIM) / new Decimal(100)).getDecimalWithTwoZero())
+                new XAttribute("right", (((Decimal)paymentForm.SMIP - (Decimal)paymentForm.SMIM) / new Decimal(100)).getDecimalWithTwoZero())
                             }));
                     }
                 }
-                element2.Add(new XElement("pair", new object[2]
+                receivedBlock.Add(new XElement("pair", new object[2]
                 {
           new XAttribute("left", "Загальний Обіг"),
-          new XAttribute("right", num1.getDecimalWithTwoZero())
+          new XAttribute("right", totalSumIn.getDecimalWithTwoZero())
                 }));
-                element3.Add(new XElement("pair", new object[2]
+                refundsBlock.Add(new XElement("pair", new object[2]
                 {
           new XAttribute("left", "Загальний Обіг"),
-          new XAttribute("right", num2.getDecimalWithTwoZero())
+          new XAttribute("right", totalSumOut.getDecimalWithTwoZero())
                 }));
                 return new XElement("doc", new object[38]
                 {
@@ -749,10 +749,10 @@ namespace Resto.Front.Api.pRRO
           }),
           new XElement("line"),
           new XElement("center", "Реалізація"),
-          element1,
+          taxesBlock,
           new XElement("line"),
           new XElement("center", "Одержано за формами оплати"),
-          element2,
+          receivedBlock,
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Кількість чеків"),
@@ -760,7 +760,7 @@ namespace Resto.Front.Api.pRRO
           }),
           new XElement("line"),
           new XElement("center", "Повернення"),
-          element3,
+          refundsBlock,
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Кількість чеків"),
@@ -788,17 +788,17 @@ namespace Resto.Front.Api.pRRO
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Готівкою"),
-            new XAttribute("right", d1)
+            new XAttribute("right", cashRevenue)
           }),
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Безготівкова"),
-            new XAttribute("right", d2)
+            new XAttribute("right", nonCashRevenue)
           }),
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Всього"),
-            new XAttribute("right", (d2 + d1))
+            new XAttribute("right", (nonCashRevenue + cashRevenue))
           }),
           new XElement("line"),
           new XElement("center", reportFromDb.Fiscal_Id),
@@ -869,71 +869,71 @@ namespace Resto.Front.Api.pRRO
                 // because BETWEEN is inclusive.
                 IEnumerable<Z_Reports> z_reports = db_context.ZReports.SqlQuery("SELECT * FROM 'Z_Reports' WHERE CreatedDate BETWEEN @p0 AND @p1", start.ToString("yyyy-MM-dd"), end.AddDays(1.0).ToString("yyyy-MM-dd"));
                 PluginContext.Log.Info("Zreports count: " + z_reports.Count().ToString());
-                XElement element1 = new XElement("center");
-                int num1 = 0;
-                int num2 = 0;
+                XElement taxesBlock = new XElement("center");
+                int salesChequeCount = 0;
+                int refundChequeCount = 0;
                 foreach (Z_Reports z_Reports in z_reports)
                 {
                     Logger.GetLogger().Info(String.Format("Parse Z-report number: {0}", z_Reports.Number));
                     XMLFormat.RQ rq = this.Load<XMLFormat.RQ>(z_Reports.Report);
                     if (rq.DAT.Z.TXS != null)
-                        foreach (XMLFormat.RQDATZTXS item_3 in rq.DAT.Z.TXS)
+                        foreach (XMLFormat.RQDATZTXS zTax in rq.DAT.Z.TXS)
                         {
                             // Turnovers are merged across reports by tax id, so the same tax seen
                             // in several shifts becomes one line. The sums stay in kopecks here
                             // and are divided by 100 only when rendered.
-                            Taxes_Circulation taxes_ob = list_turnovers.Find(x => x.TaxId == item_3.TX.ToString());
+                            Taxes_Circulation taxes_ob = list_turnovers.Find(x => x.TaxId == zTax.TX.ToString());
                             if (taxes_ob != null)
                             {
-                                taxes_ob.SalesSumForTax += item_3.SMI;
-                                taxes_ob.ReturnsSumForTax += item_3.SMO;
-                                taxes_ob.BasicTaxSum += item_3.TXI;
-                                taxes_ob.BasicTaxReturnSum += item_3.TXO;
-                                taxes_ob.AdditionalFeeSum += item_3.DTI;
-                                taxes_ob.AdditionalFeeReturnSum += item_3.DTO;
+                                taxes_ob.SalesSumForTax += zTax.SMI;
+                                taxes_ob.ReturnsSumForTax += zTax.SMO;
+                                taxes_ob.BasicTaxSum += zTax.TXI;
+                                taxes_ob.BasicTaxReturnSum += zTax.TXO;
+                                taxes_ob.AdditionalFeeSum += zTax.DTI;
+                                taxes_ob.AdditionalFeeReturnSum += zTax.DTO;
                             }
                             else
                                 list_turnovers.Add(new Taxes_Circulation()
                                 {
-                                    TaxId = item_3.TX.ToString(),
-                                    SalesSumForTax = item_3.SMI,
-                                    ReturnsSumForTax = item_3.SMO,
-                                    BasicTaxSum = item_3.TXI,
-                                    BasicTaxReturnSum = item_3.TXO,
-                                    AdditionalFeeSum = item_3.DTI,
-                                    AdditionalFeeReturnSum = item_3.DTO
+                                    TaxId = zTax.TX.ToString(),
+                                    SalesSumForTax = zTax.SMI,
+                                    ReturnsSumForTax = zTax.SMO,
+                                    BasicTaxSum = zTax.TXI,
+                                    BasicTaxReturnSum = zTax.TXO,
+                                    AdditionalFeeSum = zTax.DTI,
+                                    AdditionalFeeReturnSum = zTax.DTO
                                 });
                         }
                     if (rq.DAT.Z.M != null)
-                        foreach (XMLFormat.RQDATZM item_4 in rq.DAT.Z.M)
+                        foreach (XMLFormat.RQDATZM zPayment in rq.DAT.Z.M)
                         {
                             // Payment forms are merged by their name NM, not by form type. Two
                             // forms with the same name but a different T collapse into the first
                             // one seen.
-                            Payments_Types pay = list_payments.Find(p => p.Name == item_4.NM);
+                            Payments_Types pay = list_payments.Find(p => p.Name == zPayment.NM);
                             if (pay != null)
                             {
-                                pay.SumIn += item_4.SMI;
-                                pay.SumOut += item_4.SMO;
+                                pay.SumIn += zPayment.SMI;
+                                pay.SumOut += zPayment.SMO;
                             }
                             else
                                 list_payments.Add(new Payments_Types()
                                 {
-                                    Form = item_4.T,
-                                    Name = item_4.NM,
-                                    SumIn = item_4.SMI,
-                                    SumOut = item_4.SMO
+                                    Form = zPayment.T,
+                                    Name = zPayment.NM,
+                                    SumIn = zPayment.SMI,
+                                    SumOut = zPayment.SMO
                                 });
                         }
                     // Check counters are summed across all reports in the range.
-                    num1 += rq.DAT.Z.NC == null ? 0 : rq.DAT.Z.NC.NI;
-                    num2 += rq.DAT.Z.NC == null ? 0 : rq.DAT.Z.NC.NO;
+                    salesChequeCount += rq.DAT.Z.NC == null ? 0 : rq.DAT.Z.NC.NI;
+                    refundChequeCount += rq.DAT.Z.NC == null ? 0 : rq.DAT.Z.NC.NO;
                 }
                 // Ordering is by the tax id string, so it is lexical: "10" sorts before "2".
                 foreach (Taxes_Circulation taxes_ob in list_turnovers.OrderBy(i => i.TaxId))
                 {
                     Taxes_List taxes = this.documentHandler.taxes_list.Find(t => t.TaxId.ToString() == taxes_ob.TaxId);
-                    element1.Add(new XElement("left", (taxes.TaxLetter + " - " + taxes.TaxName)), new XElement("pair", new object[3]
+                    taxesBlock.Add(new XElement("left", (taxes.TaxLetter + " - " + taxes.TaxName)), new XElement("pair", new object[3]
                     {
             new XAttribute("left", "Діє з:"),
             new XAttribute("right", (taxes.CreatedDate.ToString() ?? "")),
@@ -952,28 +952,28 @@ namespace Resto.Front.Api.pRRO
                     // This extra line repeats the total tax and appears only when some sales tax
                     // or fee was recorded. Returns alone do not trigger it.
                     if (taxes_ob.AdditionalFeeSum != Decimal.Zero || taxes_ob.BasicTaxSum != Decimal.Zero)
-                        element1.Add(new XElement("pair", new object[3]
+                        taxesBlock.Add(new XElement("pair", new object[3]
                         {
               new XAttribute("left", "Сума податку від обігу"),
               new XAttribute("right", ((taxes_ob.AdditionalFeeSum + taxes_ob.BasicTaxSum - taxes_ob.AdditionalFeeReturnSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
               new XElement("line")
                         }));
                     if (taxes.TaxAlgorithm == 3)
-                        element1.Add(new XElement("pair", new object[3]
+                        taxesBlock.Add(new XElement("pair", new object[3]
                         {
               new XAttribute("left", "Акцизний податок"),
               new XAttribute("right", ((taxes_ob.AdditionalFeeSum - taxes_ob.AdditionalFeeReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
               new XElement("line")
                         }));
                     else if (taxes.BasicTaxPercent != Decimal.Zero && taxes.AdditionalFeePercent == Decimal.Zero || taxes.BasicTaxPercent == Decimal.Zero && taxes.AdditionalFeePercent == Decimal.Zero)
-                        element1.Add(new XElement("pair", new object[3]
+                        taxesBlock.Add(new XElement("pair", new object[3]
                         {
               new XAttribute("left", "ПДВ"),
               new XAttribute("right", ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
               new XElement("line")
                         }));
                     else
-                        element1.Add(new XElement("pair", new object[3]
+                        taxesBlock.Add(new XElement("pair", new object[3]
                         {
               new XAttribute("left", "ПДВ"),
               new XAttribute("right", ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
@@ -985,45 +985,45 @@ namespace Resto.Front.Api.pRRO
               new XElement("line")
                         }));
                 }
-                XElement element5 = new XElement("center");
-                XElement element6 = new XElement("center");
-                Decimal d1 = new Decimal();
-                Decimal d2 = new Decimal();
-                Decimal d3 = new Decimal();
-                Decimal d4 = new Decimal();
+                XElement receivedBlock = new XElement("center");
+                XElement refundsBlock = new XElement("center");
+                Decimal totalSumIn = new Decimal();
+                Decimal totalSumOut = new Decimal();
+                Decimal cashRevenue = new Decimal();
+                Decimal nonCashRevenue = new Decimal();
                 // Period payment rows print the stored form name as is. The X report instead
                 // substitutes the cash label for form 0.
                 foreach (Payments_Types payments_Types in list_payments)
                 {
-                    element5.Add(new XElement("pair", new object[2]
+                    receivedBlock.Add(new XElement("pair", new object[2]
                     {
             new XAttribute("left", payments_Types.Name),
             new XAttribute("right", (payments_Types.SumIn / new Decimal(100)).getDecimalWithTwoZero())
                     }));
                     if (payments_Types.SumOut != Decimal.Zero)
-                        element6.Add(new XElement("pair", new object[2]
+                        refundsBlock.Add(new XElement("pair", new object[2]
                         {
               new XAttribute("left", payments_Types.Name),
               new XAttribute("right", (payments_Types.SumOut / new Decimal(100)).getDecimalWithTwoZero())
                         }));
-                    d1 += payments_Types.SumIn;
-                    d2 += payments_Types.SumOut;
+                    totalSumIn += payments_Types.SumIn;
+                    totalSumOut += payments_Types.SumOut;
                     // Form 0 counts as cash and every other form as non-cash. Both are kept in
                     // kopecks until the division below, so 48000 cash prints as 480.00.
                     if (payments_Types.Form == 0)
-                        d3 += payments_Types.SumIn - payments_Types.SumOut;
+                        cashRevenue += payments_Types.SumIn - payments_Types.SumOut;
                     else
-                        d4 += payments_Types.SumIn - payments_Types.SumOut;
+                        nonCashRevenue += payments_Types.SumIn - payments_Types.SumOut;
                 }
-                element5.Add(new XElement("pair", new object[2]
+                receivedBlock.Add(new XElement("pair", new object[2]
                 {
           new XAttribute("left", "Загальний Обіг"),
-          new XAttribute("right", (d1 / new Decimal(100)).getDecimalWithTwoZero())
+          new XAttribute("right", (totalSumIn / new Decimal(100)).getDecimalWithTwoZero())
                 }));
-                element6.Add(new XElement("pair", new object[2]
+                refundsBlock.Add(new XElement("pair", new object[2]
                 {
           new XAttribute("left", "Загальний Обіг"),
-          new XAttribute("right", (d2 / new Decimal(100)).getDecimalWithTwoZero())
+          new XAttribute("right", (totalSumOut / new Decimal(100)).getDecimalWithTwoZero())
                 }));
                 return new XElement("doc", new object[29]
                 {
@@ -1041,39 +1041,39 @@ namespace Resto.Front.Api.pRRO
           }),
           new XElement("line"),
           new XElement("center", "Реалізація"),
-          element1,
+          taxesBlock,
           new XElement("line"),
           new XElement("center", "Одержано за формами оплати"),
-          element5,
+          receivedBlock,
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Кількість чеків"),
-            new XAttribute("right", num1)
+            new XAttribute("right", salesChequeCount)
           }),
           new XElement("line"),
           new XElement("center", "Повернення"),
-          element6,
+          refundsBlock,
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Кількість чеків"),
-            new XAttribute("right", num2)
+            new XAttribute("right", refundChequeCount)
           }),
           new XElement("line"),
           new XElement("center", "Виручка"),
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Готівкою"),
-            new XAttribute("right", (d3 / new Decimal(100)).getDecimalWithTwoZero())
+            new XAttribute("right", (cashRevenue / new Decimal(100)).getDecimalWithTwoZero())
           }),
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Безготівкова"),
-            new XAttribute("right", (d4 / new Decimal(100)).getDecimalWithTwoZero())
+            new XAttribute("right", (nonCashRevenue / new Decimal(100)).getDecimalWithTwoZero())
           }),
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Всього"),
-            new XAttribute("right", ((d4 + d3) / new Decimal(100)).getDecimalWithTwoZero())
+            new XAttribute("right", ((nonCashRevenue + cashRevenue) / new Decimal(100)).getDecimalWithTwoZero())
           }),
           new XElement("line"),
           new XElement("center", ("ФН " + this.documentHandler.fr_settings.FiscalNumber.Value)),
@@ -1101,65 +1101,65 @@ namespace Resto.Front.Api.pRRO
                 // whole end date is included.
                 IEnumerable<Z_Reports> z_reports = db_context.ZReports.SqlQuery("SELECT * FROM 'Z_Reports' WHERE CreatedDate BETWEEN @p0 AND @p1", start.ToString("yyyy-MM-dd"), end.AddDays(1.0).ToString("yyyy-MM-dd"));
                 PluginContext.Log.Info("Zreports count: " + z_reports.Count().ToString());
-                XElement element1 = new XElement("center");
-                int num1 = 0;
-                int num2 = 0;
+                XElement taxesBlock = new XElement("center");
+                int salesChequeCount = 0;
+                int refundChequeCount = 0;
                 foreach (Z_Reports z_Reports in z_reports)
                 {
                     Logger.GetLogger().Info(String.Format("Parse Z-report number: {0}", z_Reports.Number));
                     XMLFormat.RQ rq = this.Load<XMLFormat.RQ>(z_Reports.Report);
                     if (rq.DAT.Z.TXS != null)
-                        foreach (XMLFormat.RQDATZTXS item_3 in rq.DAT.Z.TXS)
+                        foreach (XMLFormat.RQDATZTXS zTax in rq.DAT.Z.TXS)
                         {
-                            Taxes_Circulation taxes_ob = list_turnovers.Find(x => x.TaxId == item_3.TX.ToString());
+                            Taxes_Circulation taxes_ob = list_turnovers.Find(x => x.TaxId == zTax.TX.ToString());
                             if (taxes_ob != null)
                             {
-                                taxes_ob.SalesSumForTax += item_3.SMI;
-                                taxes_ob.ReturnsSumForTax += item_3.SMO;
-                                taxes_ob.BasicTaxSum += item_3.TXI;
-                                taxes_ob.BasicTaxReturnSum += item_3.TXO;
-                                taxes_ob.AdditionalFeeSum += item_3.DTI;
-                                taxes_ob.AdditionalFeeReturnSum += item_3.DTO;
+                                taxes_ob.SalesSumForTax += zTax.SMI;
+                                taxes_ob.ReturnsSumForTax += zTax.SMO;
+                                taxes_ob.BasicTaxSum += zTax.TXI;
+                                taxes_ob.BasicTaxReturnSum += zTax.TXO;
+                                taxes_ob.AdditionalFeeSum += zTax.DTI;
+                                taxes_ob.AdditionalFeeReturnSum += zTax.DTO;
                             }
                             else
                                 list_turnovers.Add(new Taxes_Circulation()
                                 {
-                                    TaxId = item_3.TX.ToString(),
-                                    SalesSumForTax = item_3.SMI,
-                                    ReturnsSumForTax = item_3.SMO,
-                                    BasicTaxSum = item_3.TXI,
-                                    BasicTaxReturnSum = item_3.TXO,
-                                    AdditionalFeeSum = item_3.DTI,
-                                    AdditionalFeeReturnSum = item_3.DTO
+                                    TaxId = zTax.TX.ToString(),
+                                    SalesSumForTax = zTax.SMI,
+                                    ReturnsSumForTax = zTax.SMO,
+                                    BasicTaxSum = zTax.TXI,
+                                    BasicTaxReturnSum = zTax.TXO,
+                                    AdditionalFeeSum = zTax.DTI,
+                                    AdditionalFeeReturnSum = zTax.DTO
                                 });
                         }
                     if (rq.DAT.Z.M != null)
-                        foreach (XMLFormat.RQDATZM item_4 in rq.DAT.Z.M)
+                        foreach (XMLFormat.RQDATZM zPayment in rq.DAT.Z.M)
                         {
-                            Payments_Types pay = list_payments.Find(p => p.Name == item_4.NM);
+                            Payments_Types pay = list_payments.Find(p => p.Name == zPayment.NM);
                             if (pay != null)
                             {
-                                pay.SumIn += item_4.SMI;
-                                pay.SumOut += item_4.SMO;
+                                pay.SumIn += zPayment.SMI;
+                                pay.SumOut += zPayment.SMO;
                             }
                             else
                                 list_payments.Add(new Payments_Types()
                                 {
-                                    Form = item_4.T,
-                                    Name = item_4.NM,
-                                    SumIn = item_4.SMI,
-                                    SumOut = item_4.SMO
+                                    Form = zPayment.T,
+                                    Name = zPayment.NM,
+                                    SumIn = zPayment.SMI,
+                                    SumOut = zPayment.SMO
                                 });
                         }
-                    num1 += rq.DAT.Z.NC == null ? 0 : rq.DAT.Z.NC.NI;
-                    num2 += rq.DAT.Z.NC == null ? 0 : rq.DAT.Z.NC.NO;
+                    salesChequeCount += rq.DAT.Z.NC == null ? 0 : rq.DAT.Z.NC.NI;
+                    refundChequeCount += rq.DAT.Z.NC == null ? 0 : rq.DAT.Z.NC.NO;
                 }
                 // The aggregation and tax split are identical to the plain period report. Only the
                 // title differs.
                 foreach (Taxes_Circulation taxes_ob in list_turnovers.OrderBy(i => i.TaxId))
                 {
                     Taxes_List taxes = this.documentHandler.taxes_list.Find(t => t.TaxId.ToString() == taxes_ob.TaxId);
-                    element1.Add(new XElement("left", (taxes.TaxLetter + " - " + taxes.TaxName)), new XElement("pair", new object[3]
+                    taxesBlock.Add(new XElement("left", (taxes.TaxLetter + " - " + taxes.TaxName)), new XElement("pair", new object[3]
                     {
             new XAttribute("left", "Діє з:"),
             new XAttribute("right", (taxes.CreatedDate.ToString() ?? "")),
@@ -1176,21 +1176,21 @@ namespace Resto.Front.Api.pRRO
             new XElement("line")
                     }));
                     if (taxes.TaxAlgorithm == 3)
-                        element1.Add(new XElement("pair", new object[3]
+                        taxesBlock.Add(new XElement("pair", new object[3]
                         {
               new XAttribute("left", "Акцизний податок"),
               new XAttribute("right", ((taxes_ob.AdditionalFeeSum - taxes_ob.AdditionalFeeReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
               new XElement("line")
                         }));
                     else if (taxes.BasicTaxPercent != Decimal.Zero && taxes.AdditionalFeePercent == Decimal.Zero || taxes.BasicTaxPercent == Decimal.Zero && taxes.AdditionalFeePercent == Decimal.Zero)
-                        element1.Add(new XElement("pair", new object[3]
+                        taxesBlock.Add(new XElement("pair", new object[3]
                         {
               new XAttribute("left", "ПДВ"),
               new XAttribute("right", ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
               new XElement("line")
                         }));
                     else
-                        element1.Add(new XElement("pair", new object[3]
+                        taxesBlock.Add(new XElement("pair", new object[3]
                         {
               new XAttribute("left", "ПДВ"),
               new XAttribute("right", ((taxes_ob.BasicTaxSum - taxes_ob.BasicTaxReturnSum) / new Decimal(100)).getDecimalWithTwoZero()),
@@ -1202,41 +1202,41 @@ namespace Resto.Front.Api.pRRO
               new XElement("line")
                         }));
                 }
-                XElement element5 = new XElement("center");
-                XElement element6 = new XElement("center");
-                Decimal d1 = new Decimal();
-                Decimal d2 = new Decimal();
-                Decimal d3 = new Decimal();
-                Decimal d4 = new Decimal();
+                XElement receivedBlock = new XElement("center");
+                XElement refundsBlock = new XElement("center");
+                Decimal totalSumIn = new Decimal();
+                Decimal totalSumOut = new Decimal();
+                Decimal cashRevenue = new Decimal();
+                Decimal nonCashRevenue = new Decimal();
                 foreach (Payments_Types payments_Types in list_payments)
                 {
-                    element5.Add(new XElement("pair", new object[2]
+                    receivedBlock.Add(new XElement("pair", new object[2]
                     {
             new XAttribute("left", payments_Types.Name),
             new XAttribute("right", (payments_Types.SumIn / new Decimal(100)).getDecimalWithTwoZero())
                     }));
                     if (payments_Types.SumOut != Decimal.Zero)
-                        element6.Add(new XElement("pair", new object[2]
+                        refundsBlock.Add(new XElement("pair", new object[2]
                         {
               new XAttribute("left", payments_Types.Name),
               new XAttribute("right", (payments_Types.SumOut / new Decimal(100)).getDecimalWithTwoZero())
                         }));
-                    d1 += payments_Types.SumIn;
-                    d2 += payments_Types.SumOut;
+                    totalSumIn += payments_Types.SumIn;
+                    totalSumOut += payments_Types.SumOut;
                     if (payments_Types.Form == 0)
-                        d3 += payments_Types.SumIn - payments_Types.SumOut;
+                        cashRevenue += payments_Types.SumIn - payments_Types.SumOut;
                     else
-                        d4 += payments_Types.SumIn - payments_Types.SumOut;
+                        nonCashRevenue += payments_Types.SumIn - payments_Types.SumOut;
                 }
-                element5.Add(new XElement("pair", new object[2]
+                receivedBlock.Add(new XElement("pair", new object[2]
                 {
           new XAttribute("left", "Загальний Обіг"),
-          new XAttribute("right", (d1 / new Decimal(100)).getDecimalWithTwoZero())
+          new XAttribute("right", (totalSumIn / new Decimal(100)).getDecimalWithTwoZero())
                 }));
-                element6.Add(new XElement("pair", new object[2]
+                refundsBlock.Add(new XElement("pair", new object[2]
                 {
           new XAttribute("left", "Загальний Обіг"),
-          new XAttribute("right", (d2 / new Decimal(100)).getDecimalWithTwoZero())
+          new XAttribute("right", (totalSumOut / new Decimal(100)).getDecimalWithTwoZero())
                 }));
                 return new XElement("doc", new object[29]
                 {
@@ -1254,39 +1254,39 @@ namespace Resto.Front.Api.pRRO
           }),
           new XElement("line"),
           new XElement("center", "Реалізація"),
-          element1,
+          taxesBlock,
           new XElement("line"),
           new XElement("center", "Одержано за формами оплати"),
-          element5,
+          receivedBlock,
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Кількість чеків"),
-            new XAttribute("right", num1)
+            new XAttribute("right", salesChequeCount)
           }),
           new XElement("line"),
           new XElement("center", "Повернення"),
-          element6,
+          refundsBlock,
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Кількість чеків"),
-            new XAttribute("right", num2)
+            new XAttribute("right", refundChequeCount)
           }),
           new XElement("line"),
           new XElement("center", "Виручка"),
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Готівкою"),
-            new XAttribute("right", (d3 / new Decimal(100)).getDecimalWithTwoZero())
+            new XAttribute("right", (cashRevenue / new Decimal(100)).getDecimalWithTwoZero())
           }),
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Безготівкова"),
-            new XAttribute("right", (d4 / new Decimal(100)).getDecimalWithTwoZero())
+            new XAttribute("right", (nonCashRevenue / new Decimal(100)).getDecimalWithTwoZero())
           }),
           new XElement("pair", new object[2]
           {
             new XAttribute("left", "Всього"),
-            new XAttribute("right", ((d4 + d3) / new Decimal(100)).getDecimalWithTwoZero())
+            new XAttribute("right", ((nonCashRevenue + cashRevenue) / new Decimal(100)).getDecimalWithTwoZero())
           }),
           new XElement("line"),
           new XElement("center", ("ФН " + this.documentHandler.fr_settings.FiscalNumber.Value)),
@@ -1324,9 +1324,9 @@ namespace Resto.Front.Api.pRRO
         public static void PrintStampsReportByDays(IEnumerable<GridTableStampItem> stamps)
         {
             string format = "MM.dd HH:mm";
-            XElement element1 = new XElement("cells");
-            element1.Add(new XElement("ct", "Марка"), new XElement("ct", "Дата приходу"), new XElement("ct", "Номер чеку"), new XElement("ct", "Дата продажу"));
-            DateTime dateTime2 = new DateTime();
+            XElement cells = new XElement("cells");
+            cells.Add(new XElement("ct", "Марка"), new XElement("ct", "Дата приходу"), new XElement("ct", "Номер чеку"), new XElement("ct", "Дата продажу"));
+            DateTime previousDay = new DateTime();
             // A stamp is kept when it has an incoming date or a sale date.
             foreach (GridTableStampItem stampItem in stamps.Where(stamp =>
             {
@@ -1342,25 +1342,25 @@ namespace Resto.Front.Api.pRRO
             {
                 // An item is grouped under its sale day when it was sold, otherwise under its
                 // arrival day.
-                DateTime dateTime3;
+                DateTime day;
                 if (stampItem.WhenClosedInOrderDate.HasValue)
                 {
-                    dateTime3 = stampItem.WhenClosedInOrderDate.Value.Date;
+                    day = stampItem.WhenClosedInOrderDate.Value.Date;
                 }
                 else
                 {
-                    dateTime3 = stampItem.IncomingDate.Value.Date;
+                    day = stampItem.IncomingDate.Value.Date;
                 }
                 // A date header row is inserted whenever the day changes from the previous item.
                 // The whole date is compared. The header fills four cells so the four-column
                 // grid stays aligned.
-                if (dateTime3 != dateTime2)
-                    element1.Add(new XElement("ct", ("  " + dateTime3.ToString("yyyy.MM.dd"))), new XElement("ct", ""), new XElement("ct", ""), new XElement("ct", ""));
+                if (day != previousDay)
+                    cells.Add(new XElement("ct", ("  " + day.ToString("yyyy.MM.dd"))), new XElement("ct", ""), new XElement("ct", ""), new XElement("ct", ""));
                 // A missing date is printed as a dash in its column.
-                element1.Add(new XElement("ct", stampItem.Id), new XElement("ct", (stampItem.IncomingDate.HasValue ? ((DateTime)stampItem.IncomingDate).ToString(format) : "-")), new XElement("ct", stampItem.SyrveOrderNumber), new XElement("ct", (stampItem.WhenClosedInOrderDate.HasValue ? ((DateTime)stampItem.WhenClosedInOrderDate).ToString(format) : "-")));
-                dateTime2 = dateTime3;
+                cells.Add(new XElement("ct", stampItem.Id), new XElement("ct", (stampItem.IncomingDate.HasValue ? ((DateTime)stampItem.IncomingDate).ToString(format) : "-")), new XElement("ct", stampItem.SyrveOrderNumber), new XElement("ct", (stampItem.WhenClosedInOrderDate.HasValue ? ((DateTime)stampItem.WhenClosedInOrderDate).ToString(format) : "-")));
+                previousDay = day;
             }
-            XElement content1 = new XElement("table", new object[2]
+            XElement table = new XElement("table", new object[2]
             {
         new XElement("columns", new object[4]
         {
@@ -1389,16 +1389,16 @@ namespace Resto.Front.Api.pRRO
             new XAttribute("formatter", "split")
           })
                 }),
-        element1
+        cells
             });
-            XElement content2 = new XElement("doc", new object[3]
+            XElement doc = new XElement("doc", new object[3]
             {
         new XElement("center", "Звіт відсканованих акцизних марок"),
         new XElement("line"),
-        content1
+        table
             });
             IPrinterRef printer = PluginContext.Operations.GetReportPrinter();
-            PluginContext.Operations.Print(printer, content2, false);
+            PluginContext.Operations.Print(printer, doc, false);
         }
 
         /// <summary>
@@ -1413,7 +1413,7 @@ namespace Resto.Front.Api.pRRO
             // The separators are a literal <np> tag, its XML-escaped form, and the literal four
             // characters backslash r backslash n as typed into settings, not a real line break.
             // Empty pieces are dropped, so "A<np><np>B" gives two lines.
-            string[] strArray = input.Split(new string[3]
+            string[] rows = input.Split(new string[3]
             {
         "<np>",
         "&lt;np&gt;",
@@ -1421,11 +1421,11 @@ namespace Resto.Front.Api.pRRO
             }, StringSplitOptions.RemoveEmptyEntries);
             XElement element = new XElement("center");
             int count = 0;
-            foreach (string str in strArray)
+            foreach (string str in rows)
             {
                 element.Add(str);
                 // No break is added after the last piece, so no trailing empty line is printed.
-                if (++count != strArray.Length)
+                if (++count != rows.Length)
                     element.Add(new XElement("np"));
             }
             return element;
