@@ -274,10 +274,10 @@ namespace Resto.Front.Api.pRRO
             var paymentItems = cheque.ChequeItemsUniversal.Where(p => p is Payment && (p as Payment).PaymentType == 0);
             if (paymentItems.Count() != 0)
             {
-                var changePayType = ((Payment)paymentItems.First()).RM;
+                var changeSum = ((Payment)paymentItems.First()).RM;
                 changeSumElement = new XElement("pair",
                         new XAttribute("left", "Решта"),
-                        new XAttribute("right", changePayType.getDecimalWithTwoZero().ToString() + " ГРН"));
+                        new XAttribute("right", changeSum.getDecimalWithTwoZero().ToString() + " ГРН"));
             }
 
             return changeSumElement;
