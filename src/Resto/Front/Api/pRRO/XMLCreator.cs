@@ -1156,11 +1156,11 @@ namespace Resto.Front.Api.pRRO
             // document with neither throws.
             if (C == null && root.GetElementsByTagName("Z").Item(0) != null)
             {
-                return (PacketFormat)777;
+                return PacketFormat.fmtZReportDoc;
             }
             // A T value that does not parse gives type 0.
             int.TryParse(C.Attributes.GetNamedItem("T").InnerText, out int T);
-            return (PacketFormat)(T);
+            return (PacketFormat)T;
         }
         public static string UpdateTTagForXML(string xml, string newTag)
         {
