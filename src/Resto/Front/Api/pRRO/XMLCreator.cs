@@ -491,12 +491,12 @@ namespace Resto.Front.Api.pRRO
 
                         if (cut_transaction_dataString.ContainRRN())
                         {
-                            string rnn = cut_transaction_dataString.GetRRN();
-                            if(rnn != null)
+                            string rrn = cut_transaction_dataString.GetRRN();
+                            if(rrn != null)
                             {
-                                XmlAttribute RNN = doc.CreateAttribute("RRN");
-                                RNN.Value = rnn;
-                                M.Attributes.Append(RNN);
+                                XmlAttribute RRN_M = doc.CreateAttribute("RRN");
+                                RRN_M.Value = rrn;
+                                M.Attributes.Append(RRN_M);
 
                                 // PC is written only on a sale and only when an RRN was found;
                                 // refunds never carry PC.
@@ -662,9 +662,9 @@ namespace Resto.Front.Api.pRRO
                     foreach (KeyValuePair<string, decimal> tax_Sum in tax_Sums)
                     {
                         // TaxesList.Find looks the tax up by primary key. An id that is missing
-                        // from the table leaves tax_del null, and the attribute reads below then
+                        // from the table leaves tax null, and the attribute reads below then
                         // throw.
-                        Taxes_List tax_del = db.TaxesList.Find(System.Convert.ToInt32(tax_Sum.Key));
+                        Taxes_List tax = db.TaxesList.Find(System.Convert.ToInt32(tax_Sum.Key));
 
                         XmlNode TX = doc.CreateElement("TX");
 
@@ -672,22 +672,22 @@ namespace Resto.Front.Api.pRRO
                         TX_TX.Value = tax_Sum.Key;
                         TX.Attributes.Append(TX_TX);
                         XmlAttribute TX_TXPR = doc.CreateAttribute("TXPR");
-                        TX_TXPR.Value = Math.Round(tax_del.BasicTaxPercent).ToString();
+                        TX_TXPR.Value = Math.Round(tax.BasicTaxPercent).ToString();
                         TX.Attributes.Append(TX_TXPR);
                         XmlAttribute TX_TXSM = doc.CreateAttribute("TXSM");
-                        TX_TXSM.Value = CalculateBaseTaxesSumXmlFormat(tax_Sum.Key, tax_Sums[tax_del.TaxId.ToString()]);
+                        TX_TXSM.Value = CalculateBaseTaxesSumXmlFormat(tax_Sum.Key, tax_Sums[tax.TaxId.ToString()]);
                         TX.Attributes.Append(TX_TXSM);
                         XmlAttribute TX_TXTY = doc.CreateAttribute("TXTY");
-                        TX_TXTY.Value = tax_del.Inclusion.ToString();
+                        TX_TXTY.Value = tax.Inclusion.ToString();
                         TX.Attributes.Append(TX_TXTY);
                         XmlAttribute TX_TXAL = doc.CreateAttribute("TXAL");
-                        TX_TXAL.Value = tax_del.TaxAlgorithm.ToString();
+                        TX_TXAL.Value = tax.TaxAlgorithm.ToString();
                         TX.Attributes.Append(TX_TXAL);
                         XmlAttribute TX_DTPR = doc.CreateAttribute("DTPR");
-                        TX_DTPR.Value = Math.Round(tax_del.AdditionalFeePercent).ToString();
+                        TX_DTPR.Value = Math.Round(tax.AdditionalFeePercent).ToString();
                         TX.Attributes.Append(TX_DTPR);
                         XmlAttribute TX_DTSM = doc.CreateAttribute("DTSM");
-                        TX_DTSM.Value = CalculateAdditionalFeeSumXmlFormat(tax_del.TaxId.ToString(), tax_Sums[tax_del.TaxId.ToString()]);
+                        TX_DTSM.Value = CalculateAdditionalFeeSumXmlFormat(tax.TaxId.ToString(), tax_Sums[tax.TaxId.ToString()]);
                         TX.Attributes.Append(TX_DTSM);
 
                         E.AppendChild(TX);
@@ -797,12 +797,12 @@ namespace Resto.Front.Api.pRRO
             XmlAttribute T_O = doc.CreateAttribute("T");
             T_O.Value = "0";
             O.Attributes.Append(T_O);
-            XmlAttribute I_NO = doc.CreateAttribute("NM");
-            I_NO.Value = "Готівка";
-            O.Attributes.Append(I_NO);
-            XmlAttribute I_SO = doc.CreateAttribute("SM");
-            I_SO.Value = sum.getRoundSumFromDecimal();
-            O.Attributes.Append(I_SO);
+            XmlAttribute O_NM = doc.CreateAttribute("NM");
+            O_NM.Value = "Готівка";
+            O.Attributes.Append(O_NM);
+            XmlAttribute O_SM = doc.CreateAttribute("SM");
+            O_SM.Value = sum.getRoundSumFromDecimal();
+            O.Attributes.Append(O_SM);
 
             XmlNode E = doc.CreateElement("E");
             XmlAttribute E_N = doc.CreateAttribute("N");
@@ -823,10 +823,10 @@ namespace Resto.Front.Api.pRRO
             C.Attributes.Append(T);
 
             XmlNode H = doc.CreateElement("H");
-            XmlAttribute H_NFPO = doc.CreateAttribute("SIZE");
+            XmlAttribute H_SIZE = doc.CreateAttribute("SIZE");
             // The number of offline ids requested in one call, fixed at 2000.
-            H_NFPO.Value = offlineIdsCount;
-            H.Attributes.Append(H_NFPO);
+            H_SIZE.Value = offlineIdsCount;
+            H.Attributes.Append(H_SIZE);
 
             C.AppendChild(H);
 
@@ -856,11 +856,11 @@ namespace Resto.Front.Api.pRRO
             return DocHandlerRef.db_connection.GetEntityFromDb(db =>
             {
                 XmlNode Z = doc.CreateElement("Z");
-                XmlAttribute Z_NRS = doc.CreateAttribute("NO");
+                XmlAttribute Z_NO = doc.CreateAttribute("NO");
                 // The Z report reads the first Sessions row. An empty Sessions table throws here,
                 // and again at every other FirstOrDefault on Sessions below.
-                Z_NRS.Value = db.Sessions.FirstOrDefault().Number.ToString();
-                Z.Attributes.Append(Z_NRS);
+                Z_NO.Value = db.Sessions.FirstOrDefault().Number.ToString();
+                Z.Attributes.Append(Z_NO);
 
                 foreach (Taxes_Circulation taxCirc in db.TaxesCirculation)
                 {
@@ -870,9 +870,9 @@ namespace Resto.Front.Api.pRRO
                     Taxes_List tax = DocHandlerRef.taxes_list.Find(t => t.TaxId == System.Convert.ToInt32(taxCirc.TaxId));
 
                     XmlNode TXS = doc.CreateElement("TXS");
-                    XmlAttribute TXS_axID = doc.CreateAttribute("TX");
-                    TXS_axID.Value = taxCirc.TaxId;
-                    TXS.Attributes.Append(TXS_axID);
+                    XmlAttribute TXS_TX = doc.CreateAttribute("TX");
+                    TXS_TX.Value = taxCirc.TaxId;
+                    TXS.Attributes.Append(TXS_TX);
                     XmlAttribute TXS_Amount = doc.CreateAttribute("SMI");
                     TXS_Amount.Value = taxCirc.SalesSumForTax.getRoundSumFromDecimal();
                     TXS.Attributes.Append(TXS_Amount);
@@ -884,35 +884,35 @@ namespace Resto.Front.Api.pRRO
                         TXS_RefAmount.Value = taxCirc.ReturnsSumForTax.getRoundSumFromDecimal();
                         TXS.Attributes.Append(TXS_RefAmount);
                     }
-                    XmlAttribute TXS_TYvalue = doc.CreateAttribute("TXPR");
-                    TXS_TYvalue.Value = Math.Round(taxCirc.BasicTaxPercent).ToString();
-                    TXS.Attributes.Append(TXS_TYvalue);
-                    XmlAttribute TXS_TXkey = doc.CreateAttribute("DTPR");
-                    TXS_TXkey.Value = Math.Round(taxCirc.AdditionalFeePercent).ToString();
-                    TXS.Attributes.Append(TXS_TXkey);
+                    XmlAttribute TXS_TXPR = doc.CreateAttribute("TXPR");
+                    TXS_TXPR.Value = Math.Round(taxCirc.BasicTaxPercent).ToString();
+                    TXS.Attributes.Append(TXS_TXPR);
+                    XmlAttribute TXS_DTPR = doc.CreateAttribute("DTPR");
+                    TXS_DTPR.Value = Math.Round(taxCirc.AdditionalFeePercent).ToString();
+                    TXS.Attributes.Append(TXS_DTPR);
                     if (taxCirc.AdditionalFeeSum != 0)
                     {
-                        XmlAttribute TXS_TYsales = doc.CreateAttribute("DTI");
-                        TXS_TYsales.Value = taxCirc.AdditionalFeeSum.getRoundSumFromDecimal();
-                        TXS.Attributes.Append(TXS_TYsales);
+                        XmlAttribute TXS_DTI = doc.CreateAttribute("DTI");
+                        TXS_DTI.Value = taxCirc.AdditionalFeeSum.getRoundSumFromDecimal();
+                        TXS.Attributes.Append(TXS_DTI);
                     }
                     if (taxCirc.AdditionalFeeReturnSum != 0)
                     {
-                        XmlAttribute TXS_TYreturn = doc.CreateAttribute("DTO");
-                        TXS_TYreturn.Value = taxCirc.AdditionalFeeReturnSum.getRoundSumFromDecimal();
-                        TXS.Attributes.Append(TXS_TYreturn);
+                        XmlAttribute TXS_DTO = doc.CreateAttribute("DTO");
+                        TXS_DTO.Value = taxCirc.AdditionalFeeReturnSum.getRoundSumFromDecimal();
+                        TXS.Attributes.Append(TXS_DTO);
                     }
                     if (taxCirc.BasicTaxSum != 0)
                     {
-                        XmlAttribute TXS_TXkeyorTX = doc.CreateAttribute("TXI");
-                        TXS_TXkeyorTX.Value = taxCirc.BasicTaxSum.getRoundSumFromDecimal();
-                        TXS.Attributes.Append(TXS_TXkeyorTX);
+                        XmlAttribute TXS_TXI = doc.CreateAttribute("TXI");
+                        TXS_TXI.Value = taxCirc.BasicTaxSum.getRoundSumFromDecimal();
+                        TXS.Attributes.Append(TXS_TXI);
                     }
                     if (taxCirc.BasicTaxReturnSum != 0)
                     {
-                        XmlAttribute TXS_TXvalueTX = doc.CreateAttribute("TXO");
-                        TXS_TXvalueTX.Value = taxCirc.BasicTaxReturnSum.getRoundSumFromDecimal();
-                        TXS.Attributes.Append(TXS_TXvalueTX);
+                        XmlAttribute TXS_TXO = doc.CreateAttribute("TXO");
+                        TXS_TXO.Value = taxCirc.BasicTaxReturnSum.getRoundSumFromDecimal();
+                        TXS.Attributes.Append(TXS_TXO);
                     }
                     XmlAttribute TFirstDate = doc.CreateAttribute("TS");
                     TFirstDate.Value = tax.CreatedDate.ToString("yyyyMMdd");
@@ -958,27 +958,27 @@ namespace Resto.Front.Api.pRRO
                     {
                         if(rounds.RoundingDown != 0)
                         {
-                            XmlAttribute M_SMOMR2 = doc.CreateAttribute("SMIM");
-                            M_SMOMR2.Value = rounds.RoundingDown.getRoundSumFromDecimal();
-                            M.Attributes.Append(M_SMOMR2);
+                            XmlAttribute M_SMIM = doc.CreateAttribute("SMIM");
+                            M_SMIM.Value = rounds.RoundingDown.getRoundSumFromDecimal();
+                            M.Attributes.Append(M_SMIM);
                         }
                         if (rounds.RoundingUp != 0)
                         {
-                            XmlAttribute M_SMOPR2 = doc.CreateAttribute("SMIP");
-                            M_SMOPR2.Value = rounds.RoundingUp.getRoundSumFromDecimal();
-                            M.Attributes.Append(M_SMOPR2);
+                            XmlAttribute M_SMIP = doc.CreateAttribute("SMIP");
+                            M_SMIP.Value = rounds.RoundingUp.getRoundSumFromDecimal();
+                            M.Attributes.Append(M_SMIP);
                         }
                         if (rounds.RefundRoundingDown != 0)
                         {
-                            XmlAttribute M_SMOMR = doc.CreateAttribute("SMOM");
-                            M_SMOMR.Value = rounds.RefundRoundingDown.getRoundSumFromDecimal();
-                            M.Attributes.Append(M_SMOMR);
+                            XmlAttribute M_SMOM = doc.CreateAttribute("SMOM");
+                            M_SMOM.Value = rounds.RefundRoundingDown.getRoundSumFromDecimal();
+                            M.Attributes.Append(M_SMOM);
                         }
                         if (rounds.RefundRoundingUp != 0)
                         {
-                            XmlAttribute M_SMOPR = doc.CreateAttribute("SMOP");
-                            M_SMOPR.Value = rounds.RefundRoundingUp.getRoundSumFromDecimal();
-                            M.Attributes.Append(M_SMOPR);
+                            XmlAttribute M_SMOP = doc.CreateAttribute("SMOP");
+                            M_SMOP.Value = rounds.RefundRoundingUp.getRoundSumFromDecimal();
+                            M.Attributes.Append(M_SMOP);
                         }
 
                     }
