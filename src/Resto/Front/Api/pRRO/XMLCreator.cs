@@ -479,8 +479,7 @@ namespace Resto.Front.Api.pRRO
                         N_M.Value = n.ToString();
                         M.Attributes.Append(N_M);
                         XmlAttribute T_M = doc.CreateAttribute("T");
-                        int type = 1;
-                        T_M.Value = type.ToString();
+                        T_M.Value = "1";
                         M.Attributes.Append(T_M);
                         XmlAttribute NM = doc.CreateAttribute("NM");
                         NM.Value = pay.Name;
@@ -695,7 +694,7 @@ namespace Resto.Front.Api.pRRO
                 }
                 else
                 {
-                    Taxes_List tax = db.TaxesList.Find(System.Convert.ToInt32(Sales.FirstOrDefault().TaxId)); ;
+                    Taxes_List tax = db.TaxesList.Find(System.Convert.ToInt32(Sales.FirstOrDefault().TaxId));
                     string taxID = tax.TaxId.ToString();
                     XmlAttribute E_TX = doc.CreateAttribute("TX");
                     E_TX.Value = taxID;
@@ -934,8 +933,7 @@ namespace Resto.Front.Api.pRRO
 
                     XmlAttribute T_M = doc.CreateAttribute("T");
                     // A positive Form is reported as card (1) and anything else as cash (0).
-                    var type = paymentsType.Form > 0 ? "1" : "0"; ;
-                    T_M.Value = type;
+                    T_M.Value = paymentsType.Form > 0 ? "1" : "0";
                     M.Attributes.Append(T_M);
                     XmlAttribute M_NM = doc.CreateAttribute("NM");
                     M_NM.Value = paymentsType.Name;
@@ -1127,8 +1125,7 @@ namespace Resto.Front.Api.pRRO
         {
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(xml);
-            string mac = doc.DocumentElement.GetElementsByTagName("MAC").Item(0).InnerText;
-            return mac;
+            return doc.DocumentElement.GetElementsByTagName("MAC").Item(0).InnerText;
         }
 
         public static string UpdateDIForXML(string xml, int newDI)
@@ -1180,8 +1177,7 @@ namespace Resto.Front.Api.pRRO
             doc.LoadXml(xml_doc);
             // This takes the first TS element. In receipts that is DAT's TS, because E carries TS
             // as an attribute, not as an element.
-            string TS = doc.DocumentElement.GetElementsByTagName("TS").Item(0).InnerText;
-            return TS;
+            return doc.DocumentElement.GetElementsByTagName("TS").Item(0).InnerText;
         }
 
         public static DateTime GetFormationDateTimeFromXml(string lastChkInServer)
