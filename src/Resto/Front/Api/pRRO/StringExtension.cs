@@ -91,9 +91,9 @@ public static class StringExtension
 
 	public static string GetPartEncodedString(this string inputString)
 	{
-		var indexer = inputString.Count();
+		var length = inputString.Count();
 		string output = "";
-		for (int index = 0; index != indexer; ++index)
+		for (int index = 0; index != length; ++index)
 		{
 			var item = inputString[index];
 			if (item < 1000)
