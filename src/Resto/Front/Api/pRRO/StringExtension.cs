@@ -207,9 +207,7 @@ public static class StringExtension
 		if (!parseCompleted)
 			return false;
 
-		Version version = new Version();
-		var result = Version.TryParse(inputString, out version);
-		return result;
+		return Version.TryParse(inputString, out _);
 	}
 
 	public static bool IsPrroDb(this string inputString)
@@ -223,7 +221,6 @@ public static class StringExtension
 
 	public static string ReplaceUtfSymbols(this string inputString)
 	{
-		string text = inputString.Replace("&lt;np&gt;", "<np >");
-		return text;
+		return inputString.Replace("&lt;np&gt;", "<np >");
 	}
 }
