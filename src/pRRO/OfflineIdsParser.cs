@@ -15,13 +15,13 @@ namespace pRRO
 		/// <returns>Список оффлайн ид</returns>
 		public static byte[] GetOfflineIdsList (byte[] signedBytes) 
 		{
-			string tmpString = Encoding.UTF8.GetString(signedBytes);
+			string answer = Encoding.UTF8.GetString(signedBytes);
 			// Keeps text from the XML declaration through "</RS>"; 5 is that tag's length. Start
 			// 10 and tag at 90 keep characters 10 to 94.
-			int start = tmpString.IndexOf("<?xml");
-			int end = tmpString.IndexOf("</RS>") + 5;
-			string tmpString1 = tmpString.Substring(start, end - start);
-			return Encoding.UTF8.GetBytes(tmpString1);
+			int start = answer.IndexOf("<?xml");
+			int end = answer.IndexOf("</RS>") + 5;
+			string idsXml = answer.Substring(start, end - start);
+			return Encoding.UTF8.GetBytes(idsXml);
 		}
 	}
 }
