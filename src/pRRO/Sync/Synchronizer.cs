@@ -206,16 +206,16 @@ namespace pRRO.Sync
         }
 
 
-        async Task SendDocumentslistAsync(Stream stream, IList<Document> array)
+        async Task SendDocumentslistAsync(Stream stream, IList<Document> documents)
         {
 
             Task t = Task.Run(() =>
             {
-                SerializeHelpers.SerializeArrayAndSend(stream, array);
+                SerializeHelpers.SerializeArrayAndSend(stream, documents);
             });
             // Logged while sending may still be in progress; the await below is what waits for
             // completion.
-            Logger.GetLogger().Info(string.Format("Send documents count {0}, {1}", array.Count(), connectionId));
+            Logger.GetLogger().Info(string.Format("Send documents count {0}, {1}", documents.Count(), connectionId));
             await t;
         }
 
