@@ -184,7 +184,7 @@ namespace pRRO.Sync
 
             // Server certificate checking is delegated to the shared backup client validator; the
             // address doubles as the expected TLS host name.
-            SslStream sslStream = new SslStream(stream, false, new RemoteCertificateValidationCallback(BackupClient.ValidateServerCertificate), null);
+            SslStream sslStream = new SslStream(stream, false, BackupClient.ValidateServerCertificate, null);
             await sslStream.AuthenticateAsClientAsync(address);
             return sslStream;
         }
@@ -199,9 +199,7 @@ namespace pRRO.Sync
 
                 Logger.GetLogger().Info(string.Format("Send handshake to server {0}", connectionId));
 
-                ExchangeMessage serverMessage = SerializeHelpers.DeserializeFromStream<ExchangeMessage>(stream);
-
-                return serverMessage;
+                return SerializeHelpers.DeserializeFromStream<ExchangeMessage>(stream);
             });
         }
 
