@@ -1,4 +1,5 @@
 using ChequeXmlModel;
+using DFS;
 using ExceptionsLibrary;
 using Resto.Front.Api;
 using Resto.Front.Api.pRRO;
@@ -46,9 +47,9 @@ namespace pRRO.Sync
                     }
                     // Types 0 and 1 go to the cheques folder and 777 to the reports folder; every
                     // other type is ignored without logging.
-                    if (docType == 0 || docType == 777 || docType == 1) // сохраняем только чеки и отчеты Z
+                    if (docType == (int)PacketFormat.fmtCheckDoc || docType == (int)PacketFormat.fmtZReportDoc || docType == 1) // сохраняем только чеки и отчеты Z
                     {
-                        string xmlsFolder = Path.Combine(toDataPath, docType == 777? reportsFolderName:chequesFolderName);
+                        string xmlsFolder = Path.Combine(toDataPath, docType == (int)PacketFormat.fmtZReportDoc? reportsFolderName:chequesFolderName);
                         // The second-precision timestamp prefix sorts files by time; two saves of
                         // the same id in one second would overwrite each other.
                         var fileName = DateTime.Now.ToString("yyyy-MM-dd HHmmss") + "_" + id;
