@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
@@ -53,7 +54,7 @@ namespace DFS
             using (var answer = await http.PostAsync(serverUrl + path, new ByteArrayContent(request.signedData)).ConfigureAwait(false))
             {
                 byte[] body = await answer.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
-                if ((int)answer.StatusCode == 400)
+                if (answer.StatusCode == HttpStatusCode.BadRequest)
                 {
                     throw Refusal(Encoding.UTF8.GetString(body), Header(answer, "X-Last-Hash"));
                 }
