@@ -36,7 +36,7 @@ namespace Resto.Front.Api.pRRO
     {
         static string pathToPrroFolder = GetPluginFolder();
         static string pathToPrroUpdateFolder = Path.Combine(pathToPrroFolder, "Update");
-        static string updateUrl = $"https://prro.updates.example:8990/Update/";
+        static string updateUrl = "https://prro.updates.example:8990/Update/";
         static string updatePartPathUri;
         static string updaterFile = "pRROUpdater.exe";
         static string updaterExePath = Path.Combine(pathToPrroUpdateFolder, updaterFile);
@@ -224,7 +224,7 @@ namespace Resto.Front.Api.pRRO
                         {
                             await UnZipUpdateFiles();
                             if (unzipSuccess)
-                                PluginContext.Operations.AddNotificationMessage("Оновлення пРРО завантажено, очікує перезапуску iikoFront для застосування", $"пРРО");
+                                PluginContext.Operations.AddNotificationMessage("Оновлення пРРО завантажено, очікує перезапуску iikoFront для застосування", "пРРО");
                         }
                     }
                     else
@@ -249,8 +249,7 @@ namespace Resto.Front.Api.pRRO
 
         static string GetPluginFolder()
         {
-            string plagFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            return plagFolder;
+            return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         }
 
         private static string GetPathInUpdateFolder(string fileName)
