@@ -42,7 +42,7 @@ namespace Resto.Front.Api.pRRO
 			SetTimer(timerDelay, timerStart);
 		}
 
-		public void SetTimer(int period = 60 * 60 * 1000, int firstStart = 30 * 1000)
+		public void SetTimer(int period = timerDelay, int firstStart = timerStart)
 		{
 			if (timer == null)
 			{
