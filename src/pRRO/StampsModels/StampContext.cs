@@ -233,7 +233,7 @@ namespace pRRO.StampsModels
             {
                 // These tables are not built by EF, so their column names must match the entity
                 // properties exactly.
-                string createStampsTableCmd = "CREATE TABLE IF NOT EXISTS \"Stamps\" (\t\"Id\"\tTEXT, \"Barcode\" TEXT, \tPRIMARY KEY(\"Id\"));";
+                string createStampsTable = "CREATE TABLE IF NOT EXISTS \"Stamps\" (\t\"Id\"\tTEXT, \"Barcode\" TEXT, \tPRIMARY KEY(\"Id\"));";
 
                 string createScannedInOrderMarksTable = "CREATE TABLE IF NOT EXISTS \"ScannedInOrderMarks\" (\t\"Id\"\tINTEGER,\t\"WhenScannedInOrderDate\"\tTEXT,\t\"StampId\"\tTEXT, \"SyrveOrderNumber\" TEXT, \"SyrveOrderId\" TEXT, \"DishName\" TEXT, \tFOREIGN KEY(\"StampId\") REFERENCES \"Stamps\"(\"Id\"),\tPRIMARY KEY(\"Id\" AUTOINCREMENT));";
 
@@ -244,22 +244,22 @@ namespace pRRO.StampsModels
 
                 sqliteConn.Open();
                 SQLiteCommand createScannedInOrderTableCmd = new SQLiteCommand(createScannedInOrderMarksTable, sqliteConn);
-                SQLiteCommand createRiskTableCmd = new SQLiteCommand(createIncomingMarksTable, sqliteConn);
+                SQLiteCommand createIncomingTableCmd = new SQLiteCommand(createIncomingMarksTable, sqliteConn);
                 SQLiteCommand createClosedInOrderTableCmd = new SQLiteCommand(createClosedInOrderMarksTable, sqliteConn);
-                SQLiteCommand createStampTableCmd = new SQLiteCommand(createStampsTableCmd, sqliteConn);
+                SQLiteCommand createStampTableCmd = new SQLiteCommand(createStampsTable, sqliteConn);
                 // Stamps is created first because the other three tables reference it by foreign
                 // key.
                 createStampTableCmd.ExecuteNonQuery();
                 createScannedInOrderTableCmd.ExecuteNonQuery();
-                createRiskTableCmd.ExecuteNonQuery();
+                createIncomingTableCmd.ExecuteNonQuery();
                 createClosedInOrderTableCmd.ExecuteNonQuery();
 
                 // Adds columns to tables that were created without them. The duplicate-column
                 // error raised when a column exists is ignored, along with any other failure.
                 try
                 {
-                    SQLiteCommand addInvoiceNumberToRisk = new SQLiteCommand("ALTER TABLE IncomingMarks ADD COLUMN InvoiceNumber TEXT", sqliteConn);
-                    addInvoiceNumberToRisk.ExecuteNonQuery();
+                    SQLiteCommand addInvoiceNumberToIncoming = new SQLiteCommand("ALTER TABLE IncomingMarks ADD COLUMN InvoiceNumber TEXT", sqliteConn);
+                    addInvoiceNumberToIncoming.ExecuteNonQuery();
                 }
                 catch { }
                 try
