@@ -50,11 +50,11 @@ m_printReport = printReport;
 
         private void viewButton_Click(object sender, RoutedEventArgs e)
         {
-            DateTime? d = datePickerFrom.SelectedDate;
-            DateTime? d2 = datePickerTo.SelectedDate;
+            DateTime? dateFrom = datePickerFrom.SelectedDate;
+            DateTime? dateTo = datePickerTo.SelectedDate;
             // Both ends of the range must be chosen; with either picker empty nothing is queried
             // and the grid keeps its previous rows.
-            if (!(d.HasValue && d2.HasValue))
+            if (!(dateFrom.HasValue && dateTo.HasValue))
             {
                 MessageBox.Show("Обрано не коректний період", "Увага");
                 return;
