@@ -15,10 +15,10 @@ namespace pRRO
 			get => (x) =>
 			{
 
-				var split = x.manager.ShowChooserPopup("Вибір", new List<String>(new string[] { "Марки у замовленні", "Ввести акцизну марку вручну", "Очистити марки для страви" }));
+				var choice = x.manager.ShowChooserPopup("Вибір", new List<String>(new string[] { "Марки у замовленні", "Ввести акцизну марку вручну", "Очистити марки для страви" }));
 				// Index of the chosen option. Minus one and any value outside 0 to 2 end the
 				// callback.
-				switch (split)
+				switch (choice)
 				{
 					case -1:
 					default: return;
