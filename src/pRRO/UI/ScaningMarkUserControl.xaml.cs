@@ -82,10 +82,10 @@ namespace pRRO.UI
 			{
 				var grid = stampsBarcodesGrid;
 				var cellInfo = grid.SelectedCells.FirstOrDefault();
-				IncomingStampGridElement obj = (IncomingStampGridElement)cellInfo.Item;
+				IncomingStampGridElement row = (IncomingStampGridElement)cellInfo.Item;
 				// Nulls the property named by the column's binding path (Id or Barcode) through
 				// reflection.
-				obj.GetType().GetProperty(cellInfo.Column.SortMemberPath).SetValue(obj, null);
+				row.GetType().GetProperty(cellInfo.Column.SortMemberPath).SetValue(row, null);
 			}
 			catch (Exception ex) { }
 		}
