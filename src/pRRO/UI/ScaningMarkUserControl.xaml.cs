@@ -36,9 +36,6 @@ namespace pRRO.UI
 		{
 			try
 			{
-				var indexRow = stampsBarcodesGrid.Items.IndexOf(
-					stampsBarcodesGrid.CurrentItem);
-
 				// Removes the row of the first selected cell. Errors such as casting the new-row
 				// placeholder are swallowed, and the list stays as is.
 				var cellInfo = stampsBarcodesGrid.SelectedCells.FirstOrDefault();

@@ -111,9 +111,6 @@ m_printReport = printReport;
         }
         private void Button_Scanning_mark_Click(object sender, RoutedEventArgs e)
         {
-            var selectedGrid = stampsGrid.ItemsSource;
-            var dataContext = stampsGrid.DataContext;
-           
             m_changeControlAction.Invoke();
         }
 
