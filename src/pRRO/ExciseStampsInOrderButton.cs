@@ -29,7 +29,7 @@ namespace pRRO
 					case 1:
 						String txt = x.manager.ShowKeyboard(headerText: "Введіть акцизну марку", defaultText: "", maskedInput: false);
 						if (txt == null) return;
-						// Uses the API's IsExciseStamp, not the ExciseStampProcessing extension.
+						// Uses the plug-in's IsExciseStamp (Resto.Front.Api.pRRO), not the ExciseStampProcessing extension.
 						if (Resto.Front.Api.pRRO.StringExtension.IsExciseStamp(txt) == false)
 						{
 							x.manager.ShowClosePopup(title: "Увага", message: "Це не акцизна марка, не можливо додати");
