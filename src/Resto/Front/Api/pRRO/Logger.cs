@@ -20,9 +20,9 @@ public class Logger
 	public void LogBytes(byte[] data, bool isWrite)
 	{
 		var str = new StringBuilder();
-		foreach (var db in data)
+		foreach (var dataByte in data)
 		{
-			str.AppendFormat("0x{0:X} ", db);
+			str.AppendFormat("0x{0:X} ", dataByte);
 		}
 
 		PluginContext.Log.Info((isWrite ? "Write: " : "Read: ") + str.ToString());

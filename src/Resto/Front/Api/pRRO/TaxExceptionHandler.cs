@@ -509,7 +509,7 @@ public class TaxExceptionHandler : ExceptionHandlerBase
 						return false;
 					}
 
-					var zreportInQueue = db.ArchivedDocuments
+					var zreportInArchived = db.ArchivedDocuments
 						.FirstOrDefault(z => z.Document_number == firstDocinQueue.Document_number);
 
 					if (firstDocinQueue.Type == PacketFormat.Z)
@@ -522,17 +522,17 @@ public class TaxExceptionHandler : ExceptionHandlerBase
 			{
 				db_connection.SetChangesToDb(db =>
 				{
-					var queueElements = db.OfflineQueues.FirstOrDefault(z => z.Type == PacketFormat.Z);
-					if (queueElements == null)
+					var queuedZReport = db.OfflineQueues.FirstOrDefault(z => z.Type == PacketFormat.Z);
+					if (queuedZReport == null)
 					{
 						return;
 					}
 					var zreportInArchived = db.ArchivedDocuments
 						.FirstOrDefault(item => item.Type == PacketFormat.Z);
 
-					if (queueElements.Type == PacketFormat.Z)
+					if (queuedZReport.Type == PacketFormat.Z)
 					{
-						db.OfflineQueues.Remove(queueElements);
+						db.OfflineQueues.Remove(queuedZReport);
 						db.SaveChanges();
 						log.Warn("Видалено Z-звіт з черги документів");
 					}
